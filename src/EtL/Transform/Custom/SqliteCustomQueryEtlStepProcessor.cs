@@ -1,0 +1,11 @@
+using Calsafen.ETL.Lib.Database.Naming;
+using Calsafen.ETL.Lib.Database.Sqlite;
+using Calsafen.ETL.Lib.Definition.Steps.Custom;
+
+namespace Calsafen.ETL.Lib.Etl.Transform.Custom;
+
+/// <summary>
+/// SQLite variant; it only narrows the manager type and adds no behaviour of its own.
+/// </summary>
+public class SqliteCustomQueryEtlStepProcessor(SqlStep sqlStep, SqliteManager manager, INamingConventions namingConventions)
+    : CustomQueryEtlStepProcessor(sqlStep, manager, namingConventions);

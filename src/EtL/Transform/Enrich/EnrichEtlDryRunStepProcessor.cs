@@ -1,0 +1,50 @@
+using Calsafen.ETL.Lib.Definition.DataTable;
+using Calsafen.ETL.Lib.Definition.Steps.Enrich;
+using Calsafen.ETL.Lib.Etl.Tables;
+using Calsafen.ETL.Lib.Helpers;
+using Calsafen.ETL.Lib.Database.Naming;
+
+namespace Calsafen.ETL.Lib.Etl.Transform.Enrich;
+
+/// <summary>
+/// Predicts an enrich step's output schema from the table collection without reading or writing
+/// data.
+/// </summary>
+public class EnrichEtlDryRunStepProcessor : IEtlDryRunStepProcessor
+{
+    readonly EnrichStep step;
+    readonly EtlDataTableCollection tableCollection;
+    readonly INamingConventions conventions;
+
+    public EnrichEtlDryRunStepProcessor(EnrichStep step, EtlDataTableCollection tableCollection, INamingConventions context)
+    {
+        this.step = step;
+        this.tableCollection = tableCollection;
+        conventions = context;
+    }
+
+    public async IAsyncEnumerable<EtlDataTable> GetSchema([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var navigationTable = TableNamesEnumerator
+            .EnumerateSourceTableNames(step, conventions, new EtlTableCollectionNamesReader(tableCollection, conventions)).FirstOrDefault();
+
+        // With no navigation table resolved, nothing is yielded and the collection is left
+        // unchanged.
+        if (navigationTable == null)
+        {
+            yield break;
+        }
+
+        // The output schema is a clone of the navigation table, named by the target convention or
+        // "enrich_" plus the step id when no Target is set; for example, an Id of 7 gives
+        // "enrich_7".
+        EtlDataTable enrichTable = tableCollection[navigationTable].Clone(step.Target != null
+            ? conventions.GetTargetTableName(step)
+            : "enrich_" + step.Id);
+
+        // Added to the collection so later dry-run steps can resolve this table by name.
+        tableCollection.Add(enrichTable);
+
+        yield return enrichTable;
+    }
+}
