@@ -1,12 +1,9 @@
 using MySqlConnector;
 using Calsafen.ETL.Lib.Adapters;
-using Calsafen.ETL.Lib.Debug;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Definition.Steps;
-using Calsafen.ETL.Lib.Enum;
 using Calsafen.ETL.Lib.Exceptions;
-using Calsafen.ETL.Lib.Extension;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using static Calsafen.ETL.Lib.Etl.Debugging.Importance;

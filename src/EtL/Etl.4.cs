@@ -5,8 +5,6 @@ using Calsafen.ETL.Lib.Database.Sqlite;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Definition.Source;
-using Calsafen.ETL.Lib.Destinations;
-using Calsafen.ETL.Lib.Destinations.Providers;
 using Calsafen.ETL.Lib.Etl.Debugging;
 using Calsafen.ETL.Lib.Etl.Tables;
 

@@ -1,15 +1,10 @@
-using Calsafen.ETL.Lib.Database.Etl;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Database.Sqlite;
-using Calsafen.ETL.Lib.Database.Sqlite.Model;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.Steps;
-using Calsafen.ETL.Lib.Definition.Xml.Steps;
-using Calsafen.ETL.Lib.Definition.Xml.Steps.Reader;
 using Calsafen.ETL.Lib.Definition.Sql;
 using Calsafen.ETL.Lib.Etl.Cleanup;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Etl.GraphResolver;
 using Calsafen.ETL.Lib.Etl.Transform;
 using Calsafen.ETL.Lib.Etl.Transform.Result;
 using System.Diagnostics;

@@ -21,8 +21,6 @@ using Calsafen.ETL.Lib.Etl.Cleanup;
 using Calsafen.ETL.Lib.Etl.Debugging;
 using Calsafen.ETL.Lib.Etl.Graph;
 using Calsafen.ETL.Lib.Etl.Transform.Result;
-using Calsafen.ETL.Lib.Tab;
-using Calsafen.ETL.Lib.Utils;
 
 namespace Calsafen.ETL.Lib.Etl
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Calsafen.ETL.Lib.Etl.Etl;
+using static Calsafen.ETL.Lib.Etl.Etl;
 using Calsafen.ETL.Lib.Etl.Transform.Result;
 
 namespace Calsafen.ETL.Lib.Ng

@@ -1,5 +1,5 @@
 using System;
-using Calsafen.ETL.Lib.Etl.Etl;
+using static Calsafen.ETL.Lib.Etl.Etl;
 
 namespace Calsafen.ETL.Lib.Ng
 {

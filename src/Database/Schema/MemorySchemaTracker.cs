@@ -2,7 +2,6 @@
 
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Types;
-using Calsafen.ETL.Lib.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

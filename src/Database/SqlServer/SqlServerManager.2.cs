@@ -2,13 +2,10 @@ namespace Calsafen.ETL.Lib.Database.SqlServer;
 
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Adapters;
-using Calsafen.ETL.Lib.Database.Core;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Syntax;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Diagnostics;
 using Calsafen.ETL.Lib.Etl.Debugging;
 using System;
 using System.Data;

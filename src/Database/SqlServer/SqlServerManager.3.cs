@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Adapters;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Sql.Schema;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Etl.Debugging;

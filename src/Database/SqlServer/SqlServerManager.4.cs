@@ -5,18 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Sql.TsqlAst;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Definition.Encryption;
-using Calsafen.ETL.Lib.Definition.TableFriendlyNames;
-using Calsafen.ETL.Lib.Definition.Table;
-using Calsafen.ETL.Lib.Definition.Task;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Utils;
-using Calsafen.ETL.Lib.Database.Syntax;
-using Calsafen.ETL.Lib.Definition.Database;
-using static Calsafen.ETL.Lib.Utils.AesEncryption;
-using Calsafen.ETL.Lib.Definition.TableIdGenerator;
 using Calsafen.ETL.Lib.Database.SqlServer;
 
 namespace Calsafen.ETL.Lib.Database.SqlServer;

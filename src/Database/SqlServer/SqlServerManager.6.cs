@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
-using Calsafen.ETL.Lib.Database.Fingerprints;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Definition;
 using Calsafen.ETL.Lib.Definition.DataTable;

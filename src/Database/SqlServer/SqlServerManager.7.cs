@@ -1,20 +1,11 @@
-using Calsafen.ETL.Lib.Database.Exceptions;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Database.Syntax;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using System.Data.Common;
 using System.Diagnostics;
-using Calsafen.ETL.Lib.Configuration;
 using System.Dynamic;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Date;
-using Calsafen.ETL.Lib.Security;
-using Calsafen.ETL.Lib.Etl.Columns;
-using Calsafen.ETL.Lib.Etl.Transformers;
-using Calsafen.ETL.Lib.Logging;
-using Calsafen.ETL.Lib.TSQL;
 
 namespace Calsafen.ETL.Lib.Database.SqlServer
 {

@@ -4,11 +4,8 @@ using System.Runtime.CompilerServices;
 using System.Transactions;
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Adapters;
-using Calsafen.ETL.Lib.CustomExceptions;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Syntax;
 using Calsafen.ETL.Lib.Definition;
-using Calsafen.ETL.Lib.Diagnostic.Logging;
 
 namespace Calsafen.ETL.Lib.Database.SqlServer;
 

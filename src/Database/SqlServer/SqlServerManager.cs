@@ -4,16 +4,12 @@ using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Database.Naming;
-using Calsafen.ETL.Lib.Titanium.ColumnDef;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Types;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Etl.Debugging;
 using Calsafen.ETL.Lib.Adapters;
-using Calsafen.ETL.Lib.Logging;
-using Calsafen.ETL.Lib.Titanium.Statement;
 using static Calsafen.ETL.Lib.Database.IDatabaseManager;
-using Calsafen.ETL.Lib.Titanium.DataType;
 using System.Text;
 using System.Data.SqlTypes;
 

@@ -4,7 +4,6 @@ using MySqlConnector;
 
 using Calsafen.ETL.Lib.Adapters;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.SqlDeclaring;
 using Calsafen.ETL.Lib.Etl.Debugging;
 
 using IsolationLevel = System.Data.IsolationLevel;

@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Formats;
 
 namespace Calsafen.ETL.Lib.Database.Sqlite;
 

@@ -2,9 +2,7 @@ using System.Data;
 using System.Data.Common;
 using System.Text;
 using Microsoft.Data.Sqlite;
-using Calsafen.ETL.Lib.CodeOperation;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Utils;
 using Calsafen.ETL.Lib.Etl.Debugging;
 
 

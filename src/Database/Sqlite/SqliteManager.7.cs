@@ -1,7 +1,5 @@
 using Microsoft.Data.Sqlite;
-using Calsafen.ETL.Lib.Connection;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Sql.Syntax;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using System.Text;
 

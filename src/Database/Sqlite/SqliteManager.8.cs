@@ -1,9 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Syntax;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Utils;
 using System.Data;
 using System.Text;
 

@@ -11,7 +11,6 @@ using Calsafen.ETL.Lib.Definition.Steps.Filtering;
 using Calsafen.ETL.Lib.Definition.Steps.Group;
 using Calsafen.ETL.Lib.Definition.Steps.Joining;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
-using Calsafen.ETL.Lib.Definition.Steps.Source;
 using Calsafen.ETL.Lib.Definition.Steps.Splitting;
 using System.Text;
 

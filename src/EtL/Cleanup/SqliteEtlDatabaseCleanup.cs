@@ -1,7 +1,6 @@
 using Calsafen.ETL.Lib.Database;
 using Calsafen.ETL.Lib.Etl.Cleanup;
 using Calsafen.ETL.Lib.Database.Sqlite;
-using Calsafen.ETL.Lib.Database.Shared;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Definition.Steps;
 

@@ -1,8 +1,6 @@
-using Calsafen.ETL.Lib.Configuration.Config;
 using Calsafen.ETL.Lib.Database;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Factories;
 
 namespace Calsafen.ETL.Lib.Etl.Tables;
 

@@ -2,7 +2,6 @@ using System.Data;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Calsafen.ETL.Lib.Extensions;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.DataTable;
 

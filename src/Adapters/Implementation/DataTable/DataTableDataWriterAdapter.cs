@@ -2,7 +2,6 @@ using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Extensions;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.DataTable;
 

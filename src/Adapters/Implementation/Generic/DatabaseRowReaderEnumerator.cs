@@ -2,8 +2,6 @@ using System.Data.Common;
 using System.Threading;
 using System.Threading.Tasks;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Extensions;
-using Calsafen.ETL.Lib.Features;
 using Calsafen.ETL.Lib.Types;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.Generic;

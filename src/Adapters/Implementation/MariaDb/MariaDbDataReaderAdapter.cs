@@ -1,7 +1,6 @@
 using MySqlConnector;
 using Calsafen.ETL.Lib.Database;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Sources;
 using System.Data.Common;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb;

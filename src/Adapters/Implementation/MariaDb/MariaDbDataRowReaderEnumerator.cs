@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Types;
-using Calsafen.ETL.Lib.Utilities;
 using MySqlConnector;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb;

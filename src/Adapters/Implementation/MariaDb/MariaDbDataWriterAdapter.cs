@@ -1,8 +1,4 @@
 using System.Text;
-using Calsafen.ETL.Lib.Adapters.Interfaces;
-using Calsafen.ETL.Lib.Configurations.Xml.Implementation.Definition.Writer;
-using Calsafen.ETL.Lib.Configurations.Xml.Implementation.Definition.Writer.MariaDb;
-using Calsafen.ETL.Lib.Configurations.Xml.Implementation.Definition.Writer.SqlServer;
 using Calsafen.ETL.Lib.Database;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Database.SqlServer;

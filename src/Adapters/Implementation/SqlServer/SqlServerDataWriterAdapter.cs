@@ -6,7 +6,6 @@ using Calsafen.ETL.Lib.Etl.Debugging;
 using Microsoft.Data.SqlClient;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Definition.DataTable;
-using Calsafen.ETL.Lib.Interfaces;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;

@@ -5,8 +5,6 @@ using Calsafen.ETL.Lib.Definition.Serialization.Helpers;
 using Calsafen.ETL.Lib.Definition.Source;
 using Calsafen.ETL.Lib.Definition.Steps.Enrich;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
-using Calsafen.ETL.Lib.Definition.Steps.Validate;
-using Calsafen.ETL.Lib.Definition.Steps.Validate.Columns;
 
 namespace Calsafen.ETL.Lib.Definition.Serialization.Composited;
 

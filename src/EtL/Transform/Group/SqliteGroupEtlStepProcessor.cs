@@ -4,10 +4,8 @@ using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Database.Sqlite;
 using Calsafen.ETL.Lib.Definition.Steps.Group;
 using Calsafen.ETL.Lib.Definition.Steps.Group.Actions;
-using Calsafen.ETL.Lib.Etl.Context;
 using Calsafen.ETL.Lib.Etl.Debugging;
 using Calsafen.ETL.Lib.Etl.Tables;
-using Calsafen.ETL.Lib.Extensions;
 using Calsafen.ETL.Lib.Helpers;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Group;

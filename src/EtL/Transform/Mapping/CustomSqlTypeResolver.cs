@@ -5,7 +5,6 @@ using Calsafen.ETL.Lib.Database.Macros;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Etl.Resources;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Mapping;
 

@@ -9,7 +9,6 @@ namespace Calsafen.ETL.Lib.Ng.Executors.Extract {
 	using Calsafen.ETL.Lib.Definition.DataTable;
 	using Calsafen.ETL.Lib.Definition.Source;
 	using Calsafen.ETL.Lib.Etl.Tables;
-	using Calsafen.ETL.Lib.Logging;
 	using Calsafen.ETL.Lib.Ng.DatabaseContexts;
 	using System;
 	using System.Collections.Generic;

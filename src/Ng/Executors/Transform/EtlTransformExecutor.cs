@@ -12,7 +12,7 @@ using Calsafen.ETL.Lib.Definition.Steps;
 using Calsafen.ETL.Lib.Definition.Steps.Joining;
 using Calsafen.ETL.Lib.Etl;
 using Calsafen.ETL.Lib.Etl.Debugging;
-using Calsafen.ETL.Lib.Etl.Etl;
+using static Calsafen.ETL.Lib.Etl.Etl;
 using Calsafen.ETL.Lib.Etl.Graph;
 using Calsafen.ETL.Lib.Etl.Tables;
 using Calsafen.ETL.Lib.Etl.Transform;

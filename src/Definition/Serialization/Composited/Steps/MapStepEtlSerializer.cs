@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Calsafen.ETL.Lib.Definition.Serialization.Composited.Steps.Mapping;
 using Calsafen.ETL.Lib.Definition.Serialization.Exceptions;
 using Calsafen.ETL.Lib.Definition.Serialization.Helpers;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;

@@ -9,7 +9,6 @@ using Calsafen.ETL.Lib.Database.Macros;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Database.Schema;
 using Calsafen.ETL.Lib.Database.Sql;
-using Calsafen.ETL.Lib.Database.Syntax;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Definition.Source;
 using Calsafen.ETL.Lib.Definition.Steps;
