@@ -16,7 +16,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
     /// Copies every required or optional table found in the source into the sandbox. Fails before
     /// any table is copied when a required table is missing. A cap of 0 means no row limit.
     /// </summary>
-    public async Task ProcessDataReader(DataReader.IDataReader dataReader, int maxSourceRowsPerTable, CancellationToken cancellationToken)
+    public async Task ProcessDataReader(IDataReaderAdapter dataReader, int maxSourceRowsPerTable, CancellationToken cancellationToken)
     {
         if (maxSourceRowsPerTable < 0)
         {

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 
 public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerSandboxTransaction, SqlCommand>, IDatabaseManager
 {
+#if KEPT_OUT // repeat of SqlServerDataRowEnumerator.ReadAsync; its fields exist nowhere
     private partial class EtlDataRowEnumerator : IDataRowEnumerator, IDisposable
     {
         public async ValueTask<bool> MoveNextAsync(CancellationToken cancellationToken)
@@ -47,6 +48,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             return true;
         }
     }
+#endif
 
     public async Task<SqlServerSandboxTransaction> BeginTempTransactionAsync(CancellationToken cancellationToken)
     {

@@ -148,6 +148,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 			}
 		}
 
+#if KEPT_OUT // repeats of CreateTable in SqlServerManager.cs, written against SqlSchemaMapper/SqlStatement that exist nowhere
 		/// <summary>
 		/// Creates an <see cref="EtlDataTable"/> from the given <paramref name="rowEnumerator"/>
 		/// </summary>
@@ -198,5 +199,6 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 				await command.DisposeAsync().ConfigureAwait(false);
 			}
 		}
+#endif
 	}
 }

@@ -62,6 +62,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 		command.CommandText = $"CREATE VIEW {global::Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(viewName)} AS {sqlStatement}";
 		await command.ExecuteNonQueryAsync().ConfigureAwait(false);
 	}
+#if KEPT_OUT // repeat of DisposeAsync in SqlServerManager.cs
 	/// <inheritdoc/>
 	public async ValueTask DisposeAsync()
 	{
@@ -81,6 +82,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 			SqlConnection.ClearAllPools();
 		}
 	}
+#endif
 	/// <inheritdoc/>
 	public async Task DropTableIfExistsAsync(string tableName, CancellationToken cancellationToken = default)
 	{

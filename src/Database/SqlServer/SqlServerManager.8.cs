@@ -93,6 +93,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         return new SqlServerDataRowEnumerator(reader, command);
     }
 
+#if KEPT_OUT // repeat of TableExists in SqlServerManager.cs
     public async Task<bool> TableExists(string tableName)
     {
         await using var command = CreateCommand();
@@ -106,4 +107,5 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
         return reader.GetInt32(0) == 1;
     }
+#endif
 }

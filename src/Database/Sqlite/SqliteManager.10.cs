@@ -48,6 +48,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		}
 	}
 
+#if KEPT_OUT // repeat of RenameTable in SqliteManager.cs
 	public async Task RenameTable(string tableName, string newName, CancellationToken cancellationToken)
 	{
 		await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand = CreateCommand();
@@ -56,6 +57,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		sqliteCommand.CommandText = $"ALTER TABLE {Syntax.GetEscapedName(tableName)} RENAME TO {Syntax.GetEscapedName(newName)};";
 		await sqliteCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 	}
+#endif
 
 	public async Task<IDataRowEnumerator> ReadRows(string query, CancellationToken cancellationToken)
 	{
@@ -70,6 +72,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		return new SqliteDataReaderEnumerator(await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false), command);
 	}
 
+#if KEPT_OUT // repeat of TableExists in SqliteManager.cs
 	public async Task<bool> TableExists(string tableName)
 	{
 		await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand = CreateCommand();
@@ -88,4 +91,5 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		// needs the other renamed too.
 		return reader.GetInt32("count") != 0;
 	}
+#endif
 }

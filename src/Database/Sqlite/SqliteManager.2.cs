@@ -14,17 +14,20 @@ using Calsafen.ETL.Lib.Etl.Debugging;
 
 namespace Calsafen.ETL.Lib.Database.Sqlite {
     public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandboxTransaction, SqliteCommand>, IDatabaseManager {
-        private partial class AboYiw9KhpaMb6rxGmG : IDataRowEnumerator, IDisposable {
+        private partial class SqliteDataRowEnumerator : IDataRowEnumerator, IDisposable {
+            private EtlDataColumnCollection _Columns, _PrimaryKeys;
+
             public EtlDataColumnCollection Columns {
-                get { return buP9XqOf7X; }
-                private set { buP9XqOf7X = value; }
+                get { return _Columns; }
+                private set { _Columns = value; }
             }
 
             public EtlDataColumnCollection PrimaryKeys {
-                get { return ClS9yJurdm; }
-                private set { ClS9yJurdm = value; }
+                get { return _PrimaryKeys; }
+                private set { _PrimaryKeys = value; }
             }
 
+#if KEPT_OUT // obfuscated repeat of SqliteDataRowEnumerator.ReadAsync
             public async Task<bool> MoveNext(CancellationToken cancellationToken)
             {
                 bool hasRow = await bk19oeVjb5.ReadAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -42,8 +45,10 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
                 }
                 return true;
             }
+#endif
         }
 
+#if KEPT_OUT // hidden-string repeat of BeginTransaction in SqliteManager.cs
         public async Task<SqliteSandboxTransaction> BeginTransaction(CancellationToken cancellationToken)
         {
             // Only one guarded transaction is held at a time; a new one is refused while the
@@ -60,6 +65,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
             oQPYgEtF5E = new SqliteSandboxTransaction(this, transaction);
             return oQPYgEtF5E;
         }
+#endif
 
         /// <summary>
         /// Views and tables named with the temporary table prefix are skipped. Only regular tables
@@ -91,6 +97,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
             }
         }
 
+#if KEPT_OUT // hidden-string repeat of ColumnExists in SqliteManager.cs
         /// <summary>
         /// Returns true when the table has a column of this name. Only the first result row is
         /// read: a single match is enough.
@@ -114,5 +121,6 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
                 }
             }
         }
+#endif
     }
 }

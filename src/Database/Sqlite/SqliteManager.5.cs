@@ -12,6 +12,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite;
 /// </summary>
 public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandboxTransaction, SqliteCommand>, IDatabaseManager
 {
+#if KEPT_OUT // written against a column API and PostgreSQL syntax that this tree does not have
     /// <inheritdoc />
     public async Task<SqliteSandboxTransaction> ImportTable(EtlDataTable dataTable, SqliteSandboxTransaction? transaction, CancellationToken cancellationToken)
     {
@@ -58,6 +59,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 
         return transaction;
     }
+#endif
 
     /// <inheritdoc />
     public async Task AddTableIfNotExists(string targetTableName, SqliteDataReader columns,
@@ -128,6 +130,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         await ExecuteNonQueryAsync($"CREATE VIEW {Syntax.GetEscapedName(viewName)} AS \n{sqlStatement}", cancellationToken).ConfigureAwait(false);
     }
 
+#if KEPT_OUT // repeat of DisposeAsync in SqliteManager.cs
     /// <inheritdoc />
     public async ValueTask DisposeAsync()
     {
@@ -147,7 +150,9 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
             SqliteConnection.ClearAllPools();
         }
     }
+#endif
 
+#if KEPT_OUT // repeat of ExecuteNonQueryAsync in SqliteManager.cs
     /// <inheritdoc />
     public async Task ExecuteNonQueryAsync(string query, CancellationToken cancellationToken)
     {
@@ -155,4 +160,5 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         cmd.CommandText = query;
         await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
+#endif
 }

@@ -11,6 +11,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite;
 public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandboxTransaction, SqliteCommand>
 {
     #region Methods
+#if KEPT_OUT // repeat of ExecuteScalarAsync<T> in SqliteManager.cs
     public async Task<T?> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken = default)
     {
         await using SqliteCommand cmd = CreateCommand();
@@ -18,6 +19,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         // ReSharper disable once PossiblyMistakenUseOfCancellationToken
         return (T?)await cmd.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
     }
+#endif
 
     public async Task<string[]> GetTableColumns(string tableName, CancellationToken cancellationToken = new())
     {

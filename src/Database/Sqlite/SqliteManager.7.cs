@@ -93,6 +93,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 			}
 		}
 
+#if KEPT_OUT // written against a connection, row and transaction API that this tree does not have
 		/// <summary>
 		/// Gets the <see cref="SqliteCommand"/> object and its <see cref="SqliteSandboxTransaction"/> required to build a query for the insertion of the <paramref name="data"/>.<br />
 		/// May be overridden to use a different type of command than the <see cref="SqliteCommand"/>.
@@ -132,6 +133,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 
 			return (result, transaction);
 		}
+#endif
 
 	}
 

@@ -73,10 +73,12 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         return await InsertRow(targetTableName, row, (SqliteSandboxTransaction?)transaction, cancellationToken).ConfigureAwait(false);
     }
 
+#if KEPT_OUT // no interface declares GetTransaction; the public GetTransaction above serves
     async Task<SqliteSandboxTransaction> IDatabaseManager<SqliteSandboxTransaction, SqliteCommand>.GetTransaction(CancellationToken cancellationToken)
     {
         return await BeginTransaction(cancellationToken).ConfigureAwait(false);
     }
+#endif
 
     /// <summary>
     /// Remove columns from a table

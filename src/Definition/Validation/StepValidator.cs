@@ -11,6 +11,7 @@ using Calsafen.ETL.Lib.Definition.Steps.Joining;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
 using Calsafen.ETL.Lib.Definition.Steps.Splitting;
+using IColumnMapping = Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns.IColumnMapping;
 
 namespace Calsafen.ETL.Lib.Definition.Validation;
 

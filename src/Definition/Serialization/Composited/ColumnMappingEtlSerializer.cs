@@ -5,7 +5,8 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
     using System.Collections.Generic;
     using System.Data;
     using System.Linq;
-    using Steps.Mapping.Columns;
+    using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
+    using IColumnMapping = Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns.IColumnMapping;
     using Exceptions;
     using Newtonsoft.Json.Linq;
 

@@ -22,6 +22,7 @@ using Calsafen.ETL.Lib.Etl.Tables;
 using Calsafen.ETL.Lib.Exceptions;
 using Calsafen.ETL.Lib.Helpers;
 using Calsafen.ETL.Lib.Types;
+using IColumnMapping = Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns.IColumnMapping;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
 {

@@ -15,6 +15,8 @@ using Calsafen.ETL.Lib.Helpers;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Group
 {
+    using Aggregation = Calsafen.ETL.Lib.Definition.Steps.Aggregation.Aggregation;
+
     /// <summary>
     /// Base class for group steps: it checks the inputs, runs either recognition or deduplication,
     /// then reports row counts for the sources and the result.

@@ -5,7 +5,7 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns
     /// <summary>
     /// Represents a column mapping that links a single source column to a target column.
     /// </summary>
-    public interface ISingleColumnMapping : IColumnMapping, ICloneable<IColumnMapping>, ICompactableColumnMapping
+    public interface ISingleColumnMapping : IPrimitiveColumnMapping, ICloneable<IColumnMapping>, ICompactableColumnMapping
     {
         /// <summary>
         /// The single source column for this mapping.

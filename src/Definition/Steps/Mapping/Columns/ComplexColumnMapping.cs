@@ -5,7 +5,7 @@ using Calsafen.ETL.Lib.Definition.Steps.Aggregation;
 /// <summary>
 /// Defines a mapping definition where the target column is the product of combining at least two source columns
 /// </summary>
-public class ComplexColumnMapping : ICompactableColumnMapping
+public class ComplexColumnMapping : IMultipleColumnMapping, ICompactableColumnMapping
 {
 	/// <summary>
 	/// Names of the source columns

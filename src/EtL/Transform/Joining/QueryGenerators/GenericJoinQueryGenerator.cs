@@ -11,6 +11,8 @@ using System.Linq;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Joining.QueryGenerators;
 
+using Aggregation = Calsafen.ETL.Lib.Definition.Steps.Aggregation.Aggregation;
+
 /// <summary>
 /// Generic implementation of <see cref="JoinQueryGenerator"/> covering common relational databases that support the standard INNER/LEFT/RIGHT/FULL OUTER JOIN syntax.
 /// If the underlying database does not support FULL OUTER JOIN (e.g., SQLite), another generator should be used.

@@ -15,6 +15,8 @@ using System.Threading.Tasks;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Joining.QueryGenerators;
 
+using Aggregation = Calsafen.ETL.Lib.Definition.Steps.Aggregation.Aggregation;
+
 /// <summary>
 /// Builds one SELECT that joins every staged source table onto the first one, for SQLite targets.
 /// </summary>

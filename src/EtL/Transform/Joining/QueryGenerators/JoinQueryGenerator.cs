@@ -14,6 +14,8 @@ using Calsafen.ETL.Lib.Types;
 
 namespace Calsafen.ETL.Lib.Etl.Transform.Joining.QueryGenerators;
 
+using Aggregation = Calsafen.ETL.Lib.Definition.Steps.Aggregation.Aggregation;
+
 public abstract class JoinQueryGenerator : IDisposable, IAsyncDisposable
 {
 	public abstract Task<ISqlToken> Create(JoinStep joinStep, CancellationToken cancellationToken);
