@@ -35,6 +35,16 @@ public abstract class Syntax {
 
     public abstract string GetColumnType(EtlColumnDataType column);
 
+    /// <summary>
+    /// Keyword of a view, as DROP and CREATE statements name it.
+    /// </summary>
+    public virtual string View => "VIEW";
+
+    /// <summary>
+    /// Keyword of a table, as DROP and CREATE statements name it.
+    /// </summary>
+    public virtual string Table => "TABLE";
+
     public virtual string GetEscapedString(string? value) {
         // Single quotes are doubled, so "O'Brien" becomes 'O''Brien'; a null value becomes the
         // unquoted keyword NULL.

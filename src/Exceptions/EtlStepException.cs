@@ -21,6 +21,20 @@ namespace Calsafen.ETL.Lib.Exceptions
         /// <value>The problem.</value>
         public string Problem { get; }
 
+        public EtlStepException(IStep step, string message, params object[] parameters)
+            : base(GenerateExceptionMessage(step, message, parameters))
+        {
+            Step = step;
+            Problem = GenerateUserFacingProblemString(step, message, parameters);
+        }
+
+        public EtlStepException(IStep step, Exception innerException)
+            : base(GenerateExceptionMessage(step, innerException.Message), innerException)
+        {
+            Step = step;
+            Problem = innerException.Message;
+        }
+
         /// <summary>
         /// Generates the user-facing problem string.
         /// </summary>

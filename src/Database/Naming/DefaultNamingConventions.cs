@@ -152,7 +152,7 @@ namespace Calsafen.ETL.Lib.Database.Naming
         {
             // Uses the invariant culture, so the number never picks up culture-specific
             // formatting, e.g. id 12 gives "#interim_step_3f9a1c2e_step12".
-            return TempTablePrefix + "step" + id.ToStringInvariant();
+            return TempTablePrefix + "step" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         #endregion Private

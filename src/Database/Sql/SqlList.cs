@@ -15,6 +15,13 @@ namespace Calsafen.ETL.Lib.Database.Sql
 		/// </summary>
 		private readonly IReadOnlyCollection<ISqlToken> parameters;
 
+		/// <summary>
+		/// A comma-separated list, as used for method parameters and column lists.
+		/// </summary>
+		public SqlList() : this(", ")
+		{
+		}
+
 		public SqlList(string separator)
 		{
 			this.parameters = new List<ISqlToken>();

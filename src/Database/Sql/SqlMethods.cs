@@ -217,6 +217,13 @@ namespace Calsafen.ETL.Lib.Database.Sql
         private readonly ISqlToken _left;
         private readonly string _operand;
         private readonly ISqlToken _right;
+        /// <summary>
+        /// An operand without operator: it renders as the token alone.
+        /// </summary>
+        public SqlOperand(ISqlToken token) : this(token, null, null)
+        {
+        }
+
         public SqlOperand(ISqlToken left, string operand, ISqlToken right)
         {
             _left = left;

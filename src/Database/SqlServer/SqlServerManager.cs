@@ -806,7 +806,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
                 row[i] = dataReader.GetValue(i);
             }
 
-            CurrentRow = new EtlDataRow(row);
+            CurrentRow = new EtlDataRow(schemaTable, row);
             return true;
         }
 

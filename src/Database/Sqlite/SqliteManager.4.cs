@@ -85,6 +85,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
             return dtStaging;
         }
 
+#if KEPT_OUT // hidden strings, and written against column helpers that exist nowhere
         public async Task SqliteBulkCopyAsync(EtlDataTable dataTable, CancellationToken cancellationToken = default)
         {
             await using var command = CreateCommand();
@@ -121,5 +122,6 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
 
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
+#endif
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -145,7 +146,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
         var command = CreateCommand();
         var sqliteTransaction = await _Connection.BeginTransactionAsync(cancellationToken);
-        return _Transaction = new SqliteSandboxTransaction(this, command, sqliteTransaction);
+        return _Transaction = new SqliteSandboxTransaction(this, sqliteTransaction);
     }
 
     /// <summary>
@@ -303,13 +304,13 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         // BY column.
         await CreateCommand().ExecuteNonQueryAsync(
             $"INSERT INTO {Syntax.GetEscapedName(to)} SELECT " + (columns != null
-                ? string.Join(',', columns.Select(Syntax.GetEscapedName))
+                ? string.Join(',', columns.Select(c => Syntax.GetEscapedName(c)))
                 : "*") +
             $" FROM {
                 Syntax.GetEscapedName(sourceTable)}" +
             (whereFilter != null ? " WHERE " + whereFilter : "") +
             (orderBy != null && orderBy.Length != 0
-                ? " ORDER BY " + string.Join(",", orderBy.Select(Syntax.GetEscapedName)) +
+                ? " ORDER BY " + string.Join(",", orderBy.Select(c => Syntax.GetEscapedName(c))) +
                   (orderDescending ? " DESC" : "")
                 : "") +
             (take != -1 ? " LIMIT " + take : ""), cancellationToken);
@@ -362,7 +363,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         // The text is rebuilt on every call from the row's own column names, so a reused command
         // follows the current row's columns rather than the prepared ones.
         command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(table.TableName)}" +
-                              $"({data.ColumnNames!.Select(Syntax.GetEscapedName).Join(", ")}) " +
+                              $"({data.ColumnNames!.Select(c => Syntax.GetEscapedName(c)).Join(", ")}) " +
                               $"VALUES ({parameterAllName})";
 
         command.Parameters.Clear();
@@ -394,6 +395,11 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         }
     }
 
+    /// <summary>
+    /// Placeholder of the INSERT's values; each value is bound to it in column order.
+    /// </summary>
+    private static string _GetParametersAllName() => "?";
+
     public async Task<SqliteSandboxTransaction> InsertRow(string targetTableName,
         IReadOnlyDictionary<string, object> row, SqliteSandboxTransaction? transaction,
         CancellationToken cancellationToken = default)
@@ -407,7 +413,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         if (row is EtlDataRow edr)
         {
             command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(targetTableName)} " +
-                                  $"({edr.ColumnNames!.Select(Syntax.GetEscapedName).Join(", ")}) " +
+                                  $"({edr.ColumnNames!.Select(c => Syntax.GetEscapedName(c)).Join(", ")}) " +
                                   $"VALUES ({_GetParametersAllName()})";
             command.Parameters.Clear();
             foreach (var value in edr.Values)
@@ -472,7 +478,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
     {
         await CreateCommand().ExecuteNonQueryAsync(
             $"INSERT INTO {Syntax.GetEscapedName(tableName)} ({
-                string.Join(", ", columns.Select(Syntax.GetEscapedName))})\n{
+                string.Join(", ", columns.Select(c => Syntax.GetEscapedName(c)))})\n{
                 sqlStatement}");
     }
 
@@ -486,7 +492,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         CancellationToken cancellationToken = default)
     {
         var table = new EtlDataTable(tableName, StringComparison.OrdinalIgnoreCase);
-        await CreateTable(tableName, rowEnumerator, table, cancellationToken);
+        table = await CreateStagingTableAsync(tableName, rowEnumerator, cancellationToken);
         return table;
     }
 
@@ -586,7 +592,7 @@ Commit;";
             firstColumn = false;
 
             stringBuilder.Append($@"""{Syntax.GetEscapedName(columns.GetString(1))}"" {Syntax.GetColumnType(
-                columns.GetString(2))}");
+                (EtlColumnDataType)columns.GetString(2))}");
             if (!columns.GetBoolean(3))
             {
                 stringBuilder.Append(" NOT NULL");

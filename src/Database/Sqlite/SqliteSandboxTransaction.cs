@@ -23,25 +23,25 @@ public class SqliteSandboxTransaction : ISandboxTransaction, IDisposable, IAsync
         // If the commit throws, ReturnConnection is not reached here; disposing the wrapper
         // afterwards still returns it.
         await _transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     public async Task RollbackAsync(CancellationToken cancellationToken = default)
     {
         await _transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     public void Commit()
     {
         _transaction.Commit();
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     public void Rollback()
     {
         _transaction.Rollback();
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     void IDisposable.Dispose()
@@ -49,13 +49,13 @@ public class SqliteSandboxTransaction : ISandboxTransaction, IDisposable, IAsync
         // Dispose also returns the connection, so commit followed by dispose calls
         // ReturnConnection twice.
         _transaction.Dispose();
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     async ValueTask IAsyncDisposable.DisposeAsync()
     {
         await _transaction.DisposeAsync();
-        _manager.ReturnConnection();
+        _manager.EndTransaction();
     }
 
     public SqliteTransaction AsSqliteTransaction()

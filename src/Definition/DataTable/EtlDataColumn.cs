@@ -84,6 +84,11 @@ namespace Calsafen.ETL.Lib.Definition.DataTable
             DataType = dataType;
         }
 
+        public EtlDataColumn(string columnName, Type dataType)
+            : this(columnName, new EtlColumnDataType(dataType))
+        {
+        }
+
         public EtlDataColumn(string columnName, string dataType)
         {
             IsNullable = true;

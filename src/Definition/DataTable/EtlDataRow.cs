@@ -29,6 +29,35 @@ public partial class EtlDataRow
     /// Unlike the dictionary constructor, this one does not store the comparer, so Clone on such a
     /// row passes a null comparer.
     /// </summary>
+    public EtlDataRow() : this(new Dictionary<string, object?>(), StringComparer.OrdinalIgnoreCase)
+    {
+    }
+
+    /// <summary>
+    /// A row of <paramref name="parentTable"/> holding <paramref name="cells"/> in column order.
+    /// </summary>
+    public EtlDataRow(EtlDataTable parentTable, object?[] cells)
+    {
+        _parent = parentTable;
+        _cells = cells;
+    }
+
+    /// <summary>
+    /// Names of the row's cells: its table's columns, or the names it holds when standalone.
+    /// </summary>
+    public IEnumerable<string> ColumnNames => _parent != null ? _parent.Columns.Select(c => c.ColumnName) : _detachedCells.Keys;
+
+    /// <summary>
+    /// Values of the row's cells, in the order of <see cref="ColumnNames"/>.
+    /// </summary>
+    public IEnumerable<object?> Values => ColumnNames.Select(GetValue);
+
+    public object? this[int index]
+    {
+        get => GetValue(ColumnNames.ElementAt(index));
+        set => SetValue(ColumnNames.ElementAt(index), value);
+    }
+
     public EtlDataRow(StringComparer cellNameComparison)
     {
         _detachedCells = new Dictionary<string, object?>(cellNameComparison);

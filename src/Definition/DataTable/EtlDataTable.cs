@@ -109,6 +109,18 @@ public class EtlDataTable {
         return dataTable;
     }
 
+    /// <summary>
+    /// Primary key columns, or null when the table has none.
+    /// </summary>
+    public EtlDataColumn[]? PrimaryKeys => Columns.Where(c => c.IsPrimaryKey).ToArray() is { Length: > 0 } keys ? keys : null;
+
+    /// <summary>
+    /// Identifies a table that is backed by a source; null for a table that lives only in memory.
+    /// </summary>
+    public string? InstanceID { get; set; }
+
+    public void AddColumn(EtlDataColumn column) => Columns.Add(column);
+
     public EtlDataRow NewRow() {
         return new EtlDataRow(this);
     }

@@ -159,7 +159,7 @@ public class EtlDryRun : IEtlDryRun
                 // on is the negation of this.
                 bool isTargetEnabled = step is ITargetStep { Target.TableName: not null };
 
-                yield return new EtlDryRunDataTable(table, isTargetEnabled: !isTargetEnabled);
+                yield return new EtlDryRunDataTable(table, isTemporary: !isTargetEnabled);
             }
         }
     }

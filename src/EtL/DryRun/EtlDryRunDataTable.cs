@@ -10,6 +10,13 @@ namespace Calsafen.ETL.Lib.Etl.DryRun
     {
         private readonly bool _isTemporary;
 
+        public EtlDryRunDataTable(EtlDataTable table, bool isTemporary)
+            : base(table.TableName)
+        {
+            Columns.AddRange(table.Columns.Clone());
+            _isTemporary = isTemporary;
+        }
+
         public bool IsTemporary => _isTemporary;
     }
 }

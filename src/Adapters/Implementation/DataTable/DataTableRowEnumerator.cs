@@ -1,3 +1,4 @@
+using Calsafen.ETL.Lib.Types;
 using Calsafen.ETL.Lib.Definition.DataTable;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.DataTable;

@@ -250,7 +250,7 @@ public class MariaDbDataReaderAdapter : IDataReaderAdapter
 
         // The enumerator takes over the command and reader and is returned to the caller; it is
         // also tracked so that Dispose releases it if the caller has not.
-        var enumerator = new MariaDbDataRowReaderEnumerator(command, reader, commandOwner: true);
+        var enumerator = new MariaDbDataRowReaderEnumerator(command, reader, ownsObjects: true);
         _trackedResources.Add(enumerator);
 
         return enumerator;
@@ -277,7 +277,7 @@ public class MariaDbDataReaderAdapter : IDataReaderAdapter
             .ExecuteReaderAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        var enumerator = new MariaDbDataRowReaderEnumerator(command, reader, commandOwner: true);
+        var enumerator = new MariaDbDataRowReaderEnumerator(command, reader, ownsObjects: true);
         // The command, reader and enumerator are all registered, so Dispose reaches each of them,
         // newest first.
         _trackedResources.Add(command);

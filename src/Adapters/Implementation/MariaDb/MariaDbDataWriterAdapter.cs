@@ -353,12 +353,12 @@ namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb
                 await this.writerConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
                 this.connectionOpened = true;
             }
-            // With KeepExistingTables an existing table is reused as is and rows are appended;
+            // With AppendToExistingTables an existing table is reused as is and rows are appended;
             // otherwise it is dropped and rebuilt from the enumerator's columns.
             var exists = await this.readerAdapter.TableExists(tableName, cancellationToken);
             if (exists)
             {
-                if (this.writingMode == WritingMode.KeepExistingTables)
+                if (this.writingMode == WritingMode.AppendToExistingTables)
                 {
                     return;
                 }

@@ -47,7 +47,7 @@ public class SqlServerDataRowReaderEnumerator
 
             var column = new EtlDataColumn(
                 columnName: columnName,
-                dataType: new(reader.GetFieldType(x))
+                dataType: new EtlColumnDataType(reader.GetFieldType(x))
             );
 
             // Replace type for one from schema

@@ -18,7 +18,25 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Exceptions
             Target = parsingTarget;
         }
         
+        public EtlSerializationException(string parsingTarget, string message)
+            : base(message)
+        {
+            Target = parsingTarget;
+        }
+
         public string Target { get; private set; }
+    }
+
+    public class EtlMissingPropertyException
+        : EtlSerializationException
+    {
+        public EtlMissingPropertyException(string parsingTarget, string propertyName)
+            : base(parsingTarget, $"{parsingTarget} is missing the required property '{propertyName}'.")
+        {
+            PropertyName = propertyName;
+        }
+
+        public string PropertyName { get; }
     }
 
     public class EtlUnknownPropertiesException

@@ -127,7 +127,7 @@ public abstract class JoinQueryGenerator : IDisposable, IAsyncDisposable
 		// table constant. It then never reaches the select list.
 		tableColumnsValue.Remove(Constants.DebugTableName);
 
-		SqlList sqlList = [];
+		SqlList sqlList = new();
 
 		// first part key in all tables
 		foreach (string columnWithSingleKeyMatch in tableColumnsValue.Select(o => o.Key).Intersect(joinKeys, StringComparer.OrdinalIgnoreCase))
