@@ -24,7 +24,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
             command.CommandText = $"{Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(tableName)}";
             if (columns.Any())
             {
-                command.CommandText += $" ({new SqlList(columns.Select(t => new SqlColumn(t))).ToString(Syntax)})";
+                command.CommandText += $" ({new SqlList(columns.Select(t => new SqlColumn(t)).Cast<ISqlToken>()).ToString(Syntax)})";
             }
 
             command.CommandText += sqlStatement;
@@ -125,7 +125,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
             CancellationToken cancellationToken)
         {
             var sb = new StringBuilder(
-                $"insert into {Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(targetTableName)} ({new SqlList(row.Select(t => new SqlColumn(t.Key))).ToString(Syntax)}) values (");
+                $"insert into {Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(targetTableName)} ({new SqlList(row.Select(t => new SqlColumn(t.Key)).Cast<ISqlToken>()).ToString(Syntax)}) values (");
 
             var firstRun = true;
             foreach (var columnValue in row)

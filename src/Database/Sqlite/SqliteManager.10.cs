@@ -24,10 +24,10 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 			found = true;
 			await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand = CreateCommand();
 			sqliteCommand.CommandText = "SELECT 1 FROM " + Syntax.GetEscapedName(tableOrViewName);
-			if (DebugLogger != null)
+			if (_Debugger != null)
 			{
 				// Newlines are shown as "\n" so each issued command stays on one trace line.
-				await DebugLogger.Log("Issued command: " + sqliteCommand.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
+				await _Debugger.Log("Issued command: " + sqliteCommand.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			await sqliteCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
@@ -36,9 +36,9 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 			found = true;
 			await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand2 = CreateCommand();
 			sqliteCommand2.CommandText = "SELECT * FROM " + Syntax.GetEscapedName(tableOrViewName);
-			if (DebugLogger != null)
+			if (_Debugger != null)
 			{
-				await DebugLogger.Log("Issued command: " + sqliteCommand2.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
+				await _Debugger.Log("Issued command: " + sqliteCommand2.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			await sqliteCommand2.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
@@ -63,13 +63,13 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 	{
 		Microsoft.Data.Sqlite.SqliteCommand command = CreateCommand();
 		command.CommandText = query;
-		if (DebugLogger != null)
+		if (_Debugger != null)
 		{
-			await DebugLogger.Log("Issued command: " + command.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
+			await _Debugger.Log("Issued command: " + command.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		// The reader and the command both go to the enumerator, which must dispose them; the
 		// command is not disposed here because the reader still needs it while rows are streamed.
-		return new SqliteDataReaderEnumerator(await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false), command);
+		return SqliteDataRowEnumerator.From(await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false), command);
 	}
 
 #if KEPT_OUT // repeat of TableExists in SqliteManager.cs

@@ -162,11 +162,11 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
 
                 command.CommandText = @"CREATE TABLE " + Syntax.GetEscapedName(to) + @" AS " + sql.ToString(Syntax);
 
-                if (Log != null)
+                if (_Debugger != null)
                 {
                     // Carriage returns are written as the literal text \r so the statement stays
                     // on one log line.
-                    await Log.Log(@"[INFO] Needed SQL is """ + command.CommandText.Replace("\r", "\\r"), Importance.Trace).ConfigureAwait(false);
+                    await _Debugger.Log(@"[INFO] Needed SQL is """ + command.CommandText.Replace("\r", "\\r"), Importance.Trace).ConfigureAwait(false);
                 }
 
                 // Create table

@@ -41,11 +41,11 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
             sel.From = new SqlName(tableName);
             command.CommandText = sel.ToString(Syntax);
 
-            if (Log != null)
+            if (_Debugger != null)
             {
                 // The command text is rewritten only for the log message; the executed command
                 // keeps its original text.
-                await Log.Log(ProtectedText(279158210 ^ 279176108) + command.CommandText.Replace(ProtectedText(-2108098012 ^ -2108128168), ProtectedText(-289851962 ^ -289854336)), Importance.Trace).ConfigureAwait(false);
+                await _Debugger.Log(ProtectedText(279158210 ^ 279176108) + command.CommandText.Replace(ProtectedText(-2108098012 ^ -2108128168), ProtectedText(-289851962 ^ -289854336)), Importance.Trace).ConfigureAwait(false);
             }
 
             await using var dataReader = await command.ExecuteReaderAsync(CancellationToken.None).ConfigureAwait(false);
@@ -60,10 +60,10 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
 
         public async Task TruncateTableAsync(string tableName, string sqlStatement)
         {
-            if (Log != null)
+            if (_Debugger != null)
             {
-                await Log.Log(ProtectedText(-1979938247 >> 3 ^ -247517111) + tableName, Importance.Trace);
-                await Log.Log(ProtectedText(349027197 >> 3 ^ 43632897) + sqlStatement, Importance.Trace).ConfigureAwait(false);
+                await _Debugger.Log(ProtectedText(-1979938247 >> 3 ^ -247517111) + tableName, Importance.Trace);
+                await _Debugger.Log(ProtectedText(349027197 >> 3 ^ 43632897) + sqlStatement, Importance.Trace).ConfigureAwait(false);
             }
 
             await using var command = CreateCommand();
@@ -114,10 +114,10 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
             // Cancellation is checked once after the statement is built; a token cancelled earlier
             // still stops the work before anything runs.
             cancellationToken.ThrowIfCancellationRequested();
-            if (Log != null)
+            if (_Debugger != null)
             {
-                await Log.Log(ProtectedText(1484840564 ^ 1484816250) + dataTable.TableName + ProtectedText(-1815179961 << 3 ^ -1636557174), Importance.Trace);
-                await Log.Log(ProtectedText(1405465338 ^ 1405471892) + command.CommandText, Importance.Trace).ConfigureAwait(false);
+                await _Debugger.Log(ProtectedText(1484840564 ^ 1484816250) + dataTable.TableName + ProtectedText(-1815179961 << 3 ^ -1636557174), Importance.Trace);
+                await _Debugger.Log(ProtectedText(1405465338 ^ 1405471892) + command.CommandText, Importance.Trace).ConfigureAwait(false);
             }
 
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

@@ -52,8 +52,8 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 
         // Carriage returns are dropped and newlines become spaces, so each statement logs as a
         // single trace line.
-        if (Logger != null)
-            await Logger.Log($"\nSQLite: {cmd.CommandText.Replace("\r", "").Replace('\n', ' ')}", Importance.Trace).ConfigureAwait(false);
+        if (_Debugger != null)
+            await _Debugger.Log($"\nSQLite: {cmd.CommandText.Replace("\r", "").Replace('\n', ' ')}", Importance.Trace).ConfigureAwait(false);
 
         await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 
@@ -120,10 +120,10 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
     /// <inheritdoc />
     public async Task AddView(string viewName, string sqlStatement, CancellationToken cancellationToken)
     {
-        if (Logger != null)
+        if (_Debugger != null)
         {
-            await Logger.Log($"\nSQLite: {viewName}", Importance.Trace).ConfigureAwait(false);
-            await Logger.Log($"\n{sqlStatement}", Importance.Trace).ConfigureAwait(false);
+            await _Debugger.Log($"\nSQLite: {viewName}", Importance.Trace).ConfigureAwait(false);
+            await _Debugger.Log($"\n{sqlStatement}", Importance.Trace).ConfigureAwait(false);
         }
 
         // Only the view name is escaped. The statement text is embedded as given.

@@ -32,7 +32,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         command.CommandText = select.ToString(Syntax);
 
         // ReSharper disable once PossiblyMistakenUseOfCancellationToken
-        if (DebugLog != null) await DebugLog.Log("Going to execute: " + command.CommandText.Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
+        if (_Debugger != null) await _Debugger.Log("Going to execute: " + command.CommandText.Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
 
         // ReSharper disable once PossiblyMistakenUseOfCancellationToken
         SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
@@ -67,7 +67,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         command.CommandText = select.ToString(Syntax);
 
         // ReSharper disable once PossiblyMistakenUseOfCancellationToken
-        if (DebugLog != null) await DebugLog.Log("Going to execute: " + command.CommandText.Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
+        if (_Debugger != null) await _Debugger.Log("Going to execute: " + command.CommandText.Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
 
         // ReSharper disable once PossiblyMistakenUseOfCancellationToken
         SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);

@@ -49,9 +49,9 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 				}
 
 				command.CommandText = sql.ToString(Syntax);
-				if (Logger != null) {
+				if (_Debugger != null) {
 					// Newlines are escaped so the whole statement fits on one trace line.
-					await Logger.Log($"[SQL Code] {command.CommandText.Replace("\n", "\\n")}", Lib.Etl.Debugging.Importance.Trace).ConfigureAwait(false);
+					await _Debugger.Log($"[SQL Code] {command.CommandText.Replace("\n", "\\n")}", Lib.Etl.Debugging.Importance.Trace).ConfigureAwait(false);
 				}
 
 				await using (SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false)) {

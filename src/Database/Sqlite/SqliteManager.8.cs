@@ -9,6 +9,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite;
 
 public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandboxTransaction, SqliteCommand>
 {
+#if KEPT_OUT // repeat of InsertRow in SqliteManager.cs, written against keyword holders that exist nowhere
     public async Task<(SqliteCommand Command, SqliteSandboxTransaction Transaction)> CreateInsertQuery(SqliteCommand? command, EtlDataTable table, EtlDataRow data, SqliteSandboxTransaction? transaction, CancellationToken cancellationToken)
     {
         var sbQuery = new StringBuilder();
@@ -82,7 +83,9 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         // already had one; callers must keep the transaction they got from the first call.
         return (command, transaction);
     }
+#endif
 
+#if KEPT_OUT // repeat of InsertRow/TableExists in SqliteManager.cs, written against keyword holders that exist nowhere
     public async Task<SqliteSandboxTransaction> WriteToTable(string targetTableName, IReadOnlyDictionary<string, object?> row, SqliteSandboxTransaction? transaction, CancellationToken cancellationToken)
     {
         // Column order and value order both follow the dictionary's enumeration, so they line up
@@ -125,7 +128,9 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
             return transaction;
         }
     }
+#endif
 
+#if KEPT_OUT // repeat of InsertRow/TableExists in SqliteManager.cs, written against keyword holders that exist nowhere
     public async Task<bool> DoesTableExists(string tableName)
     {
         await using SqliteCommand command = CreateCommand();
@@ -142,4 +147,5 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 
         return false;
     }
+#endif
 }

@@ -108,10 +108,10 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
         // that is still in use.
         command.CommandText = $"DROP TABLE {newTable}";
 
-        if (Logger != null)
+        if (_Debugger != null)
         {
             // Newlines are escaped so that each statement shows up as one trace line.
-            await Logger.Log(command.CommandText.Replace("\n", "\\n"), Importance.Trace).ConfigureAwait(false);
+            await _Debugger.Log(command.CommandText.Replace("\n", "\\n"), Importance.Trace).ConfigureAwait(false);
         }
 
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -122,9 +122,9 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 
         command.CommandText = $"ALTER TABLE {oldTable} RENAME TO {newTable}";
 
-        if (Logger != null)
+        if (_Debugger != null)
         {
-            await Logger.Log(command.CommandText.Replace("\n", "\\n"), Importance.Trace).ConfigureAwait(false);
+            await _Debugger.Log(command.CommandText.Replace("\n", "\\n"), Importance.Trace).ConfigureAwait(false);
         }
 
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

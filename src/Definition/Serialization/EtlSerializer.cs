@@ -234,7 +234,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization
         private void DeserializeStep(JObject obj, EtlDefinition etl)
         {
             var stepTypeName = obj
-                [nameof(IStep.StepType)]
+                [JsonKeys.Type]
                 ?.Value<string>();
 
             // A missing or empty StepType falls back to Map, so untyped step objects load as

@@ -7,6 +7,11 @@ namespace Calsafen.ETL.Lib.Definition.Source
     /// </summary>
     public abstract class Source : ICloneable<Source>
     {
+        /// <summary>
+        /// A source is optional unless it says otherwise.
+        /// </summary>
+        public const bool IsRequiredDefault = false;
+
         private bool isRequired;
 
         /// <summary>

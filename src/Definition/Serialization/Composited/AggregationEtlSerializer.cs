@@ -54,7 +54,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
             }
             if (jsonToken is JObject jObject)
             {
-                var aggregationString = JsonPropertiesAssertion.IsString("type", jObject);
+                var aggregationString = JsonPropertiesAssertion.IsString("BasicAggregation", jObject, "type");
                 // Reuses the string branch so the object form gets the same case-insensitive name
                 // check and error message.
                 var basicAggregation = Deserialize(JValue.CreateString(aggregationString));
@@ -67,7 +67,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
                 }
 
                 JsonPropertiesAssertion.AllKnown("BasicAggregation", jObject, "type", "argument");
-                var argument = JsonPropertiesAssertion.IsString("argument", jObject, true);
+                var argument = JsonPropertiesAssertion.IsString("BasicAggregation", jObject, "argument", true);
                 basicAggregation.Argument = argument;
                 return basicAggregation;
 

@@ -691,7 +691,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
                         DbType = ToStringNullableProperty(jsonObject["dbType"]),
                         TargetName = null,
                         SourceNames = arr.Values<string>().ToArray(),
-                        Aggregation = new Steps.Aggregation.Aggregation(Steps.Aggregation.AggregationType.Concat, (string?)null),
+                        Aggregation = new Calsafen.ETL.Lib.Definition.Steps.Aggregation.Aggregation(Calsafen.ETL.Lib.Definition.Steps.Aggregation.AggregationType.Concat, (string?)null),
                         CompactValue = jsonObject["compactValue"]?.Value<bool>() ?? false
                     };
                 }

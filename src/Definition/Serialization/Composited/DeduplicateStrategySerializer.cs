@@ -18,7 +18,7 @@ public class DeduplicateStrategySerializer : BaseEtlSerializer<DeduplicationStra
         }
 
         // The type name is written in lower case; reading parses case-insensitively, so
-        // "lastrecord" and "LastRecord" both round-trip.
+        // "maxvalue" and "MaxValue" both round-trip.
         var jsonObject = new JObject {
             ["type"] = input.Type.ToString().ToLowerInvariant()
         };
@@ -50,13 +50,13 @@ public class DeduplicateStrategySerializer : BaseEtlSerializer<DeduplicationStra
             }
 
             switch (valueOfType) {
-                case DeduplicationStrategyType.Default:
-                case DeduplicationStrategyType.LastRecord:
-                case DeduplicationStrategyType.RecordWithOldestDate:
-                case DeduplicationStrategyType.RecordWithNewestDate:
+                case DeduplicationStrategyType.None:
+                case DeduplicationStrategyType.Random:
+                case DeduplicationStrategyType.Any:
+                case DeduplicationStrategyType.All:
                     return new SimpleDeduplicationStrategy(valueOfType);
-                case DeduplicationStrategyType.RecordWithMaxValueInColumn:
-                case DeduplicationStrategyType.RecordWithMinValueInColumn:
+                case DeduplicationStrategyType.MaxValue:
+                case DeduplicationStrategyType.MinValue:
                     // Column-based types need a column name, which a bare string cannot carry, so
                     // they must use the object form.
                     throw new EtlSerializationException("Invalid deduplicate strategy type below v4.", "Below v4 this type is not a valid primitive type.");
@@ -80,10 +80,10 @@ public class DeduplicateStrategySerializer : BaseEtlSerializer<DeduplicationStra
             }
 
             switch (typeOfType) {
-                case DeduplicationStrategyType.Default:
-                case DeduplicationStrategyType.LastRecord:
-                case DeduplicationStrategyType.RecordWithOldestDate:
-                case DeduplicationStrategyType.RecordWithNewestDate:
+                case DeduplicationStrategyType.None:
+                case DeduplicationStrategyType.Random:
+                case DeduplicationStrategyType.Any:
+                case DeduplicationStrategyType.All:
                     // For types without a column, "type" must be the only property; an extra
                     // "column" is rejected rather than ignored.
                     if (jsonObject.Properties().Count() != 1) {
@@ -91,8 +91,8 @@ public class DeduplicateStrategySerializer : BaseEtlSerializer<DeduplicationStra
                     }
 
                     return new SimpleDeduplicationStrategy(typeOfType);
-                case DeduplicationStrategyType.RecordWithMaxValueInColumn:
-                case DeduplicationStrategyType.RecordWithMinValueInColumn:
+                case DeduplicationStrategyType.MaxValue:
+                case DeduplicationStrategyType.MinValue:
                     var unknownProperties = jsonObject.Properties()
                         .Where(p => p.Name != "type" && p.Name != "column")
                         .Select(p => p.Name).ToArray();

@@ -70,6 +70,13 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Helpers
                 throw new EtlMissingPropertyException(verifiedObject, propertyName);
         }
 
+        /// <summary>
+        /// Reads the text <paramref name="propertyName"/>; with <paramref name="noNone"/> a missing
+        /// value fails, otherwise it reads as null.
+        /// </summary>
+        public static string? IsString(string propertyName, JObject jsonObject, bool noNone)
+            => IsString(propertyName, jsonObject, propertyName, !noNone);
+
         public static string? IsString(string verifiedObject, JObject jsonObject, string propertyName, bool nullable = false)
         {
             var property = jsonObject[propertyName];
@@ -121,6 +128,13 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Helpers
         /// <summary>
         /// With nullable set, a missing flag reads as false.
         /// </summary>
+        /// <summary>
+        /// Reads the flag <paramref name="propertyName"/>; a missing flag reads as
+        /// <paramref name="defaultValue"/>.
+        /// </summary>
+        public static bool IsBool(string propertyName, JObject jsonObject, bool defaultValue)
+            => jsonObject[propertyName] is null ? defaultValue : IsBool(propertyName, jsonObject, propertyName);
+
         public static bool IsBool(string verifiedObject, JObject jsonObject, string propertyName, bool nullable = false)
         {
             var property = jsonObject[propertyName];

@@ -37,11 +37,11 @@ public class EnrichLookupCollection : ICloneable<EnrichLookupCollection>, IList<
     }
 
     public void Add(Source.Source source, string key, string takeColumn) {
-        Add(new EnrichLookup(source, key, takeColumn));
+        Add(new EnrichLookup(source, new EnrichKey(key), takeColumn));
     }
 
     public void Add(Source.Source source, string key, IColumnMapping takeColumn) {
-        Add(new EnrichLookup(source, key, takeColumn));
+        Add(new EnrichLookup(source, new EnrichKey(key), takeColumn));
     }
 
     /// <summary>

@@ -17,6 +17,10 @@ public partial class JoinConflictHandling : ICloneable<JoinConflictHandling>
     private readonly StringComparer columnNameComparer;
     private readonly IDictionary<string, JoinResolution?> resolutionByColumnName;
 
+    public JoinConflictHandling() : this(StringComparer.OrdinalIgnoreCase)
+    {
+    }
+
     public JoinConflictHandling(StringComparer columnNameComparer)
     {
         this.columnNameComparer = columnNameComparer;

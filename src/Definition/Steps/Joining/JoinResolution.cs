@@ -29,6 +29,11 @@ public partial class JoinResolution : ICloneable<JoinResolution>
     /// </summary>
     /// <param name="aggregation">Aggregation-type (and argument) to apply over all values.</param>
     /// <param name="customResolutionOrder">An optional source ordering by which to resolve non-NULL values.</param>
+    public JoinResolution(AggregationType aggregationType, string? aggregationArgument)
+        : this(new Aggregation.Aggregation(aggregationType, aggregationArgument))
+    {
+    }
+
     public JoinResolution(Aggregation.Aggregation aggregation, params Source.Source[]? customResolutionOrder)
     {
         Aggregation = aggregation;

@@ -19,6 +19,15 @@ public partial class JoinStep : ITargetStep, IStep, ICloneable<IStep>, ISourcesS
         this.columnNameComparer = columnNameComparer;
     }
 
+    public JoinStep() : this(StringComparer.OrdinalIgnoreCase)
+    {
+    }
+
+    public JoinStep(int id) : this()
+    {
+        Id = id;
+    }
+
     public JoinStep(int id, string name)
         : this(id)
     {

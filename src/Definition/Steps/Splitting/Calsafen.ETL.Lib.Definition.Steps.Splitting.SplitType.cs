@@ -5,6 +5,7 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Splitting
         /// <summary>
         /// Vertical is the only split kind.
         /// </summary>
-        Vertical
+        Vertical,
+        ByString
     }
 }

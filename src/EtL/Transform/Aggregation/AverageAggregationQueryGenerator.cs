@@ -59,7 +59,7 @@ public class AverageAggregationQueryGenerator(TableNamesReader tableReader, ISch
 
         return SqlMethods
             .Avg(tablesOrdered.Select(table =>
-                SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(0))))
+                SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(0))).Cast<ISqlToken>())
             .As(column);
     }
 }

@@ -71,9 +71,9 @@ public class CoalesceAggregationQueryGenerator(TableNamesReader tableReader, ISc
                     new SqlOperand(
                         SqlMethods.Trim(new SqlColumn(table, column)), @"=",
                         new SqlValue(string.Empty)), SqlValues.Null() as ISqlToken,
-                    new SqlColumn(table, column)))).As(column);
+                    new SqlColumn(table, column))).Cast<ISqlToken>()).As(column);
 
-        return SqlMethods.Coalesce(tablesOrdered.Select(table => new SqlColumn(table, column)))
+        return SqlMethods.Coalesce(tablesOrdered.Select(table => new SqlColumn(table, column)).Cast<ISqlToken>())
             .As(column);
     }
 }

@@ -63,7 +63,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                                                 SqlOperands.Equals(new SqlColumn(column), new SqlValue(string.Empty))),
                                             new SqlValue(string.Empty),
                                             SqlOperands.ConcatStrings(new SqlColumn(column), separatorValue))
-                                )
+                                ).Cast<ISqlToken>()
                         );
 
                         // With the default or an empty separator the result is trimmed, an empty
@@ -126,7 +126,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                                                 new SqlColumn(table, column)),
                                             separatorValue),
                                         new SqlValue(string.Empty)
-                                    ))
+                                    )).Cast<ISqlToken>()
                             );
 
                         // With the default separator, CHAR(7) is both the separator and the

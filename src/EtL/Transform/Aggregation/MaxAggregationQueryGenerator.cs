@@ -40,7 +40,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                 default:
                     // For example, MAX(COALESCE(5, min), COALESCE(NULL, min)) gives 5, and if
                     // every column is NULL the result is min, which the CASE maps back to NULL.
-                    var maxExpression = SqlMethods.Max(columns.Select(column => SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(minValueReplacement)))); // To handle NULL values properly
+                    var maxExpression = SqlMethods.Max(columns.Select(column => SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(minValueReplacement))).Cast<ISqlToken>()); // To handle NULL values properly
                     var caseExpression = new SqlCase(
                         new SqlWhen(SqlOperands.Equals(maxExpression, new SqlValue(minValueReplacement)), SqlValues.Null()), // Back from replacement to NULL value
                         maxExpression);
@@ -61,7 +61,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                 case 1:
                     return new SqlColumn(tables[0], column).As(column);
                 default:
-                    var maxExpression = SqlMethods.Max(orderedTables.Select(table => SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(minValueReplacement)))); // To handle NULL values properly
+                    var maxExpression = SqlMethods.Max(orderedTables.Select(table => SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(minValueReplacement))).Cast<ISqlToken>()); // To handle NULL values properly
                     var caseExpression = new SqlCase(
                         new SqlWhen(SqlOperands.Equals(maxExpression, new SqlValue(minValueReplacement)), SqlValues.Null()), // Back from replacement to NULL value
                         maxExpression);

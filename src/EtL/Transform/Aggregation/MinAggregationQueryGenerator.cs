@@ -40,7 +40,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                 default:
                     // For example, MIN(COALESCE(3, max), COALESCE(NULL, max)) gives 3, and if
                     // every column is NULL the result is max, which the CASE maps back to NULL.
-                    var minExpression = SqlMethods.Min(columns.Select(column => SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(maxValueReplacement)))); // To handle NULL values properly
+                    var minExpression = SqlMethods.Min(columns.Select(column => SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(maxValueReplacement))).Cast<ISqlToken>()); // To handle NULL values properly
                     var caseExpression = new SqlCase(
                         new SqlWhen(SqlOperands.Equals(minExpression, new SqlValue(maxValueReplacement)), SqlValues.Null()), // Back from replacement to NULL value
                         minExpression);
@@ -61,7 +61,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Aggregation
                 case 1:
                     return new SqlColumn(tables[0], column).As(column);
                 default:
-                    var minExpression = SqlMethods.Min(orderedTables.Select(table => SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(maxValueReplacement)))); // To handle NULL values properly
+                    var minExpression = SqlMethods.Min(orderedTables.Select(table => SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(maxValueReplacement))).Cast<ISqlToken>()); // To handle NULL values properly
                     var caseExpression = new SqlCase(
                         new SqlWhen(SqlOperands.Equals(minExpression, new SqlValue(maxValueReplacement)), SqlValues.Null()), // Back from replacement to NULL value
                         minExpression);

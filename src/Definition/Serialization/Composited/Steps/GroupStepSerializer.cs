@@ -146,7 +146,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited.Steps
             };
 
             // optional columns
-            _ = JsonPropertiesAssertion.IsArrayOrString($"{GroupStepJsonLabels.GroupColumns} property of {GroupStepJsonLabels.Step} with id {id}", jsonObject, GroupStepJsonLabels.GroupColumns, true);
+            JsonPropertiesAssertion.IsArrayOrString($"{GroupStepJsonLabels.GroupColumns} property of {GroupStepJsonLabels.Step} with id {id}", jsonObject, GroupStepJsonLabels.GroupColumns, true);
 
             if (jsonObject[GroupStepJsonLabels.GroupColumns] is JArray arrayJsonToken)
             {

@@ -9,7 +9,7 @@ public class ColumnDeduplicationStrategy : DeduplicationStrategy, ICloneable<Col
     {
         // Any type other than Max or Min throws NotSupportedException, keeping this class and
         // SimpleDeduplicationStrategy disjoint.
-        if (!new[] { DeduplicationStrategyType.Max, DeduplicationStrategyType.Min}.Contains(type))
+        if (!new[] { DeduplicationStrategyType.MaxValue, DeduplicationStrategyType.MinValue}.Contains(type))
             throw new NotSupportedException($"The {nameof(DeduplicationStrategyType)} '{type}' is not valid for a {nameof(ColumnDeduplicationStrategy)}");
         Type = type;
         ColumnName = columnName;

@@ -9,7 +9,7 @@ public class SimpleDeduplicationStrategy : DeduplicationStrategy, ICloneable<Sim
     {
         // Max and Min throw here because they need a column and belong to
         // ColumnDeduplicationStrategy.
-        if (new[] { DeduplicationStrategyType.Max, DeduplicationStrategyType.Min}.Contains(type))
+        if (new[] { DeduplicationStrategyType.MaxValue, DeduplicationStrategyType.MinValue}.Contains(type))
             throw new NotSupportedException($"The {nameof(DeduplicationStrategyType)} '{type}' is not valid for a {nameof(SimpleDeduplicationStrategy)}");
         Type = type;
     }

@@ -12,6 +12,10 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns
         private readonly IList<IColumnMapping> _columns;
         private readonly StringComparer _columnNameComparer;
 
+        public MapStepColumnCollection() : this(StringComparer.OrdinalIgnoreCase)
+        {
+        }
+
         public MapStepColumnCollection(StringComparer columnNameComparer)
         {
             _columns = new List<IColumnMapping>();

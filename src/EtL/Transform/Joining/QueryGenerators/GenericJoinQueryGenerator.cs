@@ -73,11 +73,11 @@ public class GenericJoinQueryGenerator(JoinStrategy strategy, IDatabaseManager s
         {
             // Build the predicate as an AND chain of equality comparisons (c1.key = c2.key AND ...)
             ISqlToken joinCondition = SqlOperands.And(
-                from joinKey in joinStep.JoinKeys
+                (from joinKey in joinStep.JoinKeys
                 select SqlOperands.Equals(
                     new SqlColumn(sourceTableNames[i], joinKey),
                     new SqlColumn(sourceTableNames[0], joinKey)
-                    ));
+                    )).Cast<ISqlToken>());
             // Attach the join using the strategy's enum name
             select = select.WithJoin(Strategy.ToString("F"), sourceTableNames[i], joinCondition);
         }

@@ -80,7 +80,7 @@ public class GenericSqliteJoinQueryGenerator : GenericJoinQueryGenerator
 				}
 
 				return SqlOperands.Equals(leftKey, rightKey);
-			}));
+			}).Cast<ISqlToken>());
 
 			createTableCommand = createTableCommand.WithJoin(Strategy.ToString(), sourceTables[i], allConditionsSql);
 		}
