@@ -41,6 +41,11 @@ public abstract class Syntax {
     public virtual string View => "VIEW";
 
     /// <summary>
+    /// Character that quotes a name in a stored definition.
+    /// </summary>
+    public virtual string Quote => "\"";
+
+    /// <summary>
     /// Keyword of a table, as DROP and CREATE statements name it.
     /// </summary>
     public virtual string Table => "TABLE";

@@ -15,6 +15,11 @@ namespace Calsafen.ETL.Lib.Database.Naming
         public string OutputPrefix { get; }
 
         /// <summary>
+        /// Names of the columns that the mapping logic adds for itself.
+        /// </summary>
+        public NamingLogic Logic { get; }
+
+        /// <summary>
         /// Gets source table name for step.
         /// </summary>
         /// <param name="stepId">Step identifier.</param>
@@ -29,5 +34,22 @@ namespace Calsafen.ETL.Lib.Database.Naming
         public string GetTempTableName(string descriptiveName, bool withRandomSuffix = false);
 
         public string GetTempColumnName(string descriptiveName, bool withRandomSuffix = false);
+    }
+
+    /// <summary>
+    /// Names of the columns that the mapping logic adds for itself; a map with MapRemaining does
+    /// not copy them.
+    /// </summary>
+    public class NamingLogic
+    {
+        /// <summary>
+        /// The row number column of a virtual output.
+        /// </summary>
+        public string VirtualColumnName { get; init; } = "__virtual_id";
+
+        /// <summary>
+        /// Prefix of columns that the library keeps across steps.
+        /// </summary>
+        public string GlobalColumnPrefix { get; init; } = "__global_";
     }
 }

@@ -48,6 +48,8 @@ namespace Calsafen.ETL.Lib.Database.Naming
             _definition = definition;
         }
 
+        public NamingLogic Logic { get; } = new();
+
         public string TempColumnPrefix
         {
             // Columns share the plain table prefix, as no separate column prefix exists.

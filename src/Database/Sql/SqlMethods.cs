@@ -224,6 +224,14 @@ namespace Calsafen.ETL.Lib.Database.Sql
         {
         }
 
+        /// <summary>
+        /// Compares a column with a value; an equality with no value tests for NULL.
+        /// </summary>
+        public SqlOperand(string? tableName, string columnName, string operand, ISqlToken? value)
+            : this(new SqlColumn(tableName, columnName), value is null && operand is "=" or "==" ? "IS" : operand, value ?? SqlValues.Null())
+        {
+        }
+
         public SqlOperand(ISqlToken left, string operand, ISqlToken right)
         {
             _left = left;

@@ -20,7 +20,7 @@ public class SqliteSandboxTransaction : ISandboxTransaction, IDisposable, IAsync
 
     public async Task CommitAsync(CancellationToken cancellationToken = default)
     {
-        // If the commit throws, ReturnConnection is not reached here; disposing the wrapper
+        // If the commit throws, EndTransaction is not reached here; disposing the wrapper
         // afterwards still returns it.
         await _transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         _manager.EndTransaction();
@@ -47,7 +47,7 @@ public class SqliteSandboxTransaction : ISandboxTransaction, IDisposable, IAsync
     void IDisposable.Dispose()
     {
         // Dispose also returns the connection, so commit followed by dispose calls
-        // ReturnConnection twice.
+        // EndTransaction twice.
         _transaction.Dispose();
         _manager.EndTransaction();
     }

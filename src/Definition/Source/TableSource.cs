@@ -7,6 +7,11 @@ namespace Calsafen.ETL.Lib.Definition.Source
     /// </summary>
     public class TableSource : SingleSource, ICloneable<TableSource>
     {
+        /// <summary>
+        /// A table name that stands for every table.
+        /// </summary>
+        public const string AnyTableName = "*";
+
         private string tableName;
         /// <summary>
         /// This field is never assigned here, so Type always returns the enum's default value.

@@ -67,7 +67,7 @@ public class EtlDryRun : IEtlDryRun
         {
             var table = new EtlDataTable(tableName, StringComparison.OrdinalIgnoreCase);
             
-            await using var reader = await dataReader.ReadRows(tableName, 0, cancellationToken)
+            using var reader = await dataReader.ReadRows(tableName, 0, cancellationToken)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
             EtlDataColumn[] columns = reader.Columns.ToArray();
@@ -125,7 +125,7 @@ public class EtlDryRun : IEtlDryRun
             var table = new EtlDataTable(tableName, StringComparison.OrdinalIgnoreCase);
 
             // A row count of zero is passed, so only the column layout is needed from the reader.
-            await using var reader = await dataReader.ReadRows(tableName, 0, cancellationToken)
+            using var reader = await dataReader.ReadRows(tableName, 0, cancellationToken)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
             EtlDataColumn[] columns = reader.Columns.ToArray();

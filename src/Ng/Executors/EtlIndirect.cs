@@ -331,7 +331,7 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
 
         // SqliteManager wraps the same connection that the extract and load executors use through
         // _sqliteDatabaseContext, so all three steps see one database.
-        _sqliteManager = SqliteManager.Create(_sqliteDatabaseContext.Connection, false);
+        _sqliteManager = SqliteManager.From(_sqliteDatabaseContext.Connection, false);
 
         // Create the process bookkeeping tables
         await using (var command = _sqliteManager.CreateCommand())
@@ -464,7 +464,7 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
             await _sqliteManager.DisposeAsync().ConfigureAwait(false);
 
         // Delete temp database file
-        await DatabaseFileHelper.DeleteDatabaseAsync(GetTempDatabasePath(), false, 3, cancellationToken).ConfigureAwait(false);
+        await EtL.Connections.Tools.Files.TryDeleteAsync(GetTempDatabasePath(), false, 3, cancellationToken).ConfigureAwait(false);
     }
     #endregion
 }

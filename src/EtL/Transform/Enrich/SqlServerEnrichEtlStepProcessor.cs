@@ -76,11 +76,10 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
 
 			// If no source table names are found, In becomes an empty array and the separator is
 			// still cleared.
-			return lookup with
-			{
-				In = splittedSources.ToArray(),
-				CellValueSeparator = null
-			};
+			var splitLookup = lookup.Clone();
+			splitLookup.In = splittedSources.ToArray();
+			splitLookup.CellValueSeparator = null;
+			return splitLookup;
 		}
 	}
 }

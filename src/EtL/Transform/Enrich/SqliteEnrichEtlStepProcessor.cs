@@ -74,11 +74,10 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
 				}
 
 				// The separator is cleared because the new tables already hold one value per row.
-				return lookup with
-				{
-					In = splittedSources.ToArray(),
-					CellValueSeparator = null
-				};
+				var splitLookup = lookup.Clone();
+				splitLookup.In = splittedSources.ToArray();
+				splitLookup.CellValueSeparator = null;
+				return splitLookup;
 			}
 			else
 				return lookup;

@@ -142,7 +142,7 @@ public class ConditionConverter
                             var newFirst = newMethodToken.Parameters.Parameters.FirstOrDefault();
                             if (newFirst is SqlOperand firstOperand)
                             {
-                                newMethodToken.Parameters.Add(new SqlOperand(condition.Key, firstOperand.Operand, firstOperand.Right));
+                                newMethodToken.Parameters.Add(new SqlOperand((SqlName)condition.Key, firstOperand.Operand, firstOperand.Right));
                             }
                             else
                             {

@@ -27,7 +27,7 @@ public class SplitEtlDryRunStepProcessor : IEtlDryRunStepProcessor
     public async IAsyncEnumerable<EtlDataTable> GetSchema([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         TableNamesReader sourceReader = new EtlTableCollectionNamesReader(_tableCollection, _namingConventions);
-        var sourceName = TableNamesEnumerator.EnumerateSourceTableNames(_step, _namingConventions, sourceReader, multipleTablesAllowed: false).FirstOrDefault();
+        var sourceName = TableNamesEnumerator.EnumerateSourceTableNames(_step, _namingConventions, sourceReader).FirstOrDefault();
 
         // No single resolvable source table means nothing to predict, so the sequence ends empty.
         if (sourceName == null)

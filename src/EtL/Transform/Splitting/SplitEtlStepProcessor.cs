@@ -45,7 +45,7 @@ public abstract class SplitEtlStepProcessor : IEtlStepProcessor
         if (unknownTables.Any())
             throw ExceptionGenerator.GenerateValidationException(SplitStep, "Unknown database table(s): '{0}'", string.Join("', '", unknownTables));
 
-        string sourceTable = TableNamesEnumerator.EnumerateSourceTableNames(SplitStep.Source, NamingConventions, new DatabaseTableNamesReader(Manager, NamingConventions), multipleTablesAllowed: false).FirstOrDefault();
+        string sourceTable = TableNamesEnumerator.EnumerateSourceTableNames(SplitStep.Source, NamingConventions, new DatabaseTableNamesReader(Manager, NamingConventions)).FirstOrDefault();
 
         if (sourceTable == null)
             return result.Build();

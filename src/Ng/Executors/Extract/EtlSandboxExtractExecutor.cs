@@ -43,7 +43,7 @@ namespace Calsafen.ETL.Lib.Ng.Executors.Extract {
 			this.etlDefinition = etlDefinition;
 			this.reader = reader;
 			this.namingConventions = namingConventions;
-			this.sandbox = SqliteManager.FromExistingConnection(sandboxDatabaseContext.Connection, true);
+			this.sandbox = SqliteManager.From(sandboxDatabaseContext.Connection, true);
 			this.schemaTracker = new DatabaseSchemaTracker(this.sandbox, this.namingConventions);
 		}
 
@@ -145,7 +145,7 @@ namespace Calsafen.ETL.Lib.Ng.Executors.Extract {
 							if (transaction is IAsyncDisposable transactionAsyncDisposable) {
 								await transactionAsyncDisposable.DisposeAsync().ConfigureAwait(false);
 							} else {
-								transaction?.Dispose();
+								((IDisposable?)transaction)?.Dispose();
 							}
 						}
 					}

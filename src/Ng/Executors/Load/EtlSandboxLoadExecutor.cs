@@ -42,7 +42,7 @@ public class EtlSandboxLoadExecutor : IEtlLoadExecutor, IDisposable, IAsyncDispo
         _namingConventions = namingConventions;
         _writer = writer;
 
-        _database = new SqliteManager(sandboxDatabaseContext.Connection);
+        _database = SqliteManager.From(sandboxDatabaseContext.Connection);
         _schemaTracker = new DatabaseSchemaTracker(_database, _namingConventions);
     }
 

@@ -98,7 +98,7 @@ public abstract class JoinQueryGenerator : IDisposable, IAsyncDisposable
 	/// Builds the select list for the merge and a map of result column types. Only columns found in
 	/// several tables get a type entry; the rest are left to the caller.
 	/// </summary>
-	protected static async Task<(SqlList, Dictionary<string, EtlColumnDataType>)> GenerateSelectCommandsForJoining(IEnumerable<string> allSourceTables, IEnumerable<string> joinKeys, JoinConflictHandling conflictHandling, Aggregation defaultAggregationFallback, IDatabaseManager databaseManager, INamingConventions namingConventions, ISchemaTracker schemaTracker)
+	protected static async Task<(SqlList Columns, Dictionary<string, EtlColumnDataType> SelectedColumns)> GenerateSelectCommandsForJoining(IEnumerable<string> allSourceTables, IEnumerable<string> joinKeys, JoinConflictHandling conflictHandling, Aggregation defaultAggregationFallback, IDatabaseManager databaseManager, INamingConventions namingConventions, ISchemaTracker schemaTracker)
 	{
 		Dictionary<string, EtlColumnDataType> columns = new(StringComparer.OrdinalIgnoreCase);
 

@@ -18,8 +18,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Mapping.ValueTransforms
             preferredType = originalType.Type == null ? new EtlColumnDataType(typeof(string)) : originalType;
 
             // The lowered value is cast to string, whatever the preferred type reported above.
-            return new SqlColumn(tableName, columnName)
-                .Lower()
+            return SqlMethods.Lower(new SqlColumn(tableName, columnName))
                 .Cast(new SqlType(new EtlColumnDataType(typeof(string))));
         }
     }

@@ -18,8 +18,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Mapping.ValueTransforms
             preferredType = originalType.Type == null ? new EtlColumnDataType(typeof(string)) : originalType;
 
             // The uppercased value is cast to string, whatever the preferred type reported above.
-            return new SqlColumn(tableName, columnName)
-                .Upper()
+            return SqlMethods.Upper(new SqlColumn(tableName, columnName))
                 .Cast(new SqlType(new EtlColumnDataType(typeof(string))));
         }
     }
