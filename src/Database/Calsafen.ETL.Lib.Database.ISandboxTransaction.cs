@@ -17,5 +17,17 @@ namespace Calsafen.ETL.Lib.Database
         public void Commit();
 
         public void Rollback();
+
+        /// <summary>
+        /// The CREATE TABLE statement of <paramref name="table"/>'s columns and primary key.
+        /// </summary>
+        public static string CreateTableStatement(Syntax syntax, Definition.DataTable.EtlDataTable table)
+        {
+            var columns = table.Columns.Select(c => syntax.GetEscapedName(c.ColumnName) + " " + syntax.GetColumnType(c.DataType) + (c.IsNullable ? "" : " NOT NULL"));
+            var primaryKey = table.PrimaryKeys is { } keys
+                ? new[] { "PRIMARY KEY (" + string.Join(", ", keys.Select(k => syntax.GetEscapedName(k.ColumnName))) + ")" }
+                : Array.Empty<string>();
+            return $"CREATE TABLE {syntax.GetEscapedName(table.TableName)} ({string.Join(", ", columns.Concat(primaryKey))})";
+        }
     }
 }

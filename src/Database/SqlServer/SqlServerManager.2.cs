@@ -54,17 +54,17 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     {
         // Checked before the wait, so a second call on this manager fails at once instead of
         // blocking.
-        if (this.transaction != null)
+        if (this.currentTransaction != null)
         {
             throw new InvalidOperationException("Sandbox transaction has already begun!");
         }
 
         // The semaphore is not released in this method, so it stays taken after return and a
         // second caller waits here.
-        await this.temporaryTransactionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        var transaction = await this.connection.BeginTransactionAsync(cancellationToken);
-        this.transaction = new SqlServerSandboxTransaction(this, transaction);
-        return this.transaction;
+        await this.transactionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var transaction = await this.sqlConnection.BeginTransactionAsync(cancellationToken);
+        this.currentTransaction = new SqlServerSandboxTransaction(this, transaction);
+        return this.currentTransaction;
     }
 
     public async Task RemoveTempColumnsAsync(INamingConventions context, CancellationToken cancellationToken)
@@ -102,9 +102,9 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         // Both names are embedded as escaped string literals. The filter has no schema, so the
         // first row returned decides the result.
         command.CommandText = $"SELECT IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_Name = {this.Syntax.GetEscapedString(tableName)} AND COLUMN_Name = {this.Syntax.GetEscapedString(columnName)}";
-        if (this.logger != null)
+        if (this.attachedDebugger != null)
         {
-            await this.logger.Log("Executing\r\n" + command.CommandText.Replace("\r", "\\r"), Importance.Trace).ConfigureAwait(false);
+            await this.attachedDebugger.Log("Executing\r\n" + command.CommandText.Replace("\r", "\\r"), Importance.Trace).ConfigureAwait(false);
         }
 
         await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);

@@ -66,8 +66,8 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 				command.CommandText = select.ToString(Syntax.SqlServer);
 
 				// Log it 
-				if (Logger is not null)
-					await Logger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
+				if (attachedDebugger is not null)
+					await attachedDebugger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
 
 				// SELECT INTO creates the target table itself and returns no rows, so a non-query
 				// call is enough. The command fails if a table named to already exists.
@@ -107,8 +107,8 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 				command.CommandText = select.ToString(Syntax.SqlServer);
 
 				// Log it 
-				if (Logger is not null)
-					await Logger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
+				if (attachedDebugger is not null)
+					await attachedDebugger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
 
 				// read reader
 				await using SqlDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
@@ -187,8 +187,8 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 				// statement's string form is what gets executed and logged.
 				command.CommandText = statement;
 
-				if (Logger is not null)
-					await Logger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
+				if (attachedDebugger is not null)
+					await attachedDebugger.Log("Executing Statement:" + command.CommandText.Replace(Environment.NewLine, ""), Importance.Trace).ConfigureAwait(false);
 
 				// Execute the statement
 				await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

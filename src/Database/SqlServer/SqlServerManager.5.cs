@@ -59,7 +59,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 	{
 		await using var command = CreateCommand();
 		// Only the view name is escaped; the statement text is inserted as given.
-		command.CommandText = $"CREATE VIEW {global::Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(viewName)} AS {sqlStatement}";
+		command.CommandText = $"CREATE VIEW {(global::Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(viewName))} AS {sqlStatement}";
 		await command.ExecuteNonQueryAsync().ConfigureAwait(false);
 	}
 #if KEPT_OUT // repeat of DisposeAsync in SqlServerManager.cs

@@ -82,7 +82,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
             {
                 sb.Append(")");
                 sb.Insert(0,
-                    $"INSERT INTO {Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(table.TableName)} ({new SqlList(table.Columns.Select(t => new SqlColumn(t))).ToString(Syntax)}) VALUES (");
+                    $"INSERT INTO {Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(table.TableName)} ({new SqlList(table.Columns.Select(t => new SqlColumn(t.ColumnName)).Cast<ISqlToken>()).ToString(Syntax)}) VALUES (");
             }
 
             if (transaction != null)
@@ -101,9 +101,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 command.CommandText = sb.ToString();
             }
 
-            if (debugLogger != null)
+            if (attachedDebugger != null)
             {
-                await debugLogger.Log("Command text:\n" + command.CommandText.Replace("\n", " "), Importance.Trace)
+                await attachedDebugger.Log("Command text:\n" + command.CommandText.Replace("\n", " "), Importance.Trace)
                     .ConfigureAwait(false);
             }
 
@@ -154,9 +154,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
             await using var insertCommand = CreateCommand();
             insertCommand.Transaction = transaction.AsSqlServerTransaction();
             insertCommand.CommandText = sb.ToString();
-            if (debugLogger != null)
+            if (attachedDebugger != null)
             {
-                await debugLogger.Log("Command text:\n" + insertCommand.CommandText.Replace("\n", " "), Importance.Trace)
+                await attachedDebugger.Log("Command text:\n" + insertCommand.CommandText.Replace("\n", " "), Importance.Trace)
                     .ConfigureAwait(false);
             }
 

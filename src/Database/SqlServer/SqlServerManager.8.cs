@@ -27,9 +27,9 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             await using var command = CreateCommand();
             command.CommandText = "DROP TABLE " + Syntax.SqlServer.GetEscapedName(tableOrViewName);
 
-            if (this.Logger is not null)
+            if (this.attachedDebugger is not null)
             {
-                await Logger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
+                await attachedDebugger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
             }
 
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -42,9 +42,9 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             await using var command = CreateCommand();
             command.CommandText = "DROP VIEW " + Syntax.SqlServer.GetEscapedName(tableOrViewName);
 
-            if (this.Logger is not null)
+            if (this.attachedDebugger is not null)
             {
-                await Logger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
+                await attachedDebugger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
             }
 
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -82,15 +82,15 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         var command = CreateCommand();
         command.CommandText = query;
 
-        if (this.Logger is not null)
+        if (this.attachedDebugger is not null)
         {
-            await Logger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
+            await attachedDebugger.Log($"Execute query block: {Environment.NewLine}{command.CommandText.Replace(Syntax.SqlServer.LineTerminator, Syntax.SqlServer.ExecuteDelimiter)}", Etl.Debugging.Importance.Trace).ConfigureAwait(false);
         }
 
         var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         // The command is not disposed here; it is handed to the enumerator with the open reader,
         // so disposing the enumerator must release both.
-        return new SqlServerDataRowEnumerator(reader, command);
+        return SqlServerDataRowEnumerator.Create(reader, command);
     }
 
 #if KEPT_OUT // repeat of TableExists in SqlServerManager.cs

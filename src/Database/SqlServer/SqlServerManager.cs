@@ -126,7 +126,7 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             // leaves the semaphore count unchanged. Callers that use the result without a null
             // check fail on cancellation.
             await transactionLock.WaitAsync(cancellationToken);
-            currentTransaction = new SqlServerSandboxTransaction(sqlConnection, this);
+            currentTransaction = new SqlServerSandboxTransaction(this, await sqlConnection.BeginTransactionAsync(cancellationToken));
             return currentTransaction;
         }
         catch (TaskCanceledException)
@@ -329,13 +329,13 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             ? null!
             : " order by " + string.Join(',',
                 from orderByItem in orderBy
-                select Syntax.SqlServer.Escape(orderByItem) + (orderDescending ? " desc" : ""));
+                select Syntax.SqlServer.GetEscapedName(new SqlName(orderByItem)) + (orderDescending ? " desc" : ""));
         // A negative take means no limit; take 10 yields "top 10 ".
         var takeText = take < 0 ? "" : $"top {take} ";
         cmd.CommandText =
             $"""
-             create table {Term.Escape(to)} as
-             select {takeText}{(columns == null ? "*" : string.Join(",", columns.Select(x => Term.Escape(x))))}
+             create table {Syntax.SqlServer.GetEscapedName(new SqlName(to))} as
+             select {takeText}{(columns == null ? "*" : string.Join(",", columns.Select(x => Syntax.SqlServer.GetEscapedName(new SqlName(x)))))}
                from {Syntax.SqlServer.GetEscapedName(new SqlName(sourceTable))} {filter} {order}
              """;
         await cmd.ExecuteNonQueryAsync(cancellationToken);

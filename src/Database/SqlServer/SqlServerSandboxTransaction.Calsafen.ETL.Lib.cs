@@ -22,29 +22,34 @@ public sealed class SqlServerSandboxTransaction : ISandboxTransaction, IDisposab
         m_implementation = transaction;
     }
 
+    /// <summary>
+    /// True until the transaction is committed or rolled back.
+    /// </summary>
+    public bool IsTransactionInProgress => m_implementation.Connection != null;
+
     public async Task CommitAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
-        // Close runs only after a successful commit; if the commit throws, the manager stays open.
+        // ReleaseTransaction runs only after a successful commit; if the commit throws, the manager stays open.
         await m_implementation.CommitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     public async Task RollbackAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
         await m_implementation.RollbackAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     public void Commit()
     {
         m_implementation.Commit();
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     public void Rollback()
     {
         m_implementation.Rollback();
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     /// <summary>
@@ -53,13 +58,13 @@ public sealed class SqlServerSandboxTransaction : ISandboxTransaction, IDisposab
     void IDisposable.Dispose()
     {
         m_implementation.Dispose();
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     async ValueTask IAsyncDisposable.DisposeAsync()
     {
         await m_implementation.DisposeAsync();
-        _manager.Close();
+        _manager.ReleaseTransaction();
     }
 
     public SqlTransaction AsSqlServerTransaction()

@@ -15,6 +15,21 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
     /// </summary>
     public class SqlServerSyntax : Syntax
     {
+        /// <summary>
+        /// Ends one statement.
+        /// </summary>
+        public string LineTerminator => ";";
+
+        /// <summary>
+        /// Ends one batch, as a log shows it.
+        /// </summary>
+        public string ExecuteDelimiter => ";" + Environment.NewLine + "GO" + Environment.NewLine;
+
+        /// <summary>
+        /// Starts a call of a system procedure.
+        /// </summary>
+        public string ExecuteSystemProcedure => "EXEC ";
+
         private readonly Dictionary<Type, Func<object, string>> _valueEscape;
 
         public SqlServerSyntax()

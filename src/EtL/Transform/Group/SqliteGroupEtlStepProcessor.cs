@@ -143,7 +143,7 @@ public class SqliteGroupEtlStepProcessor(
                     SqlOperands.And(groupColumns.Select(c => SqlOperands.Equals(
                         new SqlColumn(groupedTableName, c),
                         new SqlColumn(description.GetGroupedTableQuery(), c)
-                    )))
+                    )).Cast<ISqlToken>())
                 );
             // Each source row is matched to its group by equality on every group column. It gets
             // that group's row id as the key and the group's row count. For example, three source

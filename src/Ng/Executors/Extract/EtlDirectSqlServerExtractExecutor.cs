@@ -41,7 +41,7 @@ public class EtlDirectSqlServerExtractExecutor : IEtlExtractExecutor
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        await using var manager = new SqlServerManager(_databaseContext.Connection);
+        await using var manager = SqlServerManager.Create(_databaseContext.Connection);
 
         var reader = new DatabaseTableNamesReader(manager, _namingConventions);
         // A null pattern lists every table, which the required set is later intersected with.
