@@ -174,6 +174,7 @@ namespace Calsafen.ETL.Lib.Etl
 		}
 
 
+#if ETL_PENDING // written against an API the tree does not have; being joined to the readable parts
 		/// <summary>
 		/// <para>Loads the transformed data from the internal database file using the implementation of the <see cref="IDataWriterAdapter"/> interface to write the result to selected output(s).</para>
 		/// <para>If the <paramref name="includeVerboseTables"/> parameter is set to <see langword="true"/>, all auxiliary and bridge tables will be loaded as well.</para>
@@ -660,6 +661,7 @@ namespace Calsafen.ETL.Lib.Etl
 			}
 		}
 
+#endif
 		/// <summary>
 		/// Queries required steps for optimal memory throughput.
 		/// </summary>
@@ -688,6 +690,7 @@ namespace Calsafen.ETL.Lib.Etl
 		}
 
 
+#if ETL_PENDING // written against an API the tree does not have; being joined to the readable parts
 		/// <summary>
 		/// Executes transformation of the <paramref name="step"/> and cleans up unnecessary tables.
 		/// </summary>
@@ -734,6 +737,7 @@ namespace Calsafen.ETL.Lib.Etl
 			return stepResult;
 		}
 
+#endif
 		/// <summary>
 		/// Occurs when the transformation of a step has finished.
 		/// </summary>
@@ -765,7 +769,7 @@ namespace Calsafen.ETL.Lib.Etl
 				// The temporary file is deleted only when it exists. The number of attempts is
 				// passed as 3.
 				if (tmpDbPath != null && File.Exists(tmpDbPath))
-					FileUtils.DeleteFileUnsharedAsync(tmpDbPath, false, 3).Wait();
+					EtL.Connections.Tools.Files.TryDeleteAsync(tmpDbPath, false, 3).Wait();
 			}
 			catch (Exception ex)
 			{

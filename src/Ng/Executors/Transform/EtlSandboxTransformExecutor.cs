@@ -69,7 +69,7 @@ public class EtlSandboxTransformExecutor : EtlTransformExecutor
             StepType.Map => new SqliteMapEtlStepProcessor((step as MapStep)!, sqliteManager, this.MacroProcessor, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Filter => new SqliteFilterEtlStepProcessor((step as FilterStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker),
             StepType.Join => new SqliteJoinEtlStepProcessor((step as JoinStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
-            StepType.Deduplicate => new SqliteDeduplicateEtlStepProcessor((step as DeduplicateStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
+            StepType.Deduplicate => new SqlServerDeduplicateEtlStepProcessor((step as DeduplicateStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker),
             StepType.Group => new SqliteGroupEtlStepProcessor((step as GroupStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Sql => new SqliteCustomQueryEtlStepProcessor((step as SqlStep)!, sqliteManager, this.NamingConventions),
             StepType.Enrich => new SqliteEnrichEtlStepProcessor((step as EnrichStep)!, sqliteManager, this.MacroProcessor, this.NamingConventions, this.SchemaTracker, this.Debugger),
