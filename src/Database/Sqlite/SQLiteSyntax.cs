@@ -99,11 +99,12 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                     str.Append("SELECT NULL FROM NULL");
                     break;
                 case SqlName tableName:
-                    // The capture takes the text after '#' up to the first space, tab or ')', and
-                    // the '#' itself is not written. For "#staging t" the FROM target is built
-                    // from "staging".
+                    // In raw text, the capture takes the text after '#' up to the first space, tab
+                    // or ')', and the '#' itself is not written. For "#staging t" the FROM target
+                    // is built from "staging". A plain name such as an interim table's
+                    // "#interim_step_…" is escaped whole, as it was created.
                     var isTempTable = System.Text.RegularExpressions.Regex.Match(tableName.Value, "#(?<TableName>[^ \\t)]+)", RegexOptions.IgnoreCase);
-                    if (isTempTable.Success)
+                    if (isTempTable.Success && tableName.IsRaw)
                     {
                         var tempTableName = isTempTable.Groups["TableName"].Value;
                         // A name that already arrives in double or single quotes is written as is,

@@ -260,7 +260,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
             // Checks whether a "yaml" function is registered; with a wildcard it also accepts the
             // two-argument form. Only then are YAML file names appended after the schema names.
             command.CommandText =
-                "SELECT name from pragma_function_list where name like 'yaml%' and (narg=1 or narg=2 and 2=?) limit 1";
+                "SELECT name from pragma_function_list where name like 'yaml%' and (narg=1 or narg=2 and 2=@wildcard) limit 1";
             command.Parameters.AddWithValue($"@{nameof(wildcard)}", wildcard != null ? 2 : 1);
             var value = command.ExecuteScalar();
             if ("yaml".Equals(value as string, StringComparison.OrdinalIgnoreCase))
@@ -349,7 +349,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         string parameterAllName = "?";
         if (command == null)
         {
-            parameterAllName = _GetParametersAllName();
+            parameterAllName = _GetParametersAllName(values.Length);
             command = CreateCommand();
 
             command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(table.TableName)} " +
@@ -358,7 +358,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
             await command.PrepareAsync(cancellationToken);
         }
         else
-            parameterAllName = _GetParametersAllName();
+            parameterAllName = _GetParametersAllName(values.Length);
 
         // The text is rebuilt on every call from the row's own column names, so a reused command
         // follows the current row's columns rather than the prepared ones.
@@ -370,10 +370,11 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
         // Values are bound in the order of data.Values, which must match the order of
         // data.ColumnNames.
-        foreach (var value in values) command.Parameters.AddWithValue(parameterAllName, value);
+        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue(_GetParameterName(i), values[i]);
 
         try
         {
+            command.Transaction = _Transaction?.AsSqliteTransaction();
             await command.ExecuteNonQueryAsync(cancellationToken);
             return (command, transaction ?? await BeginTransaction(cancellationToken));
         }
@@ -396,9 +397,11 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
     }
 
     /// <summary>
-    /// Placeholder of the INSERT's values; each value is bound to it in column order.
+    /// Placeholders of an INSERT's <paramref name="count"/> values, in column order.
     /// </summary>
-    private static string _GetParametersAllName() => "?";
+    private static string _GetParametersAllName(int count = 1) => string.Join(", ", Enumerable.Range(0, count).Select(_GetParameterName));
+
+    private static string _GetParameterName(int index) => "$p" + index;
 
     public async Task<SqliteSandboxTransaction> InsertRow(string targetTableName,
         IReadOnlyDictionary<string, object> row, SqliteSandboxTransaction? transaction,
@@ -414,10 +417,10 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         {
             command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(targetTableName)} " +
                                   $"({edr.ColumnNames!.Select(c => Syntax.GetEscapedName(c)).Join(", ")}) " +
-                                  $"VALUES ({_GetParametersAllName()})";
+                                  $"VALUES ({_GetParametersAllName(edr.Values.Count())})";
             command.Parameters.Clear();
-            foreach (var value in edr.Values)
-                command.Parameters.AddWithValue(cmd, value);
+            foreach (var (value, index) in edr.Values.Select((value, index) => (value, index)))
+                command.Parameters.AddWithValue(_GetParameterName(index), value);
 
             try
             {
@@ -470,7 +473,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
     public async Task CreateTable(string tableName, string sqlStatement)
     {
-        await CreateCommand().ExecuteNonQueryAsync($"CREATE TABLE {Syntax.GetEscapedName(tableName)} AS SELECT {
+        await CreateCommand().ExecuteNonQueryAsync($"CREATE TABLE {Syntax.GetEscapedName(tableName)} AS {
             sqlStatement}");
     }
 
@@ -484,7 +487,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
     public async Task CreateView(string viewName, string sqlStatement)
     {
-        await CreateCommand().ExecuteNonQueryAsync($"CREATE VIEW {Syntax.GetEscapedName(viewName)} AS SELECT {
+        await CreateCommand().ExecuteNonQueryAsync($"CREATE VIEW {Syntax.GetEscapedName(viewName)} AS {
             sqlStatement}");
     }
 
@@ -505,7 +508,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
     public async Task CreateTable(EtlDataTable dataTable, CancellationToken cancellationToken = default)
     {
-        await CreateTable(dataTable, null, cancellationToken);
+        await (await CreateTable(dataTable, null, cancellationToken)).CommitAsync(cancellationToken);
     }
 
     public async Task<SqliteSandboxTransaction> CreateTable(EtlDataTable dataTable,
@@ -529,6 +532,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
                   dataTable.Columns.Select(GetColumnDefinition).Join(", ")}";
 
         transaction ??= await BeginTransaction(cancellationToken);
+        command.Transaction = transaction.AsSqliteTransaction();
 
         #region Primary keys
 

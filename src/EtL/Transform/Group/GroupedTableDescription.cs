@@ -17,7 +17,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Group
         public async Task Prepare(CancellationToken cancellationToken = default)
         {
             await manager.RemoveObject(groupedTableName, cancellationToken).ConfigureAwait(false);
-            await manager.CreateTable(groupedTableName, $"* FROM {manager.Syntax.GetEscapedName(sourceTableName)}").ConfigureAwait(false);
+            await manager.CreateTable(groupedTableName, $"SELECT * FROM {manager.Syntax.GetEscapedName(sourceTableName)}").ConfigureAwait(false);
             schemaTracker.CopySchema(sourceTableName, groupedTableName);
         }
 
