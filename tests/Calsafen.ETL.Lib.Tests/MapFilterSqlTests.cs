@@ -1,4 +1,8 @@
 using Calsafen.ETL.Lib.Definition.Source;
+using Calsafen.ETL.Lib.Definition.Steps.Aggregation;
+using Calsafen.ETL.Lib.Definition.Steps.Custom;
+using Calsafen.ETL.Lib.Definition.Steps.Filtering;
+using Calsafen.ETL.Lib.Definition.Steps.Filtering.Conditions;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
 using static Calsafen.ETL.Lib.Tests.Sandbox;
@@ -7,18 +11,98 @@ namespace Calsafen.ETL.Lib.Tests;
 
 public class MapFilterSqlTests
 {
+    private static Calsafen.ETL.Lib.Definition.DataTable.EtlDataTable People()
+        => Table("People", ["Id", "Name", "City", "Age"], [1L, "Ann", "Oslo", 31L], [2L, "Bob", null, 17L], [3L, "Cid", "Rome", 45L]);
+
     [Fact]
     public async Task Map_copies_and_renames_columns_into_the_target()
     {
-        var people = Table("People", ["Id", "Name"], [1L, "Ann"], [2L, "Bob"]);
         var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out" };
         map.Columns.Add(new SimpleColumnMapping("Id", "Key"));
         map.Columns.Add(new SimpleColumnMapping("Name", "FullName"));
 
-        var (targets, _) = await Run(Define(map), people);
+        var (targets, _) = await Run(Define(map), People());
 
         var output = targets["Out"]!;
-        Assert.Equal(new object?[] { "Ann", "Bob" }, Column(output, "FullName"));
-        Assert.Equal(new object?[] { 1L, 2L }, Column(output, "Key"));
+        Assert.Equal(new object?[] { "Ann", "Bob", "Cid" }, Column(output, "FullName"));
+        Assert.Equal(new object?[] { 1L, 2L, 3L }, Column(output, "Key"));
+    }
+
+    [Fact]
+    public async Task Map_computes_fixed_sql_transform_switch_and_complex_columns()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out" };
+        map.Columns.Add(new SimpleColumnMapping("Id", "Id"));
+        map.Columns.Add(new FixedColumnMapping("Country", "NO"));
+        map.Columns.Add(new SqlColumnMapping("Twice", "Age * 2"));
+        map.Columns.Add(new TransformColumnMapping { SourceName = "Name", TargetName = "Upper", Transform = ColumnMapTransform.Uppercase });
+        map.Columns.Add(new TransformColumnMapping { SourceName = "City", TargetName = "NoCity", Transform = ColumnMapTransform.IsNullOrEmpty });
+        map.Columns.Add(new TransformColumnMapping { SourceName = "Name", TargetName = "Md5", Transform = ColumnMapTransform.Md5 });
+        map.Columns.Add(new SwitchColumnMapping { SourceName = "City", TargetName = "Capital", Cases = [new SwitchColumnMapping.Case("Oslo", "yes")], Default = "no" });
+        map.Columns.Add(new SimpleColumnMapping("City", "Town") { Fallback = new FixedColumnMapping("Town", "unknown") });
+        map.Columns.Add(new ComplexColumnMapping { SourceNames = ["Name", "City"], TargetName = "Label", Aggregation = new Aggregation(AggregationType.Concat, "-") });
+
+        var (targets, _) = await Run(Define(map), People());
+
+        var output = targets["Out"]!;
+        Assert.Equal(new object?[] { "NO", "NO", "NO" }, Column(output, "Country"));
+        Assert.Equal(new object?[] { 62L, 34L, 90L }, Column(output, "Twice"));
+        Assert.Equal(new object?[] { "ANN", "BOB", "CID" }, Column(output, "Upper"));
+        Assert.Equal(new object?[] { 0L, 1L, 0L }, Column(output, "NoCity").Select(Convert.ToInt64).Cast<object?>().ToArray());
+        Assert.Equal("2fa6d2b9bce4c22b6bb4ed34d81f2e1f", ((string)Column(output, "Md5")[0]!).ToLowerInvariant());
+        Assert.Equal(new object?[] { "yes", "no", "no" }, Column(output, "Capital"));
+        Assert.Equal(new object?[] { "Oslo", "unknown", "Rome" }, Column(output, "Town"));
+        Assert.Equal(new object?[] { "Ann-Oslo", "Bob", "Cid-Rome" }, Column(output, "Label"));
+    }
+
+    [Fact]
+    public async Task Map_with_map_remaining_and_two_sources_unites_their_rows()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("People"), new TableSource("More")], Target = "Out", MapRemaining = true };
+
+        var (targets, _) = await Run(Define(map), People(), Table("More", ["Id", "Name", "City", "Age"], [9L, "Dan", "Oslo", 20L]));
+
+        Assert.Equal(new object?[] { "Ann", "Bob", "Cid", "Dan" }, Column(targets["Out"]!, "Name").OrderBy(n => n).ToArray());
+    }
+
+    [Fact]
+    public async Task Filter_keeps_matching_rows_in_order_up_to_the_limit()
+    {
+        var or = new OrCondition();
+        or.Objects.Add(new NestedCondition { Key = "Age", Object = new ComparisonCondition { Operator = ComparisonOperator.GreaterThan, Value = 40L } });
+        or.Objects.Add(new ValueCondition { Key = "City", Value = "Oslo" });
+        var filter = new FilterStep(1) { Source = new TableSource("People"), Target = "Out", OrderBy = ["Age"], OrderMode = OrderMode.Descending, TakeRows = 2 };
+        filter.Conditions.Add(or);
+        filter.Conditions.Add(new NotCondition { Object = new SqlCondition("Name = 'Bob'") });
+
+        var (targets, _) = await Run(Define(filter), People());
+
+        Assert.Equal(new object?[] { "Cid", "Ann" }, Column(targets["Out"]!, "Name"));
+    }
+
+    [Fact]
+    public async Task Sql_step_expands_the_definitions_macros()
+    {
+        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult FROM People ORDER BY Id" };
+        var definition = Define(sql);
+        definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END";
+
+        var (targets, _) = await Run(definition, People());
+
+        Assert.Equal(new object?[] { "yes", "no", "yes" }, Column(targets["Out"]!, "Adult"));
+    }
+
+    [Fact]
+    public async Task Steps_without_target_are_not_loaded_and_a_missing_required_source_fails()
+    {
+        var hidden = new MapStep { Id = 1, Sources = [new TableSource("People")], MapRemaining = true };
+        var shown = new MapStep { Id = 2, Sources = [new StepSource { ParentStepId = 1 }], Target = "Out", MapRemaining = true };
+
+        var (targets, _) = await Run(Define(hidden, shown), People());
+
+        Assert.Equal(["Out"], targets.Select(t => t.TableName));
+        var missing = new MapStep { Id = 1, Sources = [new TableSource("Nope") { IsRequired = true }], Target = "Out", MapRemaining = true };
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => Run(Define(missing), People()));
+        Assert.Contains("Nope", error.Message);
     }
 }

@@ -370,7 +370,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
         // Values are bound in the order of data.Values, which must match the order of
         // data.ColumnNames.
-        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue(_GetParameterName(i), values[i]);
+        for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue(_GetParameterName(i), values[i] ?? DBNull.Value);
 
         try
         {
@@ -420,7 +420,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
                                   $"VALUES ({_GetParametersAllName(edr.Values.Count())})";
             command.Parameters.Clear();
             foreach (var (value, index) in edr.Values.Select((value, index) => (value, index)))
-                command.Parameters.AddWithValue(_GetParameterName(index), value);
+                command.Parameters.AddWithValue(_GetParameterName(index), value ?? DBNull.Value);
 
             try
             {
@@ -453,7 +453,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
             command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(targetTableName)}" +
                                   $"({Syntax.GetEscapedName(key)}) VALUES ({_GetParametersAllName()})";
             command.Parameters.Clear();
-            command.Parameters.AddWithValue(cmd, row[key]);
+            command.Parameters.AddWithValue(cmd, row[key] ?? DBNull.Value);
 
             try
             {

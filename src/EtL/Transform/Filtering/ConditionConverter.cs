@@ -123,11 +123,9 @@ public class ConditionConverter
             case NestedCondition nestedCondition:
                 if (nestedCondition.Object is ComparisonCondition innerCondition)
                 {
-                    // This match is case-sensitive and anchored at the start, so only a key that
-                    // begins with lowercase "case" and whitespace before "when" takes this path.
-                    if (Regex.IsMatch(innerCondition.Key, @"^case\s+when"))
+                    // The nested key is the comparison's left side: a column or a "case when"
+                    // expression.
                     {
-                        // This is a case when condition.
                         var innerToken = ConvertConditionToSql(nestedCondition.Object);
 
                         if (innerToken is SqlOperand operandToken)
@@ -154,8 +152,8 @@ public class ConditionConverter
                     }
                 }
 
-                // Every nested condition that is not a case-when comparison is converted exactly
-                // as its inner condition would be.
+                // Every other nested condition (and, or, not, sql) is converted exactly as its
+                // inner condition would be.
                 return ConvertConditionToSql(nestedCondition.Object);
         }
 
