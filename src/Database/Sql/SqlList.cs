@@ -29,27 +29,27 @@ namespace Calsafen.ETL.Lib.Database.Sql
 		}
 
 		/// <summary>
-		/// Single and multi-token constructors use an empty separator, so their items are
-		/// concatenated with nothing between them.
+		/// Single and multi-token constructors use a comma separator, as method parameters, IN
+		/// lists and GROUP BY lists need; a concatenation passes an empty separator explicitly.
 		/// </summary>
 		public SqlList(ISqlToken parameter)
 		{
 			this.parameters = new List<ISqlToken>();
-			this.separator = string.Empty;
+			this.separator = ", ";
 			((List<ISqlToken>)(this.Parameters)).Add(parameter);
 		}
 
 		public SqlList(IEnumerable<ISqlToken> parameters)
 		{
 			this.parameters = new List<ISqlToken>();
-			this.separator = string.Empty;
+			this.separator = ", ";
 			((List<ISqlToken>)(this.Parameters)).AddRange((IEnumerable<ISqlToken>)parameters);
 		}
 
 		public SqlList(ISqlToken parameter1, ISqlToken parameter2)
 		{
 			this.parameters = new List<ISqlToken>();
-			this.separator = string.Empty;
+			this.separator = ", ";
 			((List<ISqlToken>)(this.Parameters)).Add(parameter1);
 			((List<ISqlToken>)(this.Parameters)).Add(parameter2);
 		}
@@ -57,7 +57,7 @@ namespace Calsafen.ETL.Lib.Database.Sql
 		public SqlList(ISqlToken parameter1, ISqlToken parameter2, ISqlToken parameter3)
 		{
 			this.parameters = new List<ISqlToken>();
-			this.separator = string.Empty;
+			this.separator = ", ";
 			((List<ISqlToken>)(this.Parameters)).Add(parameter1);
 			((List<ISqlToken>)(this.Parameters)).Add(parameter2);
 			((List<ISqlToken>)(this.Parameters)).Add(parameter3);
@@ -66,7 +66,7 @@ namespace Calsafen.ETL.Lib.Database.Sql
 		public SqlList(ISqlToken parameter1, ISqlToken parameter2, ISqlToken parameter3, params ISqlToken[] parameters)
 		{
 			this.parameters = new List<ISqlToken>();
-			this.separator = string.Empty;
+			this.separator = ", ";
 			((List<ISqlToken>)(this.Parameters)).Add(parameter1);
 			((List<ISqlToken>)(this.Parameters)).Add(parameter2);
 			((List<ISqlToken>)(this.Parameters)).Add(parameter3);

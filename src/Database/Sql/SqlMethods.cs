@@ -65,7 +65,7 @@ namespace Calsafen.ETL.Lib.Database.Sql
             => new SqlMethod("Count", expression);
 
         public static SqlMethod RowNumber()
-            => new SqlMethod("RowNumber");
+            => new SqlMethod("ROW_NUMBER");
 
         public static SqlMethod Upper(ISqlToken expression)
             => new SqlMethod("Upper", expression);
@@ -74,19 +74,19 @@ namespace Calsafen.ETL.Lib.Database.Sql
             => new SqlMethod("Lower", expression);
 
         public static SqlMethod LeftTrim(ISqlToken expression)
-            => new SqlMethod("LeftTrim", expression);
+            => new SqlMethod("ltrim", expression);
 
         public static SqlMethod LeftTrim(ISqlToken expression, ISqlToken separator)
-            => new SqlMethod("LeftTrim", expression, separator);
+            => new SqlMethod("ltrim", expression, separator);
 
         public static SqlMethod RightTrim(ISqlToken expression, ISqlToken separator)
-            => new SqlMethod("RightTrim", expression, separator);
+            => new SqlMethod("rtrim", expression, separator);
 
         public static SqlMethod RightTrim(ISqlToken expression)
-            => new SqlMethod("RightTrim", expression);
+            => new SqlMethod("rtrim", expression);
 
         public static SqlMethod NullIfBothEqual(ISqlToken expression1, ISqlToken expression2)
-            => new SqlMethod("NullIfBothEqual", expression1, expression2);
+            => new SqlMethod("nullif", expression1, expression2);
 
         public static SqlMethod NewId()
             => new SqlMethod("NewId");

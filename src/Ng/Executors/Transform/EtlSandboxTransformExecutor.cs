@@ -71,7 +71,7 @@ public class EtlSandboxTransformExecutor : EtlTransformExecutor
             StepType.Join => new SqliteJoinEtlStepProcessor((step as JoinStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Deduplicate => new SqlServerDeduplicateEtlStepProcessor((step as DeduplicateStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker),
             StepType.Group => new SqliteGroupEtlStepProcessor((step as GroupStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
-            StepType.Sql => new SqliteCustomQueryEtlStepProcessor((step as SqlStep)!, sqliteManager, this.NamingConventions),
+            StepType.Sql => new SqliteCustomQueryEtlStepProcessor((step as SqlStep)!, sqliteManager, this.NamingConventions, this.MacroProcessor),
             StepType.Enrich => new SqliteEnrichEtlStepProcessor((step as EnrichStep)!, sqliteManager, this.MacroProcessor, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Split => new SqliteSplitEtlStepProcessor((step as SplitStep)!, sqliteManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
             _ => throw new NotSupportedException("Step type " + step.GetType().Name + " is not supported.")

@@ -89,7 +89,7 @@ public class EtlSqlServerTransformExecutor : EtlTransformExecutor
             StepType.Join => new SqlServerJoinEtlStepProcessor((step as JoinStep)!, sqlServerManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Deduplicate => new SqlServerDeduplicateEtlStepProcessor((step as DeduplicateStep)!, sqlServerManager, this.NamingConventions, this.SchemaTracker),
             StepType.Group => new SqlServerGroupEtlStepProcessor((step as GroupStep)!, sqlServerManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
-            StepType.Sql => new SqlServerCustomQueryEtlStepProcessor((step as SqlStep)!, sqlServerManager, this.NamingConventions),
+            StepType.Sql => new SqlServerCustomQueryEtlStepProcessor((step as SqlStep)!, sqlServerManager, this.NamingConventions, this.MacroProcessor),
             StepType.Enrich => new SqlServerEnrichEtlStepProcessor((step as EnrichStep)!, sqlServerManager, this.MacroProcessor, this.NamingConventions, this.SchemaTracker, this.Debugger),
             StepType.Split => new SqlServerSplitEtlStepProcessor((step as SplitStep)!, sqlServerManager, this.NamingConventions, this.SchemaTracker, this.Debugger),
             _ => throw new NotSupportedException("Step type " + step.GetType().Name + " is not supported.")
