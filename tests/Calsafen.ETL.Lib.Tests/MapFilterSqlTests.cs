@@ -106,4 +106,17 @@ public class MapFilterSqlTests
         var error = await Assert.ThrowsAnyAsync<Exception>(() => Run(Define(missing), People()));
         Assert.Contains("Nope", error.Message);
     }
+
+    [Fact]
+    public async Task A_callers_debugger_gets_step_summaries_and_its_mapper_names_the_loaded_tables()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out", MapRemaining = true };
+        var debugger = new RecordingDebugger();
+        var context = new Calsafen.ETL.Lib.Ng.EtlContext { TransformDefinition = Define(map), Debugger = debugger, OutputTableMapper = name => "final_" + name };
+
+        var (targets, _) = await Run(context, People());
+
+        Assert.Equal(["final_Out"], targets.Select(t => t.TableName));
+        Assert.True(debugger.Messages.Any(m => m.Contains("Ann") && m.Contains("Bob")), string.Join("\n", debugger.Messages));
+    }
 }

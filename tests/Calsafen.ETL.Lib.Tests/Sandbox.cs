@@ -31,12 +31,17 @@ internal static class Sandbox
         return table;
     }
 
-    public static async Task<(EtlDataTableCollection Targets, IList<StepResult> Results)> Run(EtlDefinition definition, params EtlDataTable[] sources)
+    public static Task<(EtlDataTableCollection Targets, IList<StepResult> Results)> Run(EtlDefinition definition, params EtlDataTable[] sources)
+        => Run(new EtlContext { TransformDefinition = definition }, sources);
+
+    public static async Task<(EtlDataTableCollection Targets, IList<StepResult> Results)> Run(EtlContext context, params EtlDataTable[] sources)
     {
         var sourceTables = new EtlDataTableCollection();
         sourceTables.AddRange(sources);
         var targets = new EtlDataTableCollection();
-        var etl = EtlFactory.Create(new EtlDataTableCollectionContext(sourceTables), new EtlDataTableCollectionContext(targets), definition);
+        context.Source = new EtlDataTableCollectionContext(sourceTables);
+        context.Target = new EtlDataTableCollectionContext(targets);
+        var etl = EtlFactory.Create(context);
         try
         {
             await etl.ExtractAsync();
@@ -57,5 +62,27 @@ internal static class Sandbox
         var definition = new EtlDefinition();
         foreach (var step in steps) definition.Steps.Add(step);
         return definition;
+    }
+}
+
+/// <summary>
+/// A caller's debugger that keeps what it is told.
+/// </summary>
+internal class RecordingDebugger : Calsafen.ETL.Lib.Etl.Debugging.IDebugger
+{
+    public List<string> Messages { get; } = [];
+
+    public Task Log(string message, Calsafen.ETL.Lib.Etl.Debugging.Importance importance = Calsafen.ETL.Lib.Etl.Debugging.Importance.Information)
+    {
+        Messages.Add(message);
+        return Task.CompletedTask;
+    }
+
+    public bool Verbose { get; set; }
+
+    public bool Debug { get; set; }
+
+    public void WaitOne()
+    {
     }
 }

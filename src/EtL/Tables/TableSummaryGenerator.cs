@@ -52,8 +52,8 @@ public class TableSummaryGenerator {
 			return default;
 		}
 
-		// A missing table returns default, a null string and null result, rather than throwing.
-		if(!await this.databaseManager.TableExists(tableName).ConfigureAwait(false)) {
+		// A missing table or view returns default, a null string and null result, rather than throwing.
+		if(!await this.databaseManager.ObjectExists(tableName).ConfigureAwait(false)) {
 			// The table does not exist
 			return default;
 		}
@@ -147,7 +147,7 @@ public class TableSummaryGenerator {
 
 		log.AppendLine();
 		log.Append(">>>> Sources transferred:");
-		if (!result.Sources.Any()) {
+		if (result.Sources is not { Length: > 0 }) {
 			log.Append(" 0 rows");
 		} else {
 			foreach (StepResultTable source in result.Sources) {
@@ -158,7 +158,7 @@ public class TableSummaryGenerator {
 
 		log.AppendLine();
 		log.Append(">>>> Targets generated:");
-		if (!result.Target.Any()) {
+		if (result.Target is not { Length: > 0 }) {
 			log.Append(" 0 rows");
 		} else {
 			foreach (TargetResultTable target in result.Target) {

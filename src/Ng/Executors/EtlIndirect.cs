@@ -184,7 +184,8 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
             _namingConventions,
             new SqliteSqlMacroProcessor(),
             new StepGraphResolver(),
-            new DatabaseSchemaTracker(_sqliteManager!, _namingConventions));
+            new DatabaseSchemaTracker(_sqliteManager!, _namingConventions),
+            _context.Debugger);
 
         // 3. Wire up event forwarding
         EventHandler<TransformationStepStartedEventArgs> stepStartedHandler = OnSandboxStepStarted;
@@ -236,7 +237,7 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
                 targetAdapter);
 
             // 4. Delegate loading
-            await executor.LoadAsync(cancellationToken).ConfigureAwait(false);
+            await executor.LoadAsync(_context.OutputTableMapper ?? (name => name), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
