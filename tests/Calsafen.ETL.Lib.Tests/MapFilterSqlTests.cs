@@ -41,6 +41,10 @@ public class MapFilterSqlTests
         map.Columns.Add(new SwitchColumnMapping { SourceName = "City", TargetName = "Capital", Cases = [new SwitchColumnMapping.Case("Oslo", "yes")], Default = "no" });
         map.Columns.Add(new SimpleColumnMapping("Region", "Town") { Fallback = new FixedColumnMapping("Town", "unknown") });
         map.Columns.Add(new ComplexColumnMapping { SourceNames = ["Name", "City"], TargetName = "Label", Aggregation = new Aggregation(AggregationType.Concat, "-") });
+        map.Columns.Add(new AutoColumnMapping("Row", AutoColumnMappingKind.Number));
+        map.Columns.Add(new AutoColumnMapping("From", AutoColumnMappingKind.TableName));
+        map.Columns.Add(new AutoColumnMapping("Uid", AutoColumnMappingKind.Guid));
+        map.Columns.Add(new AutoColumnMapping("Day", AutoColumnMappingKind.Date));
 
         var (targets, _) = await Run(Define(map), People());
 
@@ -54,6 +58,10 @@ public class MapFilterSqlTests
         Assert.Equal(new object?[] { "yes", "no", "no" }, Column(output, "Capital"));
         Assert.Equal(new object?[] { "unknown", "unknown", "unknown" }, Column(output, "Town"));
         Assert.Equal(new object?[] { "Ann-Oslo", "Bob", "Cid-Rome" }, Column(output, "Label"));
+        Assert.Equal(new object?[] { 1L, 2L, 3L }, Column(output, "Row"));
+        Assert.Equal(new object?[] { "People", "People", "People" }, Column(output, "From"));
+        Assert.Equal(3, Column(output, "Uid").Select(v => Guid.Parse(v!.ToString()!)).Distinct().Count());
+        Assert.Equal(DateTime.Today, Convert.ToDateTime(Column(output, "Day")[0]).Date);
     }
 
     [Fact]
