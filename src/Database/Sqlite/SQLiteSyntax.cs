@@ -172,7 +172,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                             break;
                     }
 
-                    str.AppendLine(join.JoinCondition.ToString(this));
+                    str.AppendLine("ON " + join.JoinCondition.ToString(this));
                 }
             }
 

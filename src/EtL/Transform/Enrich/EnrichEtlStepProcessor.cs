@@ -489,10 +489,12 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
 
             using (var command = Manager.CreateCommand())
             {
+                // The rows just copied to the target leave this table, so only unmatched rows remain.
                 // Empty strings become NULL in the remaining rows, so the next lookup's COALESCE
                 // and the IS NOT NULL filter treat them as unmatched. This UPDATE runs after the
                 // copy to the target, so empty strings already copied there are left as they are.
-                command.CommandText = $"UPDATE {Manager.Syntax.GetEscapedName(targetTable)} SET {escapedColumnEnrich} = nullif({escapedColumnEnrich}, '')";
+                command.CommandText = $"DELETE FROM {Manager.Syntax.GetEscapedName(targetTable)} WHERE {escapedColumnEnrich} IS NOT NULL; " +
+                                      $"UPDATE {Manager.Syntax.GetEscapedName(targetTable)} SET {escapedColumnEnrich} = nullif({escapedColumnEnrich}, '')";
                 if (Debugger != null) await Debugger.Log("Enrich::PrepareLookupTable: " + command.CommandText.Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
                 command.ExecuteNonQuery();
                 return targetTable;

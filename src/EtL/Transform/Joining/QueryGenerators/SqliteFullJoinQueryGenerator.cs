@@ -301,10 +301,11 @@ public class SqliteFullJoinQueryGenerator : JoinQueryGenerator
                 .Distinct().ToArray();
         }
         
-        // Each side is wrapped in a select that adds the constant _Fm marker. The marker is what
-        // q2 and q3 test to find unmatched rows.
-        ISqlToken left = new SqlRaw("SELECT " + new SqlSelect().WithFrom(table1).WithAllColumns().WithColumn(new SqlValue(1).As("_Fm")).ToString(_sqlManager.Syntax) + " FROM " + new SqlName(table1).ToString(_sqlManager.Syntax));
-        ISqlToken right = new SqlRaw("SELECT " + new SqlSelect().WithFrom(table2).WithAllColumns().WithColumn(new SqlValue(2).As("_Fm")).ToString(_sqlManager.Syntax) + " FROM " + new SqlName(table2).ToString(_sqlManager.Syntax));
+        // Each side is wrapped in a select that adds the constant _Fm marker, aliased as its table
+        // so the columns keep their table names. The marker is what q2 and q3 test to find
+        // unmatched rows.
+        ISqlToken left = new SqlRaw("(" + new SqlSelect().WithFrom(table1).WithAllColumns().WithColumn(new SqlValue(1).As("_Fm")).ToString(_sqlManager.Syntax) + ") AS " + new SqlName(table1).ToString(_sqlManager.Syntax));
+        ISqlToken right = new SqlRaw("(" + new SqlSelect().WithFrom(table2).WithAllColumns().WithColumn(new SqlValue(2).As("_Fm")).ToString(_sqlManager.Syntax) + ") AS " + new SqlName(table2).ToString(_sqlManager.Syntax));
 
         // Join keys are emitted separately from each side's own table, so they are removed from
         // the value columns here. Note this Except compares with the default, case-sensitive
