@@ -196,9 +196,9 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Deduplication
 
             //https://stackoverflow.com/questions/780290/optimal-way-to-get-one-random-record-per-group-using-tsql
             ISqlToken innerSelect = new SqlSelect().WithColumns(columnNames).WithColumn(new SqlOperand(new SqlMethod("ROW_NUMBER"), "OVER", new SqlRaw("(PARTITION BY " + new SqlList(deduplicateColumnNames.Cast<ISqlToken>()).ToString(_manager.Syntax) + " ORDER BY " + d + ") AS " + new SqlColumn(tempColumn)))).WithFrom(sourceTable);
-            innerSelect = new SqlRaw("SELECT " + _manager.Syntax.GetEscapedName(tempColumn) + "") + innerSelect + new SqlRaw(" t");
+            innerSelect = new SqlRaw("(" + innerSelect.ToString(_manager.Syntax) + ") " + _manager.Syntax.GetEscapedName(tempColumn));
 
-            innerSelect += new SqlSelect().WithColumns(columnNames).WithFrom(tempColumn).WithCondition(SqlOperands.Equals(new SqlColumn(tempColumn, tempColumn), new SqlValue(1)));
+            innerSelect = new SqlSelect().WithColumns(columnNames).WithFrom(innerSelect).WithCondition(SqlOperands.Equals(new SqlColumn(tempColumn, tempColumn), new SqlValue(1)));
 
             if (_deduplicateStep.PreferVirtualOutput)
                 await _manager.CreateView(targetTable, innerSelect.ToString(_manager.Syntax)).ConfigureAwait(false);

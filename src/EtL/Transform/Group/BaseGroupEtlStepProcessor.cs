@@ -161,32 +161,32 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Group
                         {
                             // The separator defaults to a comma when the aggregation gives no
                             // argument.
-                            statement.WithColumn(new SqlMethod("Concat", new SqlColumn(name), new SqlValue(aggregation?.Argument ?? ",")).As(name));
+                            statement.WithColumn(new SqlMethod("group_concat", new SqlColumn(name), new SqlValue(aggregation?.Argument ?? ",")).As(name));
                             break;
                         }
                         case AggregationType.FirstNonEmpty:
                         {
                             var trimmedColumn = SqlMethods.Iif(SqlMethods.Trim(SqlMethods.Coalesce(new SqlColumn(name), new SqlValue(string.Empty))), new SqlValue(""), new SqlColumn(name));
                             var something = SqlMethods.Char(7);
-                            var ltrimmed = new SqlMethod("Concat", trimmedColumn, something);
-                            var length = new SqlMethod("Len", SqlMethods.LeftTrim(ltrimmed, something), something);
+                            var ltrimmed = new SqlMethod("group_concat", trimmedColumn, something);
+                            var length = new SqlMethod("instr", SqlMethods.LeftTrim(ltrimmed, something), something);
                             statement.WithColumn(new SqlCase()
                                 .Add(new SqlWhen(SqlOperands.Equals(SqlMethods.Count(), new SqlValue(1)), new SqlColumn(name)))
                                 .Add(new SqlWhen(SqlOperands.Equals(SqlMethods.LeftTrim(ltrimmed, something), new SqlValue("")), SqlValues.Null()))
                                 .Add(new SqlWhen(SqlOperands.Equals(length, new SqlValue(0)), SqlMethods.LeftTrim(ltrimmed, something)))
-                                .AddDefault(new SqlMethod("Upper", SqlMethods.LeftTrim(ltrimmed, something), new SqlValue(1), SqlOperands.Minus(length, new SqlValue(1)))).As(name));
+                                .AddDefault(new SqlMethod("substr", SqlMethods.LeftTrim(ltrimmed, something), new SqlValue(1), SqlOperands.Minus(length, new SqlValue(1)))).As(name));
                             break;
                         }
                         case AggregationType.FirstNonNull:
                         case AggregationType.Coalesce:
                         {
                             var something = SqlMethods.Char(7);
-                            var coalesced = new SqlMethod("Concat", SqlMethods.Coalesce(new SqlColumn(name), new SqlValue("")), something);
+                            var coalesced = new SqlMethod("group_concat", SqlMethods.Coalesce(new SqlColumn(name), new SqlValue("")), something);
                             statement.WithColumn(new SqlCase()
                                 .Add(new SqlWhen(SqlOperands.Equals(SqlMethods.Count(), new SqlValue(1)), _manager.Syntax is SqlServerSyntax ? coalesced : (ISqlToken)new SqlColumn(name)))
                                 .Add(new SqlWhen(SqlOperands.Equals(SqlMethods.LeftTrim(coalesced, something), new SqlValue("")), SqlValues.Null()))
-                                .Add(new SqlWhen(SqlOperands.Equals(new SqlMethod("Len", SqlMethods.LeftTrim(coalesced, something), something), new SqlValue(0)), SqlMethods.LeftTrim(coalesced, something)))
-                                .AddDefault(new SqlMethod("Upper", SqlMethods.LeftTrim(coalesced, something), new SqlValue(1), SqlOperands.Minus(new SqlMethod("Len", SqlMethods.LeftTrim(coalesced, something), something), new SqlValue(1)))).As(name)
+                                .Add(new SqlWhen(SqlOperands.Equals(new SqlMethod("instr", SqlMethods.LeftTrim(coalesced, something), something), new SqlValue(0)), SqlMethods.LeftTrim(coalesced, something)))
+                                .AddDefault(new SqlMethod("substr", SqlMethods.LeftTrim(coalesced, something), new SqlValue(1), SqlOperands.Minus(new SqlMethod("instr", SqlMethods.LeftTrim(coalesced, something), something), new SqlValue(1)))).As(name)
                                 );
                             break;
                         }
