@@ -60,7 +60,21 @@ public class ConditionEtlSerializer : BaseEtlSerializer<ICondition>
                 _result["sql"] = sql.Value;
                 break;
             case ComparisonCondition comparison:
-                _result[comparison.Key] = comparison.Value is null ? null : new JValue(comparison.Value);
+                // Written under the "$" operator that Deserialize reads.
+                var _operator = comparison.Operator switch
+                {
+                    ComparisonOperator.Equal => "$eq",
+                    ComparisonOperator.NotEqual => "$ne",
+                    ComparisonOperator.StartsWith => "$st",
+                    ComparisonOperator.EndsWith => "$en",
+                    ComparisonOperator.GreaterThan => "$gt",
+                    ComparisonOperator.LessThan => "$lt",
+                    ComparisonOperator.GreaterThanOrEqual => "$ge",
+                    ComparisonOperator.LessThanOrEqual => "$le",
+                    ComparisonOperator.Contains => "$in",
+                    _ => throw new NotSupportedException(comparison.Operator.ToString())
+                };
+                _result[_operator] = comparison.Value is null ? null : new JValue(comparison.Value);
                 break;
             case NestedCondition nested:
                 var _nestedResult = Serialize(nested.Object);

@@ -142,9 +142,8 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
                             };
                         }
 
-                        // Without column_resolution, the group count column is not passed on, so
-                        // it is dropped for deduplicate actions.
-                        return new DeduplicateGroupAction()
+                        // Without column_resolution, the group count column is still passed on.
+                        return new DeduplicateGroupAction(groupCountColumn)
                         {
                             DefaultAggregation = _aggregationSerializer.Deserialize(jsonObject["default_aggregation"])
                         };

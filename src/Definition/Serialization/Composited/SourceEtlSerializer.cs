@@ -34,7 +34,8 @@ public class SourceEtlSerializer : BaseEtlSerializer<Source.Source>
                 obj[nameof(StepSource.ParentStepId)] = sourceStep.ParentStepId;
                 break;
             case TablesSource sourceTableScan:
-                obj[nameof(TablesSource.Wildcard)] = sourceTableScan.Wildcard;
+                // A table name holding an asterisk reads back as a wildcard source.
+                obj[nameof(TableSource.TableName)] = sourceTableScan.Wildcard;
                 break;
             default:
                 throw new NotSupportedException("Unknown Source: " + input.GetType().Name + " to serialize to JSON");

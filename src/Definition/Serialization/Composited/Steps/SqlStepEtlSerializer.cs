@@ -66,8 +66,8 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited.Steps
                 val["sources"] = (JToken)val2;
             }
 
-            // Target is omitted when the target serializer returns null, yet Deserialize requires
-            // it, so such output does not read back.
+            // Target is omitted when the target serializer returns null, as a step without target
+            // has none to read back.
             JToken val3 = _tableTargetSerializer.Serialize(input.Target);
             if (val3 != null)
             {
@@ -98,7 +98,6 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited.Steps
             string text2 = JsonPropertiesAssertion.IsString("sqlStep." + num.ToString(), val, "description", true);
             string text3 = JsonPropertiesAssertion.IsString("sqlStep." + num.ToString(), val, "query", false);
             Guid? val2 = JsonPropertiesAssertion.IsGuid("sqlStep.", val, "uuid", true);
-            JsonPropertiesAssertion.IsDefined("sqlStep." + num.ToString(), val, "target");
             // Any property outside these eight names fails the whole step.
             JsonPropertiesAssertion.AllKnown("sqlStep." + num.ToString(), val, new string[8] { "id", "name", "description", "type", "sources", "query", "target", "uuid" });
             SqlStep result = new SqlStep
