@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using Calsafen.ETL.Lib.Definition.Steps.Deduplicate;
+using Calsafen.ETL.Lib.Etl.Transform.Deduplication;
 using Calsafen.ETL.Lib.Adapters;
 using Calsafen.ETL.Lib.Database.Naming;
 using Calsafen.ETL.Lib.Definition;
@@ -254,6 +256,11 @@ public class EtlDryRun : IEtlDryRun
         if (step is SplitStep splitStep)
         {
             return new SplitEtlDryRunStepProcessor(splitStep, collection, NamingConventions);
+        }
+
+        if (step is DeduplicateStep deduplicateStep)
+        {
+            return new DeduplicateEtlDryRunStepProcessor(deduplicateStep, collection, NamingConventions);
         }
 
         throw new NotSupportedException();

@@ -1,0 +1,93 @@
+using Calsafen.ETL.Lib.Adapters.Implementation.DataTable;
+using Calsafen.ETL.Lib.Definition.DataTable;
+using Calsafen.ETL.Lib.Definition.Source;
+using Calsafen.ETL.Lib.Definition.Steps.Custom;
+using Calsafen.ETL.Lib.Definition.Steps.Deduplicate;
+using Calsafen.ETL.Lib.Definition.Steps.Deduplicate.Strategies;
+using Calsafen.ETL.Lib.Definition.Steps.Filtering;
+using Calsafen.ETL.Lib.Definition.Steps.Group;
+using Calsafen.ETL.Lib.Definition.Steps.Group.Actions;
+using Calsafen.ETL.Lib.Definition.Steps.Joining;
+using Calsafen.ETL.Lib.Definition.Steps.Mapping;
+using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
+using Calsafen.ETL.Lib.Definition.Validation;
+using Calsafen.ETL.Lib.Etl.DryRun;
+using Calsafen.ETL.Lib.Etl.Merge;
+using Calsafen.ETL.Lib.Etl.TreeShaking;
+using Calsafen.ETL.Lib.Exceptions;
+using static Calsafen.ETL.Lib.Tests.Sandbox;
+
+namespace Calsafen.ETL.Lib.Tests;
+
+public class DefinitionToolsTests
+{
+    [Fact]
+    public async Task Dry_run_gives_each_steps_output_columns()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Mapped" };
+        map.Columns.Add(new SimpleColumnMapping("Id", "Id"));
+        map.Columns.Add(new SimpleColumnMapping("Name", "Name"));
+        var join = new JoinStep(2) { JoinedTables = [new StepSource { ParentStepId = 1 }, new TableSource("Orders")], JoinKeys = ["Id"], Target = "Joined" };
+        var group = new GroupStep(3) { Source = new StepSource { ParentStepId = 2 }, Target = "Grouped", GroupColumns = ["Name"], Action = new RecognizeGroupAction("Key", "Size") };
+        var dedup = new DeduplicateStep(4) { Source = new TableSource("Orders"), Target = "Unique", GroupColumns = ["Id"], Strategy = new SimpleDeduplicationStrategy(DeduplicationStrategyType.Any) };
+        var tables = new EtlDataTableCollection();
+        tables.AddRange([Table("People", ["Id", "Name"], [1L, "Ann"]), Table("Orders", ["Id", "Total"], [1L, 2.5])]);
+
+        var dryRun = new EtlDryRun(Define(map, join, group, dedup));
+        var outputs = new List<EtlDryRunDataTable>();
+        await foreach (var table in dryRun.GetTargetTables(new EtlDataTableDataReaderAdapter(tables), [1, 2, 3, 4])) outputs.Add(table);
+
+        Assert.Equal(4, outputs.Count);
+        EtlDryRunDataTable Output(string target) => outputs.Single(o => o.TableName.EndsWith(target));
+        Assert.Equal(["Id", "Name"], Output("Mapped").Columns.Select(c => c.ColumnName));
+        Assert.Equal(["Id", "Name", "Total"], Output("Joined").Columns.Select(c => c.ColumnName));
+        Assert.Equal(typeof(double), Output("Joined").Columns["Total"]!.DataType.Type);
+        Assert.Equal(["Id", "Name", "Total", "Key", "Size"], Output("Grouped").Columns.Select(c => c.ColumnName));
+        Assert.Equal(["Id", "Total"], Output("Unique").Columns.Select(c => c.ColumnName));
+    }
+
+    [Fact]
+    public void Merge_renumbers_clashing_ids_and_renames_a_clashing_macro()
+    {
+        var first = Define(new SqlStep(1) { Query = "SELECT @{total}(a)", Target = "A" });
+        first.CustomMacroContent = "macro total(x)\n\tx + 1";
+        var secondMap = new MapStep { Id = 2, Sources = [new StepSource { ParentStepId = 1 }], Target = "B", MapRemaining = true };
+        var second = Define(new SqlStep(1) { Query = "SELECT @{total}(b)", Target = "C" }, secondMap);
+        second.CustomMacroContent = "macro total(x)\n\tx * 2";
+
+        var merged = new EtlMerger().Merge(first, second);
+
+        Assert.Equal(3, merged.Steps.Select(s => s.Id).Distinct().Count());
+        var movedSql = merged.Steps.OfType<SqlStep>().Single(s => s.Target!.TableName == "C");
+        var movedMap = merged.Steps.OfType<MapStep>().Single();
+        Assert.Equal(movedSql.Id, ((StepSource)movedMap.Sources[0]).ParentStepId);
+        Assert.Contains("@{total_1}(b)", movedSql.Query);
+        Assert.Contains("macro total_1(x)", merged.CustomMacroContent);
+    }
+
+    [Fact]
+    public void Tree_shaking_by_a_wildcard_target_keeps_exactly_its_ancestors()
+    {
+        var a = new MapStep { Id = 1, Sources = [new TableSource("T")], MapRemaining = true };
+        var b = new MapStep { Id = 2, Sources = [new StepSource { ParentStepId = 1 }], Target = "OutB", MapRemaining = true };
+        var c = new MapStep { Id = 3, Sources = [new TableSource("T")], Target = "Other", MapRemaining = true };
+        var d = new MapStep { Id = 4, Sources = [new StepSource { ParentStepId = 3 }], MapRemaining = true };
+
+        var shaken = TreeShakerFactory.CreateFromTargetTableName(Define(d, c, b, a), "Out*").TreeShake();
+
+        Assert.Equal([1, 2], shaken.Steps.Select(s => s.Id));
+    }
+
+    [Fact]
+    public void Validator_refuses_invalid_steps_with_their_own_message()
+    {
+        var join = new JoinStep(1) { JoinedTables = [new TableSource("A"), new TableSource("B")], Target = "X" };
+        var filter = new FilterStep(2) { Target = "Y" };
+
+        var joinError = Assert.Throws<System.Data.DataException>(() => StepValidator.ThrowIfInvalid(join));
+        var filterError = Assert.ThrowsAny<Exception>(() => StepValidator.ThrowIfInvalid(filter));
+
+        Assert.StartsWith("Keys for joining are not defined on join step", joinError.Message);
+        Assert.Contains("source", filterError.Message, StringComparison.OrdinalIgnoreCase);
+    }
+}
