@@ -423,9 +423,9 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
         databaseContext switch
         {
             SqlServerDatabaseContext sqlServer
-                => new SqlServerDataReaderAdapter(sqlServer.Connection, true),
+                => new SqlServerDataReaderAdapter(sqlServer.Connection, false),
             MariaDbDatabaseContext mariadb
-                => new MariaDbDataReaderAdapter(mariadb.Connection, true),
+                => new MariaDbDataReaderAdapter(mariadb.Connection, false),
             EtlDataTableCollectionContext dataTable
                 => new EtlDataTableDataReaderAdapter(dataTable.Tables),
             _ => throw new NotSupportedException(
@@ -440,9 +440,9 @@ public class EtlIndirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepNotifica
         databaseContext switch
         {
             SqlServerDatabaseContext sqlServer
-                => new SqlServerDataWriterAdapter(sqlServer.Connection, writingMode),
+                => new SqlServerDataWriterAdapter(sqlServer.Connection, writingMode, false),
             MariaDbDatabaseContext mariadb
-                => new MariaDbDataWriterAdapter(mariadb.Connection, writingMode),
+                => new MariaDbDataWriterAdapter(mariadb.Connection, writingMode, false),
             EtlDataTableCollectionContext dataTable
                 => new EtlDataTableDataWriterAdapter(dataTable.Tables),
             _ => throw new NotSupportedException(

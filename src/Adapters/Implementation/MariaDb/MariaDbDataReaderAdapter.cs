@@ -186,7 +186,9 @@ public class MariaDbDataReaderAdapter : IDataReaderAdapter
         try
         {
             command = _connection.CreateCommand();
-            command.CommandText = $"SHOW TABLES LIKE {Syntax.MariaDb.GetEscapedString(tableName)}";
+            // A parameter, since SHOW TABLES LIKE takes no N'' literal.
+            command.CommandText = "SHOW TABLES LIKE @tableName";
+            command.Parameters.AddWithValue("@tableName", tableName);
 
             // When no positive timeout is set, the command keeps its default timeout instead of
             // being set to 0 as in GetTableNames.

@@ -116,7 +116,7 @@ namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb
                         var rowsPerCommand = 0;
                         var rowsPerBatch = 0;
                         
-                        var commandHeader = $"INSERT INTO {Syntax.MariaDb.GetEscapedName(tableName)}";
+                        var commandHeader = $"INSERT INTO {Syntax.MariaDb.GetEscapedName(tableName)} VALUES";
                         var commandText = new StringBuilder();
                         commandText.AppendLine(commandHeader);
                         var indexRow = 0;
@@ -146,7 +146,7 @@ namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb
                             // 70 INSERT statements separated by a blank line.
                             if (rowsPerBatch >= MaximumRowsByBatch)
                             {
-                                commandText.AppendLine("");
+                                commandText.AppendLine(";");
                                 commandText.AppendLine(commandHeader);
                                 rowsPerBatch = 0;
                             }
