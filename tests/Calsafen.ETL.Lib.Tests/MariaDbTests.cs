@@ -117,6 +117,9 @@ public class MariaDbTests
             "INSERT INTO kinds VALUES (7, 12.50, 'Þórður Ærø', '2024-05-06 07:08:09', NULL)");
         var tables = new EtlDataTableCollection();
         var reader = new MariaDbDataReaderAdapter(connection, false);
+        Assert.Equal(["kinds"], await reader.GetTableNames("kin%"));
+        var missing = await Assert.ThrowsAsync<MySqlException>(() => reader.ReadRows("no_such_table"));
+        Assert.Contains("no_such_table", missing.Message);
 
         using var rows = await reader.ReadRows("kinds");
         await new EtlDataTableDataWriterAdapter(tables).Write("kinds", rows);
@@ -127,6 +130,5 @@ public class MariaDbTests
         Assert.Equal("Þórður Ærø", row["Name"]);
         Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), row["At"]);
         Assert.Null(row["Note"]);
-        await Assert.ThrowsAnyAsync<Exception>(() => reader.ReadRows("no_such_table"));
     }
 }

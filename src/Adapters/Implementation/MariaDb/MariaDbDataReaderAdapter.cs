@@ -131,7 +131,8 @@ public class MariaDbDataReaderAdapter : IDataReaderAdapter
             // character.
             if (wildcard != null)
             {
-                command.CommandText = command.CommandText + " LIKE " + new SqlValue(wildcard).ToString(Syntax.MariaDb);
+                command.CommandText = command.CommandText + " LIKE @wildcard";
+                command.Parameters.AddWithValue("@wildcard", wildcard);
             }
 
             if (CommandTimeout.TotalSeconds > 0)
