@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -47,7 +48,9 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
         }
         // The ordinal comparison of full connection strings is the only same-database check, so
         // two strings naming one database in different forms are rejected.
-        if (!string.Equals(sqlServerDirectContext.Connection.ConnectionString, sqlServerDirectContext2.Connection.ConnectionString))
+        // Compared after normalising, as EtlFactory compares them, so key order and spacing do not
+        // matter.
+        if (!string.Equals(new SqlConnectionStringBuilder(sqlServerDirectContext.Connection.ConnectionString).ToString(), new SqlConnectionStringBuilder(sqlServerDirectContext2.Connection.ConnectionString).ToString()))
         {
             throw new ArgumentException("Source and target must be the same database.");
         }
