@@ -25,9 +25,9 @@ namespace Calsafen.ETL.Lib.Etl
         {
             try
             {
-                if (dbConnection != null)
+                if (_tmpSqliteManager != null)
                 {
-                    await using var cmd = dbConnection.CreateCommand();
+                    await using var cmd = _tmpSqliteManager.CreateCommand();
                     // TRUNCATE copies the write-ahead log back into the main database file and
                     // empties the log, so no pending pages remain once the connection closes.
                     cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
@@ -42,24 +42,24 @@ namespace Calsafen.ETL.Lib.Etl
                 }
                 else
                 {
-                    dataWriter?.Dispose();
+                    (dataWriter as IDisposable)?.Dispose();
                 }
 
-                if (dbConnection != null)
+                if (_tmpSqliteManager != null)
                 {
-                    await dbConnection.DisposeAsync().ConfigureAwait(false);
+                    await _tmpSqliteManager.DisposeAsync().ConfigureAwait(false);
                 }
 
                 // Waits until the file is no longer held open, so later use of the path does not
                 // fail on a lingering handle.
-                if (dbFilePath != null && File.Exists(dbFilePath))
+                if (tmpDbPath != null && File.Exists(tmpDbPath))
                 {
-                    await Misc.WaitForFileAvailabilityAsync(dbFilePath).ConfigureAwait(false);
+                    await Misc.WaitForFileAvailabilityAsync(tmpDbPath).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
             {
-                await this.LogDebugInfo("Error while cleaning temporary data! " + Environment.NewLine + ex, Debugging.Importance.Warning).ConfigureAwait(false);
+                await this.LogAsync("Error while cleaning temporary data! " + Environment.NewLine + ex, Debugging.Importance.Warning).ConfigureAwait(false);
             }
         }
 
@@ -74,47 +74,47 @@ namespace Calsafen.ETL.Lib.Etl
 
             try
             {
-                await this.LogDebugInfo("", Information);
+                await this.LogAsync("", Information);
 
-                await this.LogDebugInfo("Starting dry run", Information);
+                await this.LogAsync("Starting dry run", Information);
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var etlDryRun = new DryRun.EtlDryRun(this.Definition, null, null);
+                var etlDryRun = new DryRun.EtlDryRun(this.etlDefinition, null, null);
                 // Materialized once because stepIds is read twice below and may be a single-pass
                 // sequence.
                 var stepIdsArray = stepIds.ToArray();
-                var dataTables = stepIdsArray.Any() ? etlDryRun.GetSourceTables(dataReader, stepIdsArray, cancellationToken) : etlDryRun.GetSourceTables(dataReader, this.Definition.Steps, cancellationToken);
-                var targetCreateTableSqls = stepIdsArray.Any() ? etlDryRun.GetTargetTables(dataReader, stepIdsArray, cancellationToken) : etlDryRun.GetTargetTables(dataReader, this.Definition.Steps, cancellationToken);
+                var dataTables = stepIdsArray.Any() ? etlDryRun.GetSourceTables(dataReader, stepIdsArray, cancellationToken) : etlDryRun.GetSourceTables(dataReader, this.etlDefinition.Steps, cancellationToken);
+                var targetCreateTableSqls = stepIdsArray.Any() ? etlDryRun.GetTargetTables(dataReader, stepIdsArray, cancellationToken) : etlDryRun.GetTargetTables(dataReader, this.etlDefinition.Steps, cancellationToken);
 
                 await foreach (var dataTable in dataTables.ConfigureAwait(false))
                 {
-                    await this.LogDebugInfo($"\t\t\t{dataTable.TableName}", Information);
+                    await this.LogAsync($"\t\t\t{dataTable.TableName}", Information);
                     foreach (var c in dataTable.Columns)
-                        await this.LogDebugInfo($"\t\t\t\t{c.ColumnName} ({c.DataType})", Technical);
+                        await this.LogAsync($"\t\t\t\t{c.ColumnName} ({c.DataType})", Technical);
                 }
 
-                await this.LogDebugInfo("", Technical);
+                await this.LogAsync("", Technical);
                 await foreach (var t in targetCreateTableSqls.ConfigureAwait(false))
                 {
                     // Temporary tables are listed without outputTablePrefix; only persistent
                     // targets get it.
                     if (t.IsTemporary)
-                        await this.LogDebugInfo($"\t\t\t{t.TableName}", Information);
+                        await this.LogAsync($"\t\t\t{t.TableName}", Information);
                     else
-                        await this.LogDebugInfo($"\t\t\t{outputTablePrefix}{t.TableName}", Information);
+                        await this.LogAsync($"\t\t\t{outputTablePrefix}{t.TableName}", Information);
 
                     foreach (var c in t.Columns)
-                        await this.LogDebugInfo($"\t\t\t\t{c.ColumnName} ({c.DataType})", Information);
+                        await this.LogAsync($"\t\t\t\t{c.ColumnName} ({c.DataType})", Information);
                 }
 
-                await this.LogDebugInfo("", Success);
+                await this.LogAsync("", Success);
 
             }
             finally
             {
                 // Runs in finally, so the elapsed time is logged even on cancellation or failure.
-                await this.LogDebugInfo($"Dry run finished. Elapsed time: {stopwatch.Elapsed}", Information);
+                await this.LogAsync($"Dry run finished. Elapsed time: {stopwatch.Elapsed}", Information);
                 stopwatch.Stop();
             }
         }

@@ -15,7 +15,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
     {
         // Initialization runs only once; later calls return without touching the existing
         // connection or file.
-        if (_sandboxSQliteConnection == null)
+        if (_tmpSqliteManager == null)
         {
             // setting new database file
             var file = new FileInfo(GetTempDatabasePath());
@@ -49,23 +49,23 @@ public partial class Etl : IDisposable, IAsyncDisposable
 
             connection.Open();
 
-            this._sandboxSQliteConnection = SqliteManager.InitConnection(connection, false, this.Debugger);
-            this._databaseSchemaTracker = new DatabaseSchemaTracker(this._sandboxSQliteConnection, _defaultSchemaName);
+            this._tmpSqliteManager = SqliteManager.From(connection, false, this.Debugger);
+            this.schemaTracker = new DatabaseSchemaTracker(this._tmpSqliteManager, NamingConventions);
 
             //INIT PRAGMAS
-            await using (var initializeCommand = this._sandboxSQliteConnection.CreateCommand())
+            await using (var initializeCommand = this._tmpSqliteManager.CreateCommand())
             {
                 initializeCommand.CommandText = "PRAGMA cache = shared";
                 await initializeCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            await using (var initializeCommand = this._sandboxSQliteConnection.CreateCommand())
+            await using (var initializeCommand = this._tmpSqliteManager.CreateCommand())
             {
                 initializeCommand.CommandText = "PRAGMA journal_mode = WAL";
                 await initializeCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            await using (var initializeCommand = this._sandboxSQliteConnection.CreateCommand())
+            await using (var initializeCommand = this._tmpSqliteManager.CreateCommand())
             {
                 // A crash can corrupt the file with syncing off, which is tolerable only because
                 // the file is rebuilt on each run.
@@ -73,7 +73,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
                 await initializeCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            await using (var initializeCommand = this._sandboxSQliteConnection.CreateCommand())
+            await using (var initializeCommand = this._tmpSqliteManager.CreateCommand())
             {
                 // SQLite applies page_size only before the first table is written, so this must
                 // stay ahead of any schema creation.

@@ -33,10 +33,10 @@ public partial class Etl : IDisposable, IAsyncDisposable
             await LogAsync("", Debugging.Importance.Information);
             await LogAsync("Process started.", Debugging.Importance.Information);
 
-            var sources = etlDefinition.Steps.SelectMany(step => step.Sources);
+            var sources = etlDefinition.Steps.SelectMany(step => step.EnumerateDependencies());
 
             cancellationToken.ThrowIfCancellationRequested();
-            var tablesReader = new DataReaderAdapterTableNamesReader(dataReader, ConnectionProvider);
+            var tablesReader = new DataReaderAdapterTableNamesReader(dataReader, NamingConventions);
             // Table names are matched ignoring case, so names that differ only in case from the
             // definition still match.
             var existingTables = new HashSet<string>(await tablesReader.FindTables(null, cancellationToken).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase);
@@ -128,23 +128,23 @@ public partial class Etl : IDisposable, IAsyncDisposable
                                     // reader's state after the first read.
                                     if (targetDataTable == null)
                                     {
-                                        targetDataTable = await destinationConnection.CreateTable(tableName, tableRows, cancellationToken).ConfigureAwait(false);
+                                        targetDataTable = await _tmpSqliteManager.CreateTable(tableName, tableRows, cancellationToken).ConfigureAwait(false);
                                     }
 
                                     cancellationToken.ThrowIfCancellationRequested();
 
                                     var row = tableRows.CurrentRow;
-                                    (command, sandboxTransaction) = await destinationConnection.InsertRow(targetTable, row, command, sandboxTransaction, cancellationToken).ConfigureAwait(false);
+                                    (command, sandboxTransaction) = await _tmpSqliteManager.InsertRow(targetTable, row, command, sandboxTransaction, cancellationToken).ConfigureAwait(false);
                                 }
 
                                 // An empty source table still gets created in the sandbox, so its
                                 // schema is registered even with no rows.
                                 if (targetDataTable == null)
                                 {
-                                    targetDataTable = await destinationConnection.CreateTable(tableName, tableRows, cancellationToken).ConfigureAwait(false);
+                                    targetDataTable = await _tmpSqliteManager.CreateTable(tableName, tableRows, cancellationToken).ConfigureAwait(false);
                                 }
 
-                                destinationTables.SetSchema(targetDataTable);
+                                schemaTracker.SetSchema(targetDataTable);
 
                                 // The commit happens only after the schema is registered, so a
                                 // failure in SetSchema rolls the rows back too.
@@ -177,11 +177,11 @@ public partial class Etl : IDisposable, IAsyncDisposable
                     {
                         if (sandboxTransaction != null)
                         {
-                            await sandboxTransaction.DisposeAsync().ConfigureAwait(false);
+                            await ((IAsyncDisposable)sandboxTransaction).DisposeAsync().ConfigureAwait(false);
                         }
                         else
                         {
-                            sandboxTransaction?.Dispose();
+                            ((IDisposable?)sandboxTransaction)?.Dispose();
                         }
                     }
                 }

@@ -29,16 +29,16 @@ namespace Calsafen.ETL.Lib.Etl
         {
             // A step without a target table has nothing to preview, so the caller gets null rather
             // than an empty text.
-            string tableName = definitionAnalyzer.GetTargetTableName(targetStep);
+            string tableName = NamingConventions.GetTargetTableName(targetStep);
             if (string.IsNullOrEmpty(tableName))
                 return null;
 
             // The table may not exist yet in the temporary database, for example before the step
             // has run. This case also returns null.
-            if (!await tempDatabase.TableExists(tableName))
+            if (!await _tmpSqliteManager.TableExists(tableName))
                 return null;
 
-            await using (SqliteCommand command = tempDatabase.CreateCommand())
+            await using (SqliteCommand command = _tmpSqliteManager.CreateCommand())
             {
                 SqlSelect select = new SqlSelect();
                 select.SelectColumns.Add(SqlValues.Star());
@@ -46,7 +46,7 @@ namespace Calsafen.ETL.Lib.Etl
                 // This caps the sample at the requested row count. The total is read separately by
                 // the count query further down.
                 select.MaxItems = rows;
-                command.CommandText = select.ToString(tempDatabase.Syntax);
+                command.CommandText = select.ToString(_tmpSqliteManager.Syntax);
                 if (Debugger != null)
                     await Debugger.Log("SQL: " + command.CommandText.Replace("\n", " "), Importance.Trace).ConfigureAwait(false);
 
@@ -54,7 +54,7 @@ namespace Calsafen.ETL.Lib.Etl
                 {
                     // Headers come from the table's column list, not from the reader. Each column
                     // name is then used to look up its value by name in every row.
-                    string[] columns = await tempDatabase.GetColumnNames(tableName, default).ConfigureAwait(false);
+                    string[] columns = await _tmpSqliteManager.GetColumnNames(tableName, default).ConfigureAwait(false);
                     StringBuilder sb = new StringBuilder();
                     sb.Append("Table: " + tableName);
                     sb.AppendLine();
@@ -118,12 +118,12 @@ namespace Calsafen.ETL.Lib.Etl
 
                     // A separate COUNT query gives the full table size. It is needed because the
                     // reader above only saw the capped sample.
-                    await using (SqliteCommand countCommand = tempDatabase.CreateCommand())
+                    await using (SqliteCommand countCommand = _tmpSqliteManager.CreateCommand())
                     {
                         SqlSelect countSelect = new SqlSelect();
                         countSelect.SelectColumns.Add(SqlMethods.Count());
                         countSelect.From = new SqlName(tableName);
-                        countCommand.CommandText = countSelect.ToString(tempDatabase.Syntax);
+                        countCommand.CommandText = countSelect.ToString(_tmpSqliteManager.Syntax);
                         if (Debugger != null)
                             await Debugger.Log("SQL: " + countCommand.CommandText.Replace("\n", " "), Importance.Trace).ConfigureAwait(false);
 

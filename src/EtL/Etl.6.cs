@@ -46,7 +46,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
 
         // Wrapping the reporter means progress reports also follow the internal token, so they are
         // affected once a failing step cancels the group.
-        progress = new EtlProgressWithCancellation(progress, token);
+        progress = new CancellableProgress(progress, token);
         progress.Report(new EtlProgress(0, Labels.EtlLoadStarted));
         // The definition is loaded before the stopwatch starts, so the elapsed time logged below
         // does not include loading.
@@ -58,7 +58,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
         try
         {
             // Load custom sql macros
-            string customMacroPath = ETLContext.CustomMacroPath;
+            string customMacroPath = etlDefinition.CustomMacroPath;
             // An explicit path that does not exist is skipped without an error. Macros from the
             // file are added before inline content macros.
             if (!string.IsNullOrEmpty(customMacroPath) && File.Exists(customMacroPath))
@@ -71,7 +71,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
                 }
             }
 
-            string customMacroContent = ETLContext.CustomMacroContent;
+            string customMacroContent = etlDefinition.CustomMacroContent;
             if (!string.IsNullOrWhiteSpace(customMacroContent))
             {
                 foreach (Macro macro in new MacroTextParser().Parse(customMacroContent))
@@ -85,18 +85,18 @@ public partial class Etl : IDisposable, IAsyncDisposable
             await LogAsync(Labels.EtlLoadCleanupStarted).ConfigureAwait(false);
             await LogAsync(Labels.EtlLoadStatsStarted).ConfigureAwait(false);
 
-            int totalSteps = ETLContext.Steps.Count;
+            int totalSteps = etlDefinition.Steps.Count;
             int processedSteps = 0;
 
             // This runs before graph resolution so statistics cover every step, whatever order
             // they later run in.
-            this.UpdateDatabaseStatistics(ETLContext.Steps);
+            this.UpdateDatabaseStatistics(etlDefinition.Steps);
 
             // Resolve graph and divide into groups, steps in each group can be performed in parallel
-            List<IList<IStep>> orderedSteps = GraphResolver.GetOrderedSteps(ETLContext.Steps).ToList();
+            List<IList<IStep>> orderedSteps = GraphResolver.GetOrderedSteps(etlDefinition.Steps).ToList();
 
             // Load cleanup module
-            SqliteEtlDatabaseCleanup sqliteEtlDatabaseCleanup = new SqliteEtlDatabaseCleanup(sqliteManager, namingConventions, orderedSteps.SelectMany(s => s).ToList());
+            SqliteEtlDatabaseCleanup sqliteEtlDatabaseCleanup = new SqliteEtlDatabaseCleanup(_tmpSqliteManager, NamingConventions, orderedSteps.SelectMany(s => s).ToList());
 
             foreach (IList<IStep> stepGroup in orderedSteps)
             {
@@ -112,7 +112,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
                     progress.Report(new EtlProgress((int)(100.0 * processedSteps / totalSteps), $"Performing processing step '{stepGroup[0].Name ?? string.Empty}'"));
 
                     await LogAsync($"Performing processing step '{stepGroup[0].Name ?? string.Empty}'", Importance.Information);
-                    StepResult result = await TransformStep(stepGroup.First(), sqliteEtlDatabaseCleanup, token).ConfigureAwait(false);
+                    StepResult result = await TransformAsync(stepGroup.First(), sqliteEtlDatabaseCleanup, token).ConfigureAwait(false);
 
                     cleanupResults.Add(result);
                     continue;
@@ -138,7 +138,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
                     token.ThrowIfCancellationRequested();
 
                     Interlocked.Increment(ref processedSteps);
-                    progress.Report(new EtlProgress((int)(100d * processedSteps / totalSteps), $"{processedSteps}/{ETLContext.Steps.Count}"));
+                    progress.Report(new EtlProgress((int)(100d * processedSteps / totalSteps), $"{processedSteps}/{etlDefinition.Steps.Count}"));
 
                     // Throttling: once maxParallelism tasks are running, wait for any one to
                     // finish before starting the next. With maxParallelism 1 or less, each step
@@ -181,7 +181,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
                         parallelTasks.Remove(res);
                     }
 
-                    Task<StepResult> transformTask = TransformStep(step, sqliteEtlDatabaseCleanup, token);
+                    Task<StepResult> transformTask = TransformAsync(step, sqliteEtlDatabaseCleanup, token);
                     parallelTasks.Add(transformTask);
                 }
 
@@ -218,7 +218,7 @@ public partial class Etl : IDisposable, IAsyncDisposable
             }
 
             // Drop work tables after all steps are finished
-            await sqliteManager.Cleanup(namingConventions, token).ConfigureAwait(false);
+            await _tmpSqliteManager.Cleanup(NamingConventions, token).ConfigureAwait(false);
 
             await LogAsync("Elt finished successfully", Importance.Success);
         }

@@ -174,7 +174,6 @@ namespace Calsafen.ETL.Lib.Etl
 		}
 
 
-#if ETL_PENDING // written against an API the tree does not have; being joined to the readable parts
 		/// <summary>
 		/// <para>Loads the transformed data from the internal database file using the implementation of the <see cref="IDataWriterAdapter"/> interface to write the result to selected output(s).</para>
 		/// <para>If the <paramref name="includeVerboseTables"/> parameter is set to <see langword="true"/>, all auxiliary and bridge tables will be loaded as well.</para>
@@ -205,6 +204,7 @@ namespace Calsafen.ETL.Lib.Etl
 		public Task LoadAsync(IDataWriterAdapter dataWriter, CancellationToken cancellationToken)
 			=> LoadAsync(dataWriter, false, cancellationToken);
 
+#if KEPT_OUT // written against a reader/writer API the tree does not have; the routed body below runs EtlCore.RunInternalAsync
 		/// <summary>
 		/// <para>Loads the transformed data from the internal database file using the implementation of the <see cref="IDataWriterAdapter"/> interface to write the result to selected output(s).</para>
 		/// <para>If the <paramref name="includeVerboseTables"/> parameter is set to <see langword="true"/>, all auxiliary and bridge tables will be loaded as well.</para>
@@ -279,6 +279,23 @@ namespace Calsafen.ETL.Lib.Etl
 			await LogAsync("Done.", Importance.Success).ConfigureAwait(false);
 			return;
 		}
+#else
+		/// <summary>
+		/// Writes every target of the transformed definition to <paramref name="dataWriter"/>.
+		/// </summary>
+		public async Task LoadAsync(IDataWriterAdapter dataWriter, bool includeVerboseTables = false, CancellationToken cancellationToken = default)
+		{
+			await LogAsync("Writing output...").ConfigureAwait(false);
+
+			if (dataWriter == null)
+				throw new ArgumentException("Parameter has to be set.", nameof(dataWriter));
+
+			this.dataWriter = dataWriter;
+			await RunInternalAsync(dataWriter, includeVerboseTables, cancellationToken).ConfigureAwait(false);
+
+			await LogAsync("Done.", Importance.Success).ConfigureAwait(false);
+		}
+#endif
 
 
 		/// <summary>
@@ -314,6 +331,7 @@ namespace Calsafen.ETL.Lib.Etl
 		public Task ExtractAsync(IDataReaderAdapter dataReader, CancellationToken cancellationToken = default)
 			=> ExtractAsync(dataReader, 0, cancellationToken);
 
+#if KEPT_OUT // written against a reader API the tree does not have; the routed body below runs Etl.4 ProcessDataReader
 		/// <summary>
 		/// Asynchronously loads the data from the data source and performs initial data extraction and transformation.
 		/// </summary>
@@ -401,8 +419,16 @@ namespace Calsafen.ETL.Lib.Etl
 				_tmpSqliteManager.AddRange(sourceTableDefinition, false);
 			}
 		}
+#else
+		/// <summary>
+		/// Copies the referenced source tables into the temporary database.
+		/// </summary>
+		public Task ExtractAsync(IDataReaderAdapter dataReader, int maxSourceRowsPerTable, CancellationToken cancellationToken = default)
+			=> ProcessDataReader(dataReader, maxSourceRowsPerTable, cancellationToken);
+#endif
 
 
+#if KEPT_OUT // written against an API the tree does not have; the routed body below runs Etl.2 RunAsyncDryRun
 		/// <summary>
 		/// Extracts, transforms and loads the data from the tables requested by the set of step IDs determined by the <paramref name="stepIds"/> parameter.
 		/// </summary>
@@ -507,6 +533,14 @@ namespace Calsafen.ETL.Lib.Etl
 
 			await tempEtl.LoadAsync(mem, false, cancellationToken).ConfigureAwait(false);
 		}
+#else
+		/// <summary>
+		/// Reports the source and output tables of the steps <paramref name="stepIds"/> to the
+		/// debugger, without running them.
+		/// </summary>
+		public Task DryRunAsync(IDataReaderAdapter dataReader, IEnumerable<int> stepIds, string? outputTablePrefix = null, CancellationToken cancellationToken = default)
+			=> RunAsyncDryRun(stepIds, dataReader, outputTablePrefix ?? "", cancellationToken);
+#endif
 
 
 		/// <summary>
@@ -550,6 +584,7 @@ namespace Calsafen.ETL.Lib.Etl
 		public Task<IList<StepResult>> TransformAsync(CancellationToken cancellationToken, IProgress<EtlProgress>? progress = null)
 			=> TransformAsync(10, cancellationToken, progress);
 
+#if KEPT_OUT // written against an API the tree does not have; the routed body below runs Etl.6 Run
 		/// <summary>
 		/// Transforms the raw source tables into dimention and fact tables.
 		/// </summary>
@@ -660,8 +695,14 @@ namespace Calsafen.ETL.Lib.Etl
 				}
 			}
 		}
-
+#else
+		/// <summary>
+		/// Runs the steps in dependency order in the temporary database.
+		/// </summary>
+		public Task<IList<StepResult>> TransformAsync(int maxParallelism, CancellationToken cancellationToken, IProgress<EtlProgress>? progress)
+			=> Run(maxParallelism, progress, cancellationToken);
 #endif
+
 		/// <summary>
 		/// Queries required steps for optimal memory throughput.
 		/// </summary>
@@ -690,7 +731,7 @@ namespace Calsafen.ETL.Lib.Etl
 		}
 
 
-#if ETL_PENDING // written against an API the tree does not have; being joined to the readable parts
+#if KEPT_OUT // repeat of EtlCore.TransformAsync(step, cleanup), written against an API the tree does not have
 		/// <summary>
 		/// Executes transformation of the <paramref name="step"/> and cleans up unnecessary tables.
 		/// </summary>

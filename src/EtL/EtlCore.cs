@@ -49,32 +49,32 @@ namespace Calsafen.ETL.Lib.Etl
 
             try
             {
-                await output("", Importance.Information);
-                await output($"---------------------  RUNNING ETL  ---------------------", Importance.Information);
+                await LogAsync("", Importance.Information);
+                await LogAsync($"---------------------  RUNNING ETL  ---------------------", Importance.Information);
                 // Target names are compared case-insensitively, so two steps whose names differ
                 // only in case map to one entry and the later step wins.
                 Dictionary<string, TableTarget> targets = new(StringComparer.OrdinalIgnoreCase);
-                foreach (ITargetStep targetStep in _definition.Steps.OfType<ITargetStep>().Where(s => s.Type != StepType.Select))
+                foreach (ITargetStep targetStep in etlDefinition.Steps.OfType<ITargetStep>().Where(s => s.Type != StepType.Select))
                 {
                     TableTarget target = targetStep.Target;
-                    string targetTableName = _outputTargetNames.GetTargetTableName(targetStep);
+                    string targetTableName = NamingConventions.GetTargetTableName(targetStep);
                     targets[targetTableName] = target;
                 }
 
                 // Export is driven by the staging tables that actually exist with the output
                 // prefix, not by the targets dictionary built above; the executed-step-chains log
                 // shares the prefix and is excluded here.
-                IEnumerable<string> exportedTables = (await _databaseConnectionProvider.GetTableNames(_outputTargetNames.OutputPrefix + "%", cancellationToken).ConfigureAwait(false)).Where(t => t != EtlTemplateTables.ExecutedStepChainsLog);
+                IEnumerable<string> exportedTables = (await _tmpSqliteManager.GetTableNames(NamingConventions.OutputPrefix + "%", cancellationToken).ConfigureAwait(false)).Where(t => t != EtlTemplateTables.ExecutedStepChainsLog);
                 foreach (string table in exportedTables)
                 {
                     // Strips the prefix to recover the target name, e.g. prefix "out_" and table
                     // "out_Orders" give "Orders".
-                    string targetName = table.Remove(0, _outputTargetNames.OutputPrefix.Length);
-                    await output($"Writing {targetName}", Importance.Information);
+                    string targetName = table.Remove(0, NamingConventions.OutputPrefix.Length);
+                    await LogAsync($"Writing {targetName}", Importance.Information);
 
                     using (var enumerator = includeVerboseTables
-                        ? new SqliteDataRowEnumerator(table, _databaseConnectionProvider, _logger)
-                        : new SqliteDataFilteredRowEnumerator(table, _databaseConnectionProvider, _logger, _outputTargetNames))
+                        ? new SqliteDataRowEnumerator(table, _tmpSqliteManager, schemaTracker)
+                        : new SqliteDataFilteredRowEnumerator(table, _tmpSqliteManager, schemaTracker, NamingConventions))
                     {
                         // When PreProcess returns false the table is skipped without calling the
                         // writer; the using block still disposes the enumerator.
@@ -91,7 +91,7 @@ namespace Calsafen.ETL.Lib.Etl
                     }
                 }
 
-                await output("ETL successfully ended", Importance.Success);
+                await LogAsync("ETL successfully ended", Importance.Success);
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ namespace Calsafen.ETL.Lib.Etl
             // Elapsed is read before Stop, so the reported time includes the final output call for
             // the success message but not this line itself; it is written on both the success and
             // the failure path.
-            await output($"Total elapsed: {stopwatch.Elapsed.ToString()}", Importance.Technical);
+            await LogAsync($"Total elapsed: {stopwatch.Elapsed.ToString()}", Importance.Technical);
             stopwatch.Stop();
 
             // A failure anywhere in the export loop is held until timing has been reported, then
@@ -113,14 +113,14 @@ namespace Calsafen.ETL.Lib.Etl
         private async Task<StepResult> TransformAsync(IStep step, EtlDatabaseCleanup cleanup, CancellationToken cancellationToken)
         {
             TransformationStepStarted?.Invoke(this, new TransformationStepStartedEventArgs(step));
-            await output($"Transforming step: {step?.ToString()}", Importance.Information).ConfigureAwait(false);
+            await LogAsync($"Transforming step: {step?.ToString()}", Importance.Information).ConfigureAwait(false);
             // When a debugger is attached, each step blocks here until it is released, before the
             // required tables are checked.
             Debugger?.WaitOne();
 
             // Every table the step needs must already exist; otherwise the step fails before a
             // processor is built or any cleanup runs.
-            string[] missingTables = await new DatabaseTableNamesReader(_databaseConnectionProvider, _outputTargetNames).GetMissingRequiredTables(step, cancellationToken).ConfigureAwait(false);
+            string[] missingTables = await new DatabaseTableNamesReader(_tmpSqliteManager, NamingConventions).GetMissingRequiredTables(step, cancellationToken).ConfigureAwait(false);
             if (missingTables.Any())
             {
                 throw new InvalidOperationException("Missing required tables. Unable to process step: " + string.Join(", ", missingTables));
@@ -128,14 +128,14 @@ namespace Calsafen.ETL.Lib.Etl
 
             IEtlStepProcessor processor = step.Type switch
             {
-                StepType.Map => new SqliteMapEtlStepProcessor((MapStep)step, _databaseConnectionProvider, SqlMacroProcessor, _outputTargetNames, _logger, Debugger),
-                StepType.Filter => new SqliteFilterEtlStepProcessor((FilterStep)step, _databaseConnectionProvider, _outputTargetNames, _logger),
-                StepType.Join => new SqliteJoinEtlStepProcessor((JoinStep)step, _databaseConnectionProvider, _outputTargetNames, _logger, Debugger),
-                StepType.Deduplicate => new SqliteDeduplicateEtlStepProcessor((DeduplicateStep)step, _databaseConnectionProvider, _outputTargetNames, _logger, Debugger),
-                StepType.Group => new SqliteGroupEtlStepProcessor((GroupStep)step, _databaseConnectionProvider, _outputTargetNames, _logger, Debugger),
-                StepType.Sql => new SqliteCustomQueryEtlStepProcessor((Definition.Steps.Custom.SqlStep)step, _databaseConnectionProvider, _outputTargetNames),
-                StepType.Enrich => new SqliteEnrichEtlStepProcessor((EnrichStep)step, _databaseConnectionProvider, SqlMacroProcessor, _outputTargetNames, _logger, Debugger),
-                StepType.Split => new SqliteSplitEtlStepProcessor((SplitStep)step, _databaseConnectionProvider, _outputTargetNames, _logger, Debugger),
+                StepType.Map => new SqliteMapEtlStepProcessor((MapStep)step, _tmpSqliteManager, SqlMacroProcessor, NamingConventions, schemaTracker, Debugger),
+                StepType.Filter => new SqliteFilterEtlStepProcessor((FilterStep)step, _tmpSqliteManager, NamingConventions, schemaTracker),
+                StepType.Join => new SqliteJoinEtlStepProcessor((JoinStep)step, _tmpSqliteManager, NamingConventions, schemaTracker, Debugger),
+                StepType.Deduplicate => new SqlServerDeduplicateEtlStepProcessor((DeduplicateStep)step, _tmpSqliteManager, NamingConventions, schemaTracker),
+                StepType.Group => new SqliteGroupEtlStepProcessor((GroupStep)step, _tmpSqliteManager, NamingConventions, schemaTracker, Debugger),
+                StepType.Sql => new SqliteCustomQueryEtlStepProcessor((Definition.Steps.Custom.SqlStep)step, _tmpSqliteManager, NamingConventions),
+                StepType.Enrich => new SqliteEnrichEtlStepProcessor((EnrichStep)step, _tmpSqliteManager, SqlMacroProcessor, NamingConventions, schemaTracker, Debugger),
+                StepType.Split => new SqliteSplitEtlStepProcessor((SplitStep)step, _tmpSqliteManager, NamingConventions, schemaTracker, Debugger),
                 _ => throw new NotSupportedException()
             };
 
@@ -155,9 +155,9 @@ namespace Calsafen.ETL.Lib.Etl
             catch (EtlStepException ex)
             {
                 if (Debugger?.Verbose == true)
-                    await output(ex.ToString(), Importance.Critical);
+                    await LogAsync(ex.ToString(), Importance.Critical);
                 else
-                    await output(ex.Message, Importance.Critical);
+                    await LogAsync(ex.Message, Importance.Critical);
 
                 // Step exceptions are rethrown as they are, so they are not wrapped twice.
                 ExceptionDispatchInfo.Capture(ex).Throw();
@@ -168,9 +168,9 @@ namespace Calsafen.ETL.Lib.Etl
             catch (Exception e)
             {
                 if (Debugger?.Verbose == true)
-                    await output(e.ToString(), Importance.Critical);
+                    await LogAsync(e.ToString(), Importance.Critical);
                 else
-                    await output(e.Message, Importance.Critical);
+                    await LogAsync(e.Message, Importance.Critical);
 
                 // Any other failure is wrapped so the caller receives the step that failed.
                 throw new EtlStepException(step, e);
@@ -182,9 +182,9 @@ namespace Calsafen.ETL.Lib.Etl
             {
                 // With a debugger attached, an inspection query for the result (with argument 3)
                 // is printed when it is not empty.
-                string query = await onInspectQueryNeeded(step, result, 3).ConfigureAwait(false);
+                string query = await DumpTargetTableAsync(step, 3, result).ConfigureAwait(false);
                 if (!string.IsNullOrEmpty(query))
-                    await output(query, Importance.Technical).ConfigureAwait(false);
+                    await LogAsync(query, Importance.Technical).ConfigureAwait(false);
             }
 
             return result;

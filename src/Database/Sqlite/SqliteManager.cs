@@ -626,10 +626,10 @@ Commit;";
     public async Task RemoveColumns(string tableName, IEnumerable<string> removedColumns,
         CancellationToken cancellationToken = default)
     {
-        using var command = CreateCommand();
-        command.AddEnumerableParameters("column", removedColumns, out var whereClauses);
-        command.CommandText = $"DELETE FROM {Syntax.GetEscapedName(tableName)} WHERE {whereClauses}";
-        await command.ExecuteNonQueryAsync(cancellationToken);
+        foreach (var column in removedColumns)
+            await CreateCommand().ExecuteNonQueryAsync(
+                $"ALTER TABLE {Syntax.GetEscapedName(tableName)} DROP COLUMN {Syntax.GetEscapedName(column)}",
+                cancellationToken);
     }
 
     public void Dispose()

@@ -13,6 +13,10 @@ namespace Calsafen.ETL.Lib.Definition.Steps
         Sql,
         Deduplicate,
         Enrich,
-        Split
+        Split,
+        /// <summary>
+        /// A step that only reads; its output is never loaded.
+        /// </summary>
+        Select
     }
 }
