@@ -539,7 +539,13 @@ namespace Calsafen.ETL.Lib.Etl
 		/// debugger, without running them.
 		/// </summary>
 		public Task DryRunAsync(IDataReaderAdapter dataReader, IEnumerable<int> stepIds, string? outputTablePrefix = null, CancellationToken cancellationToken = default)
-			=> RunAsyncDryRun(stepIds, dataReader, outputTablePrefix ?? "", cancellationToken);
+		{
+			int[] missingStepIds = stepIds.Where(stepId => etlDefinition.Steps.All(s => s.Id != stepId)).ToArray();
+			if (missingStepIds.Any())
+				throw new ArgumentException($"Can't build a dataset for a step ID that hasn't been specified in the target ETL ({missingStepIds[0]}).", nameof(stepIds));
+
+			return RunAsyncDryRun(stepIds, dataReader, outputTablePrefix ?? "", cancellationToken);
+		}
 #endif
 
 

@@ -299,11 +299,10 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         int take = -1,
         CancellationToken cancellationToken = default)
     {
-        // With columns null all columns are copied; the target must already exist with a matching
-        // column order. take of -1 means no LIMIT; orderDescending applies only to the last ORDER
-        // BY column.
+        // With columns null all columns are copied into the new target table. take of -1 means no
+        // LIMIT; orderDescending applies only to the last ORDER BY column.
         await CreateCommand().ExecuteNonQueryAsync(
-            $"INSERT INTO {Syntax.GetEscapedName(to)} SELECT " + (columns != null
+            $"CREATE TABLE {Syntax.GetEscapedName(to)} AS SELECT " + (columns != null
                 ? string.Join(',', columns.Select(c => Syntax.GetEscapedName(c)))
                 : "*") +
             $" FROM {

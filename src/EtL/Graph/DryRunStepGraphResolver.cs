@@ -33,7 +33,7 @@ public class DryRunStepGraphResolver : IStepGraphResolver {
             // in turn.
             for (var i = 0; i < chainSteps.Count; i++) {
                 resolvedStepIds.Add(chainSteps[i].Id);
-                foreach (var s in GetChain(chainSteps[i], resolvedStepIds)) {
+                foreach (var s in GetParentSteps(chainSteps[i])) {
                     // Membership is checked by step equality, while resolution is tracked by id.
                     if (!chainSteps.Contains(s)) {
                         chainSteps.Add(s);
@@ -50,6 +50,15 @@ public class DryRunStepGraphResolver : IStepGraphResolver {
     /// Yields the step only when all its step sources have ids in the resolved set; a single-source
     /// step whose source is neither a step nor a table source yields nothing.
     /// </summary>
+    /// <summary>
+    /// The steps of the definition that a step reads from, so a requested step brings its
+    /// ancestors along.
+    /// </summary>
+    private IEnumerable<IStep> GetParentSteps(IStep step)
+        => step.EnumerateDependencies().OfType<StepSource>()
+            .Select(source => _requiredSteps.FirstOrDefault(s => s.Id == source.ParentStepId))
+            .OfType<IStep>();
+
     private static IEnumerable<IStep> GetChain(IStep step, ICollection<int> resolvedStepIds) {
         if (step is EnrichStep es) {
             if (es.Source is StepSource es1 && !resolvedStepIds.Contains(es1.ParentStepId))
