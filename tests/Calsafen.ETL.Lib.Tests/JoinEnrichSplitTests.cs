@@ -43,6 +43,23 @@ public class JoinEnrichSplitTests
     }
 
     [Fact]
+    public async Task Join_of_three_tables_on_two_keys_matches_all_keys_and_legacy_outer_is_refused()
+    {
+        var a = Table("A", ["K1", "K2", "X"], [1L, 1L, "a11"], [1L, 2L, "a12"]);
+        var b = Table("B", ["K1", "K2", "Y"], [1L, 1L, "b11"], [1L, 2L, "b12"]);
+        var c = Table("C", ["K1", "K2", "Z"], [1L, 2L, "c12"]);
+        var join = new JoinStep(1) { JoinedTables = [new TableSource("A"), new TableSource("B"), new TableSource("C")], JoinKeys = ["K1", "K2"], Strategy = JoinStrategy.Inner, Target = "Out" };
+
+        var (targets, _) = await Run(Define(join), a, b, c);
+
+        Assert.Equal(new object?[] { "a12" }, Column(targets["Out"]!, "X"));
+        Assert.Equal(new object?[] { "b12" }, Column(targets["Out"]!, "Y"));
+        join.Strategy = JoinStrategy.LegacyOuter;
+        var refused = await Assert.ThrowsAsync<Calsafen.ETL.Lib.Exceptions.EtlStepException>(() => Run(Define(join), a, b, c));
+        Assert.IsType<NotSupportedException>(refused.InnerException);
+    }
+
+    [Fact]
     public async Task Join_on_a_key_that_a_table_lacks_is_refused()
     {
         var join = Join(JoinStrategy.Inner);
