@@ -82,4 +82,36 @@ public class GroupDeduplicateTests
 
         Assert.Equal(3, targets["Out"]!.Rows.Count);
     }
+
+    [Fact]
+    public async Task Group_recognize_counts_a_null_group_and_first_non_empty_takes_a_number()
+    {
+        var rows = Table("Rows", ["Shop", "Qty"], ["S", 3.0], ["S", 2.5], [null, 1.0], ["T", 4.0]);
+        var recognize = new GroupStep(1) { Source = new TableSource("Rows"), Target = "Recognized", GroupColumns = ["Shop"], Action = new RecognizeGroupAction("Key", "Size") };
+        var first = new GroupStep(2)
+        {
+            Source = new TableSource("Rows"), Target = "First", GroupColumns = ["Shop"],
+            Action = new DeduplicateGroupAction { ColumnResolution = new() { ["Qty"] = new Aggregation(AggregationType.FirstNonEmpty) } },
+        };
+
+        var (targets, _) = await Run(Define(recognize, first), rows);
+
+        Assert.Equal(new long[] { 1, 1, 2, 2 }, Column(targets["Recognized"]!, "Size").Select(Convert.ToInt64).Order());
+        var s = targets["First"]!.Rows.Single(r => (string?)r["Shop"] == "S");
+        Assert.Equal(3.0, Convert.ToDouble(s["Qty"]));
+    }
+
+    [Theory]
+    [InlineData(DeduplicationStrategyType.Any)]
+    [InlineData(DeduplicationStrategyType.Random)]
+    public async Task Deduplicate_any_or_random_keeps_one_row_of_each_group(DeduplicationStrategyType type)
+    {
+        var step = new DeduplicateStep(1) { Source = new TableSource("Sales"), Target = "Out", GroupColumns = ["Shop"], Strategy = new SimpleDeduplicationStrategy(type) };
+
+        var (targets, _) = await Run(Define(step), Sales());
+
+        var output = targets["Out"]!;
+        Assert.Equal(new object?[] { "A", "B" }, Column(output, "Shop").Order());
+        Assert.Contains(Convert.ToInt64(output.Rows.Single(r => (string?)r["Shop"] == "A")["Amount"]), new long[] { 5, 7 });
+    }
 }

@@ -90,4 +90,27 @@ public class JoinEnrichSplitTests
 
         Assert.Equal(new object?[] { "x", "y", "z" }, Column(targets["Out"]!, "Tag").OrderBy(t => t));
     }
+
+    [Fact]
+    public async Task Join_keeps_only_the_listed_columns_and_sums_or_averages_a_shared_one()
+    {
+        var emp = Table("Emp", ["EmpId", "Dept", "Score", "Name"], [1L, "D", 5L, "Ann"]);
+        var pay = Table("Pay", ["EmpId", "Dept", "Score", "Salary"], [1L, "D", 9L, 100L]);
+        JoinStep Joined(int id, string target, JoinStrategy strategy) => new(id) { JoinedTables = [new TableSource("Emp"), new TableSource("Pay")], JoinKeys = ["EmpId"], Strategy = strategy, Target = target };
+        var inner = Joined(1, "Inner", JoinStrategy.Inner);
+        inner.Columns = ["Name", "Salary"];
+        var left = Joined(2, "Left", JoinStrategy.Left);
+        left.Columns = ["Name", "Salary"];
+        var sum = Joined(3, "Sum", JoinStrategy.Inner);
+        sum.ConflictHandling.Add("Score", new JoinResolution(new Aggregation(AggregationType.Sum)));
+        var avg = Joined(4, "Avg", JoinStrategy.Inner);
+        avg.ConflictHandling.Add("Score", new JoinResolution(new Aggregation(AggregationType.Avg)));
+
+        var (targets, _) = await Run(Define(inner, left, sum, avg), emp, pay);
+
+        Assert.Equal(["EmpId", "Name", "Salary"], targets["Inner"]!.Columns.Select(c => c.ColumnName).Order());
+        Assert.Equal(["EmpId", "Name", "Salary"], targets["Left"]!.Columns.Select(c => c.ColumnName).Order());
+        Assert.Equal(14L, Convert.ToInt64(Column(targets["Sum"]!, "Score")[0]));
+        Assert.Equal(7.0, Convert.ToDouble(Column(targets["Avg"]!, "Score")[0]));
+    }
 }

@@ -3,6 +3,9 @@ using Calsafen.ETL.Lib.Definition.Steps.Aggregation;
 using Calsafen.ETL.Lib.Definition.Steps.Custom;
 using Calsafen.ETL.Lib.Definition.Steps.Filtering;
 using Calsafen.ETL.Lib.Definition.Steps.Filtering.Conditions;
+using Calsafen.ETL.Lib.Definition.Steps.Group;
+using Calsafen.ETL.Lib.Definition.Steps.Group.Actions;
+using Calsafen.ETL.Lib.Definition.Steps.Splitting;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
 using static Calsafen.ETL.Lib.Tests.Sandbox;
@@ -126,5 +129,54 @@ public class MapFilterSqlTests
 
         Assert.Equal(["final_Out"], targets.Select(t => t.TableName));
         Assert.True(debugger.Messages.Any(m => m.Contains("Ann") && m.Contains("Bob")), string.Join("\n", debugger.Messages));
+    }
+
+    [Fact]
+    public async Task Targets_hold_exactly_their_columns_also_when_steps_read_views()
+    {
+        var filter = new FilterStep(1) { Source = new TableSource("People"), Target = "Filtered" };
+        filter.Conditions.Add(new ValueCondition { Key = "City", Value = "Oslo" });
+        var map = new MapStep { Id = 2, Sources = [new TableSource("People")], Target = "Mapped" };
+        map.Columns.Add(new SimpleColumnMapping("Id", "Id"));
+        map.Columns.Add(new SimpleColumnMapping("Name", "Name"));
+        var sqlA = new SqlStep(3) { Sources = [new TableSource("People")], Query = "SELECT Id, Name FROM People" };
+        var filterOverSql = new FilterStep(4) { Source = new StepSource { ParentStepId = 3 }, Target = "FilteredSql" };
+        filterOverSql.Conditions.Add(new SqlCondition("Id > 1"));
+        var sqlB = new SqlStep(5) { Sources = [new TableSource("People")], Query = "SELECT Id, Age FROM People" };
+        var mapOverSql = new MapStep { Id = 6, Sources = [new StepSource { ParentStepId = 5 }], Target = "MappedSql" };
+        mapOverSql.Columns.Add(new SimpleColumnMapping("Age", "Years"));
+        var split = new SplitStep(7) { Source = new TableSource("Tags"), Target = "Split", Column = "Tag", Options = new SplitOptions(SplitType.ByString, ",") };
+        var group = new GroupStep(8) { Source = new TableSource("People"), Target = "Grouped", GroupColumns = ["City"], Action = new DeduplicateGroupAction("Size") };
+
+        var (targets, _) = await Run(Define(filter, map, sqlA, filterOverSql, sqlB, mapOverSql, split, group), People(), Table("Tags", ["Id", "Tag"], [1L, "x,y"]));
+
+        string[] Columns(string name) => targets[name]!.Columns.Select(c => c.ColumnName).ToArray();
+        Assert.Equal(["Id", "Name", "City", "Age"], Columns("Filtered"));
+        Assert.Equal(["Id", "Name"], Columns("Mapped"));
+        Assert.Equal(["Id", "Name"], Columns("FilteredSql"));
+        Assert.Equal(new object?[] { "Bob", "Cid" }, Column(targets["FilteredSql"]!, "Name"));
+        Assert.Equal(["Years"], Columns("MappedSql"));
+        Assert.Equal(new object?[] { 31L, 17L, 45L }, Column(targets["MappedSql"]!, "Years"));
+        Assert.Equal(["Id", "Tag"], Columns("Split"));
+        Assert.Equal(2, targets["Split"]!.Rows.Count);
+        Assert.Equal(["City", "Id", "Name", "Age", "Size"], Columns("Grouped"));
+        Assert.Equal(3, targets["Grouped"]!.Rows.Count);
+    }
+
+    [Fact]
+    public async Task Map_sums_and_averages_columns_counting_null_as_zero_and_numbers_rows_of_two_sources()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("Pay")], Target = "Out" };
+        map.Columns.Add(new ComplexColumnMapping { SourceNames = ["A", "B"], TargetName = "S", Aggregation = new Aggregation(AggregationType.Sum) });
+        map.Columns.Add(new ComplexColumnMapping { SourceNames = ["A", "B"], TargetName = "M", Aggregation = new Aggregation(AggregationType.Avg) });
+        var numbered = new MapStep { Id = 2, Sources = [new TableSource("Pay"), new TableSource("People")], Target = "Numbered" };
+        numbered.Columns.Add(new AutoColumnMapping("Row", AutoColumnMappingKind.Number));
+        numbered.Columns.Add(new SimpleColumnMapping("Id", "Id"));
+
+        var (targets, _) = await Run(Define(map, numbered), Table("Pay", ["Id", "A", "B"], [7L, 2L, null], [8L, 3L, 4L]), People());
+
+        Assert.Equal(new long[] { 2, 7 }, Column(targets["Out"]!, "S").Select(Convert.ToInt64));
+        Assert.Equal(new[] { 1.0, 3.5 }, Column(targets["Out"]!, "M").Select(Convert.ToDouble));
+        Assert.Equal(new long[] { 1, 2, 3, 4, 5 }, Column(targets["Numbered"]!, "Row").Select(Convert.ToInt64).Order());
     }
 }

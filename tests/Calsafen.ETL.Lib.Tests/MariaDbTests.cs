@@ -131,4 +131,24 @@ public class MariaDbTests
         Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), row["At"]);
         Assert.Null(row["Note"]);
     }
+
+    [Fact]
+    public async Task A_filter_target_appends_into_an_existing_table_of_its_columns()
+    {
+        await using var connection = await Open(
+            "DROP TABLE IF EXISTS paid",
+            "CREATE TABLE paid (Id INT, Status VARCHAR(10), Amount INT)",
+            "INSERT INTO paid VALUES (9, 'paid', 1)");
+        var memory = new EtlDataTableCollection { Table("Orders", ["Id", "Status", "Amount"], [1L, "paid", 5L], [2L, "open", 7L]) };
+        var filter = new FilterStep(1) { Source = new TableSource("Orders"), Target = "paid" };
+        filter.Conditions.Add(new ValueCondition { Key = "Status", Value = "paid" });
+
+        var etl = EtlFactory.Create(new EtlDataTableCollectionContext(memory), new MariaDbDatabaseContext(connection), Define(filter), WritingMode.AppendToExistingTables);
+        await etl.ExtractAsync();
+        await etl.TransformAsync();
+        await etl.LoadAsync();
+        await etl.CleanupAsync();
+
+        Assert.Equal([1, 9], (await Rows(connection, "SELECT Id FROM paid ORDER BY Id")).Select(r => Convert.ToInt32(r[0])));
+    }
 }

@@ -75,6 +75,10 @@ public class SqliteDataFilteredRowEnumerator : SqliteDataRowEnumerator
         if (a?.StartsWith(_namingConventions.TempColumnPrefix, StringComparison.OrdinalIgnoreCase) == true)
             return false;
 
+        // The row id that views carry for the steps reading them never reaches a target.
+        if (string.Equals(a, Constants.RowIdName, StringComparison.OrdinalIgnoreCase))
+            return false;
+
         // Prefix match, so any column whose name begins with the identity column name is also
         // dropped.
         if (a?.StartsWith(Constants.IDENTITY_COLUMN_NAME, StringComparison.OrdinalIgnoreCase) == true)

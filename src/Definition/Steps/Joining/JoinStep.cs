@@ -56,8 +56,8 @@ public partial class JoinStep : ITargetStep, IStep, ICloneable<IStep>, ISourcesS
     public override string ToString()
     {
         return Uuid != null
-            ? $"[{Id}] [{Uuid}] {Name}: {string.Join(", ", JoinedTables.Select(t => t.ToString()))} => {Target}"
-            : $"[{Id}] {Name}: {string.Join(", ", JoinedTables.Select(t => t.ToString()))} => {Target}";
+            ? $"[{Id}] [{Uuid}] {Name}: {string.Join(", ", JoinedTables?.Select(t => t.ToString()) ?? [])} => {Target}"
+            : $"[{Id}] {Name}: {string.Join(", ", JoinedTables?.Select(t => t.ToString()) ?? [])} => {Target}";
     }
 
     IEnumerable<Source.Source> IStep.EnumerateDependencies()

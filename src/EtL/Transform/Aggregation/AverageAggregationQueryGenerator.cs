@@ -27,12 +27,10 @@ public class AverageAggregationQueryGenerator(TableNamesReader tableReader, ISch
 
         // NULLs are coalesced to 0, so a missing value counts as zero instead of being skipped: 10
         // and NULL average over 10 and 0.
-        return
-            SqlMethods
-                .Avg(columns
-                    .Select(column =>
-                        SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(0)) as ISqlToken))
-                .As(aggregatedName);
+        return SumAggregationQueryGenerator
+            .Add(columns.Select(column => SqlMethods.Coalesce(new SqlColumn(column), new SqlValue(0))),
+                $" / {columns.Length}.0")
+            .As(aggregatedName);
     }
 
     public override ISqlToken GenerateSqlQuery(string column, string[] tables,
@@ -57,9 +55,9 @@ public class AverageAggregationQueryGenerator(TableNamesReader tableReader, ISch
                     .As(column);
         }
 
-        return SqlMethods
-            .Avg(tablesOrdered.Select(table =>
-                SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(0))).Cast<ISqlToken>())
+        return SumAggregationQueryGenerator
+            .Add(tablesOrdered.Select(table => SqlMethods.Coalesce(new SqlColumn(table, column), new SqlValue(0))),
+                $" / {tables.Length}.0")
             .As(column);
     }
 }

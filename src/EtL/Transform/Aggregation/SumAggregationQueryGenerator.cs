@@ -27,7 +27,7 @@ public class SumAggregationQueryGenerator : AggregationQueryGenerator {
 		{
 			0 => new SqlValue( 0 ).As( aggregatedName ),
 			1 => SqlMethods.Coalesce( new SqlColumn( columns[0] ), new SqlValue( 0 ) ).As( aggregatedName ),
-			_ => SqlMethods.Sum( columns.Select( column => SqlMethods.Coalesce( new SqlColumn( column ), new SqlValue( 0 ) ) ).Cast<ISqlToken>() ).As( aggregatedName ),
+			_ => Add( columns.Select( column => SqlMethods.Coalesce( new SqlColumn( column ), new SqlValue( 0 ) ) ) ).As( aggregatedName ),
 		};
 	}
 
@@ -40,7 +40,15 @@ public class SumAggregationQueryGenerator : AggregationQueryGenerator {
 		{
 			0 => new SqlValue( 0 ).As( column ),
 			1 => SqlMethods.Coalesce( new SqlColumn( tables[0], column ), new SqlValue( 0 ) ).As( column ),
-			_ => new SqlMethod( "GREATEST", order.Select( table => SqlMethods.Coalesce( new SqlColumn( table, column ), new SqlValue( 0 ) ) ).Cast<ISqlToken>() ).As( column ),
+			_ => Add( order.Select( table => SqlMethods.Coalesce( new SqlColumn( table, column ), new SqlValue( 0 ) ) ) ).As( column ),
 		};
+	}
+
+	/// <summary>
+	/// The values added in parentheses, (a + b + c), with after it what follows, such as a division.
+	/// </summary>
+	internal static SqlDecorator Add( IEnumerable<SqlMethod> values, string after = "" ) {
+		var tokens = values.Cast<ISqlToken>().ToArray();
+		return new SqlDecorator( "(", SqlOperands.Plus( tokens[0], tokens.Skip( 1 ).ToArray() ), ")" + after );
 	}
 }

@@ -163,17 +163,16 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Deduplication
             {
                 case DeduplicationStrategyType.Random:
                 {
-                    // Each row gets a distinct row_number seed, so rand yields a different sort
-                    // value per row. The row kept in each partition then depends on those values
-                    // rather than on a column.
-                    d = "rand(row_number() over (order by (select 0)))";
+                    // The database's own random function gives each row a sort value, so the
+                    // row kept in each partition depends on those values rather than on a column.
+                    d = _manager.Syntax == Syntax.SqlServer ? "newid()" : "random()";
                     break;
                 }
                 case DeduplicationStrategyType.Any:
                 {
                     // ORDER BY (select 0) satisfies the ORDER BY that ROW_NUMBER requires without
                     // imposing an order, so which row gets number 1 is left to the server.
-                    d = "row_number() over (order by (select 0))";
+                    d = "(select 0)";
                     break;
                 }
                 case DeduplicationStrategyType.MaxValue:

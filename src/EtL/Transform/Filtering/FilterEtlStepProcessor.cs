@@ -92,12 +92,12 @@ public abstract class FilterEtlStepProcessor : IEtlStepProcessor
             select.Conditions.Add(ConditionConverter.ConvertConditionToSql(filterStep.Conditions));
 
             // On SQLite, rowid is added explicitly unless the source already has a column of that
-            // name (case-insensitive), so the view keeps a rowid column.
+            // name (case-insensitive) or is a view, which has no rowid, so the view keeps a rowid column.
             if (database.Syntax == Syntax.SQLite)
             {
                 var columns = await database.GetColumnNames(sourceTable, cancellationToken) .ConfigureAwait(false);
 
-                if (!columns.Contains("rowid", StringComparer.OrdinalIgnoreCase))
+                if (!columns.Contains("rowid", StringComparer.OrdinalIgnoreCase) && !await database.ViewExists(sourceTable).ConfigureAwait(false))
                 {
                     select.WithColumn(new SqlColumn(new SqlName("rowid", true)));
                 }

@@ -166,7 +166,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Group
                         }
                         case AggregationType.FirstNonEmpty:
                         {
-                            var trimmedColumn = SqlMethods.Iif(SqlMethods.Trim(SqlMethods.Coalesce(new SqlColumn(name), new SqlValue(string.Empty))), new SqlValue(""), new SqlColumn(name));
+                            var trimmedColumn = SqlMethods.Iif(SqlOperands.Equals(SqlMethods.Trim(SqlMethods.Coalesce(new SqlColumn(name), new SqlValue(string.Empty))), new SqlValue("")), new SqlValue(""), new SqlColumn(name));
                             var something = SqlMethods.Char(7);
                             var ltrimmed = new SqlMethod("group_concat", trimmedColumn, something);
                             var length = new SqlMethod("instr", SqlMethods.LeftTrim(ltrimmed, something), something);
@@ -246,11 +246,6 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Group
 
             if (Step.PreferVirtualOutput)
             {
-                // The view form also gets a RowNumber column unless the input already has one,
-                // compared without regard to case.
-                if (!columns.Contains("RowNumber", StringComparer.OrdinalIgnoreCase))
-                    statement.WithColumn("RowNumber");
-
                 await _manager.CreateView(sourceTableName, statement.ToString(_manager.Syntax)).ConfigureAwait(false);
             }
             else

@@ -140,12 +140,13 @@ public class SqliteGroupEtlStepProcessor(
                 .WithJoin(
                     SqlConstants.Join,
                     groupedTableName,
-                    SqlOperands.And(groupColumns.Select(c => SqlOperands.Equals(
+                    SqlOperands.And(groupColumns.Select(c => new SqlOperand(
                         new SqlColumn(groupedTableName, c),
+                        Operators.IsNull,
                         new SqlColumn(description.GetGroupedTableQuery(), c)
                     )).Cast<ISqlToken>())
                 );
-            // Each source row is matched to its group by equality on every group column. It gets
+            // Each source row is matched to its group by a null-safe equality (IS) on every group column. It gets
             // that group's row id as the key and the group's row count. For example, three source
             // rows with city "Oslo" all get the same key and a count of 3.
             await manager.CreateTable(outputTableName, resultQuery.ToString(manager.Syntax));

@@ -31,15 +31,6 @@ public class SqliteSplitEtlStepProcessor : SplitEtlStepProcessor
 		var cteName = Manager.Syntax.GetEscapedName(NamingConventions.GetTempTableName("X", true));
 		var escapedSeparator = Manager.Syntax.GetEscapedString(separator);
 		var escapedSourceTableName = Manager.Syntax.GetEscapedName(sourceTable);
-		if (SplitStep.PreferVirtualOutput)
-		{
-			// when the target will actually be a view, include the original column as well, so that the processor can
-			// determine which actual columns were present in the generated view
-			if (!untouchedColumns.Any(w => w.Equals("value", StringComparison.OrdinalIgnoreCase)))
-			{
-				untouchedColumns = untouchedColumns.Append("value");
-			}
-		}
 		// Outside virtual output, an untouched column named "value" is left out of the column
 		// list.
 		var untouchedColumnsList = !SplitStep.PreferVirtualOutput

@@ -52,7 +52,7 @@ public class GenericJoinQueryGenerator(JoinStrategy strategy, IDatabaseManager s
         string[] sourceTableNames = [.. TableNamesEnumerator.EnumerateSourceTableNames(joinStep, namingConventions, new DatabaseTableNamesReader(sqlManager, namingConventions))];
 
         // Generate SELECT command for each source table
-        (SqlList columns, Dictionary<string, Types.EtlColumnDataType> columnsTypes) = await GenerateSelectCommandsForJoining(sourceTableNames, joinStep.JoinKeys, joinStep.ConflictHandling, joinStep.DefaultAggregation ?? new Aggregation(AggregationType.Coalesce), sqlManager, namingConventions, schemaTracker);
+        (SqlList columns, Dictionary<string, Types.EtlColumnDataType> columnsTypes) = await GenerateSelectCommandsForJoining(sourceTableNames, joinStep.JoinKeys, joinStep.ConflictHandling, joinStep.DefaultAggregation ?? new Aggregation(AggregationType.Coalesce), sqlManager, namingConventions, schemaTracker, joinStep.Columns);
 
         // Register resolved column types for the target table
         foreach (var kvp in columnsTypes)

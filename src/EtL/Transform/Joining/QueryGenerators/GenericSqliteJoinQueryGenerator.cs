@@ -40,7 +40,7 @@ public class GenericSqliteJoinQueryGenerator : GenericJoinQueryGenerator
 
 		string[] sourceTables = TableNamesEnumerator.EnumerateSourceTableNames(joinStep, _namingConventions, new DatabaseTableNamesReader(_databaseManager, _namingConventions)).ToArray();
 
-		var joinValuesResult = await GenerateSelectCommandsForJoining(sourceTables, joinStep.JoinKeys, joinStep.ConflictHandling, joinStep.DefaultAggregation ?? new Aggregation(AggregationType.Coalesce), _databaseManager, _namingConventions, _schemaTracker);
+		var joinValuesResult = await GenerateSelectCommandsForJoining(sourceTables, joinStep.JoinKeys, joinStep.ConflictHandling, joinStep.DefaultAggregation ?? new Aggregation(AggregationType.Coalesce), _databaseManager, _namingConventions, _schemaTracker, joinStep.Columns);
 
 		// Records the output column types under the target table name so later steps read the
 		// joined schema.

@@ -98,7 +98,7 @@ public abstract class JoinQueryGenerator : IDisposable, IAsyncDisposable
 	/// Builds the select list for the merge and a map of result column types. Only columns found in
 	/// several tables get a type entry; the rest are left to the caller.
 	/// </summary>
-	protected static async Task<(SqlList Columns, Dictionary<string, EtlColumnDataType> SelectedColumns)> GenerateSelectCommandsForJoining(IEnumerable<string> allSourceTables, IEnumerable<string> joinKeys, JoinConflictHandling conflictHandling, Aggregation defaultAggregationFallback, IDatabaseManager databaseManager, INamingConventions namingConventions, ISchemaTracker schemaTracker)
+	protected static async Task<(SqlList Columns, Dictionary<string, EtlColumnDataType> SelectedColumns)> GenerateSelectCommandsForJoining(IEnumerable<string> allSourceTables, IEnumerable<string> joinKeys, JoinConflictHandling conflictHandling, Aggregation defaultAggregationFallback, IDatabaseManager databaseManager, INamingConventions namingConventions, ISchemaTracker schemaTracker, string[]? selectedColumns = null)
 	{
 		Dictionary<string, EtlColumnDataType> columns = new(StringComparer.OrdinalIgnoreCase);
 
@@ -126,6 +126,15 @@ public abstract class JoinQueryGenerator : IDisposable, IAsyncDisposable
 		// The map is keyed by column name, so this drops any column whose name equals the debug
 		// table constant. It then never reaches the select list.
 		tableColumnsValue.Remove(Constants.DebugTableName);
+
+		// With a column selection, only the keys and the selected columns are kept.
+		if (selectedColumns != null)
+		{
+			foreach (string column in tableColumnsValue.Keys.Except(joinKeys.Concat(selectedColumns), StringComparer.OrdinalIgnoreCase).ToArray())
+			{
+				tableColumnsValue.Remove(column);
+			}
+		}
 
 		SqlList sqlList = new();
 

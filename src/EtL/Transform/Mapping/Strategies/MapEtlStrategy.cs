@@ -536,8 +536,9 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
                 selectStatement.WithColumn(columnMap[column.TargetName]);
             }
 
-            // A row id is requested only when the output will be a view over a single source.
-            PrepareSelectStatement(selectStatement, mapStep.PreferVirtualOutput && sourceNames.Length == 1);
+            // A row id is requested only when the output will be a view over a single source
+            // table: a view has no row id to select.
+            PrepareSelectStatement(selectStatement, mapStep.PreferVirtualOutput && sourceNames.Length == 1 && !await DatabaseManager.ViewExists(sourceName));
 
             // Selects without columns are left out of the union. This can leave fewer selects than
             // sources.
@@ -583,7 +584,7 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
                         columnMap.Keys.Except(autoColumns.Select(t => t.TargetName)));
                     // The union becomes a derived table, aliased with the escaped temp name for
                     // T0.
-                    wrappedSelectStatement.WithFrom(new SqlDecorator("T0", selectStatement,
+                    wrappedSelectStatement.WithFrom(new SqlDecorator("(", selectStatement,
                         $") AS {DatabaseManager.Syntax.GetEscapedName(NamingConventions.GetTempTableName("T0", true))}"));
 
                     selectStatement = wrappedSelectStatement;
