@@ -50,10 +50,10 @@ public class DefinitionToolsTests
     public void Merge_renumbers_clashing_ids_and_renames_a_clashing_macro()
     {
         var first = Define(new SqlStep(1) { Query = "SELECT @{total}(a)", Target = "A" });
-        first.CustomMacroContent = "macro total(x)\n\tx + 1";
+        first.CustomMacroContent = "macro total(x)\n\tx + 1\nmacro one\n\t1";
         var secondMap = new MapStep { Id = 2, Sources = [new StepSource { ParentStepId = 1 }], Target = "B", MapRemaining = true };
-        var second = Define(new SqlStep(1) { Query = "SELECT @{total}(b)", Target = "C" }, secondMap);
-        second.CustomMacroContent = "macro total(x)\n\tx * 2";
+        var second = Define(new SqlStep(1) { Query = "SELECT @{total}(b) AS total_b, @{one} AS one", Target = "C" }, secondMap);
+        second.CustomMacroContent = "macro total(x)\n\tx * 2\nmacro one\n\t1";
 
         var merged = new EtlMerger().Merge(first, second);
 
@@ -61,8 +61,9 @@ public class DefinitionToolsTests
         var movedSql = merged.Steps.OfType<SqlStep>().Single(s => s.Target!.TableName == "C");
         var movedMap = merged.Steps.OfType<MapStep>().Single();
         Assert.Equal(movedSql.Id, ((StepSource)movedMap.Sources[0]).ParentStepId);
-        Assert.Contains("@{total_1}(b)", movedSql.Query);
+        Assert.Equal("SELECT @{total_1}(b) AS total_b, @{one} AS one", movedSql.Query);
         Assert.Contains("macro total_1(x)", merged.CustomMacroContent);
+        Assert.DoesNotContain("one_1", merged.CustomMacroContent);
     }
 
     [Fact]

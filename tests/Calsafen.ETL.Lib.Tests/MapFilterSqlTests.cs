@@ -95,13 +95,14 @@ public class MapFilterSqlTests
     [Fact]
     public async Task Sql_step_expands_the_definitions_macros()
     {
-        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult FROM People ORDER BY Id" };
+        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult, @{country} AS Country FROM People ORDER BY Id" };
         var definition = Define(sql);
-        definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END";
+        definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END\nmacro country\n\t'NO'";
 
         var (targets, _) = await Run(definition, People());
 
         Assert.Equal(new object?[] { "yes", "no", "yes" }, Column(targets["Out"]!, "Adult"));
+        Assert.Equal(new object?[] { "NO", "NO", "NO" }, Column(targets["Out"]!, "Country"));
     }
 
     [Fact]

@@ -29,6 +29,7 @@ namespace Calsafen.ETL.Lib.Definition.Sql
         public Macro(string name)
         {
             this.Name = name;
+            this.ParamNames = [];
         }
 
         /// <summary>

@@ -426,6 +426,8 @@ namespace Calsafen.ETL.Lib.Etl.Merge
             }
         }
 
+        private static string MacroReference(string name) => @"@\{" + Regex.Escape(name) + @"\}";
+
         private void ExchangeContent(IStep step, string from, string to)
         {
             if (step is MapStep mapStep)
@@ -434,10 +436,9 @@ namespace Calsafen.ETL.Lib.Etl.Merge
                 {
                     if (!string.IsNullOrEmpty(map.SqlExpression))
                     {
-                        // Occurrences of the old macro name are replaced unless the negative
-                        // lookbehind matches one of the listed "@(" style prefixes directly before
-                        // them. The name is escaped so it is matched as literal text.
-                        map.SqlExpression = Regex.Replace(map.SqlExpression, "(?<!(@(\\(\"))|(@\\()|(\\)\"\\))|(@\\())(" + Regex.Escape(from) + ")", to);
+                        // Only references to the old macro, in the form the macro processor
+                        // matches, are replaced. The name is escaped so it is matched as literal text.
+                        map.SqlExpression = Regex.Replace(map.SqlExpression, MacroReference(from), "@{" + to + "}", RegexOptions.IgnoreCase);
                     }
                 }
             }
@@ -455,7 +456,7 @@ namespace Calsafen.ETL.Lib.Etl.Merge
                     {
                         if (!string.IsNullOrEmpty(sqlCondition.Value))
                         {
-                            sqlCondition.Value = Regex.Replace(sqlCondition.Value, "(?<!(@(\\(\"))|(@\\()|(\\)\"\\))|(@\\())(" + Regex.Escape(from) + ")", to);
+                            sqlCondition.Value = Regex.Replace(sqlCondition.Value, MacroReference(from), "@{" + to + "}", RegexOptions.IgnoreCase);
                         }
                     }
                     else if (conditions[i] is IConditionArray conditionArray && conditionArray.Objects != null)
@@ -472,7 +473,7 @@ namespace Calsafen.ETL.Lib.Etl.Merge
             {
                 if (!string.IsNullOrEmpty(sqlStep.Query))
                 {
-                    sqlStep.Query = Regex.Replace(sqlStep.Query, "(?<!(@(\\(\"))|(@\\()|(\\)\"\\))|(@\\())(" + Regex.Escape(from) + ")", to);
+                    sqlStep.Query = Regex.Replace(sqlStep.Query, MacroReference(from), "@{" + to + "}", RegexOptions.IgnoreCase);
                 }
             }
 
@@ -482,7 +483,7 @@ namespace Calsafen.ETL.Lib.Etl.Merge
                 {
                     if (lookup.Column is SqlColumnMapping scm && !string.IsNullOrEmpty(scm.SqlExpression))
                     {
-                        scm.SqlExpression = Regex.Replace(scm.SqlExpression, "(?<!(@(\\(\"))|(@\\()|(\\)\"\\))|(@\\())(" + Regex.Escape(from) + ")", to);
+                        scm.SqlExpression = Regex.Replace(scm.SqlExpression, MacroReference(from), "@{" + to + "}", RegexOptions.IgnoreCase);
                     }
                 }
             }
