@@ -80,7 +80,7 @@ namespace Calsafen.ETL.Lib.Etl
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var etlDryRun = new DryRun.EtlDryRun(this.etlDefinition, null, null);
+                var etlDryRun = new DryRun.EtlDryRun(this.etlDefinition, NamingConventions, null);
                 // Materialized once because stepIds is read twice below and may be a single-pass
                 // sequence.
                 var stepIdsArray = stepIds.ToArray();
@@ -102,7 +102,7 @@ namespace Calsafen.ETL.Lib.Etl
                     if (t.IsTemporary)
                         await this.LogAsync($"\t\t\t{t.TableName}", Information);
                     else
-                        await this.LogAsync($"\t\t\t{outputTablePrefix}{t.TableName}", Information);
+                        await this.LogAsync($"\t\t\t{outputTablePrefix}{t.TableName.Remove(0, NamingConventions.OutputPrefix.Length)}", Information);
 
                     foreach (var c in t.Columns)
                         await this.LogAsync($"\t\t\t\t{c.ColumnName} ({c.DataType})", Information);

@@ -97,6 +97,7 @@ public class ClassicEtlTests
         await etl.DryRunAsync(reader, [3], "test_");
 
         Assert.Contains(debugger.Messages, m => m.Contains("Total"));
+        Assert.Contains(debugger.Messages, m => m.Trim() == "test_Big");
         await Assert.ThrowsAsync<ArgumentException>(() => etl.DryRunAsync(reader, [42]));
     }
 }

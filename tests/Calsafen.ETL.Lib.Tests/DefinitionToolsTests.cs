@@ -4,6 +4,7 @@ using Calsafen.ETL.Lib.Definition.Source;
 using Calsafen.ETL.Lib.Definition.Steps.Custom;
 using Calsafen.ETL.Lib.Definition.Steps.Deduplicate;
 using Calsafen.ETL.Lib.Definition.Steps.Deduplicate.Strategies;
+using Calsafen.ETL.Lib.Definition.Steps.Enrich;
 using Calsafen.ETL.Lib.Definition.Steps.Filtering;
 using Calsafen.ETL.Lib.Definition.Steps.Group;
 using Calsafen.ETL.Lib.Definition.Steps.Group.Actions;
@@ -22,28 +23,35 @@ namespace Calsafen.ETL.Lib.Tests;
 public class DefinitionToolsTests
 {
     [Fact]
-    public async Task Dry_run_gives_each_steps_output_columns()
+    public async Task Dry_run_gives_each_steps_output_columns_through_steps_without_target()
     {
-        var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Mapped" };
-        map.Columns.Add(new SimpleColumnMapping("Id", "Id"));
-        map.Columns.Add(new SimpleColumnMapping("Name", "Name"));
-        var join = new JoinStep(2) { JoinedTables = [new StepSource { ParentStepId = 1 }, new TableSource("Orders")], JoinKeys = ["Id"], Target = "Joined" };
-        var group = new GroupStep(3) { Source = new StepSource { ParentStepId = 2 }, Target = "Grouped", GroupColumns = ["Name"], Action = new RecognizeGroupAction("Key", "Size") };
-        var dedup = new DeduplicateStep(4) { Source = new TableSource("Orders"), Target = "Unique", GroupColumns = ["Id"], Strategy = new SimpleDeduplicationStrategy(DeduplicationStrategyType.Any) };
+        var join = new JoinStep(1) { JoinedTables = [new TableSource("People"), new TableSource("Orders")], JoinKeys = ["Id"] };
+        var map = new MapStep { Id = 2, Sources = [new StepSource { ParentStepId = 1 }] };
+        map.Columns.Add(new TransformColumnMapping { SourceName = "Name", TargetName = "Client", Transform = ColumnMapTransform.Uppercase });
+        map.Columns.Add(new SimpleColumnMapping("Total", "Amount"));
+        map.Columns.Add(new FixedColumnMapping("Origin", "web"));
+        var group = new GroupStep(3) { Source = new StepSource { ParentStepId = 2 }, Target = "Grouped", GroupColumns = ["Client"], Action = new RecognizeGroupAction("Key", "Size") };
+        var enrich = new EnrichStep(4) { Source = new TableSource("People"), Target = "Enriched", Column = "Region" };
+        enrich.Lookups.Add(new EnrichLookup(new TableSource("Regions"), new EnrichKey("Id", "Id"), "Region"));
+        var dedup = new DeduplicateStep(5) { Source = new TableSource("Orders"), Target = "Unique", GroupColumns = ["Id"], Strategy = new SimpleDeduplicationStrategy(DeduplicationStrategyType.Any) };
         var tables = new EtlDataTableCollection();
-        tables.AddRange([Table("People", ["Id", "Name"], [1L, "Ann"]), Table("Orders", ["Id", "Total"], [1L, 2.5])]);
+        tables.AddRange([Table("People", ["Id", "Name"], [1L, "Ann"]), Table("Orders", ["Id", "Total"], [1L, 2.5]), Table("Regions", ["Id", "Region"], [1L, "North"])]);
+        var reader = new EtlDataTableDataReaderAdapter(tables);
 
-        var dryRun = new EtlDryRun(Define(map, join, group, dedup));
+        var dryRun = new EtlDryRun(Define(join, map, group, enrich, dedup));
         var outputs = new List<EtlDryRunDataTable>();
-        await foreach (var table in dryRun.GetTargetTables(new EtlDataTableDataReaderAdapter(tables), [1, 2, 3, 4])) outputs.Add(table);
+        await foreach (var table in dryRun.GetTargetTables(reader, [1, 2, 3, 4, 5])) outputs.Add(table);
 
-        Assert.Equal(4, outputs.Count);
-        EtlDryRunDataTable Output(string target) => outputs.Single(o => o.TableName.EndsWith(target));
-        Assert.Equal(["Id", "Name"], Output("Mapped").Columns.Select(c => c.ColumnName));
-        Assert.Equal(["Id", "Name", "Total"], Output("Joined").Columns.Select(c => c.ColumnName));
-        Assert.Equal(typeof(double), Output("Joined").Columns["Total"]!.DataType.Type);
-        Assert.Equal(["Id", "Name", "Total", "Key", "Size"], Output("Grouped").Columns.Select(c => c.ColumnName));
-        Assert.Equal(["Id", "Total"], Output("Unique").Columns.Select(c => c.ColumnName));
+        Assert.Equal(5, outputs.Count);
+        string[] Columns(string end) => outputs.Single(o => o.TableName.EndsWith(end)).Columns.Select(c => c.ColumnName).ToArray();
+        Assert.Equal(["Id", "Name", "Total"], Columns("step1"));
+        Assert.Equal(typeof(double), outputs.Single(o => o.TableName.EndsWith("step2")).Columns["Amount"]!.DataType.Type);
+        Assert.Equal(["Client", "Amount", "Origin"], Columns("step2"));
+        Assert.Equal(["Client", "Amount", "Origin", "Key", "Size"], Columns("Grouped"));
+        Assert.Equal(["Id", "Name", "Region"], Columns("Enriched"));
+        Assert.Equal(["Id", "Total"], Columns("Unique"));
+        var unknown = await Assert.ThrowsAsync<ArgumentException>(() => dryRun.GetTargetTables(reader, 42));
+        Assert.Contains("42", unknown.Message);
     }
 
     [Fact]

@@ -170,10 +170,8 @@ public class EtlDryRun : IEtlDryRun
         int stepId,
         CancellationToken cancellationToken = default)
     {
-        // An id that matches no step gives null here, which the single-step overload then wraps in
-        // a one-element array.
         return GetTargetTables(dataReader, 
-            _definition.Steps.FirstOrDefault(s => s.Id == stepId)!, 
+            _definition.Steps.FirstOrDefault(s => s.Id == stepId) ?? throw new ArgumentException($"Step with id {stepId} was not defined in definition."), 
             cancellationToken);
     }
 

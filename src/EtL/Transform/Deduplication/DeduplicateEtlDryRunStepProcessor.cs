@@ -39,7 +39,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Deduplication
 
             // The output keeps the source layout, since removing duplicates drops rows but never
             // columns; without a target it is named from the step id.
-            var dataTable = _tableCollection[tableName].Clone(_step.Target != null ? _context.GetTargetTableName(_step) : "DEDUPLICATED_" + _step.Id);
+            var dataTable = _tableCollection[tableName].Clone(_context.GetTargetTableName(_step));
             _tableCollection.Add(dataTable);
             yield return dataTable;
         }

@@ -35,12 +35,11 @@ public class EnrichEtlDryRunStepProcessor : IEtlDryRunStepProcessor
             yield break;
         }
 
-        // The output schema is a clone of the navigation table, named by the target convention or
-        // "enrich_" plus the step id when no Target is set; for example, an Id of 7 gives
-        // "enrich_7".
-        EtlDataTable enrichTable = tableCollection[navigationTable].Clone(step.Target != null
-            ? conventions.GetTargetTableName(step)
-            : "enrich_" + step.Id);
+        // The output schema is a clone of the navigation table with the looked-up column, named
+        // as the later steps read it.
+        EtlDataTable enrichTable = tableCollection[navigationTable].Clone(conventions.GetTargetTableName(step));
+        if (enrichTable.Columns[step.Column] == null)
+            enrichTable.Columns.Add(new EtlDataColumn(step.Column, typeof(string)));
 
         // Added to the collection so later dry-run steps can resolve this table by name.
         tableCollection.Add(enrichTable);

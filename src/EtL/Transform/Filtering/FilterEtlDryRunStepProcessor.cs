@@ -49,8 +49,8 @@ public class FilterEtlDryRunStepProcessor : IEtlDryRunStepProcessor
         var sourceTable = _tableCollection[sourceTableName];
 
         // A filter removes rows but keeps every column, so the target layout is a clone of the
-        // source table. Without a target, the table is named "step_" plus the step id.
-        var targetTable = sourceTable.Clone(_step.Target != null ? _context.GetTargetTableName(_step) : "step_" + _step.Id);
+        // source table, named as the later steps read it.
+        var targetTable = sourceTable.Clone(_context.GetTargetTableName(_step));
         // The new table is registered in the collection, so later steps in the test run can find
         // it as their source.
         _tableCollection.Add(targetTable);

@@ -30,8 +30,8 @@ public class GroupEtlDryRunStepProcessor : IEtlDryRunStepProcessor
         if (tableName == null) yield break;
 
         var sourceTable = _tableCollection[tableName];
-        // Without a target, the clone is named "$" plus the step id, e.g. "$7" for step id 7.
-        var newTable = sourceTable.Clone(_step.Target != null ? _context.GetTargetTableName(_step) : "$" + _step.Id);
+        // The clone is named as the later steps read it.
+        var newTable = sourceTable.Clone(_context.GetTargetTableName(_step));
 
         // Both added columns fall back to fixed names when none are configured.
         if (_step.Action is RecognizeGroupAction recognizeAction)

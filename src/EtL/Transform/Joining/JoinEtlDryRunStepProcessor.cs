@@ -55,9 +55,7 @@ public class JoinEtlDryRunStepProcessor : IEtlDryRunStepProcessor
 
         // Initialize the result table with an id-based stable name
         EtlDataTable result = new(
-            JoinStep.Target is not null
-                ? NamingConventions.GetTargetTableName(JoinStep) // Use the target name if provided
-                : $"Step{JoinStep.Id}", // Otherwise, default to the legacy "StepN" convention
+            NamingConventions.GetTargetTableName(JoinStep), // The name the later steps read it under
             StringComparison.OrdinalIgnoreCase);
 
         // For each source table, add any new columns to the result (set-union of columns)

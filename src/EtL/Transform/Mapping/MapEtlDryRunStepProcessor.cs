@@ -27,36 +27,34 @@ public class MapEtlDryRunStepProcessor : IEtlDryRunStepProcessor
     {
         var sourceTables = TableNamesEnumerator.EnumerateSourceTableNames(_step, _context,
             new EtlTableCollectionNamesReader(_tableCollection, _context), false).ToList();
-        // Steps without a target get a name built from the step Id.
-        var schemaTable = new EtlDataTable(_step.Target != null
-            ? _context.GetTargetTableName(_step)
-            : "TableFromStep" + _step.Id);
+        // The table is named as the later steps read it.
+        var schemaTable = new EtlDataTable(_context.GetTargetTableName(_step));
 
-        foreach (var sourceTableName in sourceTables)
+        var sources = sourceTables.Select(name => _tableCollection[name]).Where(table => table != null).ToList();
+
+        // Each mapping gives its target column, typed from its source column where it has one and
+        // as text otherwise (fixed, sql, auto and multi-column mappings).
+        foreach (var mapping in _step.Columns)
+            if (schemaTable.Columns[mapping.TargetName] == null)
+                schemaTable.Columns.Add((mapping as ISingleColumnMapping)?.SourceName is { } sourceName
+                    && sources.Select(table => table.Columns[sourceName]).FirstOrDefault(column => column != null) is { } mapped
+                        ? mapped.Clone(mapping.TargetName)
+                        : new EtlDataColumn(mapping.TargetName, typeof(string)));
+
+        // Names that resolve to no table in the collection are skipped.
+        foreach (var sourceTable in sources)
         {
-            var sourceTable = _tableCollection[sourceTableName];
-            // Names that resolve to no table in the collection are skipped.
-            if (sourceTable != null)
-                foreach (var col in sourceTable.Columns)
-                {
-                    if (!_step.MapRemaining)
-                    {
-                        // Without MapRemaining, a source column is kept only if some single or
-                        // multiple column mapping names it as a source, ignoring case.
-                        if (!_step.Columns.OfType<ISingleColumnMapping>().Select(singleColumn => singleColumn.SourceName)
-                                .Any(colName => string.Equals(colName, col.ColumnName,
-                                    StringComparison.OrdinalIgnoreCase)) &&
-                            !_step.Columns.OfType<IMultipleColumnMapping>()
-                                .SelectMany(multipleColumns => multipleColumns.SourceNames).Any(colName =>
-                                    string.Equals(colName, col.ColumnName, StringComparison.OrdinalIgnoreCase)))
-                            continue;
-                    }
+            foreach (var col in sourceTable.Columns)
+            {
+                // Without MapRemaining, only the mapped columns are kept.
+                if (!_step.MapRemaining)
+                    continue;
 
-                    // The first source table containing a column name wins; same-named columns in
-                    // later tables are skipped.
-                    if (schemaTable.Columns[col.ColumnName] == null)
-                        schemaTable.Columns.Add(col);
-                }
+                // The first source table containing a column name wins; same-named columns in
+                // later tables are skipped.
+                if (schemaTable.Columns[col.ColumnName] == null)
+                    schemaTable.Columns.Add(col);
+            }
         }
 
         // The schema table is registered in the shared collection so later steps can resolve it by

@@ -36,7 +36,7 @@ public class SplitEtlDryRunStepProcessor : IEtlDryRunStepProcessor
         // Without a target, the name falls back to "SPLIT_" plus the step id; step 7 gives
         // "SPLIT_7".
         var table = _tableCollection[sourceName]
-            .Clone(_step.Target != null ? _namingConventions.GetTargetTableName(_step) : "SPLIT_" + _step.Id);
+            .Clone(_namingConventions.GetTargetTableName(_step));
 
         // Registering the clone lets later dry-run steps resolve this table by name.
         _tableCollection.Add(table);
