@@ -95,8 +95,10 @@ public class DefinitionToolsTests
 
         var joinError = Assert.Throws<System.Data.DataException>(() => StepValidator.ThrowIfInvalid(join));
         var filterError = Assert.ThrowsAny<Exception>(() => StepValidator.ThrowIfInvalid(filter));
+        var noTables = Assert.Throws<System.Data.DataException>(() => StepValidator.ThrowIfInvalid(new JoinStep(3)));
 
         Assert.StartsWith("Keys for joining are not defined on join step", joinError.Message);
         Assert.Contains("source", filterError.Message, StringComparison.OrdinalIgnoreCase);
+        Assert.StartsWith("Joined tables are not defined on join step", noTables.Message);
     }
 }

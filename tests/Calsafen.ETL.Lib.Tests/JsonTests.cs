@@ -27,7 +27,7 @@ public class JsonTests
         map.Columns.Add(new SimpleColumnMapping("Id", "Id"));
         map.Columns.Add(new TransformColumnMapping { SourceName = "Name", TargetName = "Upper", Transform = ColumnMapTransform.Uppercase });
         map.Columns.Add(new FixedColumnMapping("Country", "NO"));
-        map.Columns.Add(new SqlColumnMapping("Twice", "Age * 2"));
+        map.Columns.Add(new SqlColumnMapping("Twice", "Age * 2") { CompactValue = true });
         map.Columns.Add(new AutoColumnMapping("Row", AutoColumnMappingKind.Number));
         map.Columns.Add(new ComplexColumnMapping { SourceNames = ["Name", "City"], TargetName = "Label", Aggregation = new Aggregation(AggregationType.Concat, "-") });
         var filter = new FilterStep(2) { Source = new StepSource { ParentStepId = 1 }, Target = "Filtered", OrderBy = ["Id"], OrderMode = OrderMode.Descending, TakeRows = 5 };
@@ -44,7 +44,8 @@ public class JsonTests
         enrich.Lookups.Add(new EnrichLookup(new TableSource("Regions"), new EnrichKey("CustomerId", "Ids"), "Region") { CellValueSeparator = "|" });
         var split = new SplitStep(7) { Source = new TableSource("Tags"), Target = "Split", Column = "Tag", Options = new SplitOptions(SplitType.ByString, ",") };
         var sql = new SqlStep(8) { Sources = [new TableSource("People")], Query = "SELECT @{adult}(Age) AS A FROM People" };
-        var definition = Define(map, filter, join, group, dedup, enrich, split, sql);
+        var recognize = new GroupStep(9) { Source = new TableSource("People"), Target = "Recognized", GroupColumns = ["City"], Action = new RecognizeGroupAction() };
+        var definition = Define(map, filter, join, group, dedup, enrich, split, sql, recognize);
         definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 1 ELSE 0 END";
 
         var serializer = new EtlSerializer();
@@ -54,6 +55,7 @@ public class JsonTests
         Assert.Equal(json, again);
         Assert.Contains("\"$gt\"", json);
         Assert.Contains("maxvalue", json);
+        Assert.Contains("compactValue", json);
     }
 
     [Fact]
@@ -75,6 +77,7 @@ public class JsonTests
     [Theory]
     [InlineData("""{"Steps": [{"id": 1, "type": "map", "source": "T", "mapRemaining": true, "colour": 1}]}""", "colour")]
     [InlineData("""{"Steps": [{"type": "map", "source": "T", "mapRemaining": true}]}""", "id")]
+    [InlineData("""{"Steps": [{"id": 1, "type": "map", "source": "T", "mapRemaining": true}, {"id": 1, "type": "map", "source": "U", "mapRemaining": true}]}""", "Duplicate Id: 1")]
     public void A_step_with_an_unknown_or_missing_property_is_refused_by_name(string json, string property)
     {
         var error = Assert.ThrowsAny<EtlSerializationException>(() => new EtlSerializer().Deserialize(new StringReader(json)));

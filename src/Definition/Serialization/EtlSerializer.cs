@@ -263,16 +263,16 @@ namespace Calsafen.ETL.Lib.Definition.Serialization
             // Ids must be unique across the whole definition; the check runs against steps already
             // added, so the second occurrence in document order is the one reported.
             if (etl.Steps.Any(s => s.Id == step.Id))
-                throw new EtlSerializationException("Duplicate Id: " + step.Id, nameof(step.Id));
+                throw new EtlSerializationException(nameof(step.Id), "Duplicate Id: " + step.Id);
 
             // Uuid is optional, so steps without one are never compared; two steps that both lack
             // a Uuid do not count as duplicates here.
             if (step.Uuid.HasValue && etl.Steps.Any(s => s.Uuid == step.Uuid))
-                throw new EtlSerializationException("Duplicate Id: " + step.Id + ", Uuid:" + step.Uuid, nameof(step.Uuid));
+                throw new EtlSerializationException(nameof(step.Uuid), "Duplicate Id: " + step.Id + ", Uuid:" + step.Uuid);
 
             // Every step that reads from a source must name one, whatever its type.
             if (step is ISourceStep source && source.Source == null)
-                throw new EtlSerializationException("Null Source in step: " + source.Id, nameof(source));
+                throw new EtlSerializationException(nameof(source), "Null Source in step: " + source.Id);
 
             etl.Steps.Add(step);
         }

@@ -39,7 +39,7 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
                 jsonObject["group_count_column"] = input.GroupCountColumn;
             }
 
-            if (input is RecognizeGroupAction recognizeGroup)
+            if (input is RecognizeGroupAction { GroupKeyColumn: not null } recognizeGroup)
             {
                 jsonObject[nameof(recognizeGroup.GroupKeyColumn)] = recognizeGroup.GroupKeyColumn;
             }

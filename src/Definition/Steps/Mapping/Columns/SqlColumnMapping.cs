@@ -4,7 +4,7 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns
     /// Computes the target column from a SQL expression; unlike the single-column kinds it has no
     /// source column and no fallback.
     /// </summary>
-    public class SqlColumnMapping : IPrimitiveColumnMapping, ICloneable<SqlColumnMapping>
+    public class SqlColumnMapping : IPrimitiveColumnMapping, ICloneable<SqlColumnMapping>, ICompactableColumnMapping
     {
         public SqlColumnMapping()
         {
