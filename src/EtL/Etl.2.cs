@@ -48,6 +48,7 @@ namespace Calsafen.ETL.Lib.Etl
                 if (_tmpSqliteManager != null)
                 {
                     await _tmpSqliteManager.DisposeAsync().ConfigureAwait(false);
+                    _tmpSqliteManager = null;
                 }
 
                 // Waits until the file is no longer held open, so later use of the path does not

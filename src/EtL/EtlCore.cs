@@ -64,12 +64,17 @@ namespace Calsafen.ETL.Lib.Etl
                 // Export is driven by the staging tables that actually exist with the output
                 // prefix, not by the targets dictionary built above; the executed-step-chains log
                 // shares the prefix and is excluded here.
-                IEnumerable<string> exportedTables = (await _tmpSqliteManager.GetTableNames(NamingConventions.OutputPrefix + "%", cancellationToken).ConfigureAwait(false)).Where(t => t != EtlTemplateTables.ExecutedStepChainsLog);
+                // With the verbose tables, every table and view of the database comes, the source
+                // and interim ones too.
+                IEnumerable<string> exportedTables = (await _tmpSqliteManager.GetTableNames(includeVerboseTables ? null : NamingConventions.OutputPrefix + "%", cancellationToken).ConfigureAwait(false)).Where(t => t != EtlTemplateTables.ExecutedStepChainsLog);
                 foreach (string table in exportedTables)
                 {
+                    if (includeVerboseTables && !await _tmpSqliteManager.TableExists(table).ConfigureAwait(false) && !await _tmpSqliteManager.ViewExists(table).ConfigureAwait(false))
+                        continue;
+
                     // Strips the prefix to recover the target name, e.g. prefix "out_" and table
                     // "out_Orders" give "Orders".
-                    string targetName = table.Remove(0, NamingConventions.OutputPrefix.Length);
+                    string targetName = table.StartsWith(NamingConventions.OutputPrefix, StringComparison.Ordinal) ? table.Remove(0, NamingConventions.OutputPrefix.Length) : table;
                     await LogAsync($"Writing {targetName}", Importance.Information);
 
                     using (var enumerator = includeVerboseTables

@@ -68,9 +68,29 @@ public class ClassicEtlTests
 
         await etl.ExtractAsync(new EtlDataTableDataReaderAdapter(tables));
         await etl.TransformAsync();
-        await etl.LoadAsync(writer);
+        await etl.LoadAsync(writer, includeVerboseTables: true);
 
         Assert.Equal(new object?[] { "ANN", "BOB" }, Column(writer.Data["Big"]!, "Name"));
+        Assert.Equal(2, writer.Data["People"]!.Rows.Count);
+        Assert.Contains(writer.Data, t => t.TableName.EndsWith("step1"));
+    }
+
+    [Fact]
+    public async Task A_second_extract_adds_rows_and_clean_up_then_dispose_removes_the_file()
+    {
+        var etl = new Etl.Etl(Define(new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out", MapRemaining = true }));
+        var writer = new DataTableDataWriterAdapter();
+
+        etl.Extract(new DataTableDataReaderAdapter(Source("People", ["Id", "Name"], [1L, "Ann"])));
+        etl.Extract(new DataTableDataReaderAdapter(Source("People", ["Id", "Name"], [2L, "Bob"])));
+        etl.Transform();
+        etl.Load(writer);
+        var path = etl.GetTempDatabasePath();
+        await etl.CleanUp();
+        etl.Dispose();
+
+        Assert.Equal(["Ann", "Bob"], writer.Data.Tables["Out"]!.Rows.Cast<DataRow>().Select(r => r["Name"]));
+        Assert.False(File.Exists(path));
     }
 
     [Theory]

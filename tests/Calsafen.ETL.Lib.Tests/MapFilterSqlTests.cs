@@ -130,6 +130,7 @@ public class MapFilterSqlTests
 
         Assert.Equal(["final_Out"], targets.Select(t => t.TableName));
         Assert.True(debugger.Messages.Any(m => m.Contains("Ann") && m.Contains("Bob")), string.Join("\n", debugger.Messages));
+        Assert.Contains(debugger.Messages, m => m.Contains("- People: 3 rows") && m.Contains("_Out: 3 rows"));
     }
 
     [Fact]

@@ -515,20 +515,19 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
     {
         await using var command = CreateCommand();
 
-        // An existing table is rebuilt: renamed to old_<name>, recreated from a SELECT over it,
-        // then dropped, all inside its own BEGIN/COMMIT in the same command text.
+        // An existing table is rebuilt: renamed to old_<name>, recreated from a SELECT of the
+        // table's columns over it, then dropped, inside the transaction below.
         var needsCreation = !await TableExists(dataTable.TableName);
 
         var cd = this;
+        var oldName = Syntax.GetEscapedName("old_" + dataTable.TableName);
 
         command.CommandText = needsCreation
             ? $"CREATE TABLE {Syntax.GetEscapedName(dataTable.TableName)} ({
                 dataTable.Columns.Select(GetColumnDefinition).Join(", ")}"
-            : $"BEGIN TRANSACTION;" +
-              $"ALTER TABLE {Syntax.GetEscapedName(dataTable.TableName)} RENAME TO old_{
-                  Syntax.GetEscapedName(dataTable.TableName)};\n" +
+            : $"ALTER TABLE {Syntax.GetEscapedName(dataTable.TableName)} RENAME TO {oldName};\n" +
               $"CREATE TABLE {Syntax.GetEscapedName(dataTable.TableName)} AS \nSELECT {
-                  dataTable.Columns.Select(GetColumnDefinition).Join(", ")}";
+                  dataTable.Columns.Select(column => Syntax.GetEscapedName(column.ColumnName)).Join(", ")}";
 
         transaction ??= await BeginTransaction(cancellationToken);
         command.Transaction = transaction.AsSqliteTransaction();
@@ -550,15 +549,14 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
 
         if (needsCreation) command.CommandText += ")";
 
-        if (!needsCreation) command.CommandText += $" FROM old_{Syntax.GetEscapedName(dataTable.TableName)}";
+        if (!needsCreation) command.CommandText += $" FROM {oldName}";
 
         command.CommandText += ";";
 
         if (!needsCreation)
         {
             command.CommandText += $@"
-DROP TABLE old_{Syntax.GetEscapedName(dataTable.TableName)};
-Commit;";
+DROP TABLE {oldName}";
         }
 
         command.CommandText += ";";

@@ -41,8 +41,9 @@ public class TableSummaryGenerator {
 	/// </summary>
 	/// <param name="targetStep">Datasource to be printed.</param>
 	/// <param name="maxRows">Maximal count of rows to print.</param>
+	/// <param name="stepResult">The step's result, whose source and target counts are printed.</param>
 	/// <returns>The formatted table output and the step result, or default values if the table could not be retrieved.</returns>
-	public async Task<(string, StepResult)> GenerateTableSummary(IStep targetStep, int maxRows = 3) {
+	public async Task<(string, StepResult)> GenerateTableSummary(IStep targetStep, int maxRows = 3, StepResult? stepResult = null) {
 		// Console-only truncation at the end depends on this cast; a debugger that is null or not
 		// an IConsoleDebugger yields untruncated lines.
 		var consoleDebugger = this.debugger as IConsoleDebugger;
@@ -141,9 +142,8 @@ public class TableSummaryGenerator {
 			log.Append($">>>> ... and {rowCount - maxRows} more rows");
 		}
 
-		// This result is freshly created here, so both sections below print " 0 rows" as the code
-		// stands.
-		StepResult result = new();
+		// Without the step's result, both sections below print " 0 rows".
+		StepResult result = stepResult ?? new();
 
 		log.AppendLine();
 		log.Append(">>>> Sources transferred:");

@@ -383,7 +383,7 @@ public abstract class EtlTransformExecutor : IEtlTransformExecutor, IEtlStepNoti
         {
             // A table summary is produced only when a debugger is attached, and is logged only if
             // it is non-empty.
-            var (tableSummarySql, _) = await new TableSummaryGenerator(_databaseManager, NamingConventions, Debugger).GenerateTableSummary(step).ConfigureAwait(false);
+            var (tableSummarySql, _) = await new TableSummaryGenerator(_databaseManager, NamingConventions, Debugger).GenerateTableSummary(step, stepResult: result).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(tableSummarySql))
             {
                 await Log(tableSummarySql, Importance.Technical).ConfigureAwait(false);
