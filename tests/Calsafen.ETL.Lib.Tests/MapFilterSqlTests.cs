@@ -8,13 +8,14 @@ using Calsafen.ETL.Lib.Definition.Steps.Group.Actions;
 using Calsafen.ETL.Lib.Definition.Steps.Splitting;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
+using Calsafen.ETL.Lib.Definition.DataTable;
 using static Calsafen.ETL.Lib.Tests.Sandbox;
 
 namespace Calsafen.ETL.Lib.Tests;
 
 public class MapFilterSqlTests
 {
-    private static Calsafen.ETL.Lib.Definition.DataTable.EtlDataTable People()
+    private static EtlDataTable People()
         => Table("People", ["Id", "Name", "City", "Age"], [1L, "Ann", "Oslo", 31L], [2L, "Bob", null, 17L], [3L, "Cid", "Rome", 45L]);
 
     [Fact]
@@ -75,6 +76,17 @@ public class MapFilterSqlTests
         var (targets, _) = await Run(Define(map), People(), Table("More", ["Id", "Name", "City", "Age"], [9L, "Dan", "Oslo", 20L]));
 
         Assert.Equal(new object?[] { "Ann", "Bob", "Cid", "Dan" }, Column(targets["Out"]!, "Name").OrderBy(n => n).ToArray());
+    }
+
+    [Fact]
+    public async Task A_wildcard_source_takes_the_tables_whose_names_start_with_it()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TablesSource("hcsTab*")], Target = "Out", MapRemaining = true };
+        EtlDataTable Named(string name, string value) => Table(name, ["V"], [value]);
+
+        var (targets, _) = await Run(Define(map), Named("hcsTabRed", "red"), Named("hcsTabBlue", "blue"), Named("xhcsTabGrey", "grey"));
+
+        Assert.Equal(new object?[] { "blue", "red" }, Column(targets["Out"]!, "V").Order());
     }
 
     [Fact]

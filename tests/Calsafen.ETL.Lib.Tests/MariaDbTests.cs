@@ -151,4 +151,21 @@ public class MariaDbTests
 
         Assert.Equal([1, 9], (await Rows(connection, "SELECT Id FROM paid ORDER BY Id")).Select(r => Convert.ToInt32(r[0])));
     }
+
+    [Fact]
+    public async Task Reader_adapters_match_table_names_exactly_or_from_the_wildcards_start_and_read_keys()
+    {
+        Assert.Equal(["hcaCrow"], await new DataTableDataReaderAdapter(new System.Data.DataTable("hcaCrow"), new System.Data.DataTable("hcaDove")).GetTableNames("hcaCr*"));
+        await using var connection = await Open("DROP TABLE IF EXISTS hcaKeyed", "CREATE TABLE hcaKeyed (Id INT PRIMARY KEY, Name VARCHAR(9))");
+
+        using (var reader = new MariaDbDataReaderAdapter(connection, false))
+        {
+            Assert.False(await reader.TableExists("hcaKeye_"));
+            Assert.True(await reader.TableExists("hcaKeyed"));
+            using var rows = await reader.ReadRows("hcaKeyed");
+            Assert.Equal(["Id"], rows.PrimaryKeys.Select(c => c.ColumnName));
+        }
+
+        Assert.Equal(System.Data.ConnectionState.Open, connection.State);
+    }
 }

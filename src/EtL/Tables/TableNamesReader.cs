@@ -38,7 +38,7 @@ public abstract class TableNamesReader
 		}
 		else
 		{
-			var patternBuilder = new System.Text.StringBuilder(wildcardName.Length * 2);
+			var patternBuilder = new System.Text.StringBuilder("^", wildcardName.Length * 2);
 			for (var i = 0; i < wildcardName.Length; i++)
 			{
 				switch (wildcardName[i])

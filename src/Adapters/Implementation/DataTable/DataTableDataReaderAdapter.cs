@@ -56,7 +56,7 @@ public class DataTableDataReaderAdapter: IDataReaderAdapter
         // Each piece between asterisks is escaped and joined with "|", so "ab*cd" becomes "ab|cd"
         // and matches any name containing "ab" or "cd" anywhere; it is not anchored and does not
         // require both pieces in order.
-        var expression = string.Join("|", wildcard.Split("*", StringSplitOptions.None).Select(Regex.Escape));
+        var expression = string.Join("|", wildcard.Split("*", StringSplitOptions.RemoveEmptyEntries).Select(Regex.Escape));
         string[] tableNames = allTableNames
             .Where(s => Regex.IsMatch(s, expression, RegexOptions.IgnoreCase))
             .ToArray();

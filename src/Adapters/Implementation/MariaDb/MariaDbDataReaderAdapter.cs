@@ -5,7 +5,7 @@ using System.Data.Common;
 
 namespace Calsafen.ETL.Lib.Adapters.Implementation.MariaDb;
 
-public class MariaDbDataReaderAdapter : IDataReaderAdapter
+public class MariaDbDataReaderAdapter : IDataReaderAdapter, IDisposable
 {
     private readonly MySqlConnection _connection;
     /// <summary>
@@ -205,10 +205,12 @@ public class MariaDbDataReaderAdapter : IDataReaderAdapter
                     .ExecuteReaderAsync(cancellationToken)
                     .ConfigureAwait(false);
 
-                // The first row is enough to prove a match, so the rest of the result is not read.
+                // LIKE takes '_' and '%' as wildcards, so only a row naming the table itself is a
+                // match.
                 while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    return true;
+                    if (string.Equals(reader.GetString(0), tableName, StringComparison.OrdinalIgnoreCase))
+                        return true;
                 }
 
                 return false;

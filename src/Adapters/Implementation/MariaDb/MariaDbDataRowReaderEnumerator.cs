@@ -29,9 +29,10 @@ public class MariaDbDataRowReaderEnumerator : IDataRowEnumerator
 		_ownsObjects = ownsObjects;
 		_resultSchema = new EtlDataTable(nameof(_resultSchema), StringComparison.OrdinalIgnoreCase);
 		var dbColumnsSchema = GetSchemaFromDbColumns(reader.GetColumnSchema());
+		var keys = reader.GetColumnSchema();
 		for (var i = 0; i < reader.FieldCount; i++)
 		{
-			var column = new EtlDataColumn(reader.GetName(i), new EtlColumnDataType(reader.GetFieldType(i)));
+			var column = new EtlDataColumn(reader.GetName(i), new EtlColumnDataType(reader.GetFieldType(i))) { IsPrimaryKey = keys[i].IsKey == true };
 			// The schema lookup ignores case. A column without an entry keeps the type derived
 			// from its CLR field type.
 			if (dbColumnsSchema.ContainsKey(column.ColumnName))
@@ -58,7 +59,7 @@ public class MariaDbDataRowReaderEnumerator : IDataRowEnumerator
 
 		Columns = _resultSchema.Columns;
 		PrimaryKeys = new EtlDataTable(nameof(PrimaryKeys), StringComparison.OrdinalIgnoreCase).Columns;
-		PrimaryKeys.AddRange(PrimaryKeys.Where(c => c.IsPrimaryKey));
+		PrimaryKeys.AddRange(_resultSchema.Columns.Where(c => c.IsPrimaryKey));
 	}
 
 	public EtlDataColumnCollection PrimaryKeys { get; private set; }

@@ -7,7 +7,7 @@ namespace Calsafen.ETL.Lib.Adapters.Implementation.SqlServer
   /// <summary>
   ///   A data reader adapter implementation that reads a SQL Server Table.
   /// </summary>
-  public class SqlServerDataReaderAdapter : IDataReaderAdapter
+  public class SqlServerDataReaderAdapter : IDataReaderAdapter, IDisposable
   {
     private readonly SqlConnection Connection;
     private readonly IList<IDisposable> DisposableReferences;
@@ -125,8 +125,7 @@ namespace Calsafen.ETL.Lib.Adapters.Implementation.SqlServer
       }
 
       await using var command = Connection.CreateCommand();
-      // LIKE matching means a name containing % or _ can also match other tables.
-      command.CommandText = "select count(name) from sys.tables where name like " + Syntax.SqlServer.GetEscapedString(tableName);
+      command.CommandText = "select count(name) from sys.tables where name = " + Syntax.SqlServer.GetEscapedString(tableName);
       
       if (CommandTimeout.TotalSeconds > 0)
       {

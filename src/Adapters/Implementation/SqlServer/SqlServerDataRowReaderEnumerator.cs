@@ -39,6 +39,7 @@ public class SqlServerDataRowReaderEnumerator
         this.SimpleTable = new(Guid.NewGuid().ToString("D"), StringComparison.OrdinalIgnoreCase);
 
         var schemaTypes = GetSchemaTypes(reader.GetColumnSchema());
+        var keys = reader.GetColumnSchema();
 
         // Add columns ...
         for (int x = 0; x < reader.FieldCount; x++)
@@ -48,7 +49,7 @@ public class SqlServerDataRowReaderEnumerator
             var column = new EtlDataColumn(
                 columnName: columnName,
                 dataType: new EtlColumnDataType(reader.GetFieldType(x))
-            );
+            ) { IsPrimaryKey = keys[x].IsKey == true };
 
             // Replace type for one from schema
             if (schemaTypes.ContainsKey(column.ColumnName))
