@@ -330,7 +330,7 @@ namespace Calsafen.ETL.Lib.Types
 
                             case SqlDbType.Timestamp:
                                 {
-                                    type = DbType.Time;
+                                    type = DbType.Binary;
                                     break;
                                 }
 

@@ -7,16 +7,65 @@ using Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns;
 using Calsafen.ETL.Lib.Ng;
 using Calsafen.ETL.Lib.Ng.DatabaseContexts;
 using Calsafen.ETL.Lib.Ng.Executors;
+using System.Diagnostics;
+using Calsafen.ETL.Lib.Adapters.Implementation.SqlServer;
+using Calsafen.ETL.Lib.Definition.DataTable;
 using Microsoft.Data.SqlClient;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 using static Calsafen.ETL.Lib.Tests.Sandbox;
 
 namespace Calsafen.ETL.Lib.Tests;
 
 /// <summary>
-/// SQL Server is not on these machines: these tests construct connections without opening them.
+/// SQL Server is not on these machines: these tests construct connections without opening them,
+/// capture what the code sends through SqlClient's diagnostic events and parse it as T-SQL.
 /// </summary>
 public class SqlServerTests
 {
+    private static SqlConnection Unopened() => new("Server=localhost;Database=Sales;User ID=etl;Password=etl");
+
+    /// <summary>
+    /// The T-SQL parser's errors for a statement; none for valid T-SQL.
+    /// </summary>
+    internal static string[] TsqlErrors(string sql)
+    {
+        new TSql160Parser(true).Parse(new StringReader(sql), out var errors);
+        return errors.Select(e => e.Message + ": " + sql).ToArray();
+    }
+
+    /// <summary>
+    /// Collects the text of every command that SqlClient is about to send, even on a closed connection.
+    /// </summary>
+    internal sealed class SentCommands : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>, IDisposable
+    {
+        private readonly IDisposable _subscription;
+
+        public SentCommands() => _subscription = DiagnosticListener.AllListeners.Subscribe(this);
+
+        public List<string> Texts { get; } = [];
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "SqlClientDiagnosticListener") listener.Subscribe(this);
+        }
+
+        public void OnNext(KeyValuePair<string, object?> value)
+        {
+            if (value.Key.EndsWith("WriteCommandBefore") && value.Value?.GetType().GetProperty("Command")?.GetValue(value.Value) is SqlCommand command)
+                lock (Texts) Texts.Add(command.CommandText);
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void Dispose() => _subscription.Dispose();
+    }
+
     private static SqlServerDatabaseContext Context(string connectionString) => new(new SqlConnection(connectionString));
 
     private static MapStep Map() => new() { Id = 1, Sources = [new TableSource("T")], Target = "Out", MapRemaining = true };
@@ -38,9 +87,9 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("SELECT ifnull(a, b) FROM t", "SELECT ISNULL(b,a) FROM t")]
+    [InlineData("SELECT ifnull(a, b) FROM t", "SELECT ISNULL(a,b) FROM t")]
     [InlineData("SELECT upper(a || '-' || b) FROM t", "SELECT upper(concat(a,'-',b)) FROM t")]
-    [InlineData("SELECT ifnull(ifnull(a, b), c) FROM t", "SELECT ISNULL(c,ISNULL(b,a)) FROM t")]
+    [InlineData("SELECT ifnull(ifnull(a, b), c) FROM t", "SELECT ISNULL(ISNULL(a,b),c) FROM t")]
     public void SQLite_text_becomes_TSQL(string sqlite, string tsql)
     {
         Assert.Equal(tsql, Syntax.SqlServer.Polyfill(sqlite));
@@ -52,6 +101,42 @@ public class SqlServerTests
         var processor = new SqlServerSqlMacroProcessor();
         foreach (var macro in new MacroTextParser().Parse("macro label(x)\n\tifnull(x, 'none') || '!'")) processor.AddMacro(macro);
 
-        Assert.Equal("SELECT  concat(ISNULL('none',Name),'!')  FROM t", processor.GetExpression("SELECT @{label}(Name) FROM t"));
+        Assert.Equal("SELECT  concat(ISNULL(Name,'none'),'!')  FROM t", processor.GetExpression("SELECT @{label}(Name) FROM t"));
+    }
+
+    [Fact]
+    public async Task The_sandbox_hands_source_types_on_and_the_SQL_Server_writer_creates_a_keyed_table_in_TSQL()
+    {
+        var source = Table("Deals", ["Id", "Ref", "At", "Price"], [1L, "a", new DateTime(1700, 1, 2), 2.5m]);
+        var (targets, _) = await Run(Define(new MapStep { Id = 1, Sources = [new TableSource("Deals")], Target = "Out", MapRemaining = true }), source);
+        var loaded = targets["Out"]!;
+        Assert.Equal(System.Data.DbType.DateTime2, loaded.Columns["At"]!.DataType.DbType);
+        Assert.Equal(System.Data.DbType.Decimal, loaded.Columns["Price"]!.DataType.DbType);
+        using var sent = new SentCommands();
+        loaded.Columns["Id"]!.IsPrimaryKey = true;
+        loaded.Columns["Ref"]!.IsUnique = true;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new SqlServerDataWriterAdapter(Unopened(), false).CreateTable(loaded));
+
+        var create = Assert.Single(sent.Texts);
+        Assert.Empty(TsqlErrors(create));
+        Assert.Contains("[At] DATETIME2", create);
+        Assert.Contains("[Price] DECIMAL", create);
+        Assert.Contains("PRIMARY KEY ([Id])", create);
+    }
+
+    [Theory]
+    [InlineData("AnsiStringFixedLength")]
+    [InlineData("StringFixedLength")]
+    [InlineData("Object")]
+    [InlineData("timestamp")]
+    public void Column_types_are_named_as_TSQL_names_them(string type)
+    {
+        var tsql = Syntax.SqlServer.GetColumnType(type == "Object"
+            ? new Calsafen.ETL.Lib.Types.EtlColumnDataType(typeof(object), System.Data.DbType.Object)
+            : Calsafen.ETL.Lib.Types.EtlColumnDataType.FromString(type));
+
+        Assert.Empty(TsqlErrors($"CREATE TABLE t (a {tsql})"));
+        Assert.DoesNotContain("TIME", tsql);
     }
 }

@@ -673,11 +673,11 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                     return "NVARCHAR(" + itemDataType.DbLength[0] + ")";
                 case DbType.AnsiStringFixedLength:
                     if (isMax || itemDataType.DbLength[0] > 4000)
-                        return "CHAR(MAX)";
+                        return "VARCHAR(MAX)";
                     return "CHAR(" + itemDataType.DbLength[0] + ")";
                 case DbType.StringFixedLength:
                     if (isMax || itemDataType.DbLength[0] > 4000)
-                        return "NCHAR(MAX)";
+                        return "NVARCHAR(MAX)";
                     return "NCHAR(" + itemDataType.DbLength[0] + ")";
                 case DbType.Binary:
                     if (isMax || itemDataType.DbLength[0] > (4000))
@@ -727,7 +727,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 case DbType.DateTimeOffset:
                     return SqlDbType.DateTimeOffset.ToString("G").ToUpperInvariant();
                 case DbType.Object:
-                    return SqlDbType.Variant.ToString("G").ToUpperInvariant();
+                    return "SQL_VARIANT";
                 case DbType.Xml:
                     return SqlDbType.Xml.ToString("G").ToUpperInvariant();
                 case DbType.Byte:

@@ -166,11 +166,10 @@ public class SqlServerDataWriterAdapter : IDataWriterAdapter, IAsyncDisposable, 
                 buffer.Append(" IDENTITY(1,1)");
         }
 
-        // Appends the escaped key column list; the text that opens the primary key clause comes
-        // from SqlList's own rendering, and the closing parenthesis is added next.
+        // Appends the primary key clause with the escaped key column list.
         if (table.Columns?.Any(c => c.IsPrimaryKey) == true)
         {
-            buffer.Append(",\n\t" + new SqlList(table.Columns.Where(c => c.IsPrimaryKey).Select(column =>
+            buffer.Append(",\n\tPRIMARY KEY (" + new SqlList(table.Columns.Where(c => c.IsPrimaryKey).Select(column =>
                                      new SqlColumn((SqlName)column.ColumnName)).Cast<ISqlToken>())
                                  .ToString(Database.Syntax.SqlServer));
             buffer.Append(')');
@@ -183,7 +182,7 @@ public class SqlServerDataWriterAdapter : IDataWriterAdapter, IAsyncDisposable, 
             buffer.Append(",\n\t" + $"CONSTRAINT {Database.Syntax.SqlServer.GetEscapedName("UK_" + table.TableName.ToUpper() +"_" + Guid.NewGuid().ToString("D").Substring(0, 8).ToUpper())} UNIQUE (" + new SqlList(table.Columns.Where(c => c.IsUnique).Select(c =>
                                      new SqlColumn((SqlName)c.ColumnName)).Cast<ISqlToken>())
                                  .ToString(Database.Syntax.SqlServer));
-            buffer.Append("\n");
+            buffer.Append(")\n");
         }
 
         buffer.Insert(0,
@@ -304,9 +303,11 @@ public class SqlServerDataWriterAdapter : IDataWriterAdapter, IAsyncDisposable, 
 
 		    var callCreate = false;
             var cnt = 0;
+            var read = 0u;
             while (true)
             {
-                var hasRow = await rowEnumerator.ReadAsync(cancellationToken).ConfigureAwait(false);
+                // maxRows of zero means no limit.
+                var hasRow = (maxRows == 0 || read++ < maxRows) && await rowEnumerator.ReadAsync(cancellationToken).ConfigureAwait(false);
                 // When no row is read, control falls through with whatever is buffered, so the
                 // last partial batch (possibly empty) is still written before the loop ends.
                 if (hasRow)
@@ -316,7 +317,11 @@ public class SqlServerDataWriterAdapter : IDataWriterAdapter, IAsyncDisposable, 
                     {
                         // Values are looked up by name, so every non-identity column of the
                         // enumerator must be present in the current row under the same name.
-                        row[column.ColumnName] = rowEnumerator.CurrentRow[column.ColumnName];
+                        // Dates are coerced into the range of the column's SQL Server type.
+                        var value = rowEnumerator.CurrentRow[column.ColumnName];
+                        row[column.ColumnName] = value is DateTime date && column.DataType.DbType is DbType.Date or DbType.DateTime or DbType.DateTime2
+                            ? date.Coerce(column.DataType.DbType)
+                            : value;
                     }
 
                     buffer.Rows.Add(row);

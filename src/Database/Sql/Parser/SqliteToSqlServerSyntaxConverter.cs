@@ -25,7 +25,8 @@ namespace Calsafen.ETL.Lib.Database.Sql.Parser
             var result = sqliteCode;
             
             // Method name replacements
-            result = ReplaceMethod(result, "ifnull", "ISNULL", parameters => parameters.Reverse().ToList());
+            // ifnull(x, y) and ISNULL(x, y) take their arguments in the same order.
+            result = ReplaceMethod(result, "ifnull", "ISNULL", parameters => parameters.ToList());
             // Uses the rename-only overload, so the argument list is left as written and no
             // parentheses are rebuilt.
             result = ReplaceMethod(result, "execute", "EXEC");

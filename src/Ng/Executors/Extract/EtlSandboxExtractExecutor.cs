@@ -123,8 +123,8 @@ namespace Calsafen.ETL.Lib.Ng.Executors.Extract {
 									this.schemaTracker.SetSchema(destinationTable);
 									// The transaction is only opened by InsertRow, so a table with
 									// no rows has nothing to commit.
-									if (!(sandboxInsertCommand?.Transaction is null)) {
-										await sandboxInsertCommand.Transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+									if (!(transaction is null)) {
+										await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
 									}
 								} finally {
 									if (!(sandboxInsertCommand is null)) {
