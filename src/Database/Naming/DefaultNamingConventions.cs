@@ -21,14 +21,12 @@ namespace Calsafen.ETL.Lib.Database.Naming
         private readonly string _outputPrefix;
     
         /// <summary>
-        /// Interim and output names use the '#' SQL Server temp-table prefix; the
-        /// temporaryInterimTables option is refused, so the other branch below never runs.
+        /// Interim and output names use the '#' SQL Server temp-table prefix, unless
+        /// temporaryInterimTables asks for names of ordinary tables, as direct mode on SQL Server
+        /// does: SQL Server keeps '#' tables in tempdb and refuses '#' views.
         /// </summary>
         public DefaultNamingConventions(EtlDefinition definition, bool temporaryInterimTables = false)
         {
-            if (temporaryInterimTables)
-                throw new NotSupportedException();
-
             // One eight-character GUID fragment per instance keeps names apart between instances
             // that share a database, e.g. "__etl_temp_3f9a1c2e_".
             var guid = Guid.NewGuid().ToString().Substring(0, 8).ToLower();

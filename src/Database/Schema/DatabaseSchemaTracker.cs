@@ -54,12 +54,12 @@ ON {_databaseManager.Syntax.GetEscapedName(tableName)} ({_databaseManager.Syntax
             {
                 commandText = $@"
 CREATE TABLE {_databaseManager.Syntax.GetEscapedName(tableName)} (
-    [Table] VARCHAR(256),
-    [Column] VARCHAR(256),
-    [DbType] VARCHAR(32)
+    {_databaseManager.Syntax.GetEscapedName("[Table]")} VARCHAR(256),
+    {_databaseManager.Syntax.GetEscapedName("[Column]")} VARCHAR(256),
+    {_databaseManager.Syntax.GetEscapedName("[DbType]")} VARCHAR(32)
 );
 CREATE INDEX {_databaseManager.Syntax.GetEscapedName(tableName + "_Index")}
-ON {_databaseManager.Syntax.GetEscapedName(tableName)} ([Table], [Column]);";
+ON {_databaseManager.Syntax.GetEscapedName(tableName)} ({_databaseManager.Syntax.GetEscapedName("[Table]")}, {_databaseManager.Syntax.GetEscapedName("[Column]")});";
             }
             else
             {

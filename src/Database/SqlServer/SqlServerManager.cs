@@ -26,8 +26,6 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     /// </summary>
     public async Task EnsureRowId(string tableName)
     {
-        // ColumnExists opens its own connection, so this check runs outside any transaction open
-        // on sqlConnection.
         if (await ColumnExists(tableName, DatabaseManager.EtlRowId))
             return;
         
@@ -39,38 +37,20 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
 
     /// <summary>
-    /// The table name is not used; sqlStatement must already contain the full create statement. The
-    /// transaction lock is held from BeginTransaction until the commit releases it.
+    /// Creates the table from the rows of the SELECT statement (SELECT ... INTO). Each statement
+    /// runs alone, joining the open sandbox transaction if there is one.
     /// </summary>
     public async Task CreateTable(string tableName, string sqlStatement)
-    {
-        var conn = await BeginTransaction();
-        var cmd = new SqlCommand(sqlStatement, conn.AsSqlServerTransaction().Connection,
-            conn.AsSqlServerTransaction());
-        await cmd.ExecuteNonQueryAsync();
-        await conn.CommitAsync();
-    }
+        => await ExecuteNonQueryAsync($"SELECT * INTO {Syntax.SqlServer.GetEscapedName(new SqlName(tableName))} FROM ({sqlStatement}) AS {Syntax.SqlServer.GetEscapedName(new SqlName("source"))}");
 
     public async Task CreateView(string viewName, string sqlStatement)
-    {
-        var conn = await BeginTransaction();
-        var cmd = new SqlCommand(sqlStatement, conn.AsSqlServerTransaction().Connection,
-            conn.AsSqlServerTransaction());
-        await cmd.ExecuteNonQueryAsync();
-        await conn.CommitAsync();
-    }
+        => await CreateViewAsync(viewName, sqlStatement);
 
     /// <summary>
-    /// Only sqlStatement is executed; tableName and columns do not shape the command.
+    /// Inserts the rows of the SELECT statement into the named columns of the table.
     /// </summary>
     public async Task InsertInto(string tableName, IReadOnlyList<string> columns, string sqlStatement)
-    {
-        var conn = await BeginTransaction();
-        var cmd = new SqlCommand(sqlStatement, conn.AsSqlServerTransaction().Connection,
-            conn.AsSqlServerTransaction());
-        await cmd.ExecuteNonQueryAsync();
-        await conn.CommitAsync();
-    }
+        => await ExecuteNonQueryAsync($"INSERT INTO {Syntax.SqlServer.GetEscapedName(new SqlName(tableName))} ({string.Join(", ", columns.Select(c => Syntax.SqlServer.GetEscapedName(new SqlName(c))))}) {sqlStatement}");
 
     /// <summary>
     /// Casts the first column of the first row straight to T. A null result gives null for
@@ -94,15 +74,16 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     }
 
     /// <summary>
-    /// Empties two bookkeeping tables but keeps their structure. The context argument is not used.
+    /// Empties the two bookkeeping tables that exist but keeps their structure. The context
+    /// argument is not used.
     /// </summary>
     public async Task Cleanup(INamingConventions context, CancellationToken cancellationToken = default)
     {
         var cmd = CreateCommand();
         cmd.CommandText =
             $"""
-             delete from {Syntax.SqlServer.GetEscapedName(new SqlName(Constants.Names.SchemaVersionsTableName))};
-             delete from {Syntax.SqlServer.GetEscapedName(new SqlName(Constants.Names.RuleIntegrityCheckCacheTableName))};
+             if object_id({Syntax.SqlServer.GetEscapedString(Constants.Names.SchemaVersionsTableName)}, 'U') is not null delete from {Syntax.SqlServer.GetEscapedName(new SqlName(Constants.Names.SchemaVersionsTableName))};
+             if object_id({Syntax.SqlServer.GetEscapedString(Constants.Names.RuleIntegrityCheckCacheTableName)}, 'U') is not null delete from {Syntax.SqlServer.GetEscapedName(new SqlName(Constants.Names.RuleIntegrityCheckCacheTableName))};
              """;
         await cmd.ExecuteNonQueryAsync();
     }
@@ -136,6 +117,8 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         }
         catch (Exception e)
         {
+            // The lock taken above is given back, so the next caller does not wait for ever.
+            transactionLock.Release();
             throw new DatabaseOperationException("Unable to begin transaction", e);
         }
     }
@@ -186,19 +169,13 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     }
 
     /// <summary>
-    /// Uses a separate connection so the catalog query does not collide with an open reader or
-    /// transaction on sqlConnection. Disposing that connection on cancellation aborts a blocked
-    /// OpenAsync or read.
+    /// Runs on the manager's connection, inside the open sandbox transaction if there is one.
     /// </summary>
     public async Task<string[]> GetPrimaryKeys(string tableName, CancellationToken cancellationToken = default)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        cancellationToken.Register(() => db.Dispose());
-        await db.OpenAsync(cancellationToken);
-
         try
         {
-            var cmd = db.CreateCommand();
+            var cmd = CreateCommand();
             cmd.CommandText =
                 $"""
                  select COL_NAME(object_id(@tableName, 'U'), column_id) as col_name
@@ -218,27 +195,19 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
     public async Task<bool> ColumnExists(string tableName, string columnName)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        await db.OpenAsync();
-
-        var cmd = db.CreateCommand();
-        cmd.CommandText =
-            $"select get_qualified_column_name(@columnName, @tableName) is not null";
+        var cmd = CreateCommand();
+        cmd.CommandText = "IF COL_LENGTH(@tableName, @columnName) IS NOT NULL SELECT 1 ELSE SELECT 0";
         cmd.Parameters.AddWithValue("@columnName", (object?)columnName ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@tableName", (object?)tableName ?? DBNull.Value);
-        return (bool)(await cmd.ExecuteScalarAsync())!;
+        return (int)(await cmd.ExecuteScalarAsync())! == 1;
     }
 
 
     public async Task<string[]> GetColumnNames(string tableName, CancellationToken cancellationToken = default)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        cancellationToken.Register(() => db.Dispose());
-        await db.OpenAsync(cancellationToken);
-
         try
         {
-            var cmd = db.CreateCommand();
+            var cmd = CreateCommand();
             // "top 0" returns no rows but still sends the result-set metadata. KeyInfo adds key
             // columns to that metadata.
             cmd.CommandText = $"select top 0 * from {Syntax.SqlServer.GetEscapedName(new SqlName(tableName))};";
@@ -259,25 +228,21 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
     public async Task<string[]> GetTableNames(string? wildcard, CancellationToken cancellationToken = default)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        cancellationToken.Register(() => db.Dispose());
-        await db.OpenAsync(cancellationToken);
-
         try
         {
-            var cmd = db.CreateCommand();
+            var cmd = CreateCommand();
 
             // UNION also removes duplicate rows. table_kind is 0 for tables and 1 for views. Rows
-            // are sorted by the quoted schema.name, for example "[dbo].[Orders]".
+            // are sorted by the plain name, for example "Orders", the form the steps name tables by.
             cmd.CommandText = wildcard is null
                 ? $"""
-                   SELECT QUOTENAME(schema_name(schema_id)) + '.' + quotename([name]),
+                   SELECT [name],
                           schema_name(schema_id),
                           [name],
                           0 'table_kind'
                    FROM sys.tables
                    union
-                   SELECT QUOTENAME(schema_name(schema_id)) + '.' + quotename([name]),
+                   SELECT [name],
                           schema_name(schema_id),
                           [name],
                           1 'table_kind'
@@ -285,14 +250,14 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
                    order by 1
                    """
                 : $"""
-                   SELECT QUOTENAME(schema_name(schema_id)) + '.' + quotename([name]),
+                   SELECT [name],
                           schema_name(schema_id),
                           [name] ,
                           0 'table_kind'
                    FROM sys.tables
                    where [name] like @wildcard
                    union
-                   SELECT QUOTENAME(schema_name(schema_id)) + '.' + quotename([name]),
+                   SELECT [name],
                           schema_name(schema_id),
                           [name],
                           1 'table_kind'
@@ -316,30 +281,14 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         }
     }
 
-    public async Task CopyTable(string sourceTable, string to, string? whereFilter = null,
+    /// <summary>
+    /// Copies the rows through SELECT ... INTO, which creates the target table. A negative take
+    /// means no limit.
+    /// </summary>
+    public Task CopyTable(string sourceTable, string to, string? whereFilter = null,
         string[]? columns = null, string[]? orderBy = null, bool orderDescending = false, int take = -1,
         CancellationToken cancellationToken = default)
-    {
-        using var cmd = CreateCommand();
-
-        var filter = string.IsNullOrEmpty(whereFilter) ? "" : " where " + whereFilter;
-        // With no order columns this yields null, which the interpolation below renders as an
-        // empty string. orderDescending applies the same direction to every column.
-        var order = orderBy == null || orderBy.Length == 0
-            ? null!
-            : " order by " + string.Join(',',
-                from orderByItem in orderBy
-                select Syntax.SqlServer.GetEscapedName(new SqlName(orderByItem)) + (orderDescending ? " desc" : ""));
-        // A negative take means no limit; take 10 yields "top 10 ".
-        var takeText = take < 0 ? "" : $"top {take} ";
-        cmd.CommandText =
-            $"""
-             create table {Syntax.SqlServer.GetEscapedName(new SqlName(to))} as
-             select {takeText}{(columns == null ? "*" : string.Join(",", columns.Select(x => Syntax.SqlServer.GetEscapedName(new SqlName(x)))))}
-               from {Syntax.SqlServer.GetEscapedName(new SqlName(sourceTable))} {filter} {order}
-             """;
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
-    }
+        => ExecuteSandBoxTransactionAsync(sourceTable, cancellationToken, to, whereFilter, orderBy, orderDescending, take, columns);
 
     async Task<(IDbCommand, ISandboxTransaction)> IDatabaseManager.InsertRow(EtlDataTable table, EtlDataRow data,
         IDbCommand? command, ISandboxTransaction? transaction, CancellationToken cancellationToken)
@@ -584,8 +533,8 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     public async Task<IDataRowEnumerator> SelectRows(string query, CancellationToken cancellationToken = default)
     {
         var db = sqlConnection;
-        using var cmd = new SqlCommand(query, db);
-        await db.OpenAsync(cancellationToken);
+        // The connection is the caller's, open already.
+        using var cmd = new SqlCommand(query, db, currentTransaction?.AsSqlServerTransaction());
         // The reader is passed to the enumerator, which must be disposed to free the connection.
         // Because of the using declaration, cmd is disposed when this method returns, even though
         // the enumerator later disposes it again.
@@ -655,41 +604,25 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
     public async Task<bool> ObjectExists(string tableName)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        await db.OpenAsync();
-
-        var cmd = db.CreateCommand();
-        cmd.CommandText = "select schema_name(schema_id) is not null from sys.objects where object_id=Object_ID(@tableName, 'U') or object_id=Object_ID(@tableName, 'V')";
+        var cmd = CreateCommand();
+        cmd.CommandText = "IF OBJECT_ID(@tableName, 'U') IS NOT NULL OR OBJECT_ID(@tableName, 'V') IS NOT NULL SELECT 1 ELSE SELECT 0";
         cmd.Parameters.AddWithValue("@tableName", (object?)tableName ?? DBNull.Value);
-        return (bool)(await cmd.ExecuteScalarAsync())!;
+        return (int)(await cmd.ExecuteScalarAsync())! == 1;
     }
 
-    public async Task<bool> TableExists(string tableName)
-    {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        await db.OpenAsync();
-
-        var cmd = db.CreateCommand();
-        cmd.CommandText = "select schema_name(schema_id) is not null from sys.tables where object_id=Object_ID(@tableName, 'U')";
-        cmd.Parameters.AddWithValue("@tableName", (object?)tableName ?? DBNull.Value);
-        return (bool)(await cmd.ExecuteScalarAsync())!;
-    }
+    public Task<bool> TableExists(string tableName) => TableExistsAsync(tableName);
 
     public async Task<bool> ViewExists(string tableName)
     {
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        await db.OpenAsync();
-
-        var cmd = db.CreateCommand();
-        cmd.CommandText = "select schema_name(schema_id) is not null from sys.views where object_id=Object_ID(@tableName, 'V')";
+        var cmd = CreateCommand();
+        cmd.CommandText = "IF OBJECT_ID(@tableName, 'V') IS NOT NULL SELECT 1 ELSE SELECT 0";
         cmd.Parameters.AddWithValue("@tableName", (object?)tableName ?? DBNull.Value);
-        return (bool)(await cmd.ExecuteScalarAsync())!;
+        return (int)(await cmd.ExecuteScalarAsync())! == 1;
     }
 
     public async Task<long> CountRows(string tableName, bool throwIfMissing)
     {
-        // The existence check accepts both tables and views. A view has no partition rows, so the
-        // scalar below is null and the cast fails.
+        // The existence check accepts both tables and views.
         var exists = await ObjectExists(tableName);
         if (!exists)
         {
@@ -698,14 +631,12 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
                 : -1;
         }
 
-        await using var db = new SqlConnection(sqlConnection.ConnectionString);
-        await db.OpenAsync();
-
-        var cmd = db.CreateCommand();
+        var cmd = CreateCommand();
         cmd.CommandText =
             "select row_count from sys.dm_db_partition_stats where object_id=object_id(@tableName) and (index_id=0 or index_id=1);";
         cmd.Parameters.AddWithValue("@tableName", (object?)tableName ?? DBNull.Value);
-        return (long)(await cmd.ExecuteScalarAsync())!;
+        // A view has no partition rows; its rows are counted.
+        return (long?)(await cmd.ExecuteScalarAsync()) ?? await GetTableCount(tableName);
     }
 
     readonly SqlConnection sqlConnection;

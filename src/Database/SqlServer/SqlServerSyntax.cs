@@ -320,6 +320,13 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                         .AddDefault(SqlOperands.Minus(new SqlMethod("LEN", new SqlMethod("Concat", method.Parameters.Parameters.First(), new SqlValue("x"))), new SqlValue(1)));
                 case "datetime":
                     return new SqlMethod("GetDate");
+                // The current date, time or both, as the format of SqlMethods.Now asks.
+                case "strftime" when method.Parameters.Parameters.FirstOrDefault() is SqlValue { Value: "%Y-%m-%d" }:
+                    return Polyfill(new SqlMethod("date"));
+                case "strftime" when method.Parameters.Parameters.FirstOrDefault() is SqlValue { Value: "%H:%M:%S" }:
+                    return Polyfill(new SqlMethod("time"));
+                case "strftime":
+                    return new SqlMethod("GetDate");
                 // COUNT returns INT in SQL Server, so it is converted to BIGINT to keep the wider
                 // result.
                 case "count":

@@ -63,7 +63,7 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
         sqlServerDatabaseManager = SqlServerManager.Create(((SqlServerDatabaseContext)this.context.Source).Connection);
         // Naming conventions come from the context when given. Otherwise they are derived from the
         // transform definition.
-        namingConventions = context.NamingConventions ?? new DefaultNamingConventions(context.TransformDefinition);
+        namingConventions = context.NamingConventions ?? new DefaultNamingConventions(context.TransformDefinition, true);
         databaseSchemaTracker = new DatabaseSchemaTracker(sqlServerDatabaseManager, namingConventions);
         extractExecutor = new EtlDirectSqlServerExtractExecutor(sqlServerDirectContext, namingConventions, databaseSchemaTracker, this.context.TransformDefinition);
     }
@@ -101,9 +101,9 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
 
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
-        // Loading drops any existing table of the same name before writing, so earlier output is
-        // replaced rather than appended to.
-        await new EtlDirectSqlServerLoadExecutor(context.TransformDefinition, sqlServerDatabaseManager, namingConventions, WritingMode.DropExistingTables).LoadAsync(context.OutputTableMapper, cancellationToken);
+        // The context's writing mode decides whether an existing table of the same name is
+        // replaced or appended to.
+        await new EtlDirectSqlServerLoadExecutor(context.TransformDefinition, sqlServerDatabaseManager, namingConventions, context.WritingMode).LoadAsync(context.OutputTableMapper, cancellationToken);
     }
 
     public async Task CleanupAsync(CancellationToken cancellationToken = default)

@@ -54,7 +54,7 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
         }
         
         if (!string.IsNullOrEmpty(((RecognizeGroupAction)Step.Action).GroupKeyColumn)) {
-            sql = sql.WithColumn(new SqlColumn("c", ((RecognizeGroupAction)Step.Action).GroupKeyColumn)!);
+            sql = sql.WithColumn(new SqlColumn("b", ((RecognizeGroupAction)Step.Action).GroupKeyColumn)!);
         }
         
         // The inner query groups the distinct source rows, so duplicate rows count once in the

@@ -40,7 +40,7 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Splitting
             SqlSelect calculateSeparatorSelect = new SqlSelect()
                 .WithColumns(selectColumnList)
                 .WithColumn(new SqlValue(1).As(indexColumn.ColumnName))
-                .WithColumn(new SqlMethod("SIGN", separatorValue, splitColumnName).As(remainingSizeColumn.ColumnName))
+                .WithColumn(new SqlMethod("CHARINDEX", separatorValue, splitColumnName).As(remainingSizeColumn.ColumnName))
                 .WithFrom(sourceTable);
             // Recursive part. It reads back from the common table expression itself and keeps
             // producing rows only while the position column is above zero. The WITH clause must
@@ -58,13 +58,15 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Splitting
             string sqlBuilder =
                 $"WITH {tempCalculatedColumn.ToString(Manager.Syntax)} AS ({tokenisingSelect.ToString(Manager.Syntax)})" +
                 $" INSERT INTO {tempTable.ToString(Manager.Syntax)} ({selectColumnList.ToString(Manager.Syntax)})" +
-                $" {new SqlSelect().WithFrom(tempCalculatedColumn.Value).WithColumns(untouchedColumnsList).WithColumn(SqlMethods.Trim(new SqlCase().Add(new SqlWhen(new SqlOperand(remainingSizeColumn, "=", new SqlValue(0)), new SqlMethod("SUBSTRING", splitColumnName, indexColumn, SqlOperands.Minus(remainingSizeColumn, indexColumn)))).AddDefault(new SqlMethod("SUBSTRING", splitColumnName, indexColumn, SqlOperands.Minus(SqlMethods.Length(splitColumnName), SqlOperands.Plus(indexColumn, new SqlValue(1))))))).WithCondition(SqlOperands.IsNotNull(splitColumnName)).ToString(Manager.Syntax)}";
+                $" {new SqlSelect().WithFrom(tempCalculatedColumn.Value).WithColumns(untouchedColumnsList).WithColumn(SqlMethods.Trim(new SqlCase().Add(new SqlWhen(new SqlOperand(remainingSizeColumn, "=", new SqlValue(0)), new SqlMethod("SUBSTRING", splitColumnName, indexColumn, SqlOperands.Minus(SqlMethods.Length(splitColumnName), SqlOperands.Plus(indexColumn, new SqlValue(1)))))).AddDefault(new SqlMethod("SUBSTRING", splitColumnName, indexColumn, SqlOperands.Minus(remainingSizeColumn, indexColumn))))).WithCondition(SqlOperands.IsNotNull(splitColumnName)).ToString(Manager.Syntax)}";
             await Manager.ExecuteNonQueryAsync(sqlBuilder).ConfigureAwait(false);
 
             // The target is filled only after the work table is complete. SELECT INTO creates the
             // target table itself.
             SqlSelect selectIntoTarget = new SqlSelect().WithColumns(selectColumnList).WithFrom(tempTable.Value).WithInto(targetTable);
             await Manager.ExecuteNonQueryAsync(selectIntoTarget.ToString(Manager.Syntax)).ConfigureAwait(false);
+            // The work table has served its purpose.
+            await Manager.RemoveObject(tempTable.Value).ConfigureAwait(false);
         }
     }
 }
