@@ -55,6 +55,7 @@ public class ClassicEtlTests
         Assert.Equal([1, 2, 3], finished);
         var big = writer.Data.Tables["Big"]!;
         Assert.Equal(["ANN"], big.Rows.Cast<DataRow>().Select(r => r["Name"]));
+        Assert.Equal(["Id", "Name", "Total"], big.Columns.Cast<DataColumn>().Select(c => c.ColumnName).Order());
         Assert.False(File.Exists(path));
     }
 
