@@ -28,11 +28,11 @@ public class MariaDbDataRowReaderEnumerator : IDataRowEnumerator
 		_reader = reader;
 		_ownsObjects = ownsObjects;
 		_resultSchema = new EtlDataTable(nameof(_resultSchema), StringComparison.OrdinalIgnoreCase);
-		var dbColumnsSchema = GetSchemaFromDbColumns(reader.GetColumnSchema());
-		var keys = reader.GetColumnSchema();
+		var columnSchema = reader.GetColumnSchema();
+		var dbColumnsSchema = GetSchemaFromDbColumns(columnSchema);
 		for (var i = 0; i < reader.FieldCount; i++)
 		{
-			var column = new EtlDataColumn(reader.GetName(i), new EtlColumnDataType(reader.GetFieldType(i))) { IsPrimaryKey = keys[i].IsKey == true };
+			var column = new EtlDataColumn(reader.GetName(i), new EtlColumnDataType(reader.GetFieldType(i))) { IsPrimaryKey = columnSchema[i].IsKey == true };
 			// The schema lookup ignores case. A column without an entry keeps the type derived
 			// from its CLR field type.
 			if (dbColumnsSchema.ContainsKey(column.ColumnName))

@@ -38,8 +38,8 @@ public class SqlServerDataRowReaderEnumerator
         // this reader.
         this.SimpleTable = new(Guid.NewGuid().ToString("D"), StringComparison.OrdinalIgnoreCase);
 
-        var schemaTypes = GetSchemaTypes(reader.GetColumnSchema());
-        var keys = reader.GetColumnSchema();
+        var columnSchema = reader.GetColumnSchema();
+        var schemaTypes = GetSchemaTypes(columnSchema);
 
         // Add columns ...
         for (int x = 0; x < reader.FieldCount; x++)
@@ -49,7 +49,7 @@ public class SqlServerDataRowReaderEnumerator
             var column = new EtlDataColumn(
                 columnName: columnName,
                 dataType: new EtlColumnDataType(reader.GetFieldType(x))
-            ) { IsPrimaryKey = keys[x].IsKey == true };
+            ) { IsPrimaryKey = columnSchema[x].IsKey == true };
 
             // Replace type for one from schema
             if (schemaTypes.ContainsKey(column.ColumnName))

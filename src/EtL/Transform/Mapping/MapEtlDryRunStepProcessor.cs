@@ -41,21 +41,16 @@ public class MapEtlDryRunStepProcessor : IEtlDryRunStepProcessor
                         ? mapped.Clone(mapping.TargetName)
                         : new EtlDataColumn(mapping.TargetName, typeof(string)));
 
-        // Names that resolve to no table in the collection are skipped.
-        foreach (var sourceTable in sources)
-        {
-            foreach (var col in sourceTable.Columns)
+        // Without MapRemaining, only the mapped columns are kept. Names that resolve to no table
+        // in the collection are skipped.
+        if (_step.MapRemaining)
+            foreach (var col in sources.SelectMany(sourceTable => sourceTable.Columns))
             {
-                // Without MapRemaining, only the mapped columns are kept.
-                if (!_step.MapRemaining)
-                    continue;
-
                 // The first source table containing a column name wins; same-named columns in
                 // later tables are skipped.
                 if (schemaTable.Columns[col.ColumnName] == null)
                     schemaTable.Columns.Add(col);
             }
-        }
 
         // The schema table is registered in the shared collection so later steps can resolve it by
         // name.
