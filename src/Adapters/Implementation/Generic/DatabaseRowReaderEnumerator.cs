@@ -35,6 +35,8 @@ public class DatabaseRowReaderEnumerator : IDataRowEnumerator, IDisposable
         // depending on the provider used maybe also returning nothing
 
         var columnFromMeta = reader.GetColumnSchema()
+            .GroupBy(d => d.ColumnName, StringComparer.OrdinalIgnoreCase)
+            .Select(g => g.First())
             .ToDictionary(d => d.ColumnName,
                 d => d.ColumnSize.HasValue
                     ? new EtlDataColumn(d.ColumnName,
@@ -49,7 +51,8 @@ public class DatabaseRowReaderEnumerator : IDataRowEnumerator, IDisposable
             var column = new EtlDataColumn(reader.GetName(i), new EtlColumnDataType(reader.GetFieldType(i)));
             if (columnFromMeta.ContainsKey(column.ColumnName))
                 column.DataType = columnFromMeta[column.ColumnName].DataType;
-            _mDataTable.Columns.Add(column);
+            if (!_mDataTable.Columns.Contains(column.ColumnName))
+                _mDataTable.Columns.Add(column);
         }
 
         Columns = _mDataTable.Columns;
