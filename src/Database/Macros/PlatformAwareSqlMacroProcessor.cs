@@ -50,7 +50,7 @@ namespace Calsafen.ETL.Lib.Database.Macros
             // A name starts with an underscore or word character and may not contain parentheses
             // or whitespace, so "@{f}(x)" captures only "f" and the argument list stays outside
             // the match.
-            var matches = Regex.Matches(expression, @"@\{(?<name>[_\w][^()\s]*)\}", RegexOptions.IgnoreCase);
+            var matches = Regex.Matches(expression, @"@\{(?<name>[_\w][^()\s}]*)\}", RegexOptions.IgnoreCase);
             if (matches.Count == 0)
             {
                 return expression;
@@ -92,9 +92,9 @@ namespace Calsafen.ETL.Lib.Database.Macros
                     for (var i = 0; i < macro.ParamNames.Length; i++)
                     {
                         var paramName = macro.ParamNames[i];
-                        // Parameter names are matched literally and must end at a word boundary,
-                        // so a parameter "a" does not rewrite "ab".
-                        replaced = Regex.Replace(replaced, Regex.Escape(paramName) + @"\b", paramExpressions[i]);
+                        // Parameter names are matched literally and must start and end at a word
+                        // boundary, so a parameter "a" rewrites neither "ab" nor "ba".
+                        replaced = Regex.Replace(replaced, @"(?<!\w)" + Regex.Escape(paramName) + @"\b", paramExpressions[i]);
                     }
                     // Spaces are added around the substituted body so it cannot fuse with
                     // neighbouring tokens; the span removed covers the placeholder plus the whole
@@ -307,7 +307,7 @@ namespace Calsafen.ETL.Lib.Database.Macros
 
                     if (foundCharIndex + 1 < text.Length && text[foundCharIndex + 1] == stringDelimitChar)
                     {
-                        i++;
+                        i = foundCharIndex;
                         continue;
                     }
 
