@@ -60,7 +60,7 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
       // passed on to SUBSTRING, and anything else goes to the base class.
       if (method.Name?.ToLowerInvariant() == "left" && method.Parameters.Parameters.Count > 1)
       {
-        return new SqlRaw("SUBSTRING(" + method.Parameters.Parameters.First().ToString(this) + "," + method.Parameters.Parameters.Skip(1).First().ToString(this) + ")");
+        return new SqlRaw("SUBSTRING(" + method.Parameters.Parameters.First().ToString(this) + ",1," + method.Parameters.Parameters.Skip(1).First().ToString(this) + ")");
       }
       return base.Polyfill(method);
     }
@@ -150,26 +150,6 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
         }
       }
 
-      if (selectStatement.GroupBy.Any())
-      {
-        sb.Append("GROUP BY ");
-        for (var i = 0; i < selectStatement.GroupBy.Count; i++)
-        {
-          if (i > 0)
-          {
-            sb.Append(", ");
-          }
-          sb.Append(selectStatement.GroupBy[i].ToString(this));
-        }
-        sb.AppendLine();
-      }
-
-      if (selectStatement.Having != null)
-      {
-        sb.AppendLine("HAVING:");
-        sb.AppendLine(selectStatement.Having.ToString(this));
-      }
-
       if (selectStatement.Conditions?.Any() == true)
       {
         sb.Append("WHERE");
@@ -229,6 +209,26 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
           }
           sb.AppendLine();
         }
+      }
+
+      if (selectStatement.GroupBy.Any())
+      {
+        sb.Append("GROUP BY ");
+        for (var i = 0; i < selectStatement.GroupBy.Count; i++)
+        {
+          if (i > 0)
+          {
+            sb.Append(", ");
+          }
+          sb.Append(selectStatement.GroupBy[i].ToString(this));
+        }
+        sb.AppendLine();
+      }
+
+      if (selectStatement.Having != null)
+      {
+        sb.AppendLine("HAVING");
+        sb.AppendLine(selectStatement.Having.ToString(this));
       }
 
       if (selectStatement.OrderBy?.Any() == true)
@@ -302,12 +302,12 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
     {
       // When the fallback value equals null, no COALESCE is produced and only the token itself is
       // written.
-      if (valueIfNull.Equals(null))
+      if (valueIfNull == null)
       {
         return sqlToken.ToString(this);
       }
 
-      return "COALESCE(" + sqlToken.ToString(this) + "," + GetObject(valueIfNull) + ")";
+      return "COALESCE(" + sqlToken.ToString(this) + "," + valueIfNull.ToString(this) + ")";
     }
 
     /// <summary>
@@ -368,7 +368,7 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
       {
         case DbType.String:
         case DbType.AnsiString:
-          if (isMaxLength) { return "NVARCHAR(1000)"; }
+          if (isMaxLength) { return "LONGTEXT"; }
 
           // Lengths above 8000 map to text. Otherwise the given length is kept, so 255 gives
           // NVARCHAR(255).
@@ -381,13 +381,13 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
           return itemDataType.DbLength[0] > 8000 ? "text" : $"CHAR({itemDataType.DbLength[0]})";
         case DbType.Binary:
           if (isMaxLength || itemDataType.DbLength[0] > 255) { return "BLOB"; }
-          return $"VARCHAR({itemDataType.DbLength[0]})";
+          return $"VARBINARY({itemDataType.DbLength[0]})";
         case DbType.Boolean:
           return "BOOLEAN";
         case DbType.Currency:
         case DbType.Decimal:
         case DbType.VarNumeric:
-          if (isMaxLength) { return "BOOLEAN"; }
+          if (isMaxLength) { return "DECIMAL"; }
           // Every DbLength entry is joined in order, so lengths of 18 and 4 give DECIMAL(18,4).
           return "DECIMAL(" + string.Join(",", itemDataType.DbLength.Select(l => l.ToString(CultureInfo.InvariantCulture))) + ")";
         case DbType.Date:
@@ -395,10 +395,10 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
         case DbType.DateTime2:
           return "DATETIME";
         case DbType.Double:
-          if (isMaxLength) { return "float"; }
+          if (isMaxLength) { return "DOUBLE"; }
           return "FLOAT(" + string.Join(",", itemDataType.DbLength.Select(l => l.ToString(CultureInfo.InvariantCulture))) + ")";
         case DbType.Guid:
-          return "GUID";
+          return "CHAR(36)";
         case DbType.Int16:
         case DbType.UInt16:
           return "SMALLINT";
@@ -412,13 +412,13 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
           if (isMaxLength) { return "CHAR(5)"; }
           return "CHAR(" + string.Join(",", itemDataType.DbLength.Select(l => l.ToString(CultureInfo.InvariantCulture))) + ")";
         case DbType.DateTimeOffset:
-          return "ROWVERSION";
+          return "DATETIME";
         case DbType.Byte:
         case DbType.Object:
         case DbType.SByte:
         case DbType.Single:
         case DbType.Xml:
-          return "NVARCHAR(MAX)";
+          return "LONGTEXT";
         default:
           throw new ArgumentOutOfRangeException();
       }
@@ -433,7 +433,7 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
     {
       // This maps the neutral DbType to the MySqlConnector parameter type used by the driver. It
       // is separate from the DDL type names in GetColumnType, and some types map differently in
-      // the two methods: Double becomes Float here, and Single becomes Byte.
+      // the two methods.
       switch (itemDataType.DbType)
       {
         case DbType.AnsiString:
@@ -455,6 +455,8 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
         case DbType.Decimal:
           return MySqlDbType.Decimal;
         case DbType.Double:
+          return MySqlDbType.Double;
+        case DbType.Single:
           return MySqlDbType.Float;
         case DbType.Guid:
           return MySqlDbType.Guid;
@@ -466,7 +468,6 @@ namespace Calsafen.ETL.Lib.Database.MariaDb
           return MySqlDbType.Int64;
         case DbType.Byte:
         case DbType.SByte:
-        case DbType.Single:
           return MySqlDbType.Byte;
         case DbType.String:
           return MySqlDbType.String;
