@@ -75,10 +75,14 @@ namespace Calsafen.ETL.Lib.Database.Schema
                     {
                         column = col;
                     }
+                    else if (col.DataType.DbLength?.Any() != true)
+                    {
+                        // A string without a length is unlimited and beats a string with a length.
+                        column = col;
+                    }
                     else if (column.DataType.DbLength?.Any() == true && col.DataType.DbLength?.Any() == true)
                     {
-                        // Between two strings with lengths, the longer first length wins; a string
-                        // without a length is handled by the check below.
+                        // Between two strings with lengths, the longer first length wins.
                         if (col.DataType.DbLength[0] > column.DataType.DbLength[0])
                         {
                             column = col;
