@@ -135,9 +135,10 @@ public class TokenNavigator
             else if (m_tokens[CurrentPosition].Text == Dump.CxDB("!\"#'", -1931203424))
             {
                 braceLevel--;
-                // A closing token at level zero or below ends the parameter without being
-                // consumed. This lets the bracket that closes the enclosing call stop the read.
-                if (braceLevel <= 0)
+                // A closing token that drops the level below zero ends the parameter without
+                // being consumed. This lets the bracket that closes the enclosing call stop the
+                // read, while a nested call's closing bracket stays in the parameter.
+                if (braceLevel < 0)
                 {
                     break;
                 }
@@ -182,7 +183,7 @@ public class TokenNavigator
 
             if (m_tokens[CurrentPosition - 1].Type == TSQLTokenType.Character)
             {
-                if (m_tokens[CurrentPosition + 1].Text == Dump.CxDB(")*+,", -759713663))
+                if (m_tokens[CurrentPosition - 1].Text == Dump.CxDB(")*+,", -759713663))
                 {
                     if (count < 1)
                     {
