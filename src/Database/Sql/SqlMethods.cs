@@ -286,18 +286,20 @@ namespace Calsafen.ETL.Lib.Database.Sql
                     ? r.ToString(syntax, method)
                     : right.ToString(syntax);
             bool isLeftSqlRaw, isRightSqlRaw;
-            // Under AND, a raw SQL child or a child that is itself an AND is wrapped in
+            // Under AND, a raw SQL child or a child that is itself an AND or an OR is wrapped in
             // parentheses, so a AND (b AND c) keeps its grouping in the text. Operator names are
             // matched ignoring case.
             if (this.Operand.Equals("AND", StringComparison.OrdinalIgnoreCase))
             {
                 isRightSqlRaw = right is SqlRaw
                   || (right is SqlOperand _rightSqlOperand
-                      && "AND".Equals(_rightSqlOperand.Operand, StringComparison.OrdinalIgnoreCase)
+                      && ("AND".Equals(_rightSqlOperand.Operand, StringComparison.OrdinalIgnoreCase)
+                          || "OR".Equals(_rightSqlOperand.Operand, StringComparison.OrdinalIgnoreCase))
                       );
                 isLeftSqlRaw = left is SqlRaw
                    || (left is SqlOperand _leftSqlOperand
-                       && "AND".Equals(_leftSqlOperand.Operand, StringComparison.OrdinalIgnoreCase)
+                       && ("AND".Equals(_leftSqlOperand.Operand, StringComparison.OrdinalIgnoreCase)
+                           || "OR".Equals(_leftSqlOperand.Operand, StringComparison.OrdinalIgnoreCase))
                        );
             }
             else if (this.Operand.Equals("OR", StringComparison.OrdinalIgnoreCase))
