@@ -138,7 +138,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
 			{
 
 				// Erase the temp table
-				command.CommandText = $"DELETE FROM {Syntax.SqlServer.GetEscapedName(tableName)} WHERE {sqlStatement} AND {Syntax.SqlServer.GetEscapedName(tableName + "_version")}";
+				command.CommandText = string.IsNullOrWhiteSpace(sqlStatement)
+					? $"DELETE FROM {Syntax.SqlServer.GetEscapedName(tableName)}"
+					: $"DELETE FROM {Syntax.SqlServer.GetEscapedName(tableName)} WHERE {sqlStatement}";
 				await command.ExecuteNonQueryAsync().ConfigureAwait(false);
 			}
 			finally
