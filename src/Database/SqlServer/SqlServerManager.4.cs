@@ -40,7 +40,6 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
             stringBuilder.Append(string.Join(string.Empty, clientCalculatedColumns.Select(columnName =>
                                                                                $", {columnName}")));
-            stringBuilder.Append(')');
         }
 
         stringBuilder.AppendLine(") VALUES (");
@@ -96,7 +95,6 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 
             stringBuilder.Append(string.Join(string.Empty, clientCalculatedColumns.Select(columnName =>
                                                                                $", {columnName}")));
-            stringBuilder.Append(')');
         }
 
         stringBuilder.AppendLine(") VALUES (");
