@@ -31,23 +31,26 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 				// Cuts at the first ')', finishing the examples above as "Price" and "C".
 				columnName = columnName[..columnName.IndexOf(')')];
 			}
-			// Columns default to string and keep that type when the schema table gives no match
-			// for the name.
+			// Columns default to string and keep that type when the schema table has no row
+			// for the column.
 			var etlDataColumn = new EtlDataColumn(columnName, new EtlColumnDataType(typeof(string)));
 			// Caller-supplied keys match names case-insensitively; the compound assignment keeps a
 			// flag once set.
 			etlDataColumn.IsPrimaryKey |= primaryKeys?.Any(k => k.Equals(columnName, StringComparison.OrdinalIgnoreCase)) == true;
 			if (schemaTable is not null)
 			{
-				var dataColumn = schemaTable.Columns.Contains(columnName) ? schemaTable.Columns[columnName] : null;
+				var dataColumn = i < schemaTable.Rows.Count ? schemaTable.Rows[i] : null;
 				if (dataColumn is not null)
 				{
-					etlDataColumn.IsAutoIncrement = dataColumn.AutoIncrement;
-					etlDataColumn.IsNullable = dataColumn.AllowDBNull;
-					etlDataColumn.IsUnique = dataColumn.Unique;
-					etlDataColumn.DataType = new EtlColumnDataType(dataColumn.DataType);
+					etlDataColumn.IsAutoIncrement = dataColumn["IsAutoIncrement"] is true;
+					etlDataColumn.IsNullable = dataColumn["AllowDBNull"] is true;
+					etlDataColumn.IsUnique = dataColumn["IsUnique"] is true;
+					if (dataColumn["DataType"] is Type dataType)
+					{
+						etlDataColumn.DataType = new EtlColumnDataType(dataType);
+					}
 					// A column is a key if either the caller or the schema marks it.
-					etlDataColumn.IsPrimaryKey |= schemaTable.PrimaryKey.Any(c => c == dataColumn);
+					etlDataColumn.IsPrimaryKey |= dataColumn["IsKey"] is true;
 				}
 			}
 			etlDataTable.Columns.Add(etlDataColumn);
@@ -89,16 +92,11 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 		var tableExists = await TableExists(tableName);
 		if (!tableExists)
 		{
-			throw new ArgumentException("The table does not exist in the database.");
-		}
-		var columnExists = await ColumnExists(tableName, "id").ConfigureAwait(false);
-		if (columnExists)
-		{
 			return;
 		}
 		await using var command = CreateCommand();
-		command.CommandText = $"DELETE FROM {Syntax.GetEscapedName(tableName)} WHERE id;";
-		await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+		command.CommandText = $"DROP TABLE {Syntax.GetEscapedName(tableName)};";
+		await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 	}
 	/// <inheritdoc/>
 	public async Task NonQueryAsync(string query, CancellationToken cancellationToken = default)
@@ -112,17 +110,18 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
 	{
 		await using var command = CreateCommand();
 		command.CommandText = query;
-		return (T?)await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+		var result = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+		return result is null or DBNull ? default : (T?)result;
 	}
 	/// <inheritdoc/>
 	public async Task<string[]> GetPrimaryKeysAsync(string tableName, CancellationToken cancellationToken = default)
 	{
 		await using var command = CreateCommand();
-		// Returns identity columns, matched by table name in any schema.
-		command.CommandText = "SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_NAME = @tableName AND COLUMNPROPERTY(OBJECT_ID(QUOTENAME(TABLE_SCHEMA) + '.' + QUOTENAME(TABLE_NAME)), COLUMN_NAME, 'IsIdentity') = 1;";
+		// Returns primary-key columns of the named table as resolved in the default schema.
+		command.CommandText = "SELECT c.name AS COLUMN_NAME FROM sys.indexes i JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id JOIN sys.columns c ON c.object_id = ic.object_id AND c.column_id = ic.column_id WHERE i.is_primary_key = 1 AND i.object_id = OBJECT_ID(QUOTENAME(@tableName));";
 		command.Parameters.AddWithValue("@tableName", tableName);
 		await using var columns = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-		// The case-insensitive set merges duplicate names, such as the same table in two schemas.
+		// The case-insensitive set merges duplicate names.
 		var primaryKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		while (await columns.ReadAsync(cancellationToken).ConfigureAwait(false))
 		{
