@@ -21,7 +21,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
             string sqlStatement)
         {
             await using var command = CreateCommand();
-            command.CommandText = $"{Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(tableName)}";
+            command.CommandText = $"CREATE TABLE {Calsafen.ETL.Lib.Database.Syntax.SqlServer.GetEscapedName(tableName)}";
             if (columns.Any())
             {
                 command.CommandText += $" ({new SqlList(columns.Select(t => new SqlColumn(t)).Cast<ISqlToken>()).ToString(Syntax)})";
