@@ -96,13 +96,12 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                 case null:
                     break;
                 case SqlName tableName when string.Equals("DUAL", tableName.Value, StringComparison.OrdinalIgnoreCase):
-                    str.Append("SELECT NULL FROM NULL");
                     break;
                 case SqlName tableName:
                     // In raw text, the capture takes the text after '#' up to the first space, tab
                     // or ')', and the '#' itself is not written. For "#staging t" the FROM target
-                    // is built from "staging". A plain name such as an interim table's
-                    // "#interim_step_…" is escaped whole, as it was created.
+                    // is built from "staging" and the alias "t" follows it. A plain name such as an
+                    // interim table's "#interim_step_…" is escaped whole, as it was created.
                     var isTempTable = System.Text.RegularExpressions.Regex.Match(tableName.Value, "#(?<TableName>[^ \\t)]+)", RegexOptions.IgnoreCase);
                     if (isTempTable.Success && tableName.IsRaw)
                     {
@@ -121,6 +120,8 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                         {
                             str.Append("FROM " + Syntax.SQLite.GetEscapedString(tempTableName) + " ");
                         }
+
+                        str.Append(tableName.Value.Substring(isTempTable.Index + isTempTable.Length).Trim());
                     }
                     else
                     {
@@ -176,24 +177,6 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                 }
             }
 
-            if (selectStatement.GroupBy.Any())
-            {
-                str.Append("GROUP BY ");
-                for (int i = 0; i < selectStatement.GroupBy.Count; i++)
-                {
-                    if (i > 0) str.Append(", ");
-                    str.Append(selectStatement.GroupBy[i].ToString(this) + " ");
-                }
-
-                str.AppendLine();
-            }
-
-            if (selectStatement.Having != null)
-            {
-                str.AppendLine("HAVING");
-                str.AppendLine(selectStatement.Having.ToString(this));
-            }
-
             if (selectStatement.Conditions?.Any() == true)
             {
                 str.Append("WHERE ");
@@ -237,6 +220,24 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                 }
             }
 
+            if (selectStatement.GroupBy.Any())
+            {
+                str.Append("GROUP BY ");
+                for (int i = 0; i < selectStatement.GroupBy.Count; i++)
+                {
+                    if (i > 0) str.Append(", ");
+                    str.Append(selectStatement.GroupBy[i].ToString(this) + " ");
+                }
+
+                str.AppendLine();
+            }
+
+            if (selectStatement.Having != null)
+            {
+                str.AppendLine("HAVING");
+                str.AppendLine(selectStatement.Having.ToString(this));
+            }
+
             if (selectStatement.OrderBy?.Any() == true)
             {
                 str.Append("ORDER BY ");
@@ -276,7 +277,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
 
         public override string GetCoalesce(ISqlToken sqlToken, ISqlToken valueIfNull)
         {
-            if (valueIfNull.Equals(null)) return sqlToken.ToString(this);
+            if (valueIfNull == null) return sqlToken.ToString(this);
             return "coalesce(" + sqlToken.ToString(this) + ", " + valueIfNull.ToString(this) + ")";
         }
 
