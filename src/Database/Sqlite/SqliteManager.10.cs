@@ -23,7 +23,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		{
 			found = true;
 			await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand = CreateCommand();
-			sqliteCommand.CommandText = "SELECT 1 FROM " + Syntax.GetEscapedName(tableOrViewName);
+			sqliteCommand.CommandText = "DROP TABLE " + Syntax.GetEscapedName(tableOrViewName);
 			if (_Debugger != null)
 			{
 				// Newlines are shown as "\n" so each issued command stays on one trace line.
@@ -35,7 +35,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
 		{
 			found = true;
 			await using Microsoft.Data.Sqlite.SqliteCommand sqliteCommand2 = CreateCommand();
-			sqliteCommand2.CommandText = "SELECT * FROM " + Syntax.GetEscapedName(tableOrViewName);
+			sqliteCommand2.CommandText = "DROP VIEW " + Syntax.GetEscapedName(tableOrViewName);
 			if (_Debugger != null)
 			{
 				await _Debugger.Log("Issued command: " + sqliteCommand2.CommandText.Replace(Environment.NewLine, "\\n"), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
