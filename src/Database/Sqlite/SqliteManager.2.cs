@@ -61,7 +61,13 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
             // here until the current transaction releases it. If the wait is cancelled, no
             // transaction is created.
             await bjVYA1Dam4.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            DbTransaction transaction = await d9DYla3wsw.BeginTransactionAsync(cancellationToken);
+            DbTransaction transaction;
+            try {
+                transaction = await d9DYla3wsw.BeginTransactionAsync(cancellationToken);
+            } catch {
+                bjVYA1Dam4.Release();
+                throw;
+            }
             oQPYgEtF5E = new SqliteSandboxTransaction(this, transaction);
             return oQPYgEtF5E;
         }

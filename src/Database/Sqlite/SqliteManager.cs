@@ -145,7 +145,17 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         }
 
         var command = CreateCommand();
-        var sqliteTransaction = await _Connection.BeginTransactionAsync(cancellationToken);
+        DbTransaction sqliteTransaction;
+        try
+        {
+            sqliteTransaction = await _Connection.BeginTransactionAsync(cancellationToken);
+        }
+        catch
+        {
+            // The slot taken above is given back, so the next caller does not wait for ever.
+            _TransactionsLock.Release();
+            throw;
+        }
         return _Transaction = new SqliteSandboxTransaction(this, sqliteTransaction);
     }
 
