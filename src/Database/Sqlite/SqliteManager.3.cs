@@ -47,10 +47,9 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
                     if (!await reader.ReadAsync(cancellationToken))
                         throw new ArgumentException(CONST.BASE_ARGUMENT_EXCEPTION + "View " + viewName + " could not be found.");
 
-                    // Line breaks and tabs are removed by deletion, not replaced with a space. Two
-                    // tokens split only by a newline would be joined, so the rebuilt statement can
-                    // differ from the stored one.
-                    viewCommand = global::System.Text.RegularExpressions.Regex.Replace(reader.GetString(0), @"(\r\n)|\r|\n|\t", String.Empty);
+                    // Line breaks and tabs are replaced with a space, so tokens split only by a
+                    // newline or tab stay separate.
+                    viewCommand = global::System.Text.RegularExpressions.Regex.Replace(reader.GetString(0), @"(\r\n)|\r|\n|\t", " ");
 
                     // The definition is read completely before the view is dropped, because the
                     // row is unavailable after the drop.
@@ -99,7 +98,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
             try
             {
                 // restore view
-                command.CommandText = @"CREATE VIEW " + Syntax.GetEscapedName(viewName) + @" AS " + viewCommand;
+                command.CommandText = viewCommand;
 
                 await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
