@@ -97,15 +97,19 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
             {
                 // The schema lookup uses the stripped name, so an aliased or wrapped column may
                 // find no match and keep its defaults.
-                var col = schemaTable.Columns.Contains(column) ? schemaTable.Columns[column] : null;
+                var col = schemaTable.Rows.Cast<DataRow>().FirstOrDefault(r => string.Equals(r["ColumnName"] as string, column, StringComparison.OrdinalIgnoreCase));
                 if (col != null)
                 {
-                    columnDef.IsAutoIncrement = col.AutoIncrement;
-                    columnDef.IsNullable = col.AllowDBNull;
-                    columnDef.IsUnique = col.Unique;
-                    columnDef.DataType = new EtlColumnDataType(col.DataType);
+                    if (col["IsAutoIncrement"] is bool autoIncrement)
+                        columnDef.IsAutoIncrement = autoIncrement;
+                    if (col["AllowDBNull"] is bool allowNull)
+                        columnDef.IsNullable = allowNull;
+                    if (col["IsUnique"] is bool unique)
+                        columnDef.IsUnique = unique;
+                    if (col["DataType"] is Type dataType)
+                        columnDef.DataType = new EtlColumnDataType(dataType);
 
-                    columnDef.IsPrimaryKey |= schemaTable.PrimaryKey.Any(c => string.Equals(c.ColumnName, column, StringComparison.OrdinalIgnoreCase));
+                    columnDef.IsPrimaryKey |= col["IsKey"] is true;
                 }
             }
 
