@@ -101,7 +101,7 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
             return null;
 
         // Find column definition
-        string[] defs = originalDefinition.Replace("\r\n", " ").Replace("\n", " ").Split(',');
+        string[] defs = originalDefinition.Substring(originalDefinition.IndexOf('(') + 1).Replace("\r\n", " ").Replace("\n", " ").Split(',');
         foreach (string def in defs)
         {
             string trimmedDef = def.Trim();
