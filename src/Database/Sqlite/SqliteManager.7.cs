@@ -19,9 +19,9 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 					while (await reader.ReadAsync(cancellationToken)) {
 						if (reader.GetString(1).Equals(columnName, StringComparison.OrdinalIgnoreCase)) {
 							string? name = reader.GetString(1);
-							// The name is returned upper-cased rather than as stored, and null
+							// The name is returned as stored, and null
 							// when empty; with no match at all the method also returns null.
-							return string.IsNullOrEmpty(name) ? null : name.ToUpperInvariant();
+							return string.IsNullOrEmpty(name) ? null : name;
 						}
 					}
 				}
@@ -31,19 +31,18 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 
 		/// <inheritdoc cref="IDatabaseManager.GetColumnNamesWithWildcard(string, string?, CancellationToken)" />
 		public async Task<string[]> GetColumnNamesWithWildcard(string tableOrViewName, string? wildcard, CancellationToken cancellationToken) {
-			// A set, because a table name present in both the main and temp schemas would
-			// otherwise list the same column twice; duplicates are dropped and the order is not
-			// kept.
+			// A set, so duplicates are dropped; the order is not kept.
 			HashSet<string> columns = [];
 			await using (SqliteCommand command = CreateCommand()) {
 				var sql = new SqlSelect()
 					.WithColumns("Name")
 					.WithFrom("PRAGMA_TABLE_INFO")
-					.WithCondition(
-						SqlOperands.Or(SqlOperands.Equals(new SqlColumn("schema"), new SqlValue("main")),
-							SqlOperands.Equals(new SqlColumn("schema"), new SqlValue("temp"))));
+					// Without a schema argument the pragma looks in the temp and then the main schema;
+					// a condition on the schema column would compare its NULL and keep no row.
+					.WithCondition(SqlOperands.Equals(new SqlColumn("arg"), new SqlRaw("@tableOrViewName")));
+				command.Parameters.AddWithValue("@tableOrViewName", tableOrViewName);
 				if (wildcard != null) {
-					// The LIKE condition is added next to the schema condition, so a null wildcard
+					// The LIKE condition is added next to the table condition, so a null wildcard
 					// lists every column of the table.
 					sql = sql.WithCondition(SqlOperands.Like(new SqlColumn("name"), wildcard));
 				}
