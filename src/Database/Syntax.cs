@@ -99,9 +99,9 @@ public abstract class Syntax {
     public virtual string GetCaseStatement(ISqlToken? expression, IEnumerable<SqlWhen> whenCases, ISqlToken? defaultValue) {
         var sb = new System.Text.StringBuilder();
         sb.Append("CASE ");
-        // No space is appended after the expression, so the first WHEN follows it directly.
+        // A space is appended after the expression, so the first WHEN stays apart from it.
         if (expression != null)
-            sb.Append(expression.ToString(this));
+            sb.Append(expression.ToString(this) + " ");
         // Each WHEN clause ends with a newline and the clauses are also joined by newlines, so a
         // blank line falls between clauses.
         sb.Append(string.Join(Environment.NewLine, whenCases.Select((a) => this.GetWhenStatement(a) + Environment.NewLine)));
