@@ -10,6 +10,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     private readonly StringComparison _comparison;
     private readonly IDictionary<string, EtlDataColumn> _columnsDictionary;
     private readonly IDictionary<string, int>              _ordinalDictionary;
+    private bool _rowsDetached;
 
     public EtlDataColumnCollection(EtlDataTable parentTable, StringComparison columnNamesComparer)
     {
@@ -92,6 +93,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         // The copy keeps the same parent table and case rule. Each column is cloned, so changing
         // the copy does not touch this collection.
         EtlDataColumnCollection result = new(_parentTable, _comparison);
+        result._rowsDetached = true;
         foreach (EtlDataColumn c in this.Select(c => c.Clone()))
         {
             result.Add(c);
@@ -112,7 +114,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     {
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (row._cells is not null)
+            if (!_rowsDetached && row._cells is not null)
             {
                 row._cells = [];
             }
@@ -142,7 +144,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         // old count plus one.
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (row._cells is not null)
+            if (!_rowsDetached && row._cells is not null)
             {
                 object[] newCells = new object[_columnsDictionary.Count + 1];
                 for (int i = 0; i < index && i < row._cells.Length; i++)
@@ -179,7 +181,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     {
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (row._cells is not null)
+            if (!_rowsDetached && row._cells is not null)
             {
                 // The count is read before the column leaves the indexes, so the new arrays are
                 // one shorter. For example, removing index 1 from [a, b, c] gives [a, c].
@@ -220,15 +222,20 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         }
 
         // Replacing a column clears that cell in every row; old values are never carried over to
-        // the new column. The new name is not checked against the other names.
+        // the new column. The new name must not match any other column's name.
         EtlDataColumn oldItem = base[index];
+        if (this.Contains(item.ColumnName) && !ReferenceEquals(this[item.ColumnName], oldItem))
+        {
+            throw new ArgumentException("Column " + item.ColumnName + " already exists in this table");
+        }
+
         _ordinalDictionary.Remove(oldItem.ColumnName);
         _columnsDictionary.Remove(oldItem.ColumnName);
         _ordinalDictionary[item.ColumnName] = index;
         _columnsDictionary[item.ColumnName] = item;
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (row._cells is not null && row._cells.Length > index)
+            if (!_rowsDetached && row._cells is not null && row._cells.Length > index)
             {
                 row._cells[index] = null;
             }
