@@ -569,10 +569,18 @@ namespace Calsafen.ETL.Lib.Definition.Serialization.Composited
 
                     // The sourceName token is read through the string path above. A value with a
                     // colon is therefore read as the transform shorthand, and a non-string value
-                    // fails with the "sourceName" type error. The cast requires the result to be a
-                    // SimpleColumnMapping. "transform" is known to be absent here, because its
-                    // branch comes earlier, even though it is in the allowed list.
-                    var mapping = (SimpleColumnMapping)Deserialize(sourceName);
+                    // fails with the "sourceName" type error. A transform result gets the same
+                    // settings as a SimpleColumnMapping. "transform" is known to be absent here,
+                    // because its branch comes earlier, even though it is in the allowed list.
+                    var parsed = Deserialize(sourceName);
+                    if (parsed is TransformColumnMapping transformMapping)
+                    {
+                        transformMapping.DbType = ToStringNullableProperty(jsonToken["dbType"]);
+                        transformMapping.Fallback = DeserializeFallbackPrimitive(jsonToken["fallback"]);
+                        transformMapping.CompactValue = jsonObject["compactValue"]?.Value<bool>() ?? false;
+                        return transformMapping;
+                    }
+                    var mapping = (SimpleColumnMapping)parsed;
                     mapping.DbType = ToStringNullableProperty(jsonToken["dbType"]);
                     mapping.Fallback = DeserializeFallbackPrimitive(jsonToken["fallback"]);
                     mapping.CompactValue = jsonObject["compactValue"]?.Value<bool>() ?? false;
