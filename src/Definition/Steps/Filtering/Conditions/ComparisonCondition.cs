@@ -45,7 +45,7 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Filtering.Conditions
                         Operator == ComparisonOperator.EndsWith ? "ends with" :
                         Operator == ComparisonOperator.StartsWith ? "starts with" :
                         Operator.ToString();
-            return $"{Value?.ToString()} {op} {Key}";
+            return $"{Value?.ToString()} {op}";
         }
 
         ICondition ICloneable<ICondition>.Clone()
