@@ -125,8 +125,7 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns
                     throw new ArgumentOutOfRangeException(nameof(columnIndex));
                 }
 
-                // On the last index, assigning null removes the entry; on any other index the null
-                // is stored in place.
+                // Assigning null removes the entry on any index.
                 if (columnIndex + 1 == _columns.Count)
                 {
                     _columns.RemoveAt(columnIndex);
@@ -134,6 +133,10 @@ namespace Calsafen.ETL.Lib.Definition.Steps.Mapping.Columns
                     {
                         _columns.Add(value);
                     }
+                }
+                else if (value == null)
+                {
+                    _columns.RemoveAt(columnIndex);
                 }
                 else
                 {
