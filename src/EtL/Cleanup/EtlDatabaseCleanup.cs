@@ -118,6 +118,20 @@ namespace Calsafen.ETL.Lib.Etl.Cleanup
                             usedTableNames.Remove(sourceName);
                     }
 
+                    if (precedingStep is EnrichStep enrichStep)
+                    {
+                        Definition.Source.Source[]? sources = enrichStep.Lookups?
+                            .Where(w => w.In != null)
+                            .SelectMany(s => s.In)
+                            .ToArray();
+
+                        if (sources != null)
+                        {
+                            foreach (string sourceName in TableNamesEnumerator.EnumerateSourceTableNames(sources, _sandbox, databaseTablesReader, false))
+                                usedTableNames.Remove(sourceName);
+                        }
+                    }
+
                     if (!usedTableNames.Any())
                         return;
                 }
