@@ -172,6 +172,13 @@ public partial class Etl : IDisposable, IAsyncDisposable
                             catch (Exception)
                             {
                             }
+                            try
+                            {
+                                await Task.WhenAll(parallelTasks).ConfigureAwait(false);
+                            }
+                            catch (Exception)
+                            {
+                            }
                             throw;
                         }
 
