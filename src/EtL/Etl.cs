@@ -472,7 +472,7 @@ namespace Calsafen.ETL.Lib.Etl
 
 			// A separate ETL is used so this instance's settings and database stay untouched. All
 			// steps are kept because the step list is replaced below anyway.
-			var tempEtl = EtlFactory.Create(etlDefinition, Debugger, TreeShakingMode.KeepAllSteps);
+			using var tempEtl = EtlFactory.Create(etlDefinition, Debugger, TreeShakingMode.KeepAllSteps);
 			tempEtl.etlDefinition.Settings.CleanupModeInternalDatabase = EtlSettings.EtlCleanupMode.All;
 			tempEtl.etlDefinition.Settings.NumericEncoding = ValueEncoding.Invariant;
 			tempEtl.NamingConventions.DatabaseNamingConvention = NamingConvention.OneToOne;
@@ -518,7 +518,7 @@ namespace Calsafen.ETL.Lib.Etl
 				tempEtl._tmpSqliteManager.Execute(new SqliteCommand() { CommandText = $"CREATE TABLE {Quote($"__{tableName}")} AS SELECT * FROM {Quote(tableName)} LIMIT {pageSize}" });
 
 				tempEtl._tmpSqliteManager.Execute(new SqliteCommand() { CommandText = $"DELETE FROM {Quote(tableName)}" }); // VACUUM doesn't work
-				tableNames.Except(new[] { $"__{tableName}" }).ToList().ForEach(t => tempEtl._tmpSqliteManager.Execute(new SqliteCommand() { CommandText = $"DROP TABLE {Quote(t)}" }));
+				tableNames.Where(t => t == tableName || !t.StartsWith(outputTablePrefix)).Except(new[] { $"__{tableName}" }).ToList().ForEach(t => tempEtl._tmpSqliteManager.Execute(new SqliteCommand() { CommandText = $"DROP TABLE IF EXISTS {Quote(t)}" }));
 
 				tempEtl._tmpSqliteManager.RenameTable($"__{tableName}", tableName);
 				tempEtl._tmpSqliteManager.Execute(new SqliteCommand() { CommandText = $"VACUUM" });
@@ -629,7 +629,7 @@ namespace Calsafen.ETL.Lib.Etl
 				var reporter = new CancellableProgress(progress, cancellationToken);
 				// Every EtlEvent log message is also recorded in the progress object until the
 				// subscription is disposed after the last batch.
-				var watch = EtlEvent.Log.Subscribe(_ => etlProgress.AddTransformationLog());
+				using var watch = EtlEvent.Log.Subscribe(_ => etlProgress.AddTransformationLog());
 
 				var promises = new List<Task<StepResult>>();
 				var results = new List<StepResult>();
