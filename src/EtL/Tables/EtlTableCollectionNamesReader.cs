@@ -20,10 +20,10 @@ public class EtlTableCollectionNamesReader : TableNamesReader {
 		Task.FromResult< IList< string > >( _tables.Select( t => t.TableName ).ToList() );
 
 	protected override Task<IList< string > > GetTableNames( string wildcard, CancellationToken cancellationToken = default ) {
-		// Splits on '*', escapes each piece and joins them with '.'. For example, "a*b" becomes
-		// "a\.b"? No: "a*b" becomes "a.b", where each '*' stands for exactly one character.
-		var pattern = string.Join( ".", wildcard.Split( '*' ).Select( Regex.Escape ) );
-		// Not anchored and case-insensitive, so "a.b" also matches "XA_Bz".
+		// Splits on '*', escapes each piece and joins them with '.*'. For example, "a*b" becomes
+		// "^a.*b$", where each '*' stands for any run of characters, including none.
+		var pattern = "^" + string.Join( ".*", wildcard.Split( '*' ).Select( Regex.Escape ) ) + "$";
+		// Anchored and case-insensitive, so "^a.*b$" matches "A_xB" but not "XA_Bz".
 		return Task.FromResult< IList< string > >( _tables.Select( t => t.TableName ).Where( c => Regex.IsMatch( c, pattern, RegexOptions.IgnoreCase ) ).ToList() );
 	}
 }
