@@ -346,11 +346,11 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
                 string? keyPrimaryTypeDynamic = await ((SqliteManager)Manager).GetRawColumnType(enrichedTableName, lookup.Key.Primary, cancellationToken).ConfigureAwait(false); // SQLite-only method
                 // The foreign key has no declared type: it gets a TEXT helper column holding the
                 // key cast to the primary key's type, or TEXT if that has no type either. If
-                // neither key has a type, keyForeignTypeDynamic becomes "empty", and the primary
-                // key is then cast with that as its type name.
+                // neither key has a type, keyForeignTypeDynamic becomes TEXT, so the primary
+                // key is then cast to TEXT as well.
                 if (keyForeignTypeDynamic == null)
                 {
-                    keyForeignTypeDynamic = keyPrimaryTypeDynamic ?? "empty";
+                    keyForeignTypeDynamic = keyPrimaryTypeDynamic ?? "TEXT";
                     string? keyForeignTempName = NamingConventions.GetTempColumnName(keyForeign + "_primary", false);
                     // ALTER TABLE cannot add a column to a view, so the view is turned into a
                     // table first. This is skipped when the helper column already exists, which
@@ -611,9 +611,8 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
 
                 var query = valueTransform.ConvertToSql(transformColumnMapping.SourceName, sourceTableName, sourceType, out type);
 
-                // Without a target column name the transform SQL is returned raw: the DbType
-                // override, the null-key guard and Compact are all skipped.
-                if (string.IsNullOrEmpty(targetColumnName)) return query;
+                // The DbType override, the null-key guard and Compact apply whether or not a
+                // target column name is given.
                 if (transformColumnMapping.DbType != null) type = EtlColumnDataType.FromString(transformColumnMapping.DbType);
 
                 if (key?.Primary != null) query = SqlMethods.Iif(SqlOperands.IsNull(new SqlColumn(enrichedTable, key.Primary)), SqlValues.Null(), query);
