@@ -351,7 +351,7 @@ public class SqliteFullJoinQueryGenerator : JoinQueryGenerator
         {
             // Only a column present in both tables needs conflict resolution. A column present on
             // one side only is copied straight through in the matched rows.
-            if (table1Columns.Contains(column) && table2Columns.Contains(column))
+            if (table1Columns.Contains(column, StringComparer.OrdinalIgnoreCase) && table2Columns.Contains(column, StringComparer.OrdinalIgnoreCase))
             {
                 var aggregationConflictResolution = conflictHandling?[column];
                 if (aggregationConflictResolution == null)
@@ -418,13 +418,17 @@ public class SqliteFullJoinQueryGenerator : JoinQueryGenerator
 
                 q1.WithColumn(aggregationGenerator.GenerateSqlQuery(column, [table1, table2], sources));
             }
-            else if (table1Columns.Contains(column))
+            else if (table1Columns.Contains(column, StringComparer.OrdinalIgnoreCase))
             {
                 q1.WithColumn(new SqlColumn(table1, column).As(column));
             }
-            else
+            else if (table2Columns.Contains(column, StringComparer.OrdinalIgnoreCase))
             {
                 q1.WithColumn(new SqlColumn(table2, column).As(column));
+            }
+            else
+            {
+                q1.WithColumn(SqlValues.Null().As(column));
             }
         }
 
