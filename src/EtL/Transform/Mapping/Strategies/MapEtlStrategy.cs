@@ -867,7 +867,7 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(complexColumnMapping, sqlToken, sourceNames, columnNames);
+            sqlToken = DetectColumnDataTypeForCompactExpression(complexColumnMapping, sqlToken, columnNames, sourceNames);
         }
 
         return (new SqlCast(sqlToken, new SqlType(complexColumnMapping.DbType))
@@ -1056,7 +1056,7 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
                 // NULL values might need special handling:
                 sqlCase.Add(
                     new SqlWhen(
-                        new SqlOperand(new SqlColumn(switchColumnMapping.SourceName), "=", SqlValues.Null()),
+                        new SqlOperand(new SqlColumn(switchColumnMapping.SourceName), "IS", SqlValues.Null()),
                         new SqlValue(columnMap.Then))
                 );
             }
