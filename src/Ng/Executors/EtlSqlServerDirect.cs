@@ -135,9 +135,15 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
     {
         try
         {
-            sqlServerDatabaseManager.Dispose();
-            // This blocks on the asynchronous cleanup.
-            CleanupAsync().GetAwaiter().GetResult();
+            try
+            {
+                // This blocks on the asynchronous cleanup.
+                CleanupAsync().GetAwaiter().GetResult();
+            }
+            finally
+            {
+                sqlServerDatabaseManager.Dispose();
+            }
         }
         catch
         {
@@ -151,8 +157,14 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
     {
         try
         {
-            await sqlServerDatabaseManager.DisposeAsync();
-            await CleanupAsync().ConfigureAwait(continueOnCapturedContext: false);
+            try
+            {
+                await CleanupAsync().ConfigureAwait(continueOnCapturedContext: false);
+            }
+            finally
+            {
+                await sqlServerDatabaseManager.DisposeAsync();
+            }
         }
         catch
         {
