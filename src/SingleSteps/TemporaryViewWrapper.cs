@@ -136,7 +136,7 @@ class TemporaryViewWrapper : IDisposable, IAsyncDisposable
         // case the later checks run.
         ISqlToken? token = nullValueAlternative is { } alt
             ? alt(colName)
-            : SqlMethods.Char(7);
+            : null;
 
         if (token is not null)
             return token;
