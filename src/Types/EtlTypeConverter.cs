@@ -197,7 +197,7 @@ namespace Calsafen.ETL.Lib.Types
                 case DateTime date:
                     // Millisecond precision with no offset or kind marker. Sub-millisecond ticks
                     // and time-zone information are lost.
-                    return date.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    return date.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 case int integer:
                     return integer.ToString(CultureInfo.InvariantCulture);
                 case uint unsignedInteger:
@@ -327,7 +327,7 @@ namespace Calsafen.ETL.Lib.Types
                     // Only the first byte is read, and any nonzero byte is true.
                     return BitConverter.ToBoolean(bytes);
                 default:
-                    return ParseValueFromObject<bool>(value);
+                    return ToBool(ToString(value));
             }
         }
 
@@ -357,7 +357,7 @@ namespace Calsafen.ETL.Lib.Types
                 case string str:
                     return ToDouble(str);
                 default:
-                    return ToDouble(value.ToString());
+                    return ToDouble(ToString(value));
             }
         }
 
@@ -387,7 +387,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToSingle(bytes);
                 default:
-                    return ToFloat(value.ToString());
+                    return ToFloat(ToString(value));
             }
         }
 
@@ -466,7 +466,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToInt64(bytes);
                 default:
-                    return ToInt64(value.ToString());
+                    return ToInt64(ToString(value));
             }
         }
 
@@ -491,7 +491,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToUInt64(bytes);
                 default:
-                    return ToUInt64(value.ToString());
+                    return ToUInt64(ToString(value));
             }
         }
 
@@ -554,7 +554,7 @@ namespace Calsafen.ETL.Lib.Types
                 case string str:
                     return ToDecimal(str);
                 default:
-                    return ToDecimal(value.ToString());
+                    return ToDecimal(ToString(value));
             }
         }
 
@@ -576,7 +576,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToInt16(bytes);
                 default:
-                    return ToInt16(value.ToString());
+                    return ToInt16(ToString(value));
             }
         }
 
@@ -598,7 +598,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToUInt16(bytes);
                 default:
-                    return ToUInt16(value.ToString());
+                    return ToUInt16(ToString(value));
             }
         }
 
@@ -620,7 +620,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToInt32(bytes);
                 default:
-                    return ToInt32(value.ToString());
+                    return ToInt32(ToString(value));
             }
         }
 
@@ -642,7 +642,7 @@ namespace Calsafen.ETL.Lib.Types
                 case byte[] bytes:
                     return BitConverter.ToUInt32(bytes);
                 default:
-                    return ToUInt32(value.ToString());
+                    return ToUInt32(ToString(value));
             }
         }
 
