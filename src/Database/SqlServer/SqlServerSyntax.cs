@@ -540,7 +540,7 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
         public override string GetCoalesce(ISqlToken sqlToken, ISqlToken valueIfNull)
         {
             // If there is no fallback value, the token is emitted without ISNULL.
-            if (valueIfNull.Equals(null)) return sqlToken.ToString(this);
+            if (valueIfNull == null) return sqlToken.ToString(this);
             return "ISNULL(" + sqlToken.ToString(this) + ", " + valueIfNull.ToString(this) + ")";
         }
 
