@@ -53,14 +53,14 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         => await ExecuteNonQueryAsync($"INSERT INTO {Syntax.SqlServer.GetEscapedName(new SqlName(tableName))} ({string.Join(", ", columns.Select(c => Syntax.SqlServer.GetEscapedName(new SqlName(c))))}) {sqlStatement}");
 
     /// <summary>
-    /// Casts the first column of the first row straight to T. A null result gives null for
-    /// reference T and a NullReferenceException for value T. A DBNull result throws
-    /// InvalidCastException.
+    /// Casts the first column of the first row straight to T. A null or DBNull result gives the
+    /// default of T.
     /// </summary>
     public async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken = default)
     {
         await using var cmd = new SqlCommand(query, sqlConnection);
-        return (T)await cmd.ExecuteScalarAsync(cancellationToken);
+        var result = await cmd.ExecuteScalarAsync(cancellationToken);
+        return result is null or DBNull ? default! : (T)result;
     }
 
     public async Task ExecuteNonQueryAsync(string query, CancellationToken cancellationToken = default)

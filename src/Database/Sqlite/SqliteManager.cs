@@ -61,7 +61,7 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
     public async Task<T> ExecuteScalarAsync<T>(string query, CancellationToken cancellationToken = default)
     {
         var scalar = await CreateCommand().ExecuteScalarAsync(query, cancellationToken);
-        return (T)Convert.ChangeType(scalar, typeof(T));
+        return scalar is null or DBNull ? default! : (T)Convert.ChangeType(scalar, typeof(T));
     }
 
     public async Task ExecuteNonQueryAsync(string query, CancellationToken cancellationToken = default)
