@@ -50,10 +50,14 @@ public class JoinEnrichSplitTests
         var c = Table("C", ["K1", "K2", "Z"], [1L, 2L, "c12"]);
         var join = new JoinStep(1) { JoinedTables = [new TableSource("A"), new TableSource("B"), new TableSource("C")], JoinKeys = ["K1", "K2"], Strategy = JoinStrategy.Inner, Target = "Out" };
 
-        var (targets, _) = await Run(Define(join), a, b, c);
+        // An outer join may list a column that only the third table has.
+        var outer = new JoinStep(2) { JoinedTables = [new TableSource("A"), new TableSource("B"), new TableSource("C")], JoinKeys = ["K1", "K2"], Strategy = JoinStrategy.Outer, Target = "Outer", Columns = ["X", "Z"] };
+
+        var (targets, _) = await Run(Define(join, outer), a, b, c);
 
         Assert.Equal(new object?[] { "a12" }, Column(targets["Out"]!, "X"));
         Assert.Equal(new object?[] { "b12" }, Column(targets["Out"]!, "Y"));
+        Assert.Equal(new object?[] { null, "c12" }, targets["Outer"]!.Rows.OrderBy(r => r["X"]).Select(r => r["Z"]));
         join.Strategy = JoinStrategy.LegacyOuter;
         var refused = await Assert.ThrowsAsync<Calsafen.ETL.Lib.Exceptions.EtlStepException>(() => Run(Define(join), a, b, c));
         Assert.IsType<NotSupportedException>(refused.InnerException);

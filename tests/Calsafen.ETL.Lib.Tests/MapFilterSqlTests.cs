@@ -33,6 +33,17 @@ public class MapFilterSqlTests
     }
 
     [Fact]
+    public async Task A_copy_of_a_source_table_runs_and_leaves_the_original_whole()
+    {
+        var people = People();
+
+        var (targets, _) = await Run(Define(new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out", MapRemaining = true }), people.Clone());
+
+        Assert.Equal(new object?[] { "Ann", "Bob", "Cid" }, Column(people, "Name"));
+        Assert.Equal(new object?[] { "Ann", "Bob", "Cid" }, Column(targets["Out"]!, "Name"));
+    }
+
+    [Fact]
     public async Task Map_computes_fixed_sql_transform_switch_and_complex_columns()
     {
         var map = new MapStep { Id = 1, Sources = [new TableSource("People")], Target = "Out" };
@@ -43,6 +54,7 @@ public class MapFilterSqlTests
         map.Columns.Add(new TransformColumnMapping { SourceName = "City", TargetName = "NoCity", Transform = ColumnMapTransform.IsNullOrEmpty });
         map.Columns.Add(new TransformColumnMapping { SourceName = "Name", TargetName = "Md5", Transform = ColumnMapTransform.Md5 });
         map.Columns.Add(new SwitchColumnMapping { SourceName = "City", TargetName = "Capital", Cases = [new SwitchColumnMapping.Case("Oslo", "yes")], Default = "no" });
+        map.Columns.Add(new SwitchColumnMapping { SourceName = "City", TargetName = "Known", Cases = [new SwitchColumnMapping.Case(null!, "no")], Default = "yes" });
         map.Columns.Add(new SimpleColumnMapping("Region", "Town") { Fallback = new FixedColumnMapping("Town", "unknown") });
         map.Columns.Add(new ComplexColumnMapping { SourceNames = ["Name", "City"], TargetName = "Label", Aggregation = new Aggregation(AggregationType.Concat, "-") });
         map.Columns.Add(new AutoColumnMapping("Row", AutoColumnMappingKind.Number));
@@ -60,12 +72,32 @@ public class MapFilterSqlTests
         // The separator between hex pairs is a hidden literal that stays unreadable, so the dashes remain.
         Assert.Equal("82e335f7ac0e0e412b2ae15abe662110", ((string)Column(output, "Md5")[0]!).Replace("-", "").ToLowerInvariant());
         Assert.Equal(new object?[] { "yes", "no", "no" }, Column(output, "Capital"));
+        Assert.Equal(new object?[] { "yes", "no", "yes" }, Column(output, "Known"));
         Assert.Equal(new object?[] { "unknown", "unknown", "unknown" }, Column(output, "Town"));
         Assert.Equal(new object?[] { "Ann-Oslo", "Bob", "Cid-Rome" }, Column(output, "Label"));
         Assert.Equal(new object?[] { 1L, 2L, 3L }, Column(output, "Row"));
         Assert.Equal(new object?[] { "People", "People", "People" }, Column(output, "From"));
         Assert.Equal(3, Column(output, "Uid").Select(v => Guid.Parse(v!.ToString()!)).Distinct().Count());
         Assert.Equal(DateTime.Today, Convert.ToDateTime(Column(output, "Day")[0]).Date);
+    }
+
+    [Fact]
+    public async Task A_decimal_target_column_gets_a_double_sources_value_under_a_comma_culture()
+    {
+        var map = new MapStep { Id = 1, Sources = [new TableSource("Prices")], Target = "Out" };
+        map.Columns.Add(new SimpleColumnMapping("Price", "Price") { DbType = "DECIMAL(10,2)" });
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var (targets, _) = await Run(Define(map), Table("Prices", ["Price"], [12.5]));
+
+            Assert.Equal(12.5m, Column(targets["Out"]!, "Price")[0]);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
@@ -98,23 +130,29 @@ public class MapFilterSqlTests
         var filter = new FilterStep(1) { Source = new TableSource("People"), Target = "Out", OrderBy = ["Age"], OrderMode = OrderMode.Descending, TakeRows = 2 };
         filter.Conditions.Add(or);
         filter.Conditions.Add(new NotCondition { Object = new SqlCondition("Name = 'Bob'") });
+        // An OR beside another condition keeps its grouping: (over 40 or Oslo) and not Cid.
+        var grouped = new FilterStep(2) { Source = new TableSource("People"), Target = "Grouped" };
+        grouped.Conditions.Add(or);
+        grouped.Conditions.Add(new NotCondition { Object = new ValueCondition { Key = "Name", Value = "Cid" } });
 
-        var (targets, _) = await Run(Define(filter), People());
+        var (targets, _) = await Run(Define(filter, grouped), People());
 
         Assert.Equal(new object?[] { "Cid", "Ann" }, Column(targets["Out"]!, "Name"));
+        Assert.Equal(new object?[] { "Ann" }, Column(targets["Grouped"]!, "Name"));
     }
 
     [Fact]
     public async Task Sql_step_expands_the_definitions_macros()
     {
-        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult, @{country} AS Country FROM People ORDER BY Id" };
+        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult, @{country} AS Country, @{country}||@{country} AS Twice, @{same}('it''s, ok') AS Said FROM People ORDER BY Id" };
         var definition = Define(sql);
-        definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END\nmacro country\n\t'NO'";
+        definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END\nmacro country\n\t'NO'\nmacro same(x)\n\tx";
 
         var (targets, _) = await Run(definition, People());
 
         Assert.Equal(new object?[] { "yes", "no", "yes" }, Column(targets["Out"]!, "Adult"));
         Assert.Equal(new object?[] { "NO", "NO", "NO" }, Column(targets["Out"]!, "Country"));
+        Assert.Equal(new object?[] { "NONO", "it's, ok" }, new[] { Column(targets["Out"]!, "Twice")[0], Column(targets["Out"]!, "Said")[0] });
     }
 
     [Fact]

@@ -109,6 +109,21 @@ public class MariaDbTests
     }
 
     [Fact]
+    public async Task The_writer_keeps_long_text_and_the_digits_of_doubles()
+    {
+        await using var connection = await Open("DROP TABLE IF EXISTS wide");
+        var text = new string('x', 1500);
+        var tables = new EtlDataTableCollection { Table("wide", ["Note", "Ratio"], [text, 0.123456789012]) };
+        await using var writer = new MariaDbDataWriterAdapter(connection, WritingMode.DropExistingTables, false);
+        using var rows = await new EtlDataTableDataReaderAdapter(tables).ReadRows("wide");
+        await writer.Write("wide", rows);
+
+        var row = (await Rows(connection, "SELECT Note, Ratio FROM wide")).Single();
+        Assert.Equal(text, row[0]);
+        Assert.Equal(0.123456789012, Convert.ToDouble(row[1]));
+    }
+
+    [Fact]
     public async Task A_table_copied_from_MariaDB_keeps_its_values()
     {
         await using var connection = await Open(
