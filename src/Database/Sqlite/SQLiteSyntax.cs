@@ -215,7 +215,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite
 
                     // Conditions are joined by AND. Nothing follows the last one, so three
                     // conditions give two ANDs.
-                    if (index + 1 < selectStatement.Conditions.Count) str.Append("AND");
+                    if (index + 1 < selectStatement.Conditions.Count) str.Append(" AND");
                     str.AppendLine();
                 }
             }
