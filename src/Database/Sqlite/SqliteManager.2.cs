@@ -27,21 +27,21 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
                 private set { _PrimaryKeys = value; }
             }
 
-#if KEPT_OUT // obfuscated repeat of SqliteDataRowEnumerator.ReadAsync
+#if KEPT_OUT // repeat of SqliteDataRowEnumerator.ReadAsync
             public async Task<bool> MoveNext(CancellationToken cancellationToken)
             {
-                bool hasRow = await bk19oeVjb5.ReadAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                bool hasRow = await _Reader.ReadAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 // This runs whether or not a row was read, before the end of data is reported.
-                BBJ9u6pCIX();
+                EnsureColumns();
                 if (!hasRow) {
                     CurrentRow = null;
                     return false;
                 }
                 // Each row is built from the target table, so every column the reader returns must
                 // exist there under the same name.
-                CurrentRow = jwm9NscLcd.NewRow();
-                for (int i = 0; i < bk19oeVjb5.FieldCount; i++) {
-                    CurrentRow[bk19oeVjb5.GetName(i)] = bk19oeVjb5.GetValue(i);
+                CurrentRow = _Table.NewRow();
+                for (int i = 0; i < _Reader.FieldCount; i++) {
+                    CurrentRow[_Reader.GetName(i)] = _Reader.GetValue(i);
                 }
                 return true;
             }
@@ -53,23 +53,23 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
         {
             // Only one guarded transaction is held at a time; a new one is refused while the
             // current one is still set.
-            if (oQPYgEtF5E != null) {
+            if (_Transaction != null) {
                 throw new InvalidOperationException(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ((1842477614 - 1227239057) ^ 615210251));
             }
 
             // The semaphore is taken before the transaction is opened, so a second caller waits
             // here until the current transaction releases it. If the wait is cancelled, no
             // transaction is created.
-            await bjVYA1Dam4.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await _TransactionsLock.WaitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             DbTransaction transaction;
             try {
-                transaction = await d9DYla3wsw.BeginTransactionAsync(cancellationToken);
+                transaction = await _Connection.BeginTransactionAsync(cancellationToken);
             } catch {
-                bjVYA1Dam4.Release();
+                _TransactionsLock.Release();
                 throw;
             }
-            oQPYgEtF5E = new SqliteSandboxTransaction(this, transaction);
-            return oQPYgEtF5E;
+            _Transaction = new SqliteSandboxTransaction(this, transaction);
+            return _Transaction;
         }
 #endif
 
@@ -116,8 +116,8 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
                 sqlSelect.From = new SqlRaw(string.Concat(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ((-(-1271831259)) ^ 1271792917), Syntax.GetEscapedString(tableName), XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ((~1399105336) ^ (-1399104557))));
                 sqlSelect.WithCondition(SqlOperands.Equals(new SqlColumn((SqlName)XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ(915741277 ^ 915756959)), new SqlValue(columnName)));
                 command.CommandText = sqlSelect.ToString(Syntax);
-                if (U69YGAh8rk != null) {
-                    await U69YGAh8rk.Log(string.Concat(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ(-674644269 ^ -674643779), command.CommandText.Replace(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ((1709348767 << 3) ^ 789889668), XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ(1373079795 ^ 1373082037))), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
+                if (_Debugger != null) {
+                    await _Debugger.Log(string.Concat(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ(-674644269 ^ -674643779), command.CommandText.Replace(XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ((1709348767 << 3) ^ 789889668), XxRf94X35tpXhxhKUpJ.DQRs5dXeFNl9RDb0wHw.oCKXmdpZZJ(1373079795 ^ 1373082037))), Importance.Trace).ConfigureAwait(continueOnCapturedContext: false);
                 }
 
                 // Disposing the reader and command here, even on an early return, leaves the
