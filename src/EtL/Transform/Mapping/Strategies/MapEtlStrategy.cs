@@ -750,13 +750,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
             var tableReader =
                 new DatabaseTableNamesReader(DatabaseManager, NamingConventions);
 
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(singleColumnMapping, sqlToken, columnNames,
+            sqlToken = DetectColumnDataTypeForCompactExpression(singleColumnMapping, sqlToken, sourceTableNames,
                 new[] { singleColumnMapping.SourceName });
         }
 
@@ -861,13 +861,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
 
         if (complexColumnMapping.CompactValue)
         {
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(complexColumnMapping, sqlToken, columnNames, sourceNames);
+            sqlToken = DetectColumnDataTypeForCompactExpression(complexColumnMapping, sqlToken, sourceTableNames, sourceNames);
         }
 
         return (new SqlCast(sqlToken, new SqlType(complexColumnMapping.DbType))
@@ -881,18 +881,18 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
     /// no schema is found, the value is cast to NVARCHAR(10) before compacting.
     /// </summary>
     private ISqlToken DetectColumnDataTypeForCompactExpression(IColumnMapping mapping, ISqlToken sqlToken,
-        IEnumerable<string> sourceNames, IEnumerable<string> columnNames)
+        IEnumerable<string> tableNames, IEnumerable<string> columnNames)
     {
         var isAllColumnsText = true;
 
         var outputDataType =
             EtlColumnDataType.FromString("NVARCHAR(10)");
 
-        foreach (var sourceName in sourceNames)
+        foreach (var tableName in tableNames)
         {
             foreach (var column in columnNames)
             {
-                var schema = SchemaTracker.GetSchema(sourceName, column);
+                var schema = SchemaTracker.GetSchema(tableName, column);
 
                 if (schema != null)
                 {
@@ -922,13 +922,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
     /// schema do not count against the text check.
     /// </summary>
     private ISqlToken DetectColumnDataTypeForCompactExpression(IColumnMapping mapping,
-        ISqlToken sqlToken, IEnumerable<string> columnNames, string sourceName)
+        ISqlToken sqlToken, IEnumerable<string> tableNames, string columnName)
     {
         var isAllColumnsText = true;
 
-        foreach (var column in columnNames)
+        foreach (var tableName in tableNames)
         {
-            var schema = SchemaTracker.GetSchema(column, sourceName);
+            var schema = SchemaTracker.GetSchema(tableName, columnName);
 
             if (schema != null)
             {
@@ -993,13 +993,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
             var tableReader =
                 new DatabaseTableNamesReader(DatabaseManager, NamingConventions);
 
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(transformMapping, sqlToken, columnNames,
+            sqlToken = DetectColumnDataTypeForCompactExpression(transformMapping, sqlToken, sourceTableNames,
                 transformMapping.SourceName);
         }
 
@@ -1026,13 +1026,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
             var tableReader =
                 new DatabaseTableNamesReader(DatabaseManager, NamingConventions);
 
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(regexpMapping, sqlToken, columnNames, regexpMapping.SourceName);
+            sqlToken = DetectColumnDataTypeForCompactExpression(regexpMapping, sqlToken, sourceTableNames, regexpMapping.SourceName);
         }
 
         // The REGEXP comparison is recorded as a boolean, while the SQL is still cast to DbType.
@@ -1084,13 +1084,13 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
             var tableReader =
                 new DatabaseTableNamesReader(DatabaseManager, NamingConventions);
 
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-            sqlToken = DetectColumnDataTypeForCompactExpression(switchColumnMapping, sqlToken, columnNames, switchColumnMapping.SourceName);
+            sqlToken = DetectColumnDataTypeForCompactExpression(switchColumnMapping, sqlToken, sourceTableNames, switchColumnMapping.SourceName);
         }
         
         if (switchColumnMapping.Cases != null)
@@ -1138,7 +1138,7 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
             var tableReader =
                 new DatabaseTableNamesReader(DatabaseManager, NamingConventions);
 
-            var columnNames =
+            var sourceTableNames =
                 TableNamesEnumerator
                     .EnumerateSourceTableNames(step.EnumerateDependencies(), NamingConventions, tableReader)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -1146,7 +1146,7 @@ public abstract class MapEtlStrategy : IMapEtlStrategy
 
             // No source columns are passed here, so no schema is found and the expression is
             // compacted with the NVARCHAR(10) cast.
-            sqlToken = DetectColumnDataTypeForCompactExpression(sqlMapping, sqlToken, columnNames, Array.Empty<string>());
+            sqlToken = DetectColumnDataTypeForCompactExpression(sqlMapping, sqlToken, sourceTableNames, Array.Empty<string>());
         }
 
         return (new SqlCast(sqlToken, new SqlType(sqlMapping.DbType))
