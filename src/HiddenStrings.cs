@@ -11,8 +11,8 @@ namespace Calsafen.ETL.Lib
     }
 
     /// <summary>
-    /// Placeholder for the hidden-string reader used by SqliteManager.4. It decodes nothing: every
-    /// call throws.
+    /// Placeholder for the hidden-string reader used by SqliteManager.RowCountAndStaging. It decodes
+    /// nothing: every call throws.
     /// </summary>
     internal static class XxRf94X35tpXhxhKUpJ
     {

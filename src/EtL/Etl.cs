@@ -331,7 +331,7 @@ namespace Calsafen.ETL.Lib.Etl
 		public Task ExtractAsync(IDataReaderAdapter dataReader, CancellationToken cancellationToken = default)
 			=> ExtractAsync(dataReader, 0, cancellationToken);
 
-#if KEPT_OUT // written against a reader API the tree does not have; the routed body below runs Etl.4 ProcessDataReader
+#if KEPT_OUT // written against a reader API the tree does not have; the routed body below runs ProcessDataReader (Etl.ProcessDataReader.cs)
 		/// <summary>
 		/// Asynchronously loads the data from the data source and performs initial data extraction and transformation.
 		/// </summary>
@@ -428,7 +428,7 @@ namespace Calsafen.ETL.Lib.Etl
 #endif
 
 
-#if KEPT_OUT // written against an API the tree does not have; the routed body below runs Etl.2 RunAsyncDryRun
+#if KEPT_OUT // written against an API the tree does not have; the routed body below runs RunAsyncDryRun (Etl.CleanUpAndDryRun.cs)
 		/// <summary>
 		/// Extracts, transforms and loads the data from the tables requested by the set of step IDs determined by the <paramref name="stepIds"/> parameter.
 		/// </summary>
@@ -590,7 +590,7 @@ namespace Calsafen.ETL.Lib.Etl
 		public Task<IList<StepResult>> TransformAsync(CancellationToken cancellationToken, IProgress<EtlProgress>? progress = null)
 			=> TransformAsync(10, cancellationToken, progress);
 
-#if KEPT_OUT // written against an API the tree does not have; the routed body below runs Etl.6 Run
+#if KEPT_OUT // written against an API the tree does not have; the routed body below runs Run (Etl.Run.cs)
 		/// <summary>
 		/// Transforms the raw source tables into dimention and fact tables.
 		/// </summary>
