@@ -112,8 +112,7 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
         // created it. The trailing % makes the prefix a pattern. For example, a prefix tmp_
         // matches tmp_orders.
         string[] tables = await sqlServerDatabaseManager.GetTableNames(namingConventions.TempTablePrefix + "%", cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        string[] array = tables;
-        foreach (string name in array)
+        foreach (string name in tables)
         {
             await this.sqlServerDatabaseManager.RemoveObject(name, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
@@ -121,10 +120,9 @@ public class EtlSqlServerDirect : IEtl, IDisposable, IAsyncDisposable, IEtlStepN
         // Output tables are dropped after temporary ones. This also removes tables that LoadAsync
         // wrote.
         tables = await sqlServerDatabaseManager.GetTableNames(namingConventions.OutputPrefix + "%", cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        array = tables;
-        foreach (string name2 in array)
+        foreach (string name in tables)
         {
-            await this.sqlServerDatabaseManager.RemoveObject(name2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            await this.sqlServerDatabaseManager.RemoveObject(name, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
     }
 
