@@ -449,11 +449,11 @@ namespace Calsafen.ETL.Lib.Etl.Transform.Enrich
             // true duplicate source rows.
             query.WithDistinct(true);
 
-            var strA_LOOKUP_A = query.ToString(Manager.Syntax);
-            var strB_ENRICH_AB = query2?.ToString();
+            var selectSql = query.ToString(Manager.Syntax);
+            var leftJoinSql = query2?.ToString();
             // The LEFT JOIN clause is added as raw text after the generated SELECT, so it relies
             // on the SELECT ending with its FROM clause.
-            var sqlSyntax = new SqlRaw(strA_LOOKUP_A + strB_ENRICH_AB);
+            var sqlSyntax = new SqlRaw(selectSql + leftJoinSql);
 
             if (Debugger != null) await Debugger.Log("Enrich::PrepareLookupTable: " + query.ToString(Manager.Syntax).Replace("\r\n", " "), Importance.Trace).ConfigureAwait(false);
 
