@@ -10,7 +10,9 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     private readonly StringComparison _comparison;
     private readonly IDictionary<string, EtlDataColumn> _columnsDictionary;
     private readonly IDictionary<string, int>              _ordinalDictionary;
-    private bool _rowsDetached;
+    // Only the table's own column collection reshapes its rows; a copy or a key list that shares
+    // the parent table leaves them alone.
+    private bool OwnsRows => ReferenceEquals(_parentTable.Columns, this);
 
     public EtlDataColumnCollection(EtlDataTable parentTable, StringComparison columnNamesComparer)
     {
@@ -93,7 +95,6 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         // The copy keeps the same parent table and case rule. Each column is cloned, so changing
         // the copy does not touch this collection.
         EtlDataColumnCollection result = new(_parentTable, _comparison);
-        result._rowsDetached = true;
         foreach (EtlDataColumn c in this.Select(c => c.Clone()))
         {
             result.Add(c);
@@ -114,7 +115,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     {
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (!_rowsDetached && row._cells is not null)
+            if (OwnsRows && row._cells is not null)
             {
                 row._cells = [];
             }
@@ -144,7 +145,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         // old count plus one.
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (!_rowsDetached && row._cells is not null)
+            if (OwnsRows && row._cells is not null)
             {
                 object[] newCells = new object[_columnsDictionary.Count + 1];
                 for (int i = 0; i < index && i < row._cells.Length; i++)
@@ -181,7 +182,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
     {
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (!_rowsDetached && row._cells is not null)
+            if (OwnsRows && row._cells is not null)
             {
                 // The count is read before the column leaves the indexes, so the new arrays are
                 // one shorter. For example, removing index 1 from [a, b, c] gives [a, c].
@@ -235,7 +236,7 @@ public class EtlDataColumnCollection : Collection<EtlDataColumn>
         _columnsDictionary[item.ColumnName] = item;
         foreach (EtlDataRow row in _parentTable.Rows)
         {
-            if (!_rowsDetached && row._cells is not null && row._cells.Length > index)
+            if (OwnsRows && row._cells is not null && row._cells.Length > index)
             {
                 row._cells[index] = null;
             }
