@@ -118,18 +118,11 @@ namespace Calsafen.ETL.Lib.Etl.Cleanup
                             usedTableNames.Remove(sourceName);
                     }
 
-                    if (precedingStep is EnrichStep enrichStep)
+                    // A step's enumeration lists an enrich step's lookup tables too.
+                    if (precedingStep is EnrichStep)
                     {
-                        Definition.Source.Source[]? sources = enrichStep.Lookups?
-                            .Where(w => w.In != null)
-                            .SelectMany(s => s.In)
-                            .ToArray();
-
-                        if (sources != null)
-                        {
-                            foreach (string sourceName in TableNamesEnumerator.EnumerateSourceTableNames(sources, _sandbox, databaseTablesReader, false))
-                                usedTableNames.Remove(sourceName);
-                        }
+                        foreach (string sourceName in TableNamesEnumerator.EnumerateSourceTableNames(precedingStep, _sandbox, databaseTablesReader, false))
+                            usedTableNames.Remove(sourceName);
                     }
 
                     if (!usedTableNames.Any())
