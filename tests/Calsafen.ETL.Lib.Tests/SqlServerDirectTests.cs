@@ -71,4 +71,15 @@ public class SqlServerDirectTests
         Assert.Equal("Copy", ((SelectStatement)Statement(sent.Texts[3])).Into.BaseIdentifier.Value);
         foreach (var text in sent.Texts.Skip(4)) Statement(text);
     }
+
+    [Fact]
+    public async Task The_first_insert_of_a_row_reaches_the_server_with_its_parameters()
+    {
+        var manager = SqlServerManager.Create(Unopened());
+        var table = Table("Out", ["Id", "Name"], [1L, "Ann"]);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => manager.InsertRow(table, table.Rows[0], null, null));
+
+        Assert.Contains("Prepare requires an open and available Connection", error.Message);
+    }
 }

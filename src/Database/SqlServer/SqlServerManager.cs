@@ -312,7 +312,16 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
         // positional, so table.Columns must match the physical column order of the table.
         if (command == null)
         {
-            command = new SqlCommand($"INSERT INTO {sqlName} VALUES(@{string.Join(", @", table.Columns)})", sqlConnection);
+            command = new SqlCommand($"INSERT INTO {sqlName} VALUES(@{string.Join(", @", table.Columns.Select(c => c.ColumnName))})", sqlConnection);
+            // Prepare wants each parameter typed, sized (-1 is MAX) and, for a decimal, given the
+            // column's precision and scale.
+            foreach (var column in table.Columns)
+            {
+                var parameter = command.Parameters.Add("@" + column.ColumnName, Syntax.SqlServer.GetRealColumnType(column.DataType), -1);
+                if (parameter.SqlDbType == SqlDbType.Decimal && column.DataType.DbLength.Length == 2)
+                    (parameter.Precision, parameter.Scale) = ((byte)column.DataType.DbLength[0], (byte)column.DataType.DbLength[1]);
+            }
+
             command.Prepare();
         }
 
