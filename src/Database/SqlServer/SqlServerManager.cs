@@ -707,9 +707,9 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             {
                 var fieldType = dataReader.GetFieldType(i) ?? typeof(string);
                 var columnName = dataReader.GetName(i);
-                // Nullability is taken from IsDBNull on the current row. The schema is built
-                // before the first Read, so this reflects no row.
-                var isNullable = dataReader.IsDBNull(i);
+                // Nullability is taken from the schema, since the schema is built before the
+                // first Read and no row is there yet.
+                var isNullable = schema.Rows[i]["AllowDBNull"] is not false;
 
                 var column = new EtlDataColumn(columnName, new EtlColumnDataType(fieldType))
                 {

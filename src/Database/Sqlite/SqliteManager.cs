@@ -794,9 +794,8 @@ DROP TABLE {oldName}";
             {
                 var fieldType = _Reader.GetFieldType(i) ?? typeof(string);
                 var columnName = _Reader.GetName(i);
-                // Nullability is taken from the field value at the current reader position, not
-                // from declared schema.
-                var isNullable = _Reader.IsDBNull(i);
+                // Nullability is taken from the schema, since no row has been read yet.
+                var isNullable = schemaTable.Rows[i]["AllowDBNull"] is not false;
 
                 var column = new EtlDataColumn(columnName,
                     new EtlColumnDataType(fieldType)) {IsNullable = isNullable};
