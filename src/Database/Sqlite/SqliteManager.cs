@@ -417,7 +417,6 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         CancellationToken cancellationToken = default)
     {
         var keys = row.Keys.ToArray();
-        var cmd = _GetParametersAllName();
 
         await using var command = CreateCommand();
         await command.PrepareAsync(cancellationToken);
@@ -455,24 +454,20 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
             }
         }
 
-        // For a plain dictionary each key becomes its own single-column INSERT, so one dictionary
-        // yields as many rows as it has keys.
-        foreach (var key in keys)
-        {
-            command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(targetTableName)}" +
-                                  $"({Syntax.GetEscapedName(key)}) VALUES ({_GetParametersAllName()})";
-            command.Parameters.Clear();
-            command.Parameters.AddWithValue(cmd, row[key] ?? DBNull.Value);
+        // A plain dictionary is one row too: each key names a column.
+        command.CommandText = $"INSERT INTO {Syntax.GetEscapedName(targetTableName)}" +
+                              $"({keys.Select(k => Syntax.GetEscapedName(k)).Join(", ")}) VALUES ({_GetParametersAllName(keys.Length)})";
+        command.Parameters.Clear();
+        for (var i = 0; i < keys.Length; i++) command.Parameters.AddWithValue(_GetParameterName(i), row[keys[i]] ?? DBNull.Value);
 
-            try
-            {
-                await command.ExecuteNonQueryAsync(cancellationToken);
-            }
-            catch (DataException e)
-            {
-                Console.Error.WriteLine($"Inserting data to SQL failed, column: {key}, value: {row[key]}");
-                throw;
-            }
+        try
+        {
+            await command.ExecuteNonQueryAsync(cancellationToken);
+        }
+        catch (DataException e)
+        {
+            Console.Error.WriteLine($"Inserting data to SQL failed, columns: {keys.Join(", ")}, values: {keys.Select(k => row[k]?.ToString()).Join(", ")}");
+            throw;
         }
 
 
