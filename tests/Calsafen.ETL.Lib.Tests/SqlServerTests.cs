@@ -1,5 +1,6 @@
 using Calsafen.ETL.Lib.Database;
 using Calsafen.ETL.Lib.Database.Macros;
+using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Definition.Source;
 using Calsafen.ETL.Lib.Definition.Sql;
 using Calsafen.ETL.Lib.Definition.Steps.Mapping;
@@ -93,6 +94,15 @@ public class SqlServerTests
     public void SQLite_text_becomes_TSQL(string sqlite, string tsql)
     {
         Assert.Equal(tsql, Syntax.SqlServer.Polyfill(sqlite));
+    }
+
+    [Fact]
+    public void A_grouped_select_with_a_condition_is_TSQL()
+    {
+        var select = new SqlSelect().WithColumns("Shop").WithColumn(SqlMethods.Count().As("n")).WithFrom("Sales")
+            .WithCondition(SqlOperands.Equals(new SqlColumn("Year"), new SqlValue(2026))).WithGroup("Shop");
+
+        Assert.Empty(TsqlErrors(select.ToString(Syntax.SqlServer)));
     }
 
     [Fact]

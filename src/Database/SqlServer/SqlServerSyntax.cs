@@ -147,24 +147,6 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 }
             }
 
-            if (select.GroupBy.Any())
-            {
-                outSql.Append("GROUP BY ");
-                for (var a = 0; a < select.GroupBy.Count; a++)
-                {
-                    if (a > 0)
-                        outSql.Append(',');
-                    outSql.Append(select.GroupBy[a].ToString(this));
-                }
-                outSql.AppendLine();
-            }
-
-            if (select.Having != null)
-            {
-                outSql.AppendLine("HAVING");
-                outSql.AppendLine(select.Having.ToString(this));
-            }
-
             // Conditions in the list are joined with AND, each on its own line when there is more
             // than one.
             if (select.Conditions?.Any() == true)
@@ -201,6 +183,24 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                     }
                     outSql.AppendLine();
                 }
+            }
+
+            if (select.GroupBy.Any())
+            {
+                outSql.Append("GROUP BY ");
+                for (var a = 0; a < select.GroupBy.Count; a++)
+                {
+                    if (a > 0)
+                        outSql.Append(',');
+                    outSql.Append(select.GroupBy[a].ToString(this));
+                }
+                outSql.AppendLine();
+            }
+
+            if (select.Having != null)
+            {
+                outSql.AppendLine("HAVING");
+                outSql.AppendLine(select.Having.ToString(this));
             }
 
             if (select.OrderBy?.Any() == true)
