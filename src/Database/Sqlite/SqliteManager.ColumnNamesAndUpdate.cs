@@ -125,7 +125,7 @@ namespace Calsafen.ETL.Lib.Database.Sqlite {
 			// may be null.
 			if (UseTransactions) {
 				if (transaction == null) {
-					await transaction.Open().ConfigureAwait(false);
+					transaction = await BeginTransaction(cancellationToken).ConfigureAwait(false);
 				}
 				await transaction.Manage(result).ConfigureAwait(false);
 			}
