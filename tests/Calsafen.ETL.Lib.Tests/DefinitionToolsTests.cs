@@ -1,3 +1,4 @@
+using Calsafen.ETL.Lib.Definition.Sql;
 using Calsafen.ETL.Lib.Adapters.Implementation.DataTable;
 using Calsafen.ETL.Lib.Definition.DataTable;
 using Calsafen.ETL.Lib.Definition.Source;
@@ -72,6 +73,13 @@ public class DefinitionToolsTests
         Assert.Equal("SELECT @{total_1}(b) AS total_b, @{one} AS one", movedSql.Query);
         Assert.Contains("macro total_1(x)", merged.CustomMacroContent);
         Assert.DoesNotContain("one_1", merged.CustomMacroContent);
+
+        first = Define(new SqlStep(1) { Query = "SELECT 1", Target = "A" });
+        first.CustomMacroContent = "macro total(x)\n\tx + 1\nmacro total_1\n\t1";
+        second = Define(new SqlStep(1) { Query = "SELECT 2", Target = "C" });
+        second.CustomMacroContent = "macro total(x)\n\tx * 2\nmacro total_1\n\t2\nmacro total_2\n\t3";
+        var names = new MacroTextParser().Parse(new EtlMerger().Merge(first, second).CustomMacroContent).Select(m => m.Name).ToArray();
+        Assert.Equal(5, names.Distinct(StringComparer.OrdinalIgnoreCase).Count());
     }
 
     [Fact]

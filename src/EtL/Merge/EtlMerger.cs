@@ -273,12 +273,14 @@ namespace Calsafen.ETL.Lib.Etl.Merge
                     {
                         var (baseMacroName, suffix) = GetMacroBaseName(m2.Name);
 
-                        // find next free name
+                        // find next free name: free in both files and among the names given so far
                         while (true)
                         {
                             var newName = suffix == 0 ? baseMacroName : (baseMacroName + "_" + suffix);
 
-                            if (!macros1Names.Contains(newName, StringComparer.OrdinalIgnoreCase))
+                            if (!macros1Names.Contains(newName, StringComparer.OrdinalIgnoreCase)
+                                && !macros2.Any(m => string.Equals(m.Name, newName, StringComparison.OrdinalIgnoreCase))
+                                && !renamedMacros.Values.Contains(newName, StringComparer.OrdinalIgnoreCase))
                             {
                                 break;
                             }
