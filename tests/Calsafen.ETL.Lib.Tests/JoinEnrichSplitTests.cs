@@ -31,6 +31,16 @@ public class JoinEnrichSplitTests
     }
 
     [Fact]
+    public async Task Join_finds_its_tables_named_in_another_letter_case()
+    {
+        var join = new JoinStep(1) { JoinedTables = [new TableSource("orders"), new TableSource("CUSTOMERS")], JoinKeys = ["CustomerId"], Strategy = JoinStrategy.Inner, Target = "Out" };
+
+        var (targets, _) = await Run(Define(join), Orders(), Customers());
+
+        Assert.Equal(new object?[] { "Ann", "Ann" }, Column(targets["Out"]!, "Name"));
+    }
+
+    [Fact]
     public async Task Join_resolves_a_shared_column_by_its_aggregation_and_order()
     {
         var join = Join(JoinStrategy.Inner);

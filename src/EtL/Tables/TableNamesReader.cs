@@ -128,7 +128,7 @@ public abstract class TableNamesReader
 		var result = mode switch
 		{
 			Mode.OnlyExisting => required.Union(optional, StringComparer.OrdinalIgnoreCase)
-				.Intersect(await GetTableNames(cancellationToken).ConfigureAwait(false))
+				.Intersect(await GetTableNames(cancellationToken).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase)
 				.ToArray(),
 
 			Mode.OnlyRequired => required.Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
