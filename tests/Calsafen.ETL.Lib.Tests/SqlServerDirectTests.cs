@@ -82,4 +82,14 @@ public class SqlServerDirectTests
 
         Assert.Contains("Prepare requires an open and available Connection", error.Message);
     }
+
+    [Fact]
+    public async Task A_temporary_transaction_that_cannot_begin_leaves_the_next_one_free_to_try()
+    {
+        var manager = SqlServerManager.Create(Unopened());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.BeginTempTransactionAsync(timeout.Token));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.BeginTempTransactionAsync(timeout.Token));
+    }
 }

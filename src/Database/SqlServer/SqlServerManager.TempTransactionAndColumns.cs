@@ -59,11 +59,20 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             throw new InvalidOperationException("Sandbox transaction has already begun!");
         }
 
-        // The semaphore is not released in this method, so it stays taken after return and a
-        // second caller waits here.
+        // Once the transaction has begun, the semaphore stays taken after return and a second
+        // caller waits here. If it cannot begin, the semaphore is given back.
         await this.transactionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        var transaction = await this.sqlConnection.BeginTransactionAsync(cancellationToken);
-        this.currentTransaction = new SqlServerSandboxTransaction(this, transaction);
+        try
+        {
+            var transaction = await this.sqlConnection.BeginTransactionAsync(cancellationToken);
+            this.currentTransaction = new SqlServerSandboxTransaction(this, transaction);
+        }
+        catch
+        {
+            this.transactionLock.Release();
+            throw;
+        }
+
         return this.currentTransaction;
     }
 

@@ -101,18 +101,26 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
     /// </summary>
     public async Task<SqlServerSandboxTransaction> BeginTransaction(CancellationToken cancellationToken = default)
     {
+        var locked = false;
         try
         {
             // If the token is cancelled while waiting, the lock was never taken, so returning null
             // leaves the semaphore count unchanged. Callers that use the result without a null
             // check fail on cancellation.
             await transactionLock.WaitAsync(cancellationToken);
+            locked = true;
             currentTransaction = new SqlServerSandboxTransaction(this, await sqlConnection.BeginTransactionAsync(cancellationToken));
             return currentTransaction;
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
-            // Callers get null instead of an exception on cancellation and must check for it.
+            // Callers get null instead of an exception on cancellation and must check for it. A
+            // lock taken before the cancellation is given back.
+            if (locked)
+            {
+                transactionLock.Release();
+            }
+
             return null!;
         }
         catch (Exception e)
