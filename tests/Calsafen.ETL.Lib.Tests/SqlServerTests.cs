@@ -91,6 +91,8 @@ public class SqlServerTests
     [InlineData("SELECT ifnull(a, b) FROM t", "SELECT ISNULL(a,b) FROM t")]
     [InlineData("SELECT upper(a || '-' || b) FROM t", "SELECT upper(concat(a,'-',b)) FROM t")]
     [InlineData("SELECT ifnull(ifnull(a, b), c) FROM t", "SELECT ISNULL(ISNULL(a,b),c) FROM t")]
+    [InlineData("SELECT a FROM t WHERE a = b || c", "SELECT a FROM t WHERE a = concat(b,c)")]
+    [InlineData("SELECT upper(a || b) || c FROM t", "SELECT concat(upper(concat(a,b)),c) FROM t")]
     public void SQLite_text_becomes_TSQL(string sqlite, string tsql)
     {
         Assert.Equal(tsql, Syntax.SqlServer.Polyfill(sqlite));

@@ -332,13 +332,13 @@ namespace Calsafen.ETL.Lib.Database.Sql.Parser
             int concatStart = 0;
             int parenthesesDepth = 0;
             int i;
-            // Walks left from the first || until it reaches a top-level keyword, an unmatched "("
-            // or a top-level ",". That marks where the left operand starts, so f(x, a||b) only
-            // takes a.
+            // Walks left from the first || until it reaches a top-level keyword or operator, an
+            // unmatched "(" or a top-level ",". That marks where the left operand starts, so
+            // f(x, a||b) and x = a||b only take a.
             for (i = n - 1; i >= 0; i--)
             {
-                // If we encounter SQL keywords at parentheses depth 0, stop
-                if (parenthesesDepth == 0 && tokens[i].Type == TSQLTokenType.Keyword)
+                // If we encounter SQL keywords or operators at parentheses depth 0, stop
+                if (parenthesesDepth == 0 && (tokens[i].Type == TSQLTokenType.Keyword || tokens[i].Type == TSQLTokenType.Operator))
                 {
                     break;
                 }
@@ -463,8 +463,9 @@ namespace Calsafen.ETL.Lib.Database.Sql.Parser
                     continue;
                 }
                 
-                // A comma at top level means the || expression is in function arguments
-                if (tokens[i].Text == ",")
+                // A comma or an unmatched ")" at top level means the || expression is in function
+                // arguments
+                if (tokens[i].Text == "," || tokens[i].Text == ")")
                 {
                     var rightOperand = currentOperand.SkipWhile(o => o.IsWhitespace()).Reverse().SkipWhile(o => o.IsWhitespace()).Reverse();
                     parameters.Add( string.Concat( rightOperand.Select(o=> o.Text)));
