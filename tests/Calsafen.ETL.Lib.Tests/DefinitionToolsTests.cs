@@ -83,6 +83,16 @@ public class DefinitionToolsTests
     }
 
     [Fact]
+    public void A_standalone_row_is_built_from_pairs_under_the_given_name_comparison()
+    {
+        var row = EtlDataRow.FromEnumerable(new[] { ("Id", (object)1L), ("Name", "Ann") }, p => p.Item1, p => p.Item2, StringComparer.Ordinal);
+
+        Assert.Equal(["Id", "Name"], row.ColumnNames);
+        Assert.Equal("Ann", row["Name"]);
+        Assert.Null(row["name"]);
+    }
+
+    [Fact]
     public void Tree_shaking_by_a_wildcard_target_keeps_exactly_its_ancestors()
     {
         var a = new MapStep { Id = 1, Sources = [new TableSource("T")], MapRemaining = true };

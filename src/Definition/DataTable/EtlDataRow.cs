@@ -76,7 +76,7 @@ public partial class EtlDataRow
                                               Func<T, object> valueSelector,
                                               StringComparer  comparer)
     {
-        EtlDataRow result = new();
+        EtlDataRow result = new(comparer);
         result.SetValue(objects, keySelector, valueSelector, comparer);
         return result;
     }
@@ -176,14 +176,18 @@ public partial class EtlDataRow
         foreach (T t in objects)
         {
             string key = keySelector(t);
-            // Items are applied only when the row has a parent table and the key names an existing
-            // column. On a standalone row every item is skipped.
+            // On a row of a table, items are applied only when the key names an existing column.
+            // A standalone row takes every item.
             if (_parent != null )
             {
                 if (_parent.Columns.Contains(key))
                 {
                    SetValue(key, valueSelector(t));
                 }
+            }
+            else
+            {
+                SetValue(key, valueSelector(t));
             }
 
         }
