@@ -51,6 +51,8 @@ public class DefinitionToolsTests
         Assert.Equal(["Client", "Amount", "Origin", "Key", "Size"], Columns("Grouped"));
         Assert.Equal(["Id", "Name", "Region"], Columns("Enriched"));
         Assert.Equal(["Id", "Total"], Columns("Unique"));
+        Assert.True(outputs.Single(o => o.TableName.EndsWith("step1")).IsTemporary);
+        Assert.False(outputs.Single(o => o.TableName.EndsWith("Grouped")).IsTemporary);
         var unknown = await Assert.ThrowsAsync<ArgumentException>(() => dryRun.GetTargetTables(reader, 42));
         Assert.Contains("42", unknown.Message);
     }
