@@ -200,8 +200,7 @@ public class SqlServerDataWriterAdapter : IDataWriterAdapter, IAsyncDisposable, 
 
     public Task Write(string tableName, IDataRowEnumerator rowEnumerator, CancellationToken cancellationToken = default)
     {
-        // Passing 0 means the row limit is not used, since BulkCopy never reads maxRows and batch
-        // size comes only from MaxRowsPerBulkCopy.
+        // Passing 0 means no row limit; batch size comes only from MaxRowsPerBulkCopy.
         return BulkCopy(tableName, rowEnumerator, 0u, cancellationToken);
     }
 
