@@ -178,14 +178,7 @@ public partial class EtlDataRow
             string key = keySelector(t);
             // On a row of a table, items are applied only when the key names an existing column.
             // A standalone row takes every item.
-            if (_parent != null )
-            {
-                if (_parent.Columns.Contains(key))
-                {
-                   SetValue(key, valueSelector(t));
-                }
-            }
-            else
+            if (_parent == null || _parent.Columns.Contains(key))
             {
                 SetValue(key, valueSelector(t));
             }
