@@ -672,6 +672,11 @@ namespace Calsafen.ETL.Lib.Types
                 return DbType.Single;
             }
 
+            if (type == typeof(DateTimeOffset))
+            {
+                return DbType.DateTimeOffset;
+            }
+
             return DbType.String;
         }
 

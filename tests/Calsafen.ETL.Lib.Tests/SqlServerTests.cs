@@ -93,9 +93,29 @@ public class SqlServerTests
     [InlineData("SELECT ifnull(ifnull(a, b), c) FROM t", "SELECT ISNULL(ISNULL(a,b),c) FROM t")]
     [InlineData("SELECT a FROM t WHERE a = b || c", "SELECT a FROM t WHERE a = concat(b,c)")]
     [InlineData("SELECT upper(a || b) || c FROM t", "SELECT concat(upper(concat(a,b)),c) FROM t")]
+    [InlineData("SELECT ifnull(a, b), ifnull FROM t", "SELECT ISNULL(a,b), ifnull FROM t")]
     public void SQLite_text_becomes_TSQL(string sqlite, string tsql)
     {
         Assert.Equal(tsql, Syntax.SqlServer.Polyfill(sqlite));
+    }
+
+    [Fact]
+    public void SQLite_calls_keep_their_arguments_and_values_their_precision_in_TSQL()
+    {
+        var a = new SqlColumn("a");
+        foreach (var (token, tsql) in new (ISqlToken, string)[]
+                 {
+                     (new SqlMethod("group_concat", a), "STRING_AGG([a], ',')"),
+                     (new SqlMethod("substr", a, new SqlValue(2)), "SUBSTRING([a], 2, DATALENGTH([a]))"),
+                     (new SqlMethod("date", a), "Convert(DATE, [a])"),
+                     (new SqlValue(new DateTime(2026, 1, 2, 3, 4, 5, 123)), "'2026-01-02T03:04:05.123'"),
+                 })
+        {
+            Assert.Equal(tsql, token.ToString(Syntax.SqlServer));
+            Assert.Empty(TsqlErrors($"SELECT {tsql} FROM t"));
+        }
+
+        Assert.Equal(System.Data.SqlDbType.Real, Syntax.SqlServer.GetRealColumnType(new Calsafen.ETL.Lib.Types.EtlColumnDataType(typeof(float))));
     }
 
     [Fact]
@@ -116,14 +136,18 @@ public class SqlServerTests
         Assert.Equal("SELECT  concat(ISNULL(Name,'none'),'!')  FROM t", processor.GetExpression("SELECT @{label}(Name) FROM t"));
     }
 
+    private static readonly DateTimeOffset Zoned = new(2026, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
+
     [Fact]
     public async Task The_sandbox_hands_source_types_on_and_the_SQL_Server_writer_creates_a_keyed_table_in_TSQL()
     {
-        var source = Table("Deals", ["Id", "Ref", "At", "Price"], [1L, "a", new DateTime(1700, 1, 2), 2.5m]);
+        var source = Table("Deals", ["Id", "Ref", "At", "Price", "Zoned"], [1L, "a", new DateTime(1700, 1, 2), 2.5m, Zoned]);
         var (targets, _) = await Run(Define(new MapStep { Id = 1, Sources = [new TableSource("Deals")], Target = "Out", MapRemaining = true }), source);
         var loaded = targets["Out"]!;
         Assert.Equal(System.Data.DbType.DateTime2, loaded.Columns["At"]!.DataType.DbType);
         Assert.Equal(System.Data.DbType.Decimal, loaded.Columns["Price"]!.DataType.DbType);
+        Assert.Equal(System.Data.DbType.DateTimeOffset, loaded.Columns["Zoned"]!.DataType.DbType);
+        Assert.Equal(Zoned, loaded.Rows[0]["Zoned"]);
         using var sent = new SentCommands();
         loaded.Columns["Id"]!.IsPrimaryKey = true;
         loaded.Columns["Ref"]!.IsUnique = true;

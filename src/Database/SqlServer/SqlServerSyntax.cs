@@ -36,14 +36,14 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
         {
             // Numbers use the invariant culture so the decimal separator is always a period.
             // byte[] becomes a 0x hex literal, for example {1, 171} becomes 0x01AB. DateTime uses
-            // the sortable "s" format yyyy-MM-ddTHH:mm:ss, which SQL Server parses regardless of
-            // language settings.
+            // the ISO 8601 format yyyy-MM-ddTHH:mm:ss.fff, which SQL Server parses regardless of
+            // language settings, with the milliseconds that DATETIME holds.
             _valueEscape = new Dictionary<Type, Func<object, string>>
             {
                 { typeof(bool), obj => (bool)obj ? "1" : "0" },
                 { typeof(byte), obj => ((byte)obj).ToString() },
                 { typeof(byte[]), obj => "0x" + BitConverter.ToString((byte[])obj).Replace("-", string.Empty) },
-                { typeof(DateTime), a => GetEscapedString(((DateTime)a).ToString("s"), false)},
+                { typeof(DateTime), a => GetEscapedString(((DateTime)a).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture), false)},
                 { typeof(decimal), obj => ((decimal)obj).ToString(System.Globalization.CultureInfo.InvariantCulture) },
                 { typeof(float), obj => ((float)obj).ToString(System.Globalization.CultureInfo.InvariantCulture) },
                 { typeof(double), obj => ((double)obj).ToString(System.Globalization.CultureInfo.InvariantCulture) },
@@ -295,6 +295,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 // SHA1 yields 20 bytes, which become 40 hex characters.
                 case "sha1":
                     return new SqlMethod("Convert", new SqlType(new EtlColumnDataType(DbType.AnsiString, [40])), new SqlMethod("HASHBYTES", new SqlValue("SHA1"), method.Parameters.Parameters.FirstOrDefault()), new SqlValue(2));
+                // date(value) converts the value; date() and date('now') give today.
+                case "date" when method.Parameters.Parameters.FirstOrDefault() is { } dateValue and not SqlValue { Value: "now" }:
+                    return new SqlMethod("Convert", new SqlRaw("DATE"), dateValue);
                 case "date":
                     return new SqlMethod("Convert", new SqlRaw("DATE"), new SqlMethod("GetDate"));
                 case "length":
@@ -342,6 +345,10 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 // ORDER BY.
                 case "rowid":
                     return SqlOperands.Over(SqlMethods.RowNumber(), SqlMethods.Now());
+                // SUBSTRING needs a length, so substr(text, start) takes the rest of the text:
+                // DATALENGTH counts bytes, never fewer than the characters.
+                case "substr" when method.Parameters.Parameters.Count == 2:
+                    return new SqlMethod("SUBSTRING", method.Parameters.Parameters.First(), method.Parameters.Parameters.Last(), new SqlMethod("DATALENGTH", method.Parameters.Parameters.First()));
                 case "substr":
                     return new SqlMethod("SUBSTRING", method.Parameters.Parameters);
                 // SQLite instr(haystack, needle) puts the text first, while CHARINDEX(needle,
@@ -512,10 +519,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                 // is always treated as the separator, and all parameters before it form the value
                 // list.
                 case "group_concat":
-                    // With a single argument, no separator is passed and STRING_AGG receives the
-                    // original list as it stands.
+                    // With a single argument, STRING_AGG is given SQLite's default separator ','.
                     if (method.Parameters.Parameters.Count < 2)
-                        return new SqlMethod("STRING_AGG", method.Parameters);
+                        return new SqlMethod("STRING_AGG", new SqlRaw(method.Parameters.ToString(this) + ", ','"));
                     var separatorToken = method.Parameters.Parameters.Last();
                     string separator;
                     if (separatorToken is SqlValue separatorValue && separatorValue.Value is string separatorText)
@@ -632,8 +638,9 @@ namespace Calsafen.ETL.Lib.Database.SqlServer
                     return SqlDbType.Variant;
                 case DbType.Byte:
                 case DbType.SByte:
-                case DbType.Single:
                     return SqlDbType.TinyInt;
+                case DbType.Single:
+                    return SqlDbType.Real;
                 case DbType.String:
                     return SqlDbType.NVarChar;
                 case DbType.Time:

@@ -107,8 +107,9 @@ namespace Calsafen.ETL.Lib.Database.Sql.Parser
                     if (tokens[i].Type == TSQLTokenType.Identifier && 
                         string.Equals(tokens[i].Text, originalName, StringComparison.OrdinalIgnoreCase))
                     {
-                        // Append the new method name
-                        result.Append(newName);
+                        // Append the new method name for a call; a bare name stays as written
+                        var isCall = tokens.Skip(i + 1).SkipWhile(t => t.IsWhitespace()).FirstOrDefault() is { Type: TSQLTokenType.Character, Text: "(" };
+                        result.Append(isCall ? newName : tokens[i].Text);
                         isProcessingTargetMethod = true;
                         currentParameters.Clear();
 
