@@ -92,6 +92,22 @@ public class DefinitionToolsTests
         Assert.Equal(["Id", "Name"], row.ColumnNames);
         Assert.Equal("Ann", row["Name"]);
         Assert.Null(row["name"]);
+        Assert.Equal("Ann", new EtlDataRow(StringComparer.OrdinalIgnoreCase) { ["Name"] = "Ann" }.Clone()["NAME"]);
+    }
+
+    [Fact]
+    public void A_row_made_before_a_column_was_added_reads_it_as_null_and_joins_its_table_once_set()
+    {
+        var table = Table("T", ["Id"], [1L]);
+        var row = table.NewRow();
+        table.Columns.Add(new EtlDataColumn("Name", typeof(string)));
+
+        Assert.Null(row["Name"]);
+        row["Id"] = 2L;
+        row["Name"] = "Ann";
+        table.Rows.Add(row);
+
+        Assert.Equal(new object?[] { null, "Ann" }, Column(table, "Name"));
     }
 
     [Fact]

@@ -26,8 +26,7 @@ public partial class EtlDataRow
     }
 
     /// <summary>
-    /// Unlike the dictionary constructor, this one does not store the comparer, so Clone on such a
-    /// row passes a null comparer.
+    /// A standalone row whose names compare case-insensitively, as its clones' names do.
     /// </summary>
     public EtlDataRow() : this(new Dictionary<string, object?>(), StringComparer.OrdinalIgnoreCase)
     {
@@ -61,6 +60,7 @@ public partial class EtlDataRow
     public EtlDataRow(StringComparer cellNameComparison)
     {
         _detachedCells = new Dictionary<string, object?>(cellNameComparison);
+        _cellComparison = cellNameComparison;
     }
 
     internal EtlDataRow(EtlDataTable parentTable)
@@ -208,14 +208,14 @@ public partial class EtlDataRow
         }
 
         // A short array can only happen when a column was added after the row was made; the array
-        // then grows by one so the value has a slot.
+        // then grows to the column count so the value has a slot.
         if (column < _cells.Length)
         {
             _cells[column] = value;
             return;
         }
         
-        object[] newCells = new object[_parent.Columns.Count + 1];
+        object[] newCells = new object[_parent.Columns.Count];
         for (int i = 0; i < column && i < _cells.Length; i++)
         {
             newCells[i] = _cells[i];
@@ -317,10 +317,8 @@ public partial class EtlDataRow
                 return null;
             }
 
-            if (index < _cells.Length)
-            {
-                return _cells[index];
-            }
+            // A column added after the row was made has no cell yet and reads as null.
+            return index < _cells.Length ? _cells[index] : null;
         }
         
         if (_detachedCells != null)
