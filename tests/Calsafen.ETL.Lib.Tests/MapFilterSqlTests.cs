@@ -144,7 +144,7 @@ public class MapFilterSqlTests
     [Fact]
     public async Task Sql_step_expands_the_definitions_macros()
     {
-        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult, @{country} AS Country, @{country}||@{country} AS Twice, @{same}('it''s, ok') AS Said FROM People ORDER BY Id" };
+        var sql = new SqlStep(1) { Sources = [new TableSource("People")], Target = "Out", Query = "SELECT Name, @{adult}(Age) AS Adult, @{country} AS Country, @{country}||@{country} AS Twice, @{same}('it''s, ok') AS Said, " + string.Join("||", Enumerable.Repeat("@{country}", 21)) + " AS Many FROM People ORDER BY Id" };
         var definition = Define(sql);
         definition.CustomMacroContent = "macro adult(x)\n\tCASE WHEN x >= 18 THEN 'yes' ELSE 'no' END\nmacro country\n\t'NO'\nmacro same(x)\n\tx";
 
@@ -152,7 +152,7 @@ public class MapFilterSqlTests
 
         Assert.Equal(new object?[] { "yes", "no", "yes" }, Column(targets["Out"]!, "Adult"));
         Assert.Equal(new object?[] { "NO", "NO", "NO" }, Column(targets["Out"]!, "Country"));
-        Assert.Equal(new object?[] { "NONO", "it's, ok" }, new[] { Column(targets["Out"]!, "Twice")[0], Column(targets["Out"]!, "Said")[0] });
+        Assert.Equal(new object?[] { "NONO", "it's, ok", string.Concat(Enumerable.Repeat("NO", 21)) }, new[] { Column(targets["Out"]!, "Twice")[0], Column(targets["Out"]!, "Said")[0], Column(targets["Out"]!, "Many")[0] });
     }
 
     [Fact]

@@ -57,9 +57,9 @@ namespace Calsafen.ETL.Lib.Database.Macros
             }
 
             // Matches are replaced from the highest index down so that earlier match positions
-            // stay valid while the text grows or shrinks; only the first _maximumRecurrence
-            // matches per pass are replaced, the rest are left for the next pass.
-            foreach (var match in matches.Take(_maximumRecurrence).OrderByDescending(m => m.Index))
+            // stay valid while the text grows or shrinks; every match of a pass is replaced, and
+            // _maximumRecurrence limits only the passes that expanded macros need.
+            foreach (var match in matches.OrderByDescending(m => m.Index))
             {
                 var index = match.Index;
                 var name = match.Groups["name"].Value;
