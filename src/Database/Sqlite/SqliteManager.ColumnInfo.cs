@@ -1,6 +1,7 @@
 using System.Data;
 using System.Data.Common;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Calsafen.ETL.Lib.Database.Sql;
 using Calsafen.ETL.Lib.Etl.Debugging;
@@ -116,12 +117,13 @@ public partial class SqliteManager : IDisposable, IDatabaseManager<SqliteSandbox
             int defaultIndex = trimmedDef.IndexOf("DEFAULT ", StringComparison.OrdinalIgnoreCase);
             if (defaultIndex > -1)
             {
-                // For "qty INTEGER DEFAULT 0 NOT NULL" this returns "0 NOT NULL": everything after
-                // DEFAULT is kept, and only the edges are trimmed, including non-breaking space
-                // (160).
-                return trimmedDef
+                // The edges are trimmed, including non-breaking space (160), and the value ends
+                // where it does: a quoted text, a bracketed expression or one word, so for
+                // "qty INTEGER DEFAULT 0 NOT NULL" or a last column's "qty INTEGER DEFAULT 0)" this
+                // returns "0".
+                return Regex.Match(trimmedDef
                    .Substring(defaultIndex + "DEFAULT ".Length)
-                   .Trim(',', ' ', '\r', '\n', '\t', (char)160);
+                   .Trim(',', ' ', '\r', '\n', '\t', (char)160), @"^('([^']|'')*'|\((?>[^()]|\((?<open>)|\)(?<-open>))*(?(open)(?!))\)|[^\s)]+)").Value;
             }
 
             // The first piece naming the column decides; with no DEFAULT the result is null.

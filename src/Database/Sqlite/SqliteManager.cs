@@ -245,10 +245,11 @@ public partial class SqliteManager : IDatabaseManager<SqliteSandboxTransaction, 
         if (wildcard != null)
         {
             // A wildcard without '*' or '%' becomes a substring match, e.g. "cust" turns into
-            // "%cust%". Single quotes are doubled because the pattern is spliced into the SQL
-            // text.
+            // "%cust%", and '*' stands for LIKE's '%'. Single quotes are doubled because the
+            // pattern is spliced into the SQL text.
             if (!wildcard.Any(c => c is '*' or '%'))
                 wildcard = $"%{wildcard}%";
+            wildcard = wildcard.Replace('*', '%');
             query =
                 $"select name from sqlite_schema WHERE name LIKE '{wildcard.Replace("'", "''")}' ORDER BY type='Table' desc, name;";
         }
@@ -587,9 +588,9 @@ DROP TABLE {oldName}";
     {
         await using var command = CreateCommand();
 
-        // Reads rows of a table_info-shaped reader: name at ordinal 1, type at 2, and the boolean
-        // at 3; false adds NOT NULL.
-        var stringBuilder = new StringBuilder($"CREATE TABLE \"{Syntax.GetEscapedName(targetTableName)}\" (");
+        // Reads rows of a table_info-shaped reader: name at ordinal 1, type at 2, and the notnull
+        // flag at 3; true adds NOT NULL. The names come quoted from GetEscapedName.
+        var stringBuilder = new StringBuilder($"CREATE TABLE {Syntax.GetEscapedName(targetTableName)} (");
         var firstColumn = true;
         while (await columns.ReadAsync(cancellationToken))
         {
@@ -597,9 +598,9 @@ DROP TABLE {oldName}";
                 stringBuilder.Append(", ");
             firstColumn = false;
 
-            stringBuilder.Append($@"""{Syntax.GetEscapedName(columns.GetString(1))}"" {Syntax.GetColumnType(
+            stringBuilder.Append($@"{Syntax.GetEscapedName(columns.GetString(1))} {Syntax.GetColumnType(
                 (EtlColumnDataType)columns.GetString(2))}");
-            if (!columns.GetBoolean(3))
+            if (columns.GetBoolean(3))
             {
                 stringBuilder.Append(" NOT NULL");
             }
@@ -797,7 +798,8 @@ DROP TABLE {oldName}";
 
                 Columns.Add(column);
 
-                if (schemaTable != null && schemaTable.PrimaryKey.Any(x => x.ColumnName == columnName))
+                // The schema table marks key columns in its IsKey column.
+                if (schemaTable.Rows[i]["IsKey"] is true)
                     PrimaryKeys.Add(column);
             }
         }
