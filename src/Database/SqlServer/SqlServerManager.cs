@@ -442,10 +442,19 @@ public partial class SqlServerManager : IDisposable, IDatabaseManager<SqlServerS
             {CommandTimeout = Constants.Numeric.LongTimout};
         // Retries the create statement under RetryPolicy. A retry after a partial success may then
         // fail because the table already exists.
-        await RetryPolicy.ExecuteAsync<Task>(async () =>
+        try
         {
-            await cmd.ExecuteNonQueryAsync(cancellationToken);
-        });
+            await RetryPolicy.ExecuteAsync<Task>(async () =>
+            {
+                await cmd.ExecuteNonQueryAsync(cancellationToken);
+            });
+        }
+        catch when (!transactionInFlight)
+        {
+            // A transaction begun here is disposed, which rolls it back and gives its lock back.
+            await ((IAsyncDisposable)transaction).DisposeAsync();
+            throw;
+        }
 
         if (transactionInFlight)
         {

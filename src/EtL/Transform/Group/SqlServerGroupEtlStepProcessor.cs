@@ -38,6 +38,9 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
         // A missing action falls back to a RecognizeGroupAction with the default column names. Any
         // other action type throws NotSupportedException.
         var action = (_step.Action == null ? new RecognizeGroupAction(Constants.GroupKeyColumn, Constants.GroupCountColumn) : _step.Action as RecognizeGroupAction) ?? throw new NotSupportedException();
+        // Names left unset take the defaults, as in the SQLite step.
+        string groupKeyColumn = !string.IsNullOrEmpty(action.GroupKeyColumn) ? action.GroupKeyColumn : Constants.GroupKeyColumn;
+        string groupCountColumn = !string.IsNullOrEmpty(action.GroupCountColumn) ? action.GroupCountColumn : Constants.GroupCountColumn;
         // Only the first source table name is used. Any further names are ignored.
         var sourceTableName = TableNamesEnumerator
             .EnumerateSourceTableNames(Step, NamingConventions, new DatabaseTableNamesReader(_sqlServerManager, NamingConventions))
@@ -49,12 +52,12 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
         SqlSelect sql = new SqlSelect()
             .WithColumns(columns.Select(c => new SqlColumn("a", c)));
 
-        if (!string.IsNullOrEmpty(action.GroupCountColumn)) {
-            sql = sql.WithColumn(new SqlColumn("b", action.GroupCountColumn)!);
+        if (!string.IsNullOrEmpty(groupCountColumn)) {
+            sql = sql.WithColumn(new SqlColumn("b", groupCountColumn)!);
         }
         
-        if (!string.IsNullOrEmpty(action.GroupKeyColumn)) {
-            sql = sql.WithColumn(new SqlColumn("b", action.GroupKeyColumn)!);
+        if (!string.IsNullOrEmpty(groupKeyColumn)) {
+            sql = sql.WithColumn(new SqlColumn("b", groupKeyColumn)!);
         }
         
         // The inner query groups the distinct source rows, so duplicate rows count once in the
@@ -63,8 +66,8 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
         sql = sql.WithFrom(new SqlColumn(sourceTableName).As("a"))
             .WithJoin("INNER", new SqlSelect()
                 .WithColumns(_step.GroupColumns)
-                .WithColumn(SqlMethods.Count().As(action.GroupCountColumn!)!)
-                .WithColumn(new SqlRaw($"ROW_NUMBER() OVER (ORDER BY {new SqlList(_step.GroupColumns.Select(c => new SqlColumn(c)).Cast<ISqlToken>()).ToString(_sqlServerManager.Syntax)}) AS {new SqlName(action.GroupKeyColumn!).ToString(_sqlServerManager.Syntax)}")!)
+                .WithColumn(SqlMethods.Count().As(groupCountColumn)!)
+                .WithColumn(new SqlRaw($"ROW_NUMBER() OVER (ORDER BY {new SqlList(_step.GroupColumns.Select(c => new SqlColumn(c)).Cast<ISqlToken>()).ToString(_sqlServerManager.Syntax)}) AS {new SqlName(groupKeyColumn).ToString(_sqlServerManager.Syntax)}")!)
                 .WithFrom(new SqlSelect().WithDistinct(true).WithColumns(columns).WithFrom(sourceTableName).WithAs("aa")!)
                 .WithGroup(_step.GroupColumns)
                 .WithAs("b")!,
