@@ -35,9 +35,9 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
 
     protected override async Task Recognize(CancellationToken cancellationToken = default) {
 
-        // A missing action falls back to a RecognizeGroupAction with the default column names. Any
-        // other action type throws NotSupportedException.
-        var action = (_step.Action == null ? new RecognizeGroupAction(Constants.GroupKeyColumn, Constants.GroupCountColumn) : _step.Action as RecognizeGroupAction) ?? throw new NotSupportedException();
+        // A missing action falls back to a default RecognizeGroupAction. Any other action type
+        // throws NotSupportedException.
+        var action = (_step.Action == null ? new RecognizeGroupAction() : _step.Action as RecognizeGroupAction) ?? throw new NotSupportedException();
         // Names left unset take the defaults, as in the SQLite step.
         string groupKeyColumn = !string.IsNullOrEmpty(action.GroupKeyColumn) ? action.GroupKeyColumn : Constants.GroupKeyColumn;
         string groupCountColumn = !string.IsNullOrEmpty(action.GroupCountColumn) ? action.GroupCountColumn : Constants.GroupCountColumn;
@@ -52,13 +52,8 @@ public class SqlServerGroupEtlStepProcessor : BaseGroupEtlStepProcessor {
         SqlSelect sql = new SqlSelect()
             .WithColumns(columns.Select(c => new SqlColumn("a", c)));
 
-        if (!string.IsNullOrEmpty(groupCountColumn)) {
-            sql = sql.WithColumn(new SqlColumn("b", groupCountColumn)!);
-        }
-        
-        if (!string.IsNullOrEmpty(groupKeyColumn)) {
-            sql = sql.WithColumn(new SqlColumn("b", groupKeyColumn)!);
-        }
+        sql = sql.WithColumn(new SqlColumn("b", groupCountColumn)!);
+        sql = sql.WithColumn(new SqlColumn("b", groupKeyColumn)!);
         
         // The inner query groups the distinct source rows, so duplicate rows count once in the
         // group count. Rows are then joined back on equality of every group column. A row whose
